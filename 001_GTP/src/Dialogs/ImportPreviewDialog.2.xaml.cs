@@ -1,0 +1,6 @@
+namespace GTP.Dialogs
+{
+    public partial class ImportPreviewDialog
+    {
+    }
+}

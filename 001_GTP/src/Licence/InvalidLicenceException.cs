@@ -1,0 +1,11 @@
+using System;
+
+namespace GTP.Licence
+{
+    public class InvalidLicenceException : Exception
+    {
+        public InvalidLicenceException()
+        {
+        }
+    }
+}

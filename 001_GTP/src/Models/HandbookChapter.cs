@@ -1,0 +1,16 @@
+/*
+ * Plain settable description of one handbook chapter. Defaults are empty strings, the "Solid_Book"
+ * icon and IsAvailable true.
+ */
+namespace GTP.Models
+{
+    public class HandbookChapter
+    {
+        public string Number { get; set; } = string.Empty;
+        public string Title { get; set; } = string.Empty;
+        public string FilePath { get; set; } = string.Empty;
+        public string Icon { get; set; } = "Solid_Book";
+        public string Description { get; set; } = string.Empty;
+        public bool IsAvailable { get; set; } = true;
+    }
+}

@@ -1,0 +1,8 @@
+namespace GTP.Models
+{
+    public enum SqlModelType
+    {
+        BaseModel,
+        Tokenizer
+    }
+}

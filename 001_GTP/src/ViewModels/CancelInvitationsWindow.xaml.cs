@@ -1,0 +1,22 @@
+/*
+ * Adds a read-only e-mail status label to the recipient type for the cancellation list.
+ */
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using GTP.Commands;
+using GTP.Data;
+using GTP.Models;
+using GTP.Services;
+using GTPCommon.Services;
+
+namespace GTP.ViewModels
+{
+    public class CancellationRecipient : EmailRecipient
+    {
+        /// <summary>
+        /// Computed on each read from the inherited HasValidEmail; stores nothing itself.
+        /// </summary>
+        public string EmailStatusLabel => HasValidEmail ? "OK" : "FEHLT";
+    }
+}
