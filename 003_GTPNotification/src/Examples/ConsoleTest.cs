@@ -77,9 +77,9 @@ namespace GTP.Notification.Examples
             // Manuelle Prüfung ausführen
             try
             {
-                // With forceCheck false, the check follows the usual rules and does not force a
+                // With forceShow false, the check follows the usual rules and does not force a
                 // fresh check.
-                await checker.CheckForNotificationsAsync(forceCheck: false);
+                await checker.CheckForNotificationsAsync(forceShow: false);
                 Console.WriteLine("Notification-Prüfung abgeschlossen.");
             }
             catch (Exception ex)

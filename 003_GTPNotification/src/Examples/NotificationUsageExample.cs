@@ -28,7 +28,7 @@ namespace GTP.Notification.Examples
             _notificationChecker.NotificationAvailable += OnNotificationAvailable;
 
             // Beim Start prüfen
-            await _notificationChecker.CheckForNotificationsAsync(forceCheck: false);
+            await _notificationChecker.CheckForNotificationsAsync(forceShow: false);
         }
 
         /// <summary>
@@ -124,10 +124,10 @@ namespace GTP.Notification.Examples
         /// </summary>
         public async Task CheckForNotificationsManuallyAsync()
         {
-            // Before initialization no checker exists and this call does nothing; forceCheck true
+            // Before initialization no checker exists and this call does nothing; forceShow true
             // asks for a check regardless of the normal rules.
             if (_notificationChecker != null)
-                await _notificationChecker.CheckForNotificationsAsync(forceCheck: true);
+                await _notificationChecker.CheckForNotificationsAsync(forceShow: true);
         }
 
         /// <summary>
