@@ -3,6 +3,7 @@ namespace GTP.Models
     public enum SqlModelType
     {
         BaseModel,
-        Tokenizer
+        Tokenizer,
+        SqlSpecialized
     }
 }

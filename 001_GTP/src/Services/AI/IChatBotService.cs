@@ -9,54 +9,34 @@ namespace GTP.Services.AI;
 public interface IChatBotService
 {
     /// <summary>
-    /// Gibt an, ob der ChatBot aktiviert ist
-    /// </summary>
-    bool IsEnabled { get; }
-    
-    /// <summary>
     /// Aktueller Status des ChatBots
     /// </summary>
     ChatBotStatus Status { get; }
     
     /// <summary>
-    /// Fortschritt der Installation (0-100)
+    /// Prüft Ollama und wählt ein installiertes Modell
     /// </summary>
-    int InstallationProgress { get; }
+    Task InitializeAsync();
     
     /// <summary>
-    /// Installiert Ollama und das erforderliche Modell
+    /// Prüft, ob der ChatBot bereit und Ollama erreichbar ist
     /// </summary>
-    Task<InstallationResult> InstallOllamaAsync(IProgress<InstallationProgress>? progress = null);
+    Task<bool> IsAvailableAsync();
     
     /// <summary>
-    /// Startet den Ollama-Service
+    /// Prüft, ob das gewählte Modell bereits im Speicher geladen ist
     /// </summary>
-    Task<bool> StartOllamaServiceAsync();
+    Task<bool> IsModelLoadedAsync();
     
     /// <summary>
-    /// Prüft ob Ollama läuft
+    /// Wechselt das verwendete Modell
     /// </summary>
-    Task<bool> IsOllamaRunningAsync();
+    Task SetModelAsync(string modelName);
     
     /// <summary>
-    /// Sendet eine Frage an den ChatBot mit optionalem Kontext
+    /// Beantwortet eine Frage mit Kontext und bisherigem Verlauf; progress erhält den Zwischenstand der Antwort
     /// </summary>
-    Task<string> AskAsync(string question, ChatContext? context = null, CancellationToken cancellationToken = default);
-    
-    /// <summary>
-    /// Sendet eine Frage an den ChatBot mit Streaming-Antwort
-    /// </summary>
-    Task<string> AskStreamingAsync(string question, Action<string> onChunkReceived, ChatContext? context = null);
-    
-    /// <summary>
-    /// Löscht den gesamten Chat-Verlauf
-    /// </summary>
-    void ClearChatHistory();
-    
-    /// <summary>
-    /// Aktualisiert den Datenbank-Kontext für RAG (Retrieval-Augmented Generation)
-    /// </summary>
-    Task UpdateDatabaseContextAsync(CancellationToken cancellationToken = default);
+    Task<string> ProcessQueryAsync(string userQuery, ChatContext context, List<GTP.Models.ChatMessage>? conversationHistory = null, IProgress<string>? progress = null);
     
     /// <summary>
     /// Event für Status-Änderungen
@@ -69,6 +49,12 @@ public interface IChatBotService
 /// </summary>
 public enum ChatBotStatus
 {
+    /// <summary>ChatBot wurde noch nicht initialisiert</summary>
+    NotInitialized,
+    
+    /// <summary>ChatBot wird initialisiert</summary>
+    Initializing,
+    
     /// <summary>ChatBot ist nicht installiert</summary>
     NotInstalled,
     
@@ -82,7 +68,13 @@ public enum ChatBotStatus
     Offline,
     
     /// <summary>Fehler bei der Installation</summary>
-    Error
+    Error,
+    
+    /// <summary>Ollama oder ein passendes Modell ist nicht verfügbar</summary>
+    Unavailable,
+    
+    /// <summary>ChatBot beantwortet gerade eine Anfrage</summary>
+    Processing
 }
 
 /// <summary>
@@ -214,6 +206,9 @@ public class InstallationProgress
 /// </summary>
 public enum InstallationStep
 {
+    /// <summary>Prüfung des Systems</summary>
+    CheckingSystem,
+    
     /// <summary>Prüfung</summary>
     CheckPrerequisites,
     
@@ -231,6 +226,9 @@ public enum InstallationStep
     
     /// <summary>Vorladen des Modells</summary>
     PreloadingModel,
+    
+    /// <summary>Überprüfung der Installation</summary>
+    VerifyingInstallation,
     
     /// <summary>Abgeschlossen</summary>
     Completed,

@@ -18,6 +18,7 @@ namespace GTP.Services.AI
         private const string DEFAULT_OLLAMA_URL = "http://localhost:11434";
         private const string GENERATE_ENDPOINT = "/api/generate";
         private const string TAGS_ENDPOINT = "/api/tags";
+        private const string PS_ENDPOINT = "/api/ps";
         
         private ChatBotStatus _status;
         
@@ -234,7 +235,8 @@ namespace GTP.Services.AI
         /// <param name="context">Kontext der Anfrage</param>
         /// <param name="conversationHistory">Bisherige Konversation (optional)</param>
         /// <returns>Antwort des ChatBots</returns>
-        public async Task<string> ProcessQueryAsync(string userQuery, ChatContext context, List<ChatMessage>? conversationHistory = null)
+        /// <param name="progress">Wird nicht gemeldet: die Antwort kommt ungestreamt als Rückgabewert</param>
+        public async Task<string> ProcessQueryAsync(string userQuery, ChatContext context, List<ChatMessage>? conversationHistory = null, IProgress<string>? progress = null)
         {
             // Queries are accepted only in Ready. A second call made while one is in Processing
             // gets the "not available" message instead of being queued.
@@ -376,6 +378,25 @@ namespace GTP.Services.AI
                 Status = ChatBotStatus.Ready;
                 _logger.LogError(ex, "Fehler bei der Verarbeitung der Benutzeranfrage: {Query}", userQuery);
                 return "Entschuldigung, bei der Verarbeitung Ihrer Anfrage ist ein Fehler aufgetreten. Bitte versuchen Sie es erneut.";
+            }
+        }
+
+        /// <summary>
+        /// Prüft über /api/ps, ob das aktuelle Modell bereits im Speicher von Ollama liegt
+        /// </summary>
+        public async Task<bool> IsModelLoadedAsync()
+        {
+            try
+            {
+                var json = await _httpClient.GetStringAsync(PS_ENDPOINT);
+                var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+                var running = JsonSerializer.Deserialize<OllamaTagsResponse>(json, options);
+                return running?.Models?.Any(m => m.Name.Equals(_currentModel, StringComparison.OrdinalIgnoreCase)) == true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogDebug(ex, "Abfrage der geladenen Modelle fehlgeschlagen");
+                return true; // Im Zweifel wird angenommen, dass das Modell bereits geladen ist.
             }
         }
 
