@@ -33,12 +33,6 @@ namespace GTP.Views
     /// </summary>
     public partial class StudentView : UserControl
     {
-        /// <summary>
-        /// Re-reads DataContext on every access and yields null when it is not a StudentViewModel;
-        /// only the route-card handlers test for null, and only around IsLoading.
-        /// </summary>
-        private StudentViewModel ViewModel => DataContext as StudentViewModel;
-
         // Quick-Filter Event Handler
         private void QuickFilterOneOffering_Click(object sender, RoutedEventArgs e)
         {

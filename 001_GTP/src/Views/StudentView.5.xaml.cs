@@ -569,30 +569,6 @@ namespace GTP.Views
 
         /**************************************/
         /// <summary>
-        /// Extrahiert die numerische Komponente aus einem Klassennamen.
-        /// Beispiele: "5a" → 5, "10b" → 10
-        /// </summary>
-        private int ExtractClassNumber(string className)
-        {
-            // A null or empty name returns int.MaxValue so such classes sort after all numbered
-            // ones.
-            if (string.IsNullOrEmpty(className))
-                return int.MaxValue; // Leere Namen ans Ende
-
-            // Regex: Findet alle Ziffern im String
-            var match = Regex.Match(className, @"\d+");
-
-            // A name without any digit, such as "Vorklasse", also maps to int.MaxValue and sorts
-            // last, then by name.
-            if (!match.Success)
-                return int.MaxValue; // Keine Zahl gefunden → ans Ende
-
-            // Erste gefundene Zahl zurückgeben
-            return int.Parse(match.Value);
-        }
-
-        /**************************************/
-        /// <summary>
         /// Druckt den Ganztags-Stundenplan (Kurse mit Tag und Zeit).
         /// </summary>
         private void GanztagsStundenplanPrintButton_Click(object sender, System.Windows.RoutedEventArgs e)

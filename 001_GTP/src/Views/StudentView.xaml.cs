@@ -420,6 +420,273 @@ namespace GTP.Views
         }
 
         /// <summary>
+        /// Decides between copy and paste for one weekday cell. Copy happens when the cell's day
+        /// has offerings and nothing is being copied yet: the day's acronyms go onto the clipboard
+        /// and copy mode starts. Anything else is a paste: the target day's offerings are replaced
+        /// by clipboard acronyms that exist on that day, the student is saved, and an undo step is
+        /// recorded. As an async void method, an exception thrown by the save is raised on the
+        /// dispatcher, not to any caller.
+        /// </summary>
+        private async void HandleCopyPasteOperation()
+        {
+            GridViewCell? cell = null;
+            Student? student = null;
+            Day? selectedDay = null;
+
+            // The target cell is chosen in this order: the current cell if it is a weekday cell,
+            // then the last highlighted cell, then the first weekday cell of the selected row.
+            // That last choice works only if the row is currently realized.
+            if (this.StudentGridView.CurrentCell != null &&
+                IsWeekdayColumn(this.StudentGridView.CurrentCell.Column?.Header?.ToString()))
+            {
+                cell = this.StudentGridView.CurrentCell;
+            }
+            else if (_highlightedCell != null)
+            {
+                cell = _highlightedCell;
+            }
+            else if (this.StudentGridView.SelectedItem != null)
+            {
+                var selectedRow = this.StudentGridView.ItemContainerGenerator.ContainerFromItem(this.StudentGridView.SelectedItem) as GridViewRow;
+                if (selectedRow != null)
+                {
+                    foreach (var gridColumn in this.StudentGridView.Columns)
+                    {
+                        if (IsWeekdayColumn(gridColumn.Header?.ToString()))
+                        {
+                            var weekdayCell = selectedRow.Cells.FirstOrDefault(c => c.Column == gridColumn) as GridViewCell;
+                            if (weekdayCell != null)
+                            {
+                                cell = weekdayCell;
+                                _highlightedCell = weekdayCell;
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+
+            // A cell in edit mode is left alone, so a paste never overwrites an edit that is still
+            // in progress.
+            if (cell != null && !cell.IsInEditMode)
+            {
+                // Cache default brushes (only once)
+                if (_defaultBrush == null) _defaultBrush = cell.Background;
+                // Cached before this cell is painted for copy mode. A cell that is already painted
+                // therefore never becomes the "default".
+                if (_defaultFontBrush == null) _defaultFontBrush = cell.Foreground;
+
+                // Hole Student und Wochentag
+                student = cell.DataContext as Student;
+                // A row that is not a Student, or a header that maps to no weekday, ends the
+                // operation without any change.
+                if (student == null) return;
+
+                var headerToDay = cell.Column.Header.ToString();
+                selectedDay = HeaderToDay(headerToDay);
+
+                // The copy branch below is chosen only when the day has at least one offering and
+                // no copy is active. While copying, every other weekday cell becomes a paste
+                // target. Outside copy mode, an empty cell pastes whatever CopyItem data is still
+                // on the clipboard.
+                if (selectedDay == null) return;
+
+                // Prüfen, ob die Zelle Kopierdaten hat
+                bool hasCopyData = student.Participations
+                    .Any(p => p.Offering.Day == selectedDay) && _copyCell == null;
+
+                // Kopiermodus deaktivieren, wenn eine Kopierzelle erneut kopiert wird
+                if (_copyCell != null && _copyCell == cell)
+                {
+                    // Triggering the copied cell again, by F4 or a right click, ends copy mode and
+                    // keeps the pasted changes, subject to the confirmation in HandleEscapeKey.
+                    HandleEscapeKey(true);
+                    return;
+                }
+
+                if (hasCopyData)
+                {
+                    // Zelle kopieren
+                    cell.Background = Application.Current.Resources["PrimaryBrush"] as Brush ?? new SolidColorBrush(Colors.DodgerBlue);
+                    cell.Foreground = new SolidColorBrush(Colors.White);
+                    SetTextBlockForeground(cell, new SolidColorBrush(Colors.White));
+
+                    // _copyCell is compared by reference on double-click and on a second trigger.
+                    // CellLoaded instead compares DataContext and column, because the container
+                    // may have been replaced in the meantime.
+                    _copyCell = cell;
+                    _copyCellData = _copyCell.DataContext;
+
+                    var oldParticipations = student.Participations.Select(p => p.Offering).ToArray(); // Nutze ToArray, da ObservableCollection
+                    var participationsSelectedDay = oldParticipations.Where(o => o.Day == selectedDay).ToArray();
+                    List<CopyItem> result = new();
+
+                    foreach (var item in participationsSelectedDay)
+                    {
+                        // Only the acronym travels. The paste looks up an offering with the same
+                        // acronym on the target day. Example: copying Monday's "AG1/LZ" onto
+                        // Wednesday assigns Wednesday's AG1 and LZ offerings, and an acronym with
+                        // no Wednesday offering is dropped.
+                        result.Add(new()
+                        {
+                            Acronym = item.Acronym
+                        });
+                    }
+
+                    // Ribbon preview text: acronyms AG1 and LZ give "AG1/LZ". An empty day never
+                    // reaches this point because the copy branch requires at least one offering.
+                    string copyContent = CreatePreviewCopy(result.ToArray());
+                    // The format name is the full name of the CopyItem type. The paste branch
+                    // checks for exactly this name, so both sides must keep using the same type.
+                    DataFormat dataFormat = new DataFormat(typeof(Models.CopyItem).FullName, 1);
+
+                    DataObject dataObject = new DataObject();
+                    dataObject.SetData(dataFormat.Name, result.ToArray());
+
+                    // Replaces whatever the system clipboard held, including content from other
+                    // applications.
+                    Clipboard.SetDataObject(dataObject);
+
+                    // Ribbon-Anzeige für den Kopiermodus aktualisieren
+                    if (MainRibbon != null)
+                    {
+                        RadRibbonButton copyButton = MainRibbon.FindName("CopyButton") as RadRibbonButton;
+                        if (copyButton != null)
+                        {
+                            // "\r\n" splits the preview and the key hint onto two lines of the
+                            // large ribbon button. Assigning Text directly replaces its {Binding
+                            // CopyButtonText}, so later changes to that view model property no
+                            // longer show up here.
+                            copyButton.Text = copyContent + "\r\nwird kopiert (F4/ESC)"; // Setze den kompletten Text
+
+                            // Icon setzen
+                            ImageAwesome icon = copyButton.Content as ImageAwesome;
+                            if (icon != null)
+                            {
+                                icon.Foreground = Application.Current.Resources["PrimaryBrush"] as Brush ?? new SolidColorBrush(Colors.DodgerBlue);
+                                icon.Icon = EFontAwesomeIcon.Solid_Copy;
+                            }
+                        }
+
+                        RadRibbonGroup copyGroup = MainRibbon.FindName("CopyGroup") as RadRibbonGroup;
+                        if (copyGroup != null)
+                        {
+                            copyGroup.Header = "Kopiermodus (aktiv)";
+                        }
+                    }
+
+                    // Disables the ribbon actions that reload, filter, print or edit data while
+                    // copy mode is active. The copy and undo buttons stay usable.
+                    EnableTabs(false);
+
+                    // Set after the UI changes. Esc and Ctrl+Enter react only once both this flag
+                    // and _copyCell are set.
+                    _isCopyModeActive = true;
+
+                    // Cursor ändern um Kopiermodus zu verdeutlichen
+                    if (ViewModel != null)
+                    {
+                        ViewModel.CurrentCursor = Cursors.Cross;
+                        // Tab switching stays blocked until ExitCopyMode allows it again.
+                        ViewModel.SetTabSwitchingAllowed(false, "Tab-Wechsel ist im Kopiermodus nicht möglich. Drücken Sie ESC zum Beenden.");
+                    }
+                }
+                else
+                {
+                    // Einfügen
+                    IDataObject dataObject = Clipboard.GetDataObject();
+
+                    // The clipboard may hold content from other applications. Only data stored
+                    // under the CopyItem format name is pasted, and anything else leaves the cell
+                    // unchanged.
+                    if (dataObject != null)
+                    {
+                        string dataFormatName = typeof(Models.CopyItem).FullName;
+
+                        if (dataObject.GetDataPresent(dataFormatName))
+                        {
+                            // Speichere alte Angebote für diesen Wochentag
+                            var currentStudent = student;
+                            // The snapshot must be taken before the RemoveAll below; otherwise it
+                            // would capture a day that is already emptied.
+                            StoreOldParticipations(currentStudent, selectedDay.Value);
+
+                            // Entferne die bisherigen Angebote des Tages
+                            student.Participations.RemoveAll(p => p.Offering.Day == selectedDay);
+
+                            // Einfügen-Operation
+                            if (dataObject.GetData(dataFormatName) is CopyItem[] cellOfferings && cellOfferings.Length > 0)
+                            {
+                                var pastedOfferings = cellOfferings;
+
+                                // Einfügen ohne Konflikte
+                                foreach (var o in pastedOfferings)
+                                {
+                                    // Passendes Angebot am gleichen Tag suchen
+                                    var matchingOffering = ViewModel.Offerings.FirstOrDefault(no => no.Acronym == o.Acronym && no.Day == selectedDay);
+
+                                    // An acronym with no offering on the target day is skipped
+                                    // without notice, so the day ends up holding only the matched
+                                    // offerings.
+                                    if (matchingOffering != null)
+                                    {
+                                        // Wichtig: Neues Participation-Objekt erstellen statt Offering direkt zu teilen
+                                        var participation = new Participation
+                                        {
+                                            Offering = matchingOffering,
+                                            OfferingId = matchingOffering.Id
+                                        };
+                                        currentStudent.AddParticipation(participation);
+                                    }
+                                }
+
+                                // Student speichern - WICHTIG: ViewModel übernimmt UI-Thread-Handling
+                                bool saved;
+                                // Id 0 marks a student that has not been stored yet. Such a
+                                // student joins the Students collection only after its first save
+                                // succeeds, so a failed save never lists it.
+                                if (student.Id == 0)
+                                {
+                                    saved = await ViewModel.SafeSaveStudentAsync(student);
+                                    if (saved)
+                                    {
+                                        ViewModel.Students.Add(student);
+                                    }
+                                }
+                                else
+                                {
+                                    saved = await ViewModel.SafeSaveStudentAsync(student);
+                                }
+
+                                // After a successful save, the day's snapshot and undo X are
+                                // cleared again by ResetShowUndoXForDay, and undo then goes
+                                // through the UndoManager step. After a failed save they stay as
+                                // StoreOldParticipations set them, and no step is pushed.
+                                if (saved)
+                                {
+                                    // Event für Teilnehmeranzahl-Update feuern
+                                    RaiseParticipationPropertyChanges(student, selectedDay.Value);
+
+                                    // Show X Undo Buttons in aktueller Zeile
+                                    ResetShowUndoXForDay(student, selectedDay.Value);
+
+                                    // Undo-Aktion zu ViewModel.UndoManager hinzufügen
+                                    ViewModel.UndoManager.PushAction(student, selectedDay.Value, "Paste operation (View)");
+                                    // The undo step is keyed by student and weekday.
+                                    // NotifyCanExecuteChanged lets the Undo button enable right
+                                    // away.
+                                    ViewModel.UndoCommand.NotifyCanExecuteChanged();
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            return;
+        }
+
+        /// <summary>
         /// Saves the student's participations for one weekday as new Participation objects with
         /// only OfferingId and Offering copied. Later changes to the student's Participations list
         /// therefore do not alter the saved list, although the Offering objects are shared. For
