@@ -20,11 +20,6 @@ namespace GTP.Import
         public string Name { get; set; }
     }
 
-    public interface IImporter
-    {
-        ImportResult Import(string path, ObservableCollection<Student> students, ObservableCollection<SchoolClass> schoolClasses, IProgress<double> progress);
-    }
-
     /// <summary>
     /// Importer für ASV-BW Excel-Dateien.
     /// Verarbeitet Schülerdaten mit Spalten für Klasse, Nachname, Vorname und SPU-Status.
