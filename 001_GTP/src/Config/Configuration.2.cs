@@ -24,7 +24,6 @@ namespace GTP.Config
         private const string CONNECTION_STRING_PREFIX = "Data Source=";
         private string _onlineManualUrl;
 
-        string _selectedSqlModel;
         public bool ShowWelcome { get; set; } = true;
 
         // Email Configuration
@@ -264,14 +263,6 @@ Ihre Schulleitung</p>";
         
         // Chat Model Configuration
         public string SelectedAIModel { get; set; }            // Currently selected general AI model for chat bot
-        public string SelectedSqlModel { 
-            get {
-                return _selectedSqlModel;
-            }
-            set {
-                _selectedSqlModel = value;
-            }
-        } // Currently selected SQL-specific model for chat bot
         public bool ShowChatBotTab { get; set; }               // Whether to show chat bot tab (Ctrl+F7 to toggle)
 
         // Online Parent Area Configuration

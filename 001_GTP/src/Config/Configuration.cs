@@ -51,6 +51,7 @@ namespace GTP.Config
         /// so assigning null restores the default.
         /// </summary>
         private string? _onlineManualUrl;
+        string _selectedSqlModel;
         /// <summary>
         /// Backing field for SchoolInfo; the getter creates it on first read, so the property never
         /// hands out null.
@@ -501,6 +502,14 @@ Ihre Schulleitung</p>";
         // AI/ChatBot Configuration
         // Model name for the local AI model
         public string SelectedAIModel { get; set; }
+        public string SelectedSqlModel { 
+            get {
+                return _selectedSqlModel;
+            }
+            set {
+                _selectedSqlModel = value;
+            }
+        } // Currently selected SQL-specific model for chat bot
         // Whether the ChatBot tab is visible
         public bool ShowChatBotTab { get; set; }
 

@@ -72,6 +72,16 @@ public partial class NetworkMigrationDialog : Window
         ExistingOptionBorder.MouseLeftButtonUp += ExistingOptionBorder_MouseLeftButtonUp;
     }
 
+    /// <summary>
+    /// Direction-only form used by DialogService's legacy overload: LocalToNetwork means Local to
+    /// NetworkShare, NetworkToLocal the reverse.
+    /// </summary>
+    public NetworkMigrationDialog(MigrationDirection direction = MigrationDirection.LocalToNetwork)
+        : this(direction == MigrationDirection.LocalToNetwork ? DatabaseConnectionKind.Local : DatabaseConnectionKind.NetworkShare,
+               direction == MigrationDirection.LocalToNetwork ? DatabaseConnectionKind.NetworkShare : DatabaseConnectionKind.Local)
+    {
+    }
+
     private void MigrateOptionBorder_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         // Setting DialogResult closes a window opened with ShowDialog, and WPF throws if the
