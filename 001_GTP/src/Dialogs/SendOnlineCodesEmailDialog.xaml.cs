@@ -459,23 +459,4 @@ namespace GTP.Dialogs
             }
         }
     }
-
-    // Helper-Klasse für Online-Code-Empfänger, erweitert um Code-Feld
-    public class OnlineCodeRecipient : EmailRecipient
-    {
-        private string? _onlineCode;
-        /// <summary>
-        /// The setter raises change notification through the inherited OnPropertyChanged, so the
-        /// grid's Online-Code column refreshes when the sending loop assigns a code late.
-        /// </summary>
-        public string? OnlineCode
-        {
-            get => _onlineCode;
-            set
-            {
-                _onlineCode = value;
-                OnPropertyChanged(nameof(OnlineCode));
-            }
-        }
-    }
 }

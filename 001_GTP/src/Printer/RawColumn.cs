@@ -9,6 +9,10 @@ public class RawColumn
 {
     public string Header { get; set; }
     public ParagraphAlignment Alignment { get; set; }
+    /// <summary>
+    /// Set together with AggregationType by FromRadGridView when the grid column defines an
+    /// aggregate function.
+    /// </summary>
     public bool ShouldAggregate { get; set; }
     public AggregationType AggregationType { get; set; }
 }

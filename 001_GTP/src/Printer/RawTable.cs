@@ -25,7 +25,7 @@ namespace GTP.Printer
 
         public string? Heading { get; set; }
 
-        public RawTable(List<RawColumn> columns, string? heading)
+        public RawTable(List<RawColumn> columns, string? heading = null)
         {
             // A table with no columns is rejected here, so every later column index refers to at
             // least one real column.
@@ -337,28 +337,5 @@ namespace GTP.Printer
                     return ParagraphAlignment.Justify;
             }
         }
-    }
-
-    public class RawRow
-    {
-        public List<string> Cells { get; set; }
-
-        public RawRow()
-        {
-            Cells = new List<string>();
-        }
-    }
-
-    public class RawColumn
-    {
-        public string? Header { get; set; }
-        public ParagraphAlignment Alignment { get; set; }
-
-        /// <summary>
-        /// Set together with AggregationType by FromRadGridView when the grid column defines an
-        /// aggregate function.
-        /// </summary>
-        public bool ShouldAggregate { get; set; }
-        public AggregationType AggregationType { get; set; }
     }
 }

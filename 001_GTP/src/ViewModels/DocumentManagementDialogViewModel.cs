@@ -26,47 +26,6 @@ using GTP.Helpers;
 namespace GTP.ViewModels;
 
 /// <summary>
-/// Option fuer die Zielgruppen-Auswahl beim Anlegen eines Dokuments.
-/// </summary>
-public class DocumentScopeOption
-{
-	/// <summary>
-	/// Numeric target group, using the values listed in ScopeOptions: 0 whole school, 1 class, 2
-	/// offering, 3 child.
-	/// </summary>
-	public int Scope { get; set; }
-
-	public string Label { get; set; } = "";
-}
-
-/// <summary>
-/// Angebot mit vorformatierter Anzeige ("Name (Tag)").
-/// </summary>
-public class DocumentOfferingOption
-{
-	/// <summary>
-	/// Assigned when the option is built in LoadTargetCollections, so it is never read before it is
-	/// set.
-	/// </summary>
-	public Offering Offering { get; set; } = null!;
-
-	public string Label { get; set; } = "";
-}
-
-/// <summary>
-/// Kind mit vorformatierter Anzeige ("Nachname, Vorname (Klasse)") fuer die Zielgruppen-Auswahl beim Anlegen.
-/// </summary>
-public class DocumentStudentOption
-{
-	/// <summary>
-	/// Assigned when the option is built in LoadTargetCollections together with its Label.
-	/// </summary>
-	public Student Student { get; set; } = null!;
-
-	public string Label { get; set; } = "";
-}
-
-/// <summary>
 /// ViewModel des Dialogs "Dokumentenablage": Liste aller in der Schule abgelegten Dokumente
 /// (z.B. Elternvertreter-Info, Anwesenheitsblaetter), Anlegen neuer Dokumente mit Zielgruppen-Bezug
 /// sowie Entfernen. Die Inhalte bleiben zunaechst nur in der Schule.
