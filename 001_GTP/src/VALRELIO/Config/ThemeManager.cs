@@ -1,4 +1,4 @@
-using VALRELIO.Utils;
+using GTP.Utils;
 using System;
 using System.Windows;
 using System.Windows.Media;
@@ -9,7 +9,7 @@ using Windows11Palette = Telerik.Windows.Controls.Windows11Palette;
 
 using FontAwesome6.Fonts;
 
-namespace VALRELIO.Config
+namespace GTP.Config
 {
     public static class ThemeManager
     {

@@ -4,12 +4,12 @@
  * starts only after the window has loaded. While the view model moves CurrentItem, the window
  * scrolls the matching grid row into view.
  */
-using VALRELIO.Extensions;
+using GTP.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Threading;
 
-namespace VALRELIO.DialogWindows
+namespace GTP.DialogWindows
 {
     public partial class PublishAdHocOfferingsDialog : Window
     {

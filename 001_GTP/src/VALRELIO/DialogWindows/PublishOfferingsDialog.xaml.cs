@@ -7,9 +7,9 @@
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using VALRELIO.Extensions;
+using GTP.Extensions;
 
-namespace VALRELIO.DialogWindows
+namespace GTP.DialogWindows
 {
     public partial class PublishOfferingsDialog : Window
     {

@@ -4,9 +4,9 @@
  * online registration. It assigns DataContext only after every value is set.
  */
 using System.Windows;
-using VALRELIO.Extensions;
+using GTP.Extensions;
 
-namespace VALRELIO.DialogWindows
+namespace GTP.DialogWindows
 {
     public partial class PublishResultDialog : Window
     {

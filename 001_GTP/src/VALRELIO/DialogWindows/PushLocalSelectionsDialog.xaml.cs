@@ -8,9 +8,9 @@ using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using VALRELIO.Extensions;
+using GTP.Extensions;
 
-namespace VALRELIO.DialogWindows
+namespace GTP.DialogWindows
 {
     public partial class PushLocalSelectionsDialog : Window
     {

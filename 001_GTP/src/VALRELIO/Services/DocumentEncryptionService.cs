@@ -9,7 +9,7 @@
 using System.Security.Cryptography;
 using System.Text;
 
-namespace VALRELIO.Services
+namespace GTP.Services
 {
     /// <summary>
     /// Encrypts documents for recipients identified by email address and a code.

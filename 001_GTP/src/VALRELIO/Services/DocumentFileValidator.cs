@@ -8,7 +8,7 @@
  */
 using System.IO;
 
-namespace VALRELIO.Services
+namespace GTP.Services
 {
     /// <summary>
     /// Validates uploaded documents. Extension, size and file magic bytes are

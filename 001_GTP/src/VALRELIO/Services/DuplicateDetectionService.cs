@@ -4,12 +4,12 @@
  * the same trimmed, case-insensitive first and last name and the same class id. It then recomputes
  * the total, duplicate and valid counts on the passed ImportResult in place and logs them.
  */
-using VALRELIO.Entities;
-using VALRELIO.Import;
-using VALRELIO.UI.Services.Proxy;
+using GTP.Entities;
+using GTP.Import;
+using GTP.UI.Services.Proxy;
 using Microsoft.Extensions.Logging;
 
-namespace VALRELIO.Services;
+namespace GTP.Services;
 
 /// <summary>
 /// Duplicate detection service for imported students.

@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace VALRELIO.Utils
+namespace GTP.Utils
 {
     /// <summary>
     /// Hilfsklasse für API-Key-bezogene Operationen

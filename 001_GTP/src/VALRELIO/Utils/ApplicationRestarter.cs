@@ -4,7 +4,7 @@ using System.IO;
 using System.Windows;
 using Microsoft.Extensions.Logging;
 
-namespace VALRELIO.Utils
+namespace GTP.Utils
 {
     /// <summary>
     /// Service for application lifecycle management including restart and forced shutdown functionality

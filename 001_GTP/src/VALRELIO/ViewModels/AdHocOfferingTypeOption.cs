@@ -2,13 +2,13 @@
  * Pairs an offering type with its display text as an immutable option; the constructor sets both
  * values once and nothing changes them afterwards.
  */
-using VALRELIO.Services.AdHoc;
-using VALRELIO.Services.AdHocPresentation;
-using VALRELIO.Types;
+using GTP.Services.AdHoc;
+using GTP.Services.AdHocPresentation;
+using GTP.Types;
 using Microsoft.Extensions.Logging;
 using System.Runtime.CompilerServices;
 
-namespace VALRELIO.ViewModels;
+namespace GTP.ViewModels;
 
 public class AdHocOfferingTypeOption
 {

@@ -6,20 +6,20 @@ using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using VALRELIO.Entities;
-using VALRELIO.Extensions;
-using VALRELIO.Models;
-using VALRELIO.Services;
-using VALRELIO.UI.Services.Proxy;
-using VALRELIO.Utils;
-using VALRELIO.Views;
+using GTP.Entities;
+using GTP.Extensions;
+using GTP.Models;
+using GTP.Services;
+using GTP.UI.Services.Proxy;
+using GTP.Utils;
+using GTP.Views;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
-using VALRELIO.Config;
+using GTP.Config;
 using Microsoft.Extensions.DependencyInjection;
-using VALRELIO.DialogWindows;
-using VALRELIO.ViewModels;
-using VALRELIO.Dialogs;
+using GTP.DialogWindows;
+using GTP.ViewModels;
+using GTP.Dialogs;
 using FontAwesome6;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Tables;
@@ -33,13 +33,13 @@ using System.Net.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using VALRELIO.Types;
+using GTP.Types;
 
-namespace VALRELIO.ViewModels
+namespace GTP.ViewModels
 {
 	public partial class StudentViewModel : ViewModelBase
 	{
-		public StudentViewModel(IDataServiceProxy unitOfWork, ILogger<StudentViewModel> logger, VALRELIO.Config.IConfigurationService configurationService, IServiceProvider serviceProvider,
+		public StudentViewModel(IDataServiceProxy unitOfWork, ILogger<StudentViewModel> logger, GTP.Config.IConfigurationService configurationService, IServiceProvider serviceProvider,
 			IBackupService backupService, INotificationService notificationService, IStudentCopyPasteService copyPasteService, 
 			IStudentDataService dataService, IStudentUndoService undoService, IStudentValidationService validationService, IStudentStatisticsService statisticsService, IStudentClassChangeService classChangeService, IStudentReplaceOfferingsService replaceOfferingsService) : base(logger)
 		{
@@ -163,7 +163,7 @@ namespace VALRELIO.ViewModels
 		/// <summary>
 		/// Get access to the configuration service
 		/// </summary>
-		public VALRELIO.Config.IConfigurationService ConfigurationService => _configurationService;
+		public GTP.Config.IConfigurationService ConfigurationService => _configurationService;
 
 		/// <summary>
 		/// Get the full licence information including issuer/owner
@@ -173,7 +173,7 @@ namespace VALRELIO.ViewModels
 		/// <summary>  
 		/// Get access to teachers collection
 		/// </summary>  
-		public System.Collections.ObjectModel.ObservableCollection<VALRELIO.Entities.Teacher> Teachers => _dDataService.TeachersCollection;
+		public System.Collections.ObjectModel.ObservableCollection<GTP.Entities.Teacher> Teachers => _dDataService.TeachersCollection;
 
 		/// <summary>
 		/// Get access to school classes collection
@@ -534,7 +534,7 @@ namespace VALRELIO.ViewModels
 		private async Task ClearAllOfferingsAsync()
 		{
 			// Show school year change dialog
-			var configurationService = _serviceProvider.GetService<VALRELIO.Config.IConfigurationService>();
+			var configurationService = _serviceProvider.GetService<GTP.Config.IConfigurationService>();
 			var schoolYearDialog = new SchoolYearChangeDialog(configurationService)
 			{
 				Owner = WindowHelper.GetSafeOwner()
@@ -550,8 +550,8 @@ namespace VALRELIO.ViewModels
 					// Retract online data if requested
 					if (schoolYearDialog.RetractOfferings || schoolYearDialog.RetractSelections || schoolYearDialog.RetractCodes)
 					{
-						var apiClient = _serviceProvider.GetService<VALRELIO.Services.OnlineParentApp.OnlineParentAppApiClient>();
-						var dataService = _serviceProvider.GetService<VALRELIO.Services.IDataService>();
+						var apiClient = _serviceProvider.GetService<GTP.Services.OnlineParentApp.OnlineParentAppApiClient>();
+						var dataService = _serviceProvider.GetService<GTP.Services.IDataService>();
 
 						if (apiClient != null && dataService != null)
 						{
@@ -1566,7 +1566,7 @@ namespace VALRELIO.ViewModels
 		public readonly IDataServiceProxy _dDataService;
 
 		private readonly ILogger<StudentViewModel> _logger;
-		private readonly VALRELIO.Config.IConfigurationService _configurationService;
+		private readonly GTP.Config.IConfigurationService _configurationService;
 		private readonly IServiceProvider _serviceProvider;
 		private readonly IBackupService _backupService;
 		private readonly INotificationService _notificationService;

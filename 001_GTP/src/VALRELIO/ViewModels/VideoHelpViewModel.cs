@@ -4,9 +4,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using VALRELIO.Services;
+using GTP.Services;
 
-namespace VALRELIO.ViewModels
+namespace GTP.ViewModels
 {
     public partial class VideoHelpViewModel : ObservableObject
     {

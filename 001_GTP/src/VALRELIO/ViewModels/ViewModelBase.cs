@@ -5,7 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 
-namespace VALRELIO.ViewModels
+namespace GTP.ViewModels
 {
     /// <summary>
     /// Base class for all ViewModels providing common loading functionality
