@@ -113,7 +113,7 @@ namespace GTP.Views
                 ViewModel.IsLoading = true;
                 ViewModel.LoadingMessage = "Elterndokumente werden als PDF erstellt...";
                 byte[] pdfBytes = null;
-                await Task.Run(() => pdfBytes = new PdfReportGenerator(_logger).GenerateOfflineStudentReportsPdf(ViewModel.Students.ToList<ReportData>(), null, ViewModel.Configuration._loadedSchuleProperties, ViewModel.Configuration._loadedBildungsgangProperties, null, null, default, null, true));
+                await Task.Run(() => pdfBytes = ParentDocumentPdfBuilder.BuildCombinedPdf(ViewModel.Configuration, ViewModel.LicenceOwner));
                 ViewModel.IsLoading = false;
                 // A null or empty result is reported as an error, and no dialog opens.
                 if (pdfBytes == null || pdfBytes.Length == 0)
