@@ -4,17 +4,6 @@ using GTP.Types;
 namespace GTP.Helpers
 {
     /// <summary>
-    /// How a parent's AG wishes relate to one AG: first, second or third wish, or none.
-    /// </summary>
-    public enum OfferingWishRelation
-    {
-        None,
-        FirstWish,
-        SecondWish,
-        ThirdWish
-    }
-
-    /// <summary>
     /// The part of an offering the wish planning needs.
     /// </summary>
     public class OfferingWishInfo
