@@ -1,4 +1,5 @@
 using GTP.Entities;
+using GTP.Models;
 using GTP.Types;
 
 namespace GTP.Services;

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using GTP.Models;
-using GTP.Data.Entities;
 
 namespace GTP.Services.AI
 {
