@@ -59,8 +59,8 @@ public class ServicesCoreTests
 
         var expected = "SchuelerIdentNummer;SchuelerNachname;SchuelerRufname;GruppeBezeichnung;SchuelerEMail;" +
                        "Klassenlehrer1Kuerzel;Klassenlehrer1Vorname;Klassenlehrer1Nachname\r\n" +
-                       "7;Müller;Jörg;3a;\"a@x.de; b@x.de\";MEI;Eva;Meier\r\n" +
-                       "8;Zu Lang;\"Anna \"\"Anni\"\"\";;;;;\r\n";
+                       "7;Müller;Jörg;3a;a@x.de, b@x.de;MEI;Eva;Meier\r\n" +
+                       "8;Zu Lang;Anna \"Anni\";;;;;\r\n";
         Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
         Assert.Equal(expected, Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3));
     }

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using GTP.Config;
 using GTP.Entities;
 using GTP.Helpers;
 using GTP.Import;

@@ -73,14 +73,10 @@ namespace GTP.Helpers
         }
 
         /// <summary>
-        /// Line breaks become blanks; a value holding ';' or '"' is quoted with doubled quotes.
+        /// The list is read line by line and split at every ';', so a value keeps neither line
+        /// breaks (they become blanks) nor ';' (it becomes ',', which also separates e-mail addresses).
         /// </summary>
         private static string Escape(string? value)
-        {
-            var text = (value ?? "").Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
-            return text.Contains(';') || text.Contains('"')
-                ? "\"" + text.Replace("\"", "\"\"") + "\""
-                : text;
-        }
+            => (value ?? "").Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Replace(';', ',');
     }
 }
