@@ -23,7 +23,7 @@ namespace GTP.DialogWindows
     /// </summary>
     public partial class DashboardDownloadDialog : Window
     {
-        private const string DASHBOARD_DOWNLOAD_URL = "https://downloads.example/dashboard/Ganztagsplaner-Dashboard.zip";
+        private static readonly string DASHBOARD_DOWNLOAD_URL = Environment.GetEnvironmentVariable("GTP_DASHBOARD_URL") ?? "https://downloads.example/dashboard/Ganztagsplaner-Dashboard.zip";
         private const string DASHBOARD_FILE_NAME = "Ganztagsplaner-Dashboard.zip";
 
         /// <summary>

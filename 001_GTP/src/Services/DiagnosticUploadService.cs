@@ -28,7 +28,7 @@ namespace GTP.Services
         /// context.
         /// </summary>
         private static readonly ILogger Logger = Log.ForContext<DiagnosticUploadService>();
-        private const string API_ENDPOINT = "https://support-portal.example/api/upload-diagnostic.php";
+        private static readonly string API_ENDPOINT = Environment.GetEnvironmentVariable("GTP_DIAGNOSTIC_URL") ?? "https://support-portal.example/api/upload-diagnostic.php";
         /// <summary>
         /// Sent unchanged as the X-API-Key header on every upload. A 401 reply is mapped further
         /// down to the authentication error text.

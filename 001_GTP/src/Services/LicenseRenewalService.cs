@@ -18,7 +18,7 @@ namespace GTP.Services
         // Static HttpClient für bessere Performance
         private static readonly HttpClient httpClient;
         private readonly ILogger<LicenseRenewalService> _logger;
-        private const string WEBSITE_BASE_URL = "https://licence-shop.example";
+        private static readonly string WEBSITE_BASE_URL = Environment.GetEnvironmentVariable("GTP_LICENCE_SHOP_URL") ?? "https://licence-shop.example";
         private const string CONTACT_ENDPOINT = "/contact.php";
 
         static LicenseRenewalService()

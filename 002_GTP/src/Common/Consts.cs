@@ -12,7 +12,7 @@ namespace GTP.Common
         #endregion
 
         public static readonly string APP_TITLE = "Ganztagsplaner 2.1";
-        public static readonly string SERVER_BASE_URL = "https://planner-server.example";
+        public static readonly string SERVER_BASE_URL = Environment.GetEnvironmentVariable("GTP_SERVER_BASE_URL") ?? "https://planner-server.example";
         public static readonly string DATABASE_FILENAME = "db.gtp";
 
         public static readonly string ABSENT_HINT_MESSAGE = "Es sind Klassen als abwesend markiert. Diese werden in der Auswertung nicht berücksichtigt.";

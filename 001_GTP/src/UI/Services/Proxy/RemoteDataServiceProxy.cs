@@ -134,7 +134,7 @@ namespace GTP.UI.Services.Proxy
             // UriFormatException.
             _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-            _baseUrl = "https://" + baseUrl + ".gtp-host.example";
+            _baseUrl = Environment.GetEnvironmentVariable("GTP_CLOUD_URL") ?? "https://" + baseUrl + ".gtp-host.example";
             // IgnoreCycles writes a repeated reference as null instead of failing when these
             // options serialize. Reading ignores property-name case, so both "Id" and "id" in a
             // response bind to Id.
