@@ -56,3 +56,9 @@ namespace Telerik.Windows.Controls.ChartView
         public ObservableCollection<PieSeries> Series { get; } = new();
     }
 }
+
+namespace Telerik.Windows.Controls.Chart
+{
+    // No type of this namespace is used; the anchor keeps the namespace that StudentView.5.xaml.cs imports.
+    internal static class NamespaceAnchor { }
+}

@@ -206,6 +206,8 @@ namespace Telerik.Windows.Controls
         public Color AccentControlBorderGradientStop2Color { get; set; }
         public Color AccentControlForegroundColor { get; set; }
         public Color AlternativeColor { get; set; }
+        public Color ButtonBorderGradientStop1Color { get; set; }
+        public Color ButtonBorderGradientStop2Color { get; set; }
         public Color DisabledBackgroundColor { get; set; }
         public Color DisabledBorderColor { get; set; }
         public Color DisabledForegroundColor { get; set; }
@@ -213,6 +215,10 @@ namespace Telerik.Windows.Controls
         public Color FocusInnerColor { get; set; }
         public Color IconColor { get; set; }
         public Color IconSecondaryColor { get; set; }
+        public Color InputBorderGradientStop1Color { get; set; }
+        public Color InputBorderGradientStop2Color { get; set; }
+        public Color MouseOverBorderGradientStop1Color { get; set; }
+        public Color MouseOverBorderGradientStop2Color { get; set; }
         public Color MouseOverBackgroundColor { get; set; }
         public Color OverlayColor { get; set; }
         public Color PressedBackgroundColor { get; set; }
@@ -271,4 +277,10 @@ namespace Telerik.Windows.Controls
             timer.Start();
         }
     }
+}
+
+namespace Telerik.Windows.Controls.ColorPicker
+{
+    // No type of this namespace is used; the anchor keeps the namespace that TeacherEditView.xaml.cs imports.
+    internal static class NamespaceAnchor { }
 }

@@ -208,6 +208,14 @@ namespace Telerik.Windows.Controls
             if (Binding != null) BindingOperations.SetBinding(editor, TextBox.TextProperty, Binding);
             return new GridViewCell { Column = this, Content = editor };
         }
+
+        protected override object PrepareCellForEdit(FrameworkElement editingElement, RoutedEventArgs editingEventArgs)
+        {
+            if ((editingElement as ContentControl)?.Content is not TextBox editor) return null;
+            editor.Focus();
+            editor.SelectAll();
+            return editor.Text;
+        }
     }
 
     public class GridViewBoundColumnBase : GridViewColumn
