@@ -14,8 +14,8 @@ namespace Telerik.Windows.Controls
 {
     /// <summary>
     /// DataGrid with Telerik-typed columns. Columns and FilterDescriptors act on the DataGrid's own
-    /// columns and item filter; auto-generated columns become GridViewDataColumns; the grid's
-    /// DataContext is handed to its columns so bindings on Header, Width and Visibility work.
+    /// columns and item filter; auto-generated columns become GridViewDataColumns; bindings set on
+    /// the columns (Header, Width, Visibility) follow the grid's DataContext.
     /// </summary>
     public class RadGridView : DataGrid
     {
@@ -117,7 +117,7 @@ namespace Telerik.Windows.Controls
         private void ShareDataContext(IList columns)
         {
             if (columns == null) return;
-            foreach (var column in columns.OfType<GridViewColumn>()) column.DataContext = DataContext;
+            foreach (var column in columns.OfType<GridViewColumn>()) column.BindToDataContext(DataContext);
         }
     }
 
@@ -153,14 +153,7 @@ namespace Telerik.Windows.Controls
     public class GridViewColumn : DataGridBoundColumn
     {
         private string _uniqueName;
-
-        public static readonly DependencyProperty DataContextProperty = FrameworkElement.DataContextProperty.AddOwner(typeof(GridViewColumn));
-
-        public object DataContext
-        {
-            get => GetValue(DataContextProperty);
-            set => SetValue(DataContextProperty, value);
-        }
+        private List<(DependencyProperty Property, Binding Binding)> _contextBindings;
 
         /// <summary>The name set, else the path of the DataMemberBinding.</summary>
         public string UniqueName
@@ -184,6 +177,39 @@ namespace Telerik.Windows.Controls
         public bool CanUserFilter { get; set; } = true;
 
         public AggregateFunctionCollection AggregateFunctions { get; } = new();
+
+        /// <summary>
+        /// A column is outside the element tree and has no DataContext, so the bindings set on it
+        /// without a source (Header, Width, Visibility ...) are bound again to the grid's DataContext.
+        /// </summary>
+        internal void BindToDataContext(object dataContext)
+        {
+            if (_contextBindings == null)
+            {
+                _contextBindings = new();
+                var values = GetLocalValueEnumerator();
+                while (values.MoveNext())
+                {
+                    if (BindingOperations.GetBinding(this, values.Current.Property) is { Source: null, ElementName: null, RelativeSource: null } binding)
+                        _contextBindings.Add((values.Current.Property, binding));
+                }
+            }
+            foreach (var (property, binding) in _contextBindings)
+            {
+                BindingOperations.SetBinding(this, property, new Binding
+                {
+                    Path = binding.Path,
+                    Mode = binding.Mode,
+                    Converter = binding.Converter,
+                    ConverterParameter = binding.ConverterParameter,
+                    ConverterCulture = binding.ConverterCulture,
+                    StringFormat = binding.StringFormat,
+                    FallbackValue = binding.FallbackValue,
+                    TargetNullValue = binding.TargetNullValue,
+                    Source = dataContext
+                });
+            }
+        }
 
         protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
         {
