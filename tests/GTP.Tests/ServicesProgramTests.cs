@@ -136,12 +136,12 @@ public class ServicesProgramTests
     {
         var times = new Dictionary<OfferingType, OfferingTimeConfiguration>
         {
-            { OfferingType.Mittag, new OfferingTimeConfiguration { StartTime = "13:00", DurationMinutes = 45 } }
+            { OfferingType.LUNCH, new OfferingTimeConfiguration { StartTime = "13:00", DurationMinutes = 45 } }
         };
-        var typeOnly = new Offering { OfferingType = OfferingType.Mittag };
-        var ownStart = new Offering { OfferingType = OfferingType.Mittag, StartTime = "12:30" };
-        var ownBoth = new Offering { OfferingType = OfferingType.Mittag, StartTime = "8:00", EndTime = "09:30" };
-        var none = new Offering { OfferingType = OfferingType.Nachmittag, StartTime = "später" };
+        var typeOnly = new Offering { OfferingType = OfferingType.LUNCH };
+        var ownStart = new Offering { OfferingType = OfferingType.LUNCH, StartTime = "12:30" };
+        var ownBoth = new Offering { OfferingType = OfferingType.LUNCH, StartTime = "8:00", EndTime = "09:30" };
+        var none = new Offering { OfferingType = OfferingType.AG, StartTime = "später" };
 
         Assert.Equal("13:00 - 13:45", OfferingTimeResolver.FormatEffectiveRange(typeOnly, times));
         Assert.Equal("12:30 - 13:15", OfferingTimeResolver.FormatEffectiveRange(ownStart, times));
@@ -156,11 +156,11 @@ public class ServicesProgramTests
     {
         var offerings = new Dictionary<int, OfferingWishInfo>
         {
-            [1] = new(1, "FB", "Fußball", Day.Monday, OfferingType.Angebote, 2),
-            [2] = new(2, "KU", "Kunst", Day.Monday, OfferingType.Angebote, null),
-            [3] = new(3, "TH", "Theater", Day.Monday, OfferingType.Angebote, 10),
-            [4] = new(4, "CH", "Chor", Day.Tuesday, OfferingType.Angebote, 10),
-            [5] = new(5, "ME", "", Day.Monday, OfferingType.Mittag, null)
+            [1] = new(1, "FB", "Fußball", Day.MONDAY, OfferingType.AG, 2),
+            [2] = new(2, "KU", "Kunst", Day.MONDAY, OfferingType.AG, null),
+            [3] = new(3, "TH", "Theater", Day.MONDAY, OfferingType.AG, 10),
+            [4] = new(4, "CH", "Chor", Day.TUESDAY, OfferingType.AG, 10),
+            [5] = new(5, "ME", "", Day.MONDAY, OfferingType.LUNCH, null)
         };
         var first = new List<int> { 5, 1, 4 };
         var second = new List<int> { 2 };

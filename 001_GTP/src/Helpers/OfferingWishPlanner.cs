@@ -44,20 +44,20 @@ namespace GTP.Helpers
 
     /// <summary>
     /// Rules of the AG wish planning. A parent selection holds the first wishes (all offering types)
-    /// and separate lists of second and third AG wishes; only AGs (OfferingType.Angebote) count here,
+    /// and separate lists of second and third AG wishes; only AGs (OfferingType.AG) count here,
     /// at most one per weekday and rank.
     /// </summary>
     public static class OfferingWishPlanner
     {
-        public static IReadOnlyList<Day> WeekDays { get; } = new[] { Day.Monday, Day.Tuesday, Day.Wednesday, Day.Thursday, Day.Friday };
+        public static IReadOnlyList<Day> WeekDays { get; } = new[] { Day.MONDAY, Day.TUESDAY, Day.WEDNESDAY, Day.THURSDAY, Day.FRIDAY };
 
         public static string DayName(Day day) => day switch
         {
-            Day.Monday => "Montag",
-            Day.Tuesday => "Dienstag",
-            Day.Wednesday => "Mittwoch",
-            Day.Thursday => "Donnerstag",
-            Day.Friday => "Freitag",
+            Day.MONDAY => "Montag",
+            Day.TUESDAY => "Dienstag",
+            Day.WEDNESDAY => "Mittwoch",
+            Day.THURSDAY => "Donnerstag",
+            Day.FRIDAY => "Freitag",
             _ => day.ToString()
         };
 
@@ -145,7 +145,7 @@ namespace GTP.Helpers
 
             foreach (var id in ids)
             {
-                if (offeringsById.TryGetValue(id, out var offering) && offering.Type == OfferingType.Angebote && offering.Day == day)
+                if (offeringsById.TryGetValue(id, out var offering) && offering.Type == OfferingType.AG && offering.Day == day)
                     return offering;
             }
             return null;
