@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using GTP.Entities;
-using GTP.Logging;
 using Microsoft.Extensions.Logging;
 using GTP.UI.Services.Proxy;
 

@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using GTP.Entities;
-using GTP.Logging;
 using Microsoft.Extensions.Logging;
 using GTP.Models;
 using GTP.Types;

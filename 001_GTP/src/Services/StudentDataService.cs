@@ -1,5 +1,4 @@
 using GTP.Entities;
-using GTP.Logging;
 using Microsoft.Extensions.Logging;
 using GTP.UI.Services.Proxy;
 
