@@ -17,6 +17,12 @@ namespace GTP.Config
         SoftRose = 5,
         DeepOcean = 6,
         RadiantYellow = 7,
-        MysticIndigo = 8
+        MysticIndigo = 8,
+
+        /// <summary>
+        /// Themes without a palette of their own; they show the standard palette (OceanBlue).
+        /// </summary>
+        Default = 9,
+        Windows11 = 10
     }
 }

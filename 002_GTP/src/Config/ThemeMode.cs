@@ -9,6 +9,11 @@ namespace GTP.Config
         /// Fixed numbers keep a stored mode valid.
         /// </summary>
         Light = 0,
-        Dark = 1
+        Dark = 1,
+
+        /// <summary>
+        /// Follow the system setting; everything that only tests for Dark shows it light.
+        /// </summary>
+        System = 2
     }
 }

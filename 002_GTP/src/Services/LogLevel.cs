@@ -39,6 +39,13 @@ namespace GTP.Services
         /// A very serious error that likely means the application cannot continue
         /// Critical failures that require immediate attention
         /// </summary>
-        Fatal = 5
+        Fatal = 5,
+
+        /// <summary>
+        /// The names the logging code uses (as in Microsoft.Extensions.Logging) for the same levels
+        /// </summary>
+        Trace = Verbose,
+        Info = Information,
+        Critical = Fatal
     }
 }
