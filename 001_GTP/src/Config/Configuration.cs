@@ -657,10 +657,10 @@ Ihre Schulleitung</p>";
                // = 13:45, 13:45 + 45 = 14:30, and the last block runs 60 past 14:30.
                OfferingTimes = new Dictionary<OfferingType, OfferingTimeConfiguration>()
                {
-                   { OfferingType.Morning, new OfferingTimeConfiguration(startTime: "12:15", duration: 45) },
-                   { OfferingType.Mittag, new OfferingTimeConfiguration(startTime: "13:00", duration: 45) },
-                   { OfferingType.Nachmittag, new OfferingTimeConfiguration(startTime: "13:45", duration: 45) },
-                   { OfferingType.Spätnachmittag, new OfferingTimeConfiguration(startTime: "14:30", duration: 60) },
+                   { OfferingType.GROUP_UNTIL_13, new OfferingTimeConfiguration(startTime: "12:15", duration: 45) },
+                   { OfferingType.LUNCH, new OfferingTimeConfiguration(startTime: "13:00", duration: 45) },
+                   { OfferingType.LEARN_TIME, new OfferingTimeConfiguration(startTime: "13:45", duration: 45) },
+                   { OfferingType.AG, new OfferingTimeConfiguration(startTime: "14:30", duration: 60) },
                };
 
             // Default database path

@@ -145,11 +145,11 @@ public partial class ApplyToClassPreviewDialog : Window
     {
         return day switch
         {
-            Day.Monday => "Mo",
-            Day.Tuesday => "Di",
-            Day.Wednesday => "Mi",
-            Day.Thursday => "Do",
-            Day.Friday => "Fr",
+            Day.MONDAY => "Mo",
+            Day.TUESDAY => "Di",
+            Day.WEDNESDAY => "Mi",
+            Day.THURSDAY => "Do",
+            Day.FRIDAY => "Fr",
             _ => day.ToString()
         };
     }

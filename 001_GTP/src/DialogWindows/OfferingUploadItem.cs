@@ -26,11 +26,11 @@ namespace GTP.DialogWindows
 
         public string DayName => Offering.Day switch
         {
-            Day.Monday => "Montag",
-            Day.Tuesday => "Dienstag",
-            Day.Wednesday => "Mittwoch",
-            Day.Thursday => "Donnerstag",
-            Day.Friday => "Freitag",
+            Day.MONDAY => "Montag",
+            Day.TUESDAY => "Dienstag",
+            Day.WEDNESDAY => "Mittwoch",
+            Day.THURSDAY => "Donnerstag",
+            Day.FRIDAY => "Freitag",
             _ => "Unbekannt"
         };
 

@@ -14,6 +14,7 @@ using System.Linq;
 using GTP.Entities;
 using GTP.Utils;
 using GTP.Types;
+using GTP.Models;
 using GTP.Services;
 using GTP.UI.Services.Proxy;
 using Microsoft.Extensions.Logging;

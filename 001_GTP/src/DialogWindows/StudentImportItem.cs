@@ -76,11 +76,11 @@ public partial class StudentImportItem : ObservableObject
                 // Any Day value outside Monday to Friday shows as "?" instead of failing.
                 var dayName = group.Key switch
                 {
-                    Day.Monday => "Montag",
-                    Day.Tuesday => "Dienstag",
-                    Day.Wednesday => "Mittwoch",
-                    Day.Thursday => "Donnerstag",
-                    Day.Friday => "Freitag",
+                    Day.MONDAY => "Montag",
+                    Day.TUESDAY => "Dienstag",
+                    Day.WEDNESDAY => "Mittwoch",
+                    Day.THURSDAY => "Donnerstag",
+                    Day.FRIDAY => "Freitag",
                     _ => "?"
                 };
                 var offerings = string.Join(", ", group.Select(o => o.Acronym));

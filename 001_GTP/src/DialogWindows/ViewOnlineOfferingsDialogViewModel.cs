@@ -117,9 +117,9 @@ public partial class ViewOnlineOfferingsDialogViewModel : ObservableObject
 	public bool OnlineRequireClassSelection => _configurationService.Configuration.OnlineRequireClassSelection;
 
 	// Angebotsart-Labels mit dynamischen Benennungen
-	public string GroupUntil13LabelDisplay => OfferingType.Group_bis_13_Jahre.GetDescription();
-	public string LunchLabelDisplay => OfferingType.Lunch.GetDescription();
-	public string LearnTimeLabelDisplay => OfferingType.Lernzeit.GetDescription();
+	public string GroupUntil13LabelDisplay => OfferingType.GROUP_UNTIL_13.GetDescription();
+	public string LunchLabelDisplay => OfferingType.LUNCH.GetDescription();
+	public string LearnTimeLabelDisplay => OfferingType.LEARN_TIME.GetDescription();
 	public string AgLabelDisplay => OfferingType.AG.GetDescription();
 
 	/// <summary>
@@ -239,87 +239,87 @@ public partial class ViewOnlineOfferingsDialogViewModel : ObservableObject
 
 			// Tage-Spalten - Monday
 			Monday_Type0 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == OfferingType.Group_bis_13_Jahre)
+				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == (int)OfferingType.GROUP_UNTIL_13)
 				.OrderBy(o => o.Acronym));
 
 			Monday_Type1 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == OfferingType.Lunch)
+				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == (int)OfferingType.LUNCH)
 				.OrderBy(o => o.Acronym));
 
 			Monday_Type2 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == OfferingType.Lernzeit)
+				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == (int)OfferingType.LEARN_TIME)
 				.OrderBy(o => o.Acronym));
 
 			Monday_Type3 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == OfferingType.AG)
+				.Where(o => o.DayOfWeek == 0 && o.Offering.OfferingType == (int)OfferingType.AG)
 				.OrderBy(o => o.Acronym));
 
 			// Tage-Spalten - Tuesday
 			Tuesday_Type0 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == OfferingType.Group_bis_13_Jahre)
+				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == (int)OfferingType.GROUP_UNTIL_13)
 				.OrderBy(o => o.Acronym));
 
 			Tuesday_Type1 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == OfferingType.Lunch)
+				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == (int)OfferingType.LUNCH)
 				.OrderBy(o => o.Acronym));
 
 			Tuesday_Type2 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == OfferingType.Lernzeit)
+				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == (int)OfferingType.LEARN_TIME)
 				.OrderBy(o => o.Acronym));
 
 			Tuesday_Type3 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == OfferingType.AG)
+				.Where(o => o.DayOfWeek == 1 && o.Offering.OfferingType == (int)OfferingType.AG)
 				.OrderBy(o => o.Acronym));
 
 			// Tage-Spalten - Wednesday
 			Wednesday_Type0 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == OfferingType.Group_bis_13_Jahre)
+				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == (int)OfferingType.GROUP_UNTIL_13)
 				.OrderBy(o => o.Acronym));
 
 			Wednesday_Type1 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == OfferingType.Lunch)
+				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == (int)OfferingType.LUNCH)
 				.OrderBy(o => o.Acronym));
 
 			Wednesday_Type2 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == OfferingType.Lernzeit)
+				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == (int)OfferingType.LEARN_TIME)
 				.OrderBy(o => o.Acronym));
 
 			Wednesday_Type3 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == OfferingType.AG)
+				.Where(o => o.DayOfWeek == 2 && o.Offering.OfferingType == (int)OfferingType.AG)
 				.OrderBy(o => o.Acronym));
 
 			// Tage-Spalten - Thursday
 			Thursday_Type0 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == OfferingType.Group_bis_13_Jahre)
+				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == (int)OfferingType.GROUP_UNTIL_13)
 				.OrderBy(o => o.Acronym));
 
 			Thursday_Type1 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == OfferingType.Lunch)
+				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == (int)OfferingType.LUNCH)
 				.OrderBy(o => o.Acronym));
 
 			Thursday_Type2 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == OfferingType.Lernzeit)
+				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == (int)OfferingType.LEARN_TIME)
 				.OrderBy(o => o.Acronym));
 
 			Thursday_Type3 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == OfferingType.AG)
+				.Where(o => o.DayOfWeek == 3 && o.Offering.OfferingType == (int)OfferingType.AG)
 				.OrderBy(o => o.Acronym));
 
 			// Tage-Spalten - Friday
 			Friday_Type0 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == OfferingType.Group_bis_13_Jahre)
+				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == (int)OfferingType.GROUP_UNTIL_13)
 				.OrderBy(o => o.Acronym));
 
 			Friday_Type1 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == OfferingType.Lunch)
+				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == (int)OfferingType.LUNCH)
 				.OrderBy(o => o.Acronym));
 
 			Friday_Type2 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == OfferingType.Lernzeit)
+				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == (int)OfferingType.LEARN_TIME)
 				.OrderBy(o => o.Acronym));
 
 			Friday_Type3 = new ObservableCollection<OnlineOfferingDisplayItem>(displayItems
-				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == OfferingType.AG)
+				.Where(o => o.DayOfWeek == 4 && o.Offering.OfferingType == (int)OfferingType.AG)
 				.OrderBy(o => o.Acronym));
 
 			// Statistiken

@@ -375,7 +375,7 @@ namespace GTP.DialogWindows
                 .Where(student => student.Participations.Any(participation =>
                     participation.Offering != null &&
                     participation.Offering.Day == today &&
-                    participation.Offering.OfferingType == OfferingType.AfterSchool))
+                    participation.Offering.OfferingType == OfferingType.AG))
                 .OrderBy(student => student.SchoolClass?.Name)
                 .ThenBy(student => student.LastName)
                 .ThenBy(student => student.FirstName)

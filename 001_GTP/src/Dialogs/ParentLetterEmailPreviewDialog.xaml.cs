@@ -168,8 +168,8 @@ namespace GTP.Dialogs
                     Id = 1,
                     Name = "Betreuung",
                     Acronym = "BET",
-                    Day = Day.Monday,
-                    OfferingType = OfferingType.Supervision,
+                    Day = Day.MONDAY,
+                    OfferingType = OfferingType.GROUP_UNTIL_13,
                     Room = "Klassenraum 1"
                 }
             });
@@ -183,8 +183,8 @@ namespace GTP.Dialogs
                     Id = 2,
                     Name = "Mittagessen",
                     Acronym = "ME",
-                    Day = Day.Monday,
-                    OfferingType = OfferingType.LunchTime,
+                    Day = Day.MONDAY,
+                    OfferingType = OfferingType.LUNCH,
                     Room = "Mensa"
                 }
             });
@@ -197,8 +197,8 @@ namespace GTP.Dialogs
                     Id = 3,
                     Name = "Fußball-AG",
                     Acronym = "FB",
-                    Day = Day.Monday,
-                    OfferingType = OfferingType.Extracurriculars,
+                    Day = Day.MONDAY,
+                    OfferingType = OfferingType.AG,
                     Room = "Sporthalle"
                 }
             });
@@ -213,8 +213,8 @@ namespace GTP.Dialogs
                     Id = 4,
                     Name = "Mittagessen",
                     Acronym = "ME",
-                    Day = Day.Tuesday,
-                    OfferingType = OfferingType.LunchTime,
+                    Day = Day.TUESDAY,
+                    OfferingType = OfferingType.LUNCH,
                     Room = "Mensa"
                 }
             });
@@ -227,8 +227,8 @@ namespace GTP.Dialogs
                     Id = 5,
                     Name = "Lernzeit",
                     Acronym = "LZ",
-                    Day = Day.Tuesday,
-                    OfferingType = OfferingType.StudyTime,
+                    Day = Day.TUESDAY,
+                    OfferingType = OfferingType.LEARN_TIME,
                     Room = "Klassenraum 2"
                 }
             });
@@ -241,8 +241,8 @@ namespace GTP.Dialogs
                     Id = 6,
                     Name = "Mittagessen",
                     Acronym = "ME",
-                    Day = Day.Wednesday,
-                    OfferingType = OfferingType.LunchTime,
+                    Day = Day.WEDNESDAY,
+                    OfferingType = OfferingType.LUNCH,
                     Room = "Mensa"
                 }
             });
@@ -256,8 +256,8 @@ namespace GTP.Dialogs
                     Id = 7,
                     Name = "Bastel-AG",
                     Acronym = "BAS",
-                    Day = Day.Wednesday,
-                    OfferingType = OfferingType.Extracurriculars,
+                    Day = Day.WEDNESDAY,
+                    OfferingType = OfferingType.AG,
                     Room = "Werkraum"
                 }
             });
@@ -337,11 +337,11 @@ namespace GTP.Dialogs
             // Group participations by day
             var participationsByDay = new[]
             {
-                ("Montag", Day.Monday, participations.Where(p => p.Offering?.Day == Day.Monday)),
-                ("Dienstag", Day.Tuesday, participations.Where(p => p.Offering?.Day == Day.Tuesday)),
-                ("Mittwoch", Day.Wednesday, participations.Where(p => p.Offering?.Day == Day.Wednesday)),
-                ("Donnerstag", Day.Thursday, participations.Where(p => p.Offering?.Day == Day.Thursday)),
-                ("Freitag", Day.Friday, participations.Where(p => p.Offering?.Day == Day.Friday))
+                ("Montag", Day.MONDAY, participations.Where(p => p.Offering?.Day == Day.MONDAY)),
+                ("Dienstag", Day.TUESDAY, participations.Where(p => p.Offering?.Day == Day.TUESDAY)),
+                ("Mittwoch", Day.WEDNESDAY, participations.Where(p => p.Offering?.Day == Day.WEDNESDAY)),
+                ("Donnerstag", Day.THURSDAY, participations.Where(p => p.Offering?.Day == Day.THURSDAY)),
+                ("Freitag", Day.FRIDAY, participations.Where(p => p.Offering?.Day == Day.FRIDAY))
             }.Where(d => d.Item3.Any()).ToList();
 
             if (!participationsByDay.Any())

@@ -61,11 +61,11 @@ namespace GTP.Models
             // its list is empty.
             return new Dictionary<Day, List<Offering>>
             {
-                { Day.Monday, OfferingsMonday },
-                { Day.Tuesday, OfferingsTuesday },
-                { Day.Wednesday, OfferingsWednesday },
-                { Day.Thursday, OfferingsThursday },
-                { Day.Friday, OfferingsFriday }
+                { Day.MONDAY, OfferingsMonday },
+                { Day.TUESDAY, OfferingsTuesday },
+                { Day.WEDNESDAY, OfferingsWednesday },
+                { Day.THURSDAY, OfferingsThursday },
+                { Day.FRIDAY, OfferingsFriday }
             };
         }
 
@@ -79,11 +79,11 @@ namespace GTP.Models
             var days = new List<Day>();
             // Each day is checked on its own, so entries in the Monday and Thursday lists give
             // Monday and Thursday in that order.
-            if (OfferingsMonday.Count > 0) days.Add(Day.Monday);
-            if (OfferingsTuesday.Count > 0) days.Add(Day.Tuesday);
-            if (OfferingsWednesday.Count > 0) days.Add(Day.Wednesday);
-            if (OfferingsThursday.Count > 0) days.Add(Day.Thursday);
-            if (OfferingsFriday.Count > 0) days.Add(Day.Friday);
+            if (OfferingsMonday.Count > 0) days.Add(Day.MONDAY);
+            if (OfferingsTuesday.Count > 0) days.Add(Day.TUESDAY);
+            if (OfferingsWednesday.Count > 0) days.Add(Day.WEDNESDAY);
+            if (OfferingsThursday.Count > 0) days.Add(Day.THURSDAY);
+            if (OfferingsFriday.Count > 0) days.Add(Day.FRIDAY);
             return days;
         }
     }

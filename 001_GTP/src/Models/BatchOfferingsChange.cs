@@ -7,6 +7,7 @@
  * next.
  */
 using GTP.Types;
+using GTP.Extensions;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

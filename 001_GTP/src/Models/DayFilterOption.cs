@@ -30,11 +30,11 @@ namespace GTP.Models
             return new[]
             {
                 new DayFilterOption(null, "Alle Tage"),
-                new DayFilterOption(GTP.Types.Day.Monday, "Montag"),
-                new DayFilterOption(GTP.Types.Day.Tuesday, "Dienstag"),
-                new DayFilterOption(GTP.Types.Day.Wednesday, "Mittwoch"),
-                new DayFilterOption(GTP.Types.Day.Thursday, "Donnerstag"),
-                new DayFilterOption(GTP.Types.Day.Friday, "Freitag")
+                new DayFilterOption(GTP.Types.Day.MONDAY, "Montag"),
+                new DayFilterOption(GTP.Types.Day.TUESDAY, "Dienstag"),
+                new DayFilterOption(GTP.Types.Day.WEDNESDAY, "Mittwoch"),
+                new DayFilterOption(GTP.Types.Day.THURSDAY, "Donnerstag"),
+                new DayFilterOption(GTP.Types.Day.FRIDAY, "Freitag")
             };
         }
     }

@@ -84,9 +84,9 @@ public class OnlineParentAppConfigurationDto
                 var offeringTypeLabelService = app.ServiceProvider.GetService<GTP.Services.OfferingTypeLabelService>();
                 if (offeringTypeLabelService != null)
                 {
-                    groupUntil13Label = offeringTypeLabelService.GetLabel(GTP.Types.OfferingType.GroupUntil13);
-                    lunchLabel = offeringTypeLabelService.GetLabel(GTP.Types.OfferingType.Lunch);
-                    learnTimeLabel = offeringTypeLabelService.GetLabel(GTP.Types.OfferingType.LearnTime);
+                    groupUntil13Label = offeringTypeLabelService.GetLabel(GTP.Types.OfferingType.GROUP_UNTIL_13);
+                    lunchLabel = offeringTypeLabelService.GetLabel(GTP.Types.OfferingType.LUNCH);
+                    learnTimeLabel = offeringTypeLabelService.GetLabel(GTP.Types.OfferingType.LEARN_TIME);
                     agLabel = offeringTypeLabelService.GetLabel(GTP.Types.OfferingType.AG);
                 }
             }

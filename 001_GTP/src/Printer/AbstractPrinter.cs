@@ -115,7 +115,7 @@ namespace GTP.Printer {
             var document = new MigraDoc.DocumentObjectModel.Document();
             
             var section = document.AddSection();
-            section.PageSetup.Orientation = orientation == GTPOrientation.Portrait ? 
+            section.PageSetup.Orientation = orientation == GTPOrientation.PORTRAIT ? 
                 MigraDoc.DocumentObjectModel.Orientation.Portrait :
                 MigraDoc.DocumentObjectModel.Orientation.Landscape;
             // GetPageWidth and GetPageHeight subtract these margins, so changing them also changes

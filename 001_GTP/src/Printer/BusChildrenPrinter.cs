@@ -204,12 +204,12 @@ namespace GTP.Printer
             });
 
             // Extract bus child students for different schedules (3 GT, 2 GT, Other)
-            var studentsWith3GTOfferings = _students.Where(s => s.Participations.Any(p => p.Offering != null && p.Offering.OfferingType == OfferingType.GT3)).ToList();
-            var studentsWith2GTOfferings = _students.Where(s => s.Participations.Any(p => p.Offering != null && p.Offering.OfferingType == OfferingType.GT2)).ToList();
-            // A child counts as other when any participation is an ENR offering or when no
+            var studentsWith3GTOfferings = _students.Where(s => s.Participations.Any(p => p.Offering != null && p.Offering.OfferingType == OfferingType.AG)).ToList();
+            var studentsWith2GTOfferings = _students.Where(s => s.Participations.Any(p => p.Offering != null && p.Offering.OfferingType == OfferingType.LEARN_TIME)).ToList();
+            // A child counts as other when any participation is a Betreuung (GROUP_UNTIL_13) offering or when no
             // participation has an offering at all. Participations with a null Offering are
             // ignored in every test. At this stage one child can still match several lists.
-            var studentsWithOtherOfferings = _students.Where(s => s.Participations.Any(p => p.Offering != null && p.Offering.OfferingType == OfferingType.ENR) || !s.Participations.Any(p => p.Offering != null)).ToList();
+            var studentsWithOtherOfferings = _students.Where(s => s.Participations.Any(p => p.Offering != null && p.Offering.OfferingType == OfferingType.GROUP_UNTIL_13) || !s.Participations.Any(p => p.Offering != null)).ToList();
 
             // Filter out students who are already in 3GT offerings from the 2GT list
             var studentsWith2GTOfferingsNotAlreadyIn3GT = studentsWith2GTOfferings.Except(studentsWith3GTOfferings).ToList();
@@ -230,9 +230,9 @@ namespace GTP.Printer
             // Row for students in 3GT offerings (Monday-Friday)
             AddTimeRow(rawTable, "Nach 3 GT-Angeboten", studentsWith3GTOfferings);
 
-            // The three rows are exclusive: GT3 wins over GT2, and GT2 wins over the other row. A
-            // child with GT3 and GT2 participations appears only under GT3, and one with ENR and
-            // GT2 only under GT2. A child whose offerings all have other types matches no list and
+            // The three rows are exclusive: AG (3 GT) wins over Lernzeit (2 GT), and 2 GT wins over
+            // the other row. A child with AG and Lernzeit appears only under 3 GT, and one with
+            // Betreuung and Lernzeit only under 2 GT. A child whose offerings all have other types matches no list and
             // is not printed.
             return rawTable;
         }

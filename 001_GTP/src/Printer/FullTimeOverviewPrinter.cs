@@ -50,7 +50,7 @@ namespace GTP.Printer
                 AddHint(document, Common.Consts.ABSENT_HINT_MESSAGE);
             }
 
-            AddReportSection(document, learntimeTable, OfferingType.LearningTime.GetDescription(), report.LearnTime);
+            AddReportSection(document, learntimeTable, OfferingType.LEARN_TIME.GetDescription(), report.LearnTime);
 
             // With charts, each section gets its own page. Without them, a blank line is enough to
             // separate the tables.
@@ -62,12 +62,12 @@ namespace GTP.Printer
             if (printCharts) { document.LastSection.AddPageBreak(); }
             else { document.LastSection.AddParagraph().AddLineBreak(); }
 
-            AddReportSection(document, lunchTable, OfferingType.Lunch.GetDescription(), report.LunchTime);
+            AddReportSection(document, lunchTable, OfferingType.LUNCH.GetDescription(), report.LunchTime);
             
             if (printCharts) { document.LastSection.AddPageBreak(); }
             else { document.LastSection.AddParagraph().AddLineBreak(); }
             
-            AddReportSection(document, groupTable, OfferingType.Group.GetDescription(), report.Groups);
+            AddReportSection(document, groupTable, OfferingType.GROUP_UNTIL_13.GetDescription(), report.Groups);
 
             return document;
         }

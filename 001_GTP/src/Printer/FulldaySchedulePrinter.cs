@@ -320,9 +320,9 @@ namespace GTP.Printer
             // Any other type is white.
             return offeringType switch
             {
-                OfferingType.Group => ToMigraDocColor(configuration.GroupBackgroundColor),
-                OfferingType.Lunch => ToMigraDocColor(configuration.LunchBackgroundColor),
-                OfferingType.Learntime => ToMigraDocColor(configuration.LearntimeBackgroundColor),
+                OfferingType.GROUP_UNTIL_13 => ToMigraDocColor(configuration.GroupBackgroundColor),
+                OfferingType.LUNCH => ToMigraDocColor(configuration.LunchBackgroundColor),
+                OfferingType.LEARN_TIME => ToMigraDocColor(configuration.LearntimeBackgroundColor),
                 OfferingType.AG => ToMigraDocColor(configuration.AgBackgroundColor),
                 _ => Colors.White
             };
@@ -420,12 +420,12 @@ namespace GTP.Printer
         {
             switch (offeringType)
             {
-                case OfferingType.Group:
+                case OfferingType.GROUP_UNTIL_13:
                     // Group rows appear only when ShowGroupUntil13 is exactly true. If the
                     // configuration is null, they are hidden.
                     return configuration?.ShowGroupUntil13 == true;
-                case OfferingType.Lunch:
-                case OfferingType.Learntime:
+                case OfferingType.LUNCH:
+                case OfferingType.LEARN_TIME:
                 case OfferingType.AG:
                     return true;
                 default:

@@ -44,7 +44,7 @@ namespace GTP.Printer
             // The heading is built from the LearningTime description, so it follows any change to
             // that description.
             AddCompleteTable(document, RawTable.FromRadGridView(gridList,
-                    OfferingType.LearningTime.GetDescription() + " in der Woche - Anzahl Kinder"),
+                    OfferingType.LEARN_TIME.GetDescription() + " in der Woche - Anzahl Kinder"),
                 false, true);
 
             return document;

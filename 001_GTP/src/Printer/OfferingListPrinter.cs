@@ -4,6 +4,7 @@ using System.Linq;
 using GTP.Config;
 using GTP.Entities;
 using GTP.Types;
+using GTP.Extensions;
 using GTP.Utils;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Shapes;

@@ -8,7 +8,7 @@ namespace GTP.Printer;
 
 /// <summary>
 /// Prints the full-day overview as a single table with one block of rows per distinct acronym.
-/// Blocks come in a fixed order: groups, lunch, study time (Groupwork), then open offers (clubs).
+/// Blocks come in a fixed order: groups, lunch, study time, then AGs (clubs).
 /// </summary>
 public class OverviewPrinter : AbstractPrinter
 {
@@ -68,9 +68,9 @@ public class OverviewPrinter : AbstractPrinter
         offerings = offerings.OrderBy(o => o.Acronym).ToList();
         
         // This flag controls both the sixth column and the Friday header. The Friday lookups below
-        // use the same Day.Friday and FullDay test, so a Friday cell (index 5) is only written
+        // use the same Day.FRIDAY and FullDay test, so a Friday cell (index 5) is only written
         // when this flag is true and the column exists.
-        var hasFullDayOfferings = offerings.Where(o => o.Day == Day.Friday && o.FullDay).Any();
+        var hasFullDayOfferings = offerings.Where(o => o.Day == Day.FRIDAY && o.FullDay).Any();
         
         Document document = PrepareDocument(orientation);
         AddHeading(document, document.LastSection, "Ganztagsübersicht", true, true);
@@ -138,7 +138,7 @@ public class OverviewPrinter : AbstractPrinter
         _fontCells.Color = Colors.Black;
         // Only full-day group offerings create a row pair here. Each distinct acronym gets one
         // pair, even if it runs on several days.
-        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.Group && o.FullDay)
+        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.GROUP_UNTIL_13 && o.FullDay)
 	        .Select(o => o.Acronym)
 			.Distinct())
         {
@@ -160,7 +160,7 @@ public class OverviewPrinter : AbstractPrinter
 
             // Monday
             var offering =
-				offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Monday && o.FullDay).FirstOrDefault();
+				offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.MONDAY && o.FullDay).FirstOrDefault();
             // On a day with no full-day offering under this acronym, both cells stay empty and
             // unshaded. This leaves a visible gap in the grid.
             if (offering is not null)
@@ -176,7 +176,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Tuesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Tuesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.TUESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 rowAcronym[2].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -185,7 +185,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Wednesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Wednesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.WEDNESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 rowAcronym[3].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -194,7 +194,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Thursday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Thursday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.THURSDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 rowAcronym[4].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -203,7 +203,7 @@ public class OverviewPrinter : AbstractPrinter
             }
             
             // Friday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Friday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.FRIDAY && o.FullDay).FirstOrDefault();
             // When this branch runs, a full-day Friday offering exists, so hasFullDayOfferings was
             // true and index 5 is valid.
             if (offering is not null)
@@ -215,7 +215,7 @@ public class OverviewPrinter : AbstractPrinter
         }
         
         // Lunch blocks follow the same two-row layout as groups, with the lunch colour.
-        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.Eating && o.FullDay)
+        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.LUNCH && o.FullDay)
 	        .Select(o => o.Acronym)
 			.Distinct())
         {
@@ -234,7 +234,7 @@ public class OverviewPrinter : AbstractPrinter
             eatingAcronym[0].VerticalAlignment = VerticalAlignment.Center;
 
             // Monday
-            var offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Monday && o.FullDay).FirstOrDefault();
+            var offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.MONDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 eatingAcronym[1].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -243,7 +243,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Tuesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Tuesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.TUESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 eatingAcronym[2].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -252,7 +252,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Wednesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Wednesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.WEDNESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 eatingAcronym[3].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -261,7 +261,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Thursday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Thursday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.THURSDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 eatingAcronym[4].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -270,7 +270,7 @@ public class OverviewPrinter : AbstractPrinter
             }
             
             // Friday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Friday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.FRIDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 eatingAcronym[5].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -279,9 +279,9 @@ public class OverviewPrinter : AbstractPrinter
             }
         }
         
-        // Study-time blocks use the Groupwork type with the study-time colour. The layout is the
+        // Study-time blocks (LEARN_TIME) use the study-time colour. The layout is the
         // same two-row pair.
-        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.Groupwork && o.FullDay)
+        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.LEARN_TIME && o.FullDay)
 	        .Select(o => o.Acronym)
 			.Distinct())
         {
@@ -300,7 +300,7 @@ public class OverviewPrinter : AbstractPrinter
             learntimeAcronym[0].VerticalAlignment = VerticalAlignment.Center;
 
             // Monday
-            var offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Monday && o.FullDay).FirstOrDefault();
+            var offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.MONDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 learntimeAcronym[1].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -309,7 +309,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Tuesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Tuesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.TUESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 learntimeAcronym[2].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -318,7 +318,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Wednesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Wednesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.WEDNESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 learntimeAcronym[3].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -327,7 +327,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Thursday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Thursday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.THURSDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 learntimeAcronym[4].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -336,7 +336,7 @@ public class OverviewPrinter : AbstractPrinter
             }
             
             // Friday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Friday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.FRIDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 learntimeAcronym[5].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -346,7 +346,7 @@ public class OverviewPrinter : AbstractPrinter
         }
         
         // Club blocks have three rows: teacher, club name, and child count.
-        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.OpenOffer && o.FullDay)
+        foreach (var distinctAcronym in offerings.Where(o => o.OfferingType == OfferingType.AG && o.FullDay)
 	        .Select(o => o.Acronym)
 			.Distinct())
         {
@@ -371,7 +371,7 @@ public class OverviewPrinter : AbstractPrinter
             agAcronym[0].VerticalAlignment = VerticalAlignment.Center;
 
             // Monday
-            var offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Monday && o.FullDay).FirstOrDefault();
+            var offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.MONDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 agAcronym[1].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -384,7 +384,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Tuesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Tuesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.TUESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 agAcronym[2].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -394,7 +394,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Wednesday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Wednesday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.WEDNESDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 agAcronym[3].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -404,7 +404,7 @@ public class OverviewPrinter : AbstractPrinter
             }
 
             // Thursday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Thursday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.THURSDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 agAcronym[4].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);
@@ -414,7 +414,7 @@ public class OverviewPrinter : AbstractPrinter
             }
             
             // Friday
-            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.Friday && o.FullDay).FirstOrDefault();
+            offering = offerings.Where(o => o.Acronym == distinctAcronym && o.Day == Day.FRIDAY && o.FullDay).FirstOrDefault();
             if (offering is not null)
             {
                 agAcronym[5].AddParagraph().AddFormattedText(offering.Teacher is null ? "" : offering.Teacher.Name, _fontCells);

@@ -7,6 +7,7 @@
  * share the column list, and all cell access assumes each row holds exactly one string per column.
  */
 using GTP.Utils;
+using GTP.Extensions;
 using GTP.Wrappers;
 using MigraDoc.DocumentObjectModel;
 using Telerik.Windows.Controls;

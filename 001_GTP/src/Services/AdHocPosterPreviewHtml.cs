@@ -188,11 +188,11 @@ public static class AdHocPosterPreviewHtml
     /// <summary>Wandelt ein Kalenderdatum in den <see cref="Day"/>-Wochentag; <c>null</c> am Wochenende.</summary>
     public static Day? DayFromDate(DateTime date) => date.DayOfWeek switch
     {
-        DayOfWeek.Monday => Day.Monday,
-        DayOfWeek.Tuesday => Day.Tuesday,
-        DayOfWeek.Wednesday => Day.Wednesday,
-        DayOfWeek.Thursday => Day.Thursday,
-        DayOfWeek.Friday => Day.Friday,
+        DayOfWeek.Monday => Day.MONDAY,
+        DayOfWeek.Tuesday => Day.TUESDAY,
+        DayOfWeek.Wednesday => Day.WEDNESDAY,
+        DayOfWeek.Thursday => Day.THURSDAY,
+        DayOfWeek.Friday => Day.FRIDAY,
         _ => null,
     };
 

@@ -1098,11 +1098,11 @@ public class EmailService : IEmailService
         // queries and are evaluated again each time they are enumerated.
         var activeDays = new List<(string DayName, Day DayEnum, IEnumerable<Participation> Participations)>
         {
-            ("Montag", Day.Monday, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.Monday)),
-            ("Dienstag", Day.Tuesday, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.Tuesday)),
-            ("Mittwoch", Day.Wednesday, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.Wednesday)),
-            ("Donnerstag", Day.Thursday, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.Thursday)),
-            ("Freitag", Day.Friday, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.Friday))
+            ("Montag", Day.MONDAY, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.MONDAY)),
+            ("Dienstag", Day.TUESDAY, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.TUESDAY)),
+            ("Mittwoch", Day.WEDNESDAY, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.WEDNESDAY)),
+            ("Donnerstag", Day.THURSDAY, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.THURSDAY)),
+            ("Freitag", Day.FRIDAY, student.Participations.Where(p => p.Offering != null && p.Offering.Day == Day.FRIDAY))
         }.Where(d => d.Participations.Any()).ToList();
 
         // Reached when every participation lacks an Offering or none of the offerings falls on one

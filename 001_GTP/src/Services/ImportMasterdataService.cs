@@ -95,7 +95,7 @@ namespace GTP.Services
                     else
                     {
                         importedOffering.HasError = true;
-                        var allowedTypes = $"{OfferingType.AfterSchoolActivity.GetDescription()}, {OfferingType.GroupUntilOne.GetDescription()}, {OfferingType.LearnTime.GetDescription()}, {OfferingType.Lunch.GetDescription()}";
+                        var allowedTypes = $"{OfferingType.AG.GetDescription()}, {OfferingType.GROUP_UNTIL_13.GetDescription()}, {OfferingType.LEARN_TIME.GetDescription()}, {OfferingType.LUNCH.GetDescription()}";
                         // When both day and type are invalid, this message replaces the day
                         // message, so only the last error is shown.
                         importedOffering.ErrorMessage = $"Ungültige Art: '{typeText}'. Erlaubt: {allowedTypes}";
@@ -419,11 +419,11 @@ namespace GTP.Services
                     participation.Student = student;
 
                     // Angebote parsen für jeden Tag
-                    ParseDayOfferings(participation, Day.Monday, mondayOfferings, offerings);
-                    ParseDayOfferings(participation, Day.Tuesday, tuesdayOfferings, offerings);
-                    ParseDayOfferings(participation, Day.Wednesday, wednesdayOfferings, offerings);
-                    ParseDayOfferings(participation, Day.Thursday, thursdayOfferings, offerings);
-                    ParseDayOfferings(participation, Day.Friday, fridayOfferings, offerings);
+                    ParseDayOfferings(participation, Day.MONDAY, mondayOfferings, offerings);
+                    ParseDayOfferings(participation, Day.TUESDAY, tuesdayOfferings, offerings);
+                    ParseDayOfferings(participation, Day.WEDNESDAY, wednesdayOfferings, offerings);
+                    ParseDayOfferings(participation, Day.THURSDAY, thursdayOfferings, offerings);
+                    ParseDayOfferings(participation, Day.FRIDAY, fridayOfferings, offerings);
 
                     // Status setzen
                     if (!participation.HasError)
@@ -487,9 +487,9 @@ namespace GTP.Services
             // The GroupUntilOne description is written into both the name and the type column of
             // this sample row. The type cell must then parse back, which TryParseOfferingType does
             // by comparing against the same description.
-            worksheet.Cell(3, 2).Value = OfferingType.GroupUntilOne.GetDescription();
+            worksheet.Cell(3, 2).Value = OfferingType.GROUP_UNTIL_13.GetDescription();
             worksheet.Cell(3, 3).Value = "Dienstag";
-            worksheet.Cell(3, 4).Value = OfferingType.GroupUntilOne.GetDescription();
+            worksheet.Cell(3, 4).Value = OfferingType.GROUP_UNTIL_13.GetDescription();
             worksheet.Cell(3, 5).Value = "Frau Schmidt";
             worksheet.Cell(3, 6).Value = "Nein";
             worksheet.Cell(3, 7).Value = "Raum 101";
@@ -505,7 +505,7 @@ namespace GTP.Services
 
             // Hinweis zu Art-Bereich
             AddValidationComment(worksheet, 3, "Erlaubte Werte: Montag, Dienstag, Mittwoch, Donnerstag, Freitag");
-            var allowedTypes = $"{OfferingType.AfterSchoolActivity.GetDescription()}, {OfferingType.GroupUntilOne.GetDescription()}, {OfferingType.LearnTime.GetDescription()}, {OfferingType.Lunch.GetDescription()}";
+            var allowedTypes = $"{OfferingType.AG.GetDescription()}, {OfferingType.GROUP_UNTIL_13.GetDescription()}, {OfferingType.LEARN_TIME.GetDescription()}, {OfferingType.LUNCH.GetDescription()}";
             AddValidationComment(worksheet, 4, $"Erlaubte Werte: {allowedTypes}");
             AddValidationComment(worksheet, 6, "Erlaubte Werte: Ja, Nein, 1, 0, true, false");
 
@@ -616,8 +616,8 @@ namespace GTP.Services
                 worksheet.Cell(currentRow, 3).Value = student.FirstName;
                 
                 // Verschiedene Angebote für verschiedene Tage zuordnen
-                var mondayOfferings = offerings.Where(o => o.Day == Day.Monday).Take(2);
-                var tuesdayOfferings = offerings.Where(o => o.Day == Day.Tuesday).Take(1);
+                var mondayOfferings = offerings.Where(o => o.Day == Day.MONDAY).Take(2);
+                var tuesdayOfferings = offerings.Where(o => o.Day == Day.TUESDAY).Take(1);
                 
                 worksheet.Cell(currentRow, 4).Value = string.Join(", ", mondayOfferings.Select(o => o.Acronym));
                 worksheet.Cell(currentRow, 5).Value = string.Join(", ", tuesdayOfferings.Select(o => o.Acronym));
@@ -677,7 +677,7 @@ namespace GTP.Services
         {
             // The out value must be assigned on every path. Monday is only a placeholder and is
             // meaningful only when the method returns true.
-            day = Day.Monday;
+            day = Day.MONDAY;
             if (string.IsNullOrEmpty(dayText))
                 return false;
 
@@ -685,11 +685,11 @@ namespace GTP.Services
             
             return lowerDayText switch
             {
-                "montag" or "monday" or "mo" => (day = Day.Monday) == Day.Monday,
-                "dienstag" or "tuesday" or "di" => (day = Day.Tuesday) == Day.Tuesday,
-                "mittwoch" or "wednesday" or "mi" => (day = Day.Wednesday) == Day.Wednesday,
-                "donnerstag" or "thursday" or "do" => (day = Day.Thursday) == Day.Thursday,
-                "freitag" or "friday" or "fr" => (day = Day.Friday) == Day.Friday,
+                "montag" or "monday" or "mo" => (day = Day.MONDAY) == Day.MONDAY,
+                "dienstag" or "tuesday" or "di" => (day = Day.TUESDAY) == Day.TUESDAY,
+                "mittwoch" or "wednesday" or "mi" => (day = Day.WEDNESDAY) == Day.WEDNESDAY,
+                "donnerstag" or "thursday" or "do" => (day = Day.THURSDAY) == Day.THURSDAY,
+                "freitag" or "friday" or "fr" => (day = Day.FRIDAY) == Day.FRIDAY,
                 _ => false
             };
         }
@@ -698,38 +698,38 @@ namespace GTP.Services
         {
             // A placeholder for the out parameter. Callers must check the return value, because
             // the default would otherwise look like a valid AG type.
-            offeringType = OfferingType.AfterSchoolActivity;
+            offeringType = OfferingType.AG;
             if (string.IsNullOrEmpty(typeText))
                 return false;
 
             var lowerTypeText = typeText.ToLowerInvariant().Trim();
             
             // Sowohl deutsche als auch englische Werte unterstützen
-            var agDescription = OfferingType.AfterSchoolActivity.GetDescription().ToLowerInvariant();
-            var groupDescription = OfferingType.GroupUntilOne.GetDescription().ToLowerInvariant();
-            var learnDescription = OfferingType.LearnTime.GetDescription().ToLowerInvariant();
-            var lunchDescription = OfferingType.Lunch.GetDescription().ToLowerInvariant();
+            var agDescription = OfferingType.AG.GetDescription().ToLowerInvariant();
+            var groupDescription = OfferingType.GROUP_UNTIL_13.GetDescription().ToLowerInvariant();
+            var learnDescription = OfferingType.LEARN_TIME.GetDescription().ToLowerInvariant();
+            var lunchDescription = OfferingType.LUNCH.GetDescription().ToLowerInvariant();
             
             // The branches are tested in order, so if an alias equals another type's description,
             // the earlier branch wins.
             if (lowerTypeText == agDescription || lowerTypeText == "ag" || lowerTypeText == "ag-angebot")
             {
-                offeringType = OfferingType.AfterSchoolActivity;
+                offeringType = OfferingType.AG;
                 return true;
             }
             else if (lowerTypeText == groupDescription || lowerTypeText == "betreuung" || lowerTypeText == "group_until_13")
             {
-                offeringType = OfferingType.GroupUntilOne;
+                offeringType = OfferingType.GROUP_UNTIL_13;
                 return true;
             }
             else if (lowerTypeText == learnDescription || lowerTypeText == "lernzeit" || lowerTypeText == "learn_time" || lowerTypeText == "hausaufgaben")
             {
-                offeringType = OfferingType.LearnTime;
+                offeringType = OfferingType.LEARN_TIME;
                 return true;
             }
             else if (lowerTypeText == lunchDescription || lowerTypeText == "mittagessen" || lowerTypeText == "lunch")
             {
-                offeringType = OfferingType.Lunch;
+                offeringType = OfferingType.LUNCH;
                 return true;
             }
             
@@ -909,19 +909,19 @@ namespace GTP.Services
             // Setze die Offering-Liste für den entsprechenden Tag
             switch (day)
             {
-                case Day.Monday:
+                case Day.MONDAY:
                     participation.MondayOfferings = assignments;
                     break;
-                case Day.Tuesday:
+                case Day.TUESDAY:
                     participation.TuesdayOfferings = assignments;
                     break;
-                case Day.Wednesday:
+                case Day.WEDNESDAY:
                     participation.WednesdayOfferings = assignments;
                     break;
-                case Day.Thursday:
+                case Day.THURSDAY:
                     participation.ThursdayOfferings = assignments;
                     break;
-                case Day.Friday:
+                case Day.FRIDAY:
                     participation.FridayOfferings = assignments;
                     break;
             }
@@ -931,11 +931,11 @@ namespace GTP.Services
         {
             return day switch
             {
-                Day.Monday => "Montag",
-                Day.Tuesday => "Dienstag",
-                Day.Wednesday => "Mittwoch",
-                Day.Thursday => "Donnerstag",
-                Day.Friday => "Freitag",
+                Day.MONDAY => "Montag",
+                Day.TUESDAY => "Dienstag",
+                Day.WEDNESDAY => "Mittwoch",
+                Day.THURSDAY => "Donnerstag",
+                Day.FRIDAY => "Freitag",
                 _ => day.ToString()
             };
         }

@@ -171,10 +171,10 @@ namespace GTP.Services
                 // successful reload, or after a failed load.
                 return type switch
                 {
-                    GTP.Types.OfferingType.GroupUntil13 => "Betreuung",
-                    GTP.Types.OfferingType.LunchGroup => "Mittagessen",
-                    GTP.Types.OfferingType.LearnTime => "Lernzeit", 
-                    GTP.Types.OfferingType.AgGroup => "AG-Angebot",
+                    GTP.Types.OfferingType.GROUP_UNTIL_13 => "Betreuung",
+                    GTP.Types.OfferingType.LUNCH => "Mittagessen",
+                    GTP.Types.OfferingType.LEARN_TIME => "Lernzeit", 
+                    GTP.Types.OfferingType.AG => "AG-Angebot",
                     _ => type.ToString()
                 };
             }
@@ -182,10 +182,10 @@ namespace GTP.Services
             // Konfiguriertes Label je OfferingType, sonst Standardbezeichnung
             var result = type switch
             {
-                GTP.Types.OfferingType.GroupUntil13 => labels.GroupUntil13Label ?? "Betreuung",
-                GTP.Types.OfferingType.LunchGroup => labels.LunchLabel ?? "Mittagessen",
-                GTP.Types.OfferingType.LearnTime => labels.LearnTimeLabel ?? "Lernzeit",
-                GTP.Types.OfferingType.AgGroup => labels.AgLabel ?? "AG-Angebot",
+                GTP.Types.OfferingType.GROUP_UNTIL_13 => labels.GroupUntil13Label ?? "Betreuung",
+                GTP.Types.OfferingType.LUNCH => labels.LunchLabel ?? "Mittagessen",
+                GTP.Types.OfferingType.LEARN_TIME => labels.LearnTimeLabel ?? "Lernzeit",
+                GTP.Types.OfferingType.AG => labels.AgLabel ?? "AG-Angebot",
                 _ => type.ToString()
             };
 

@@ -40,10 +40,10 @@ namespace GTP.Services
 					// filtered out above.
 					report.HasAbsentSchoolClasses = schoolClasses?.Any(sc => sc.Absent) ?? false;
 
-					report.LunchTime = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.Lunch, configuration.KeyLunch, configuration.FactorSpecialEducation);
-					report.Groups = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.Group, configuration.KeyGroup, configuration.FactorSpecialEducation);
-					report.LearnTime = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.LearnTime, configuration.KeyLearnTime, configuration.FactorSpecialEducation);
-					report.AgGroups = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.AgGroup, configuration.KeyAG, configuration.FactorSpecialEducation);
+					report.LunchTime = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.LUNCH, configuration.KeyLunch, configuration.FactorSpecialEducation);
+					report.Groups = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.GROUP_UNTIL_13, configuration.KeyGroup, configuration.FactorSpecialEducation);
+					report.LearnTime = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.LEARN_TIME, configuration.KeyLearnTime, configuration.FactorSpecialEducation);
+					report.AgGroups = CalculateOfferingTypeReport(allStudentsFromSchoolClasses, OfferingType.AG, configuration.KeyAG, configuration.FactorSpecialEducation);
 
 					report.FulltimeStudentCount = CalculateFulltimeDistribution(allStudentsFromSchoolClasses, configuration);
 					// This must run after FulltimeStudentCount is set, because the overview is
@@ -138,11 +138,11 @@ namespace GTP.Services
 			var totalStudents = new ReportLine
 			{
 				Description = "Kinder (rechnerisch)",
-				Mon = students.Where(s => HasOfferingOnDay(s, offeringType, Day.Mon)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
-				Tue = students.Where(s => HasOfferingOnDay(s, offeringType, Day.Tue)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
-				Wed = students.Where(s => HasOfferingOnDay(s, offeringType, Day.Wed)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
-				Thu = students.Where(s => HasOfferingOnDay(s, offeringType, Day.Thu)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
-				Fri = students.Where(s => HasOfferingOnDay(s, offeringType, Day.Fri)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1)
+				Mon = students.Where(s => HasOfferingOnDay(s, offeringType, Day.MONDAY)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
+				Tue = students.Where(s => HasOfferingOnDay(s, offeringType, Day.TUESDAY)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
+				Wed = students.Where(s => HasOfferingOnDay(s, offeringType, Day.WEDNESDAY)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
+				Thu = students.Where(s => HasOfferingOnDay(s, offeringType, Day.THURSDAY)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1),
+				Fri = students.Where(s => HasOfferingOnDay(s, offeringType, Day.FRIDAY)).Sum(s => s.NeedsSpecialEducation ? factorSpecialEducation : 1)
 			};
 			var countGroup = new ReportLine
 			{
@@ -167,11 +167,11 @@ namespace GTP.Services
 			var actualStudents = new ReportLine
 			{
 				Description = "Kinder (angemeldet)",
-				Mon = students.Count(s => HasOfferingOnDay(s, offeringType, Day.Mon)),
-				Tue = students.Count(s => HasOfferingOnDay(s, offeringType, Day.Tue)),
-				Wed = students.Count(s => HasOfferingOnDay(s, offeringType, Day.Wed)),
-				Thu = students.Count(s => HasOfferingOnDay(s, offeringType, Day.Thu)),
-				Fri = students.Count(s => HasOfferingOnDay(s, offeringType, Day.Fri))
+				Mon = students.Count(s => HasOfferingOnDay(s, offeringType, Day.MONDAY)),
+				Tue = students.Count(s => HasOfferingOnDay(s, offeringType, Day.TUESDAY)),
+				Wed = students.Count(s => HasOfferingOnDay(s, offeringType, Day.WEDNESDAY)),
+				Thu = students.Count(s => HasOfferingOnDay(s, offeringType, Day.THURSDAY)),
+				Fri = students.Count(s => HasOfferingOnDay(s, offeringType, Day.FRIDAY))
 			};
 
 			// This order fixes the row order in the displayed table: groups, factor, weighted

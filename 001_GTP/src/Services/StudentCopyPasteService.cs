@@ -211,27 +211,27 @@ namespace GTP.Services
                 {
                     // p.Offering?.Day is null when the Offering is missing, so such participations
                     // are not removed.
-                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.Monday);
+                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.MONDAY);
                     student.Participations.AddRange(student.OldParticipationsMonday);
                 }
                 if (student.OldParticipationsTuesday != null)
                 {
-                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.Tuesday);
+                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.TUESDAY);
                     student.Participations.AddRange(student.OldParticipationsTuesday);
                 }
                 if (student.OldParticipationsWednesday != null)
                 {
-                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.Wednesday);
+                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.WEDNESDAY);
                     student.Participations.AddRange(student.OldParticipationsWednesday);
                 }
                 if (student.OldParticipationsThursday != null)
                 {
-                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.Thursday);
+                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.THURSDAY);
                     student.Participations.AddRange(student.OldParticipationsThursday);
                 }
                 if (student.OldParticipationsFriday != null)
                 {
-                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.Friday);
+                    student.Participations.RemoveAll(p => p.Offering?.Day == Day.FRIDAY);
                     student.Participations.AddRange(student.OldParticipationsFriday);
                 }
 
@@ -280,23 +280,23 @@ namespace GTP.Services
                 .Select(p => new Participation { OfferingId = p.OfferingId, Offering = p.Offering }).ToList();
             switch (day)
             {
-                case Day.Monday:
+                case Day.MONDAY:
                     student.OldParticipationsMonday = participations;
                     student.ShowUndoXMonday = true;
                     break;
-                case Day.Tuesday:
+                case Day.TUESDAY:
                     student.OldParticipationsTuesday = participations;
                     student.ShowUndoXTuesday = true;
                     break;
-                case Day.Wednesday:
+                case Day.WEDNESDAY:
                     student.OldParticipationsWednesday = participations;
                     student.ShowUndoXWednesday = true;
                     break;
-                case Day.Thursday:
+                case Day.THURSDAY:
                     student.OldParticipationsThursday = participations;
                     student.ShowUndoXThursday = true;
                     break;
-                case Day.Friday:
+                case Day.FRIDAY:
                     student.OldParticipationsFriday = participations;
                     student.ShowUndoXFriday = true;
                     break;

@@ -106,11 +106,11 @@ public class StudentUndoService : IStudentUndoService
     {
         return day switch
         {
-            Day.Monday => student.OldParticipationsMonday,
-            Day.Tuesday => student.OldParticipationsTuesday,
-            Day.Wednesday => student.OldParticipationsWednesday,
-            Day.Thursday => student.OldParticipationsThursday,
-            Day.Friday => student.OldParticipationsFriday,
+            Day.MONDAY => student.OldParticipationsMonday,
+            Day.TUESDAY => student.OldParticipationsTuesday,
+            Day.WEDNESDAY => student.OldParticipationsWednesday,
+            Day.THURSDAY => student.OldParticipationsThursday,
+            Day.FRIDAY => student.OldParticipationsFriday,
             _ => null
         };
     }
@@ -122,19 +122,19 @@ public class StudentUndoService : IStudentUndoService
     {
         switch (day)
         {
-            case Day.Monday:
+            case Day.MONDAY:
                 student.ShowUndoXMonday = state;
                 break;
-            case Day.Tuesday:
+            case Day.TUESDAY:
                 student.ShowUndoXTuesday = state;
                 break;
-            case Day.Wednesday:
+            case Day.WEDNESDAY:
                 student.ShowUndoXWednesday = state;
                 break;
-            case Day.Thursday:
+            case Day.THURSDAY:
                 student.ShowUndoXThursday = state;
                 break;
-            case Day.Friday:
+            case Day.FRIDAY:
                 student.ShowUndoXFriday = state;
                 break;
         }
@@ -148,23 +148,23 @@ public class StudentUndoService : IStudentUndoService
     {
         switch (day)
         {
-            case Day.Monday:
+            case Day.MONDAY:
                 student.RaisePropertyChanged(nameof(student.OfferingsMonday));
                 student.RaisePropertyChanged(nameof(student.OfferingsMondayString));
                 break;
-            case Day.Tuesday:
+            case Day.TUESDAY:
                 student.RaisePropertyChanged(nameof(student.OfferingsTuesday));
                 student.RaisePropertyChanged(nameof(student.OfferingsTuesdayString));
                 break;
-            case Day.Wednesday:
+            case Day.WEDNESDAY:
                 student.RaisePropertyChanged(nameof(student.OfferingsWednesday));
                 student.RaisePropertyChanged(nameof(student.OfferingsWednesdayString));
                 break;
-            case Day.Thursday:
+            case Day.THURSDAY:
                 student.RaisePropertyChanged(nameof(student.OfferingsThursday));
                 student.RaisePropertyChanged(nameof(student.OfferingsThursdayString));
                 break;
-            case Day.Friday:
+            case Day.FRIDAY:
                 student.RaisePropertyChanged(nameof(student.OfferingsFriday));
                 student.RaisePropertyChanged(nameof(student.OfferingsFridayString));
                 break;

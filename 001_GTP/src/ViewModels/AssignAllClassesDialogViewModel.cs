@@ -237,11 +237,11 @@ namespace GTP.ViewModels
             // Days outside Monday to Friday fall back to the enum name.
             return day switch
             {
-                Day.Monday => "Mo",
-                Day.Tuesday => "Di",
-                Day.Wednesday => "Mi",
-                Day.Thursday => "Do",
-                Day.Friday => "Fr",
+                Day.MONDAY => "Mo",
+                Day.TUESDAY => "Di",
+                Day.WEDNESDAY => "Mi",
+                Day.THURSDAY => "Do",
+                Day.FRIDAY => "Fr",
                 _ => day.ToString()
             };
         }

@@ -64,11 +64,11 @@ namespace GTP.ViewModels
         private ObservableCollection<Offering> _offeringsFriday;
 
         // Available Offerings per Day
-        public List<Offering> AvailableOfferingsMonday => _allOfferings.Where(o => o.Day == Day.Monday).ToList();
-        public List<Offering> AvailableOfferingsTuesday => _allOfferings.Where(o => o.Day == Day.Tuesday).ToList();
-        public List<Offering> AvailableOfferingsWednesday => _allOfferings.Where(o => o.Day == Day.Wednesday).ToList();
-        public List<Offering> AvailableOfferingsThursday => _allOfferings.Where(o => o.Day == Day.Thursday).ToList();
-        public List<Offering> AvailableOfferingsFriday => _allOfferings.Where(o => o.Day == Day.Friday).ToList();
+        public List<Offering> AvailableOfferingsMonday => _allOfferings.Where(o => o.Day == Day.MONDAY).ToList();
+        public List<Offering> AvailableOfferingsTuesday => _allOfferings.Where(o => o.Day == Day.TUESDAY).ToList();
+        public List<Offering> AvailableOfferingsWednesday => _allOfferings.Where(o => o.Day == Day.WEDNESDAY).ToList();
+        public List<Offering> AvailableOfferingsThursday => _allOfferings.Where(o => o.Day == Day.THURSDAY).ToList();
+        public List<Offering> AvailableOfferingsFriday => _allOfferings.Where(o => o.Day == Day.FRIDAY).ToList();
 
         // Events
         public event EventHandler? CloseRequested;

@@ -264,11 +264,11 @@ public partial class CancellationNoticeViewModel : ObservableObject
     private static DayOfWeek ToDayOfWeek(Day day) =>
         day switch
         {
-            Day.Monday => DayOfWeek.Monday,
-            Day.Tuesday => DayOfWeek.Tuesday,
-            Day.Wednesday => DayOfWeek.Wednesday,
-            Day.Thursday => DayOfWeek.Thursday,
-            Day.Friday => DayOfWeek.Friday,
+            Day.MONDAY => DayOfWeek.Monday,
+            Day.TUESDAY => DayOfWeek.Tuesday,
+            Day.WEDNESDAY => DayOfWeek.Wednesday,
+            Day.THURSDAY => DayOfWeek.Thursday,
+            Day.FRIDAY => DayOfWeek.Friday,
             _ => DayOfWeek.Monday
         };
 
@@ -672,11 +672,11 @@ public partial class CancellationNoticeViewModel : ObservableObject
     {
         return day switch
         {
-            Day.Monday => "montags",
-            Day.Tuesday => "dienstags",
-            Day.Wednesday => "mittwochs",
-            Day.Thursday => "donnerstags",
-            Day.Friday => "freitags",
+            Day.MONDAY => "montags",
+            Day.TUESDAY => "dienstags",
+            Day.WEDNESDAY => "mittwochs",
+            Day.THURSDAY => "donnerstags",
+            Day.FRIDAY => "freitags",
             _ => ""
         };
     }

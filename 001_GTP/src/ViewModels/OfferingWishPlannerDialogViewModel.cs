@@ -277,7 +277,7 @@ namespace GTP.ViewModels
                     .ToList()
                     .Where(p => p.Offering != null
                         && p.Offering.Day == target.Day
-                        && p.Offering.OfferingType == OfferingType.Angebote)
+                        && p.Offering.OfferingType == OfferingType.AG)
                     .ToList();
 
                 // Already a member: nothing is written and AssignmentsChanged stays as it was.
@@ -326,7 +326,7 @@ namespace GTP.ViewModels
             // Only activity-type offerings of the selected day, sorted by acronym; the cards are
             // new objects each time and read the current counts.
             var cards = _offeringsById.Values
-                .Where(o => o.Type == OfferingType.Angebote && o.Day == SelectedDay)
+                .Where(o => o.Type == OfferingType.AG && o.Day == SelectedDay)
                 .OrderBy(o => o.Acronym)
                 .Select(o => new PlannerOfferingCard
                 {
@@ -518,7 +518,7 @@ namespace GTP.ViewModels
                 // Only known activity-type offerings count. Two stored rows for the same pair
                 // count twice but add a single set entry.
                 if (part != null && _offeringsById.TryGetValue(part.OfferingId, out var offering)
-                    && offering.Type == OfferingType.Angebote)
+                    && offering.Type == OfferingType.AG)
                 {
                     _localCounts[part.OfferingId] = _localCounts.GetValueOrDefault(part.OfferingId) + 1;
                     _localAssignments.Add((part.StudentId, part.OfferingId));
@@ -534,7 +534,7 @@ namespace GTP.ViewModels
         /// </summary>
         private bool HasAnyLocalOfferingOnDay(int studentId, Day day)
             => _offeringsById.Values.Any(o =>
-                o.Type == OfferingType.Angebote && o.Day == day
+                o.Type == OfferingType.AG && o.Day == day
                 && _localAssignments.Contains((studentId, o.Id)));
 
         private static Dictionary<int, int> CountIds(IEnumerable<int> ids)

@@ -78,14 +78,14 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
     public HelpViewModel HelpViewModel { get; }
 
     /// <summary>Anzeigename für den anpassbaren Angebotstyp "Klasse bis 13 Uhr".</summary>
-    public string GroupUntil13LabelDisplay => OfferingType.GroupUntil13.GetDescription();
+    public string GroupUntil13LabelDisplay => OfferingType.GROUP_UNTIL_13.GetDescription();
 
     /// <summary>Anzeigename für den anpassbaren Angebotstyp "Mittagessen".</summary>
 
-    public string LunchLabelDisplay => OfferingType.LunchTime.GetDescription();
+    public string LunchLabelDisplay => OfferingType.LUNCH.GetDescription();
 
     /// <summary>Anzeigename für den anpassbaren Angebotstyp "Lernzeit".</summary>
-    public string LearnTimeLabelDisplay => OfferingType.LearnTime.GetDescription();
+    public string LearnTimeLabelDisplay => OfferingType.LEARN_TIME.GetDescription();
 
     /// <summary>Anzeigename für den anpassbaren Angebotstyp "Angebot".</summary>
     public string AgLabelDisplay => OfferingType.AG.GetDescription();

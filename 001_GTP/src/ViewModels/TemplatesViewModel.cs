@@ -398,28 +398,28 @@ public partial class TemplatesViewModel : ViewModelBase
         var sampleOfferings = new List<Offering>
         {
             // Montag (3 Angebote)
-            new Offering { Id = 1001, Name = "Mittagessen", Room = "Mensa", Day = Day.Monday },
-            new Offering { Id = 1002, Name = "Lernzeit", Room = "Klassenzimmer", Day = Day.Monday },
-            new Offering { Id = 1003, Name = "Spiel und Sport", Room = "Pausenhof", Day = Day.Monday },
+            new Offering { Id = 1001, Name = "Mittagessen", Room = "Mensa", Day = Day.MONDAY },
+            new Offering { Id = 1002, Name = "Lernzeit", Room = "Klassenzimmer", Day = Day.MONDAY },
+            new Offering { Id = 1003, Name = "Spiel und Sport", Room = "Pausenhof", Day = Day.MONDAY },
             
             // Dienstag (3 Angebote)
-            new Offering { Id = 2001, Name = "Mittagessen", Room = "Mensa", Day = Day.Tuesday },
-            new Offering { Id = 2002, Name = "Fußball-AG", Room = "Sporthalle", Day = Day.Tuesday },
-            new Offering { Id = 2003, Name = "Hausaufgabenbetreuung", Room = "Klassenzimmer", Day = Day.Tuesday },
+            new Offering { Id = 2001, Name = "Mittagessen", Room = "Mensa", Day = Day.TUESDAY },
+            new Offering { Id = 2002, Name = "Fußball-AG", Room = "Sporthalle", Day = Day.TUESDAY },
+            new Offering { Id = 2003, Name = "Hausaufgabenbetreuung", Room = "Klassenzimmer", Day = Day.TUESDAY },
             
             // Mittwoch (3 Angebote)
-            new Offering { Id = 3001, Name = "Mittagessen", Room = "Mensa", Day = Day.Wednesday },
-            new Offering { Id = 3002, Name = "Kunst-AG", Room = "Kunstraum", Day = Day.Wednesday },
-            new Offering { Id = 3003, Name = "Lesen", Room = "Bibliothek", Day = Day.Wednesday },
+            new Offering { Id = 3001, Name = "Mittagessen", Room = "Mensa", Day = Day.WEDNESDAY },
+            new Offering { Id = 3002, Name = "Kunst-AG", Room = "Kunstraum", Day = Day.WEDNESDAY },
+            new Offering { Id = 3003, Name = "Lesen", Room = "Bibliothek", Day = Day.WEDNESDAY },
             
             // Donnerstag (3 Angebote)
-            new Offering { Id = 4001, Name = "Mittagessen", Room = "Mensa", Day = Day.Thursday },
-            new Offering { Id = 4002, Name = "Lernzeit", Room = "Klassenzimmer", Day = Day.Thursday },
-            new Offering { Id = 4003, Name = "Musik-AG", Room = "Musikraum", Day = Day.Thursday },
+            new Offering { Id = 4001, Name = "Mittagessen", Room = "Mensa", Day = Day.THURSDAY },
+            new Offering { Id = 4002, Name = "Lernzeit", Room = "Klassenzimmer", Day = Day.THURSDAY },
+            new Offering { Id = 4003, Name = "Musik-AG", Room = "Musikraum", Day = Day.THURSDAY },
             
             // Freitag (2 Angebote)
-            new Offering { Id = 5001, Name = "Mittagessen", Room = "Mensa", Day = Day.Friday },
-            new Offering { Id = 5002, Name = "Freispiel", Room = "Gruppenraum", Day = Day.Friday }
+            new Offering { Id = 5001, Name = "Mittagessen", Room = "Mensa", Day = Day.FRIDAY },
+            new Offering { Id = 5002, Name = "Freispiel", Room = "Gruppenraum", Day = Day.FRIDAY }
         };
 
         // Erstelle Beispiel-Teilnahmen für alle Angebote

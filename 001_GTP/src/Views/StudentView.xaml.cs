@@ -431,23 +431,23 @@ namespace GTP.Views
             var oldList = student.Participations.Where(p => p.Offering.Day == day).Select(p => new Participation { OfferingId = p.OfferingId, Offering = p.Offering }).ToList();
             switch (day)
             {
-                case Day.Monday:
+                case Day.MONDAY:
                     student.OldParticipationsMonday = oldList;
                     student.ShowUndoXMonday = true;
                     break;
-                case Day.Tuesday:
+                case Day.TUESDAY:
                     student.OldParticipationsTuesday = oldList;
                     student.ShowUndoXTuesday = true;
                     break;
-                case Day.Wednesday:
+                case Day.WEDNESDAY:
                     student.OldParticipationsWednesday = oldList;
                     student.ShowUndoXWednesday = true;
                     break;
-                case Day.Thursday:
+                case Day.THURSDAY:
                     student.OldParticipationsThursday = oldList;
                     student.ShowUndoXThursday = true;
                     break;
-                case Day.Friday:
+                case Day.FRIDAY:
                     student.OldParticipationsFriday = oldList;
                     student.ShowUndoXFriday = true;
                     break;
@@ -511,23 +511,23 @@ namespace GTP.Views
             // day's column updates. Days outside Monday to Friday raise nothing.
             switch (day)
             {
-                case Day.Monday:
+                case Day.MONDAY:
                     student.RaisePropertyChanged(nameof(student.OfferingsMonday));
                     student.RaisePropertyChanged(nameof(student.OfferingsMondayString));
                     break;
-                case Day.Tuesday:
+                case Day.TUESDAY:
                     student.RaisePropertyChanged(nameof(student.OfferingsTuesday));
                     student.RaisePropertyChanged(nameof(student.OfferingsTuesdayString));
                     break;
-                case Day.Wednesday:
+                case Day.WEDNESDAY:
                     student.RaisePropertyChanged(nameof(student.OfferingsWednesday));
                     student.RaisePropertyChanged(nameof(student.OfferingsWednesdayString));
                     break;
-                case Day.Thursday:
+                case Day.THURSDAY:
                     student.RaisePropertyChanged(nameof(student.OfferingsThursday));
                     student.RaisePropertyChanged(nameof(student.OfferingsThursdayString));
                     break;
-                case Day.Friday:
+                case Day.FRIDAY:
                     student.RaisePropertyChanged(nameof(student.OfferingsFriday));
                     student.RaisePropertyChanged(nameof(student.OfferingsFridayString));
                     break;

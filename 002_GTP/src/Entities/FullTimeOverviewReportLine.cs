@@ -12,9 +12,9 @@ namespace GTP.Entities
         public int ThirdClassFulltime { get; set; }
         public int ForthClassFulltime { get; set; }
         /// <summary>Weighted by the special-education factor.</summary>
-        public int StudentCount { get; set; }
+        public double StudentCount { get; set; }
         /// <summary>Each child counted once.</summary>
-        public int ActualStudentCount { get; set; }
+        public double ActualStudentCount { get; set; }
         public double TeacherFactorCount { get; set; }
         /// <summary>TeacherFactorCount scaled by the configured teacher factor (percent).</summary>
         public double TeacherFactorCountRes { get; set; }

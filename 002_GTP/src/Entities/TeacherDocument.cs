@@ -10,7 +10,7 @@ namespace GTP.Entities
         public string Title { get; set; }
         public string FileName { get; set; }
         public string ContentType { get; set; }
-        public int FileSize { get; set; }
+        public long FileSize { get; set; }
         public byte[] Content { get; set; }
         public DateTime UploadedAt { get; set; }
     }

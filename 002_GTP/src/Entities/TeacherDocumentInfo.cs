@@ -8,7 +8,7 @@ namespace GTP.Entities
         public int Id { get; set; }
         public string Title { get; set; }
         public string FileName { get; set; }
-        public int FileSize { get; set; }
+        public long FileSize { get; set; }
         public DateTime UploadedAt { get; set; }
     }
 }

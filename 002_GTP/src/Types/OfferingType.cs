@@ -19,6 +19,15 @@ namespace GTP.Types
         [Description("Lernzeit")]
         LEARN_TIME,
         [Description("AG-Angebot")]
-        AG
+        AG,
+
+        /// <summary>
+        /// The two kinds of day offerings (AdHocOffering): on a fixed schedule, or chosen by the
+        /// children on the day.
+        /// </summary>
+        [Description("Fester Stundenplan")]
+        TageFixedSchedule,
+        [Description("Tagesangebot")]
+        TageAdHoc
     }
 }

@@ -515,11 +515,11 @@ namespace GTP.Services.AI
         {
             return day switch
             {
-                Day.Monday => "Montag",
-                Day.Tuesday => "Dienstag",
-                Day.Wednesday => "Mittwoch",
-                Day.Thursday => "Donnerstag",
-                Day.Friday => "Freitag",
+                Day.MONDAY => "Montag",
+                Day.TUESDAY => "Dienstag",
+                Day.WEDNESDAY => "Mittwoch",
+                Day.THURSDAY => "Donnerstag",
+                Day.FRIDAY => "Freitag",
                 _ => day.ToString()
             };
         }

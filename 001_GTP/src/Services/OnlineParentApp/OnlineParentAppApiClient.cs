@@ -122,10 +122,10 @@ namespace GTP.Services.OnlineParentApp
                         ?.GetService(typeof(OfferingTypeLabelService)) as OfferingTypeLabelService;
                     if (labelService != null)
                     {
-                        groupUntil13Label = labelService.GetLabel(OfferingType.GroupUntil13);
-                        lunchLabel = labelService.GetLabel(OfferingType.Lunch);
-                        learnTimeLabel = labelService.GetLabel(OfferingType.LearnTime);
-                        agLabel = labelService.GetLabel(OfferingType.Course);
+                        groupUntil13Label = labelService.GetLabel(OfferingType.GROUP_UNTIL_13);
+                        lunchLabel = labelService.GetLabel(OfferingType.LUNCH);
+                        learnTimeLabel = labelService.GetLabel(OfferingType.LEARN_TIME);
+                        agLabel = labelService.GetLabel(OfferingType.AG);
                     }
                 }
                 catch (Exception labelEx)

@@ -130,9 +130,9 @@ namespace VALRELIO.ViewModels
 		/// <summary>
 		/// Display labels for offering types (dynamic) - for backward compatibility with XAML
 		/// </summary>
-		public string GroupUntil13LabelDisplay => OfferingType.GroupUntil13.GetDescription();
-		public string LunchLabelDisplay => OfferingType.Lunch.GetDescription();
-		public string LearnTimeLabelDisplay => OfferingType.LearnTime.GetDescription();
+		public string GroupUntil13LabelDisplay => OfferingType.GROUP_UNTIL_13.GetDescription();
+		public string LunchLabelDisplay => OfferingType.LUNCH.GetDescription();
+		public string LearnTimeLabelDisplay => OfferingType.LEARN_TIME.GetDescription();
 		public string AgLabelDisplay => OfferingType.AG.GetDescription();
 
 		/// <summary>
@@ -198,27 +198,27 @@ namespace VALRELIO.ViewModels
 		/// <summary>
 		/// Computed offerings for Monday
 		/// </summary>
-		public IEnumerable<Offering> OfferingsMonday => Offerings.Where(o => o.Day == Day.Monday).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
+		public IEnumerable<Offering> OfferingsMonday => Offerings.Where(o => o.Day == Day.MONDAY).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
 
 		/// <summary>
 		/// Computed offerings for Tuesday
 		/// </summary>
-		public IEnumerable<Offering> OfferingsTuesday => Offerings.Where(o => o.Day == Day.Tuesday).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
+		public IEnumerable<Offering> OfferingsTuesday => Offerings.Where(o => o.Day == Day.TUESDAY).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
 
 		/// <summary>
 		/// Computed offerings for Wednesday
 		/// </summary>
-		public IEnumerable<Offering> OfferingsWednesday => Offerings.Where(o => o.Day == Day.Wednesday).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
+		public IEnumerable<Offering> OfferingsWednesday => Offerings.Where(o => o.Day == Day.WEDNESDAY).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
 
 		/// <summary>
 		/// Computed offerings for Thursday
 		/// </summary>
-		public IEnumerable<Offering> OfferingsThursday => Offerings.Where(o => o.Day == Day.Thursday).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
+		public IEnumerable<Offering> OfferingsThursday => Offerings.Where(o => o.Day == Day.THURSDAY).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
 
 		/// <summary>
 		/// Computed offerings for Friday
 		/// </summary>
-		public IEnumerable<Offering> OfferingsFriday => Offerings.Where(o => o.Day == Day.Friday).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
+		public IEnumerable<Offering> OfferingsFriday => Offerings.Where(o => o.Day == Day.FRIDAY).OrderBy(o => o.OfferingType).ThenBy(o => o.Acronym);
 
 		[RelayCommand]
 		private async Task RefreshStudentsAsync()

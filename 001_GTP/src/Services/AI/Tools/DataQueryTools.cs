@@ -586,11 +586,11 @@ public class DataQueryTools
     /// </summary>
     private static string GetDayName(Day day) => day switch
     {
-        Day.Monday => "Montag",
-        Day.Tuesday => "Dienstag",
-        Day.Wednesday => "Mittwoch",
-        Day.Thursday => "Donnerstag",
-        Day.Friday => "Freitag",
+        Day.MONDAY => "Montag",
+        Day.TUESDAY => "Dienstag",
+        Day.WEDNESDAY => "Mittwoch",
+        Day.THURSDAY => "Donnerstag",
+        Day.FRIDAY => "Freitag",
         _ => day.ToString()
     };
 
@@ -607,11 +607,11 @@ public class DataQueryTools
         }
 
         var value = weekday.Trim().ToLowerInvariant();
-        if (value.StartsWith("mo")) return Day.Monday;
-        if (value.StartsWith("di")) return Day.Tuesday;
-        if (value.StartsWith("mi")) return Day.Wednesday;
-        if (value.StartsWith("do")) return Day.Thursday;
-        if (value.StartsWith("fr")) return Day.Friday;
+        if (value.StartsWith("mo")) return Day.MONDAY;
+        if (value.StartsWith("di")) return Day.TUESDAY;
+        if (value.StartsWith("mi")) return Day.WEDNESDAY;
+        if (value.StartsWith("do")) return Day.THURSDAY;
+        if (value.StartsWith("fr")) return Day.FRIDAY;
         return null;
     }
 }
