@@ -21,7 +21,6 @@ namespace GTP.Entities
         private string _additionalInformation;
         private int? _maxParticipants;
         private bool _isPublic;
-        private bool _isOnlinePublished;
         private DateTime? _onlinePublishedAt;
         private int? _teacherId;
         private Teacher _teacher;
@@ -37,8 +36,25 @@ namespace GTP.Entities
         public string AdditionalInformation { get => _additionalInformation; set => Set(ref _additionalInformation, value); }
         public int? MaxParticipants { get => _maxParticipants; set => Set(ref _maxParticipants, value); }
         public bool IsPublic { get => _isPublic; set => Set(ref _isPublic, value); }
-        public bool IsOnlinePublished { get => _isOnlinePublished; set => Set(ref _isOnlinePublished, value); }
-        public DateTime? OnlinePublishedAt { get => _onlinePublishedAt; set => Set(ref _onlinePublishedAt, value); }
+
+        /// <summary>
+        /// When the offering was last published to the parent portal; null while it is not online.
+        /// </summary>
+        public DateTime? OnlinePublishedAt
+        {
+            get => _onlinePublishedAt;
+            set
+            {
+                if (Set(ref _onlinePublishedAt, value))
+                {
+                    RaisePropertyChanged(nameof(IsOnlinePublished));
+                }
+            }
+        }
+
+        [NotMapped]
+        public bool IsOnlinePublished => OnlinePublishedAt.HasValue;
+
         public int? TeacherId { get => _teacherId; set => Set(ref _teacherId, value); }
         public Teacher Teacher { get => _teacher; set => Set(ref _teacher, value); }
 

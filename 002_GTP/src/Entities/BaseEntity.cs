@@ -12,14 +12,15 @@ namespace GTP.Entities
     [Serializable]
     public abstract class BaseEntity : BaseEntityDateTime
     {
-        protected void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
             if (EqualityComparer<T>.Default.Equals(field, value))
             {
-                return;
+                return false;
             }
             field = value;
             RaisePropertyChanged(propertyName);
+            return true;
         }
     }
 }

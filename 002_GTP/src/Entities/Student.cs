@@ -24,7 +24,6 @@ namespace GTP.Entities
         private string _busInfo;
         private string _email;
         private string _onlineRegistrationCode;
-        private bool _isOnlineRegistrationActive;
         private DateTime? _onlineRegistrationUploadedAt;
         private bool _showUndoXMonday;
         private bool _showUndoXTuesday;
@@ -41,9 +40,41 @@ namespace GTP.Entities
         public bool IsBusChild { get => _isBusChild; set => Set(ref _isBusChild, value); }
         public string BusInfo { get => _busInfo; set => Set(ref _busInfo, value); }
         public string Email { get => _email; set => Set(ref _email, value); }
-        public string OnlineRegistrationCode { get => _onlineRegistrationCode; set => Set(ref _onlineRegistrationCode, value); }
-        public bool IsOnlineRegistrationActive { get => _isOnlineRegistrationActive; set => Set(ref _isOnlineRegistrationActive, value); }
-        public DateTime? OnlineRegistrationUploadedAt { get => _onlineRegistrationUploadedAt; set => Set(ref _onlineRegistrationUploadedAt, value); }
+
+        /// <summary>
+        /// The child's code for the parent portal, and when it was last uploaded there (null while
+        /// it is not online).
+        /// </summary>
+        public string OnlineRegistrationCode
+        {
+            get => _onlineRegistrationCode;
+            set
+            {
+                if (Set(ref _onlineRegistrationCode, value))
+                {
+                    RaisePropertyChanged(nameof(IsOnlineRegistrationActive));
+                }
+            }
+        }
+
+        public DateTime? OnlineRegistrationUploadedAt
+        {
+            get => _onlineRegistrationUploadedAt;
+            set
+            {
+                if (Set(ref _onlineRegistrationUploadedAt, value))
+                {
+                    RaisePropertyChanged(nameof(IsOnlineRegistrationActive));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The portal knows the child's code: it has one and it was uploaded.
+        /// </summary>
+        [NotMapped]
+        public bool IsOnlineRegistrationActive => !string.IsNullOrWhiteSpace(OnlineRegistrationCode) && OnlineRegistrationUploadedAt.HasValue;
+
 
         public List<Participation> Participations { get; set; } = new List<Participation>();
 
