@@ -15,6 +15,11 @@ namespace VALRELIO.ViewModels
         protected readonly Microsoft.Extensions.Logging.ILogger? avb;
 
         /// <summary>
+        /// The logger handed to the constructor, for derived view models that log through the base.
+        /// </summary>
+        protected Microsoft.Extensions.Logging.ILogger? _logger => avb;
+
+        /// <summary>
         /// Indicates whether the ViewModel is currently loading data
         /// </summary>
         [ObservableProperty]
