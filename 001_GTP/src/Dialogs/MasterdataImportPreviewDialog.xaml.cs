@@ -1,0 +1,144 @@
+/*
+ * Shows the teachers, classes or offerings read from an import (Excel or another GTP database) with
+ * their status, and stores the importable rows when the user confirms: duplicates and rows with an
+ * error are skipped, a teacher that was not found leaves the class or offering without teacher.
+ * The dialog closes with DialogResult true when at least one row was stored.
+ */
+using System.Windows;
+using System.Windows.Data;
+using GTP.Entities;
+using GTP.Extensions;
+using GTP.Services;
+using GTP.UI.Services.Proxy;
+using Microsoft.Extensions.Logging;
+using Telerik.Windows.Controls;
+
+namespace GTP.Dialogs;
+
+public partial class MasterdataImportPreviewDialog : Window
+{
+    private readonly MasterdataImportResult _importResult;
+    private readonly IDataServiceProxy _dDataService;
+    private readonly ILogger _logger;
+    private int _importedCount;
+
+    public MasterdataImportPreviewDialog(MasterdataImportResult importResult, IDataServiceProxy unitOfWork, ILogger logger)
+    {
+        InitializeComponent();
+        this.ApplyThemeTitleBar();
+        _importResult = importResult;
+        _dDataService = unitOfWork;
+        _logger = logger;
+
+        if (importResult.ImportedTeachers.Count > 0)
+        {
+            AddColumns(("Name", "Name"), ("Zusatzinformationen", "AdditionalInformation"), ("Status", "StatusMessage"));
+            PreviewGrid.ItemsSource = importResult.ImportedTeachers;
+        }
+        else if (importResult.ImportedSchoolClasses.Count > 0)
+        {
+            AddColumns(("Klasse", "Name"), ("Lehrkraft", "TeacherName"), ("Abwesend", "Absent"), ("Zusatzinformationen", "AdditionalInformation"),
+                ("Status", "StatusMessage"), ("Hinweis", "WarningMessage"));
+            PreviewGrid.ItemsSource = importResult.ImportedSchoolClasses;
+        }
+        else
+        {
+            AddColumns(("Kürzel", "Acronym"), ("Name", "Name"), ("Tag", "Day"), ("Art", "OfferingType"), ("Lehrkraft", "TeacherName"),
+                ("Ganztags", "FullDay"), ("Raum", "Room"), ("Status", "StatusMessage"), ("Fehler", "ErrorMessage"), ("Hinweis", "WarningMessage"));
+            PreviewGrid.ItemsSource = importResult.ImportedOfferings;
+        }
+
+        ImportSummaryText.Text = $"{importResult.EntityType}: {importResult.TotalCount} Einträge gelesen, " +
+                                 $"{importResult.ValidCount} bereit zum Import, {importResult.DuplicateCount} bereits vorhanden, " +
+                                 $"{importResult.ErrorCount} fehlerhaft.";
+        ImportButton.IsEnabled = importResult.ImportedTeachers.Any(t => !t.IsDuplicate)
+                                 || importResult.ImportedSchoolClasses.Any(c => !c.IsDuplicate)
+                                 || importResult.ImportedOfferings.Any(o => !o.IsDuplicate && !o.HasError);
+    }
+
+    private void AddColumns(params (string Header, string Path)[] columns)
+    {
+        foreach (var (header, path) in columns)
+        {
+            PreviewGrid.Columns.Add(new GridViewDataColumn { Header = header, DataMemberBinding = new Binding(path) });
+        }
+    }
+
+    private async void ImportButton_Click(object sender, RoutedEventArgs e)
+    {
+        ImportButton.IsEnabled = false;
+        CloseButton.Content = "Schließen";
+        int failedCount = 0;
+
+        foreach (var teacher in _importResult.ImportedTeachers.Where(t => !t.IsDuplicate))
+        {
+            if (!await TryAddAsync(teacher.Name, () => _dDataService.AddTeacherAsync(new Teacher
+            {
+                Name = teacher.Name,
+                AdditionalInformation = teacher.AdditionalInformation
+            })))
+            {
+                failedCount++;
+            }
+        }
+
+        foreach (var schoolClass in _importResult.ImportedSchoolClasses.Where(c => !c.IsDuplicate))
+        {
+            if (!await TryAddAsync(schoolClass.Name, () => _dDataService.AddSchoolClassAsync(new SchoolClass
+            {
+                Name = schoolClass.Name,
+                AdditionalInformation = schoolClass.AdditionalInformation,
+                Absent = schoolClass.Absent,
+                TeacherId = schoolClass.TeacherId > 0 ? schoolClass.TeacherId : null
+            })))
+            {
+                failedCount++;
+            }
+        }
+
+        foreach (var offering in _importResult.ImportedOfferings.Where(o => !o.IsDuplicate && !o.HasError))
+        {
+            if (!await TryAddAsync(offering.Acronym, () => _dDataService.AddOfferingAsync(new Offering
+            {
+                Acronym = offering.Acronym,
+                Name = offering.Name,
+                Day = offering.Day,
+                OfferingType = offering.OfferingType,
+                TeacherId = offering.TeacherId > 0 ? offering.TeacherId : null,
+                FullDay = offering.FullDay,
+                Room = offering.Room,
+                AdditionalInformation = offering.AdditionalInformation
+            })))
+            {
+                failedCount++;
+            }
+        }
+
+        ResultText.Text = failedCount == 0
+            ? $"{_importedCount} Einträge wurden importiert."
+            : $"{_importedCount} Einträge wurden importiert, {failedCount} konnten nicht gespeichert werden (siehe Protokoll).";
+        ResultText.Visibility = Visibility.Visible;
+    }
+
+    private async Task<bool> TryAddAsync(string name, Func<Task> add)
+    {
+        try
+        {
+            await add();
+            _importedCount++;
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Import of {Name} failed", name);
+            return false;
+        }
+    }
+
+    private void CloseButton_Click(object sender, RoutedEventArgs e)
+    {
+        // Only a run that stored something reports success, so the caller reloads its data.
+        DialogResult = _importedCount > 0;
+        Close();
+    }
+}
