@@ -35,7 +35,7 @@ public partial class OfferingView : UserControl
     {
         if (DataContext is OfferingViewModel vm)
         {
-            var printer = new GridViewPrinter(vm.Configuration, OfferingGridView, vm.LicenceOwner, "Angebote - " + vm.LicenceOwner);
+            var printer = new GridViewPrinter(vm.Configuration, OfferingGridView, vm.LicenceOwner, "Angebote - " + vm.LicenceOwner, null, true);
 
             var app = Application.Current as App;
             IServiceProvider? sp = app?.ServiceProvider;
