@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using GTP.Printer;
 using GTP.ViewModels;
 using System.Windows.Threading;
