@@ -178,11 +178,11 @@ public partial class PublishAdHocOfferingsDialogViewModel : ObservableObject
                     if (publishResult.OfferingSyncStats != null)
                     {
                         new PublishResultDialog(
-                            added: publishResult.OfferingSyncStats.Added,
-                            updated: publishResult.OfferingSyncStats.Updated,
-                            deleted: publishResult.OfferingSyncStats.Deleted,
-                            unchanged: publishResult.OfferingSyncStats.Unchanged,
-                            enrollmentCodesCount: publishResult.StudentCodesCount)
+                            publishResult.OfferingSyncStats.Added,
+                            publishResult.OfferingSyncStats.Updated,
+                            publishResult.OfferingSyncStats.Deleted,
+                            publishResult.OfferingSyncStats.Unchanged,
+                            publishResult.StudentCodesCount)
                         {
                             Owner = DialogWindow
                         }.ShowDialog();

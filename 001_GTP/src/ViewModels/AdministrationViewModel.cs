@@ -27,9 +27,11 @@ using GTP.Services;
 using GTP.Services.OnlineParentApp;
 using GTP.Types;
 using GTP.Utils;
-using GTPPersistence.Repositories;
+using GTPPersistence.Repositories.Context;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using ThemeMode = GTP.Config.ThemeMode;
 
 namespace GTP.ViewModels;
 
@@ -406,7 +408,7 @@ public partial class AdministrationViewModel : ViewModelBase
         try
         {
             using var scope = _serviceProvider.CreateScope();
-            var labels = await _labelService.GetLabelsAsync(scope.ServiceProvider.GetRequiredService<IUnitOfWork>());
+            var labels = await _labelService.GetLabelsAsync(scope.ServiceProvider.GetRequiredService<GTPPersistence.Repositories.IUnitOfWork>());
             GroupUntil13Label = labels.GroupUntil13Label;
             LunchLabel = labels.LunchLabel;
             LearnTimeLabel = labels.LearnTimeLabel;
@@ -419,8 +421,9 @@ public partial class AdministrationViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Writes the four labels into the primary OfferingTypeLabels record and reloads the label
-    /// cache, which tells every view to show the new names.
+    /// Writes the four labels into the primary OfferingTypeLabels record (the one with the lowest
+    /// Id, as the label service reads it; created when none exists) and reloads the label cache,
+    /// which tells every view to show the new names.
     /// </summary>
     public async void SaveOfferingTypeLabels()
     {
@@ -428,13 +431,18 @@ public partial class AdministrationViewModel : ViewModelBase
         {
             using (var scope = _serviceProvider.CreateScope())
             {
-                var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
-                var labels = await unitOfWork.OfferingTypeLabels.GetPrimaryAsync() ?? new OfferingTypeLabels();
+                var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+                var labels = await context.OfferingTypeLabels.OrderBy(l => l.Id).FirstOrDefaultAsync();
+                if (labels == null)
+                {
+                    labels = new OfferingTypeLabels();
+                    context.OfferingTypeLabels.Add(labels);
+                }
                 labels.GroupUntil13Label = GroupUntil13Label;
                 labels.LunchLabel = LunchLabel;
                 labels.LearnTimeLabel = LearnTimeLabel;
                 labels.AgLabel = AgLabel;
-                await unitOfWork.OfferingTypeLabels.SaveAsync(labels);
+                await context.SaveChangesAsync();
             }
 
             _labelService.InvalidateCache();
