@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using GTP.Entities;
 using GTP.Extensions;
 using GTP.ViewModels;

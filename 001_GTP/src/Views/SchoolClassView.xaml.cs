@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using GTP.Configurations;
 using GTP.DialogWindows;
 using GTP.Printer;
 using GTP.ViewModels;
