@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using GTP.Printer;
 using GTP.ViewModels;
 using System.Windows.Threading;
@@ -35,7 +37,7 @@ public partial class OfferingView : UserControl
     {
         if (DataContext is OfferingViewModel vm)
         {
-            var printer = new GridViewPrinter(vm.Configuration, OfferingGridView, vm.LicenceOwner, "Angebote - " + vm.LicenceOwner);
+            var printer = new GridViewPrinter(vm.Configuration, OfferingGridView, vm.LicenceOwner, "Angebote - " + vm.LicenceOwner, null, true);
 
             var app = Application.Current as App;
             IServiceProvider? sp = app?.ServiceProvider;
