@@ -79,6 +79,11 @@ namespace GTP.Entities
         public List<Participation> Participations { get; set; } = new List<Participation>();
 
         /// <summary>
+        /// Persons allowed to pick the child up (PickupAuthorizationEditDialog edits them).
+        /// </summary>
+        public List<PickupAuthorization> PickupAuthorizations { get; set; } = new List<PickupAuthorization>();
+
+        /// <summary>
         /// Adds the booking and raises the properties of its weekday, so the grid shows it.
         /// </summary>
         public void AddParticipation(Participation participation)
