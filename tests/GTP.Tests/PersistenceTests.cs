@@ -1,0 +1,231 @@
+using GTP.Entities;
+using GTP.Types;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+using DataAccess = GTP.Services.IDataService;
+
+namespace GTP.Tests
+{
+    /// <summary>
+    /// The data jobs over a temp SQLite file: what one workstation writes, a second one started
+    /// on the same file reads back.
+    /// </summary>
+    public class PersistenceTests : IDisposable
+    {
+        private readonly PersistenceTestDatabase _db = new();
+
+        public void Dispose() => _db.Dispose();
+
+        [Fact]
+        public async Task NewDatabase_HasEveryTableWithTheColumnsTheProgramsSqlUses()
+        {
+            var data = await _db.StartAsync();
+
+            var tables = await data.GetDatabaseTablesAsync();
+            Assert.Subset(tables.ToHashSet(), new HashSet<string>
+            {
+                "Students", "SchoolClasses", "Teachers", "Offerings", "Participations", "OfferingSchoolClasses",
+                "AdHocOfferings", "AdHocOfferingSchoolClasses", "AttendanceEntries", "CourseRecords", "AppSettings",
+                "ContactInformations", "Backups", "Documents", "TeacherDocuments", "OfferingTypeLabels"
+            });
+            // Column lists as the program's own SQL names them (imports, AI tools, attendance).
+            await data.ExecuteQueryAsync("SELECT Id, FirstName, LastName, SchoolClassId, NeedsSpecialEducation, AddInfo, IsBusChild, BusInfo FROM Students");
+            await data.ExecuteQueryAsync("SELECT Id, Name, TeacherId, Absent, AdditionalInformation FROM SchoolClasses");
+            await data.ExecuteQueryAsync("SELECT Id, Name, FullName, AdditionalInformation FROM Teachers");
+            await data.ExecuteQueryAsync("SELECT Id, Acronym, Name, Day, OfferingType, TeacherId, FullDay, Room, AdditionalInformation FROM Offerings");
+            await data.ExecuteQueryAsync("SELECT Id, OfferingId, Student_Id FROM Participations");
+            await data.ExecuteQueryAsync("SELECT Id, OfferingId, SchoolClassId FROM OfferingSchoolClasses");
+            await data.ExecuteQueryAsync("SELECT StudentId, Date, Status, EventTime, Reason, RecordedBy, RecordedAt, RowVersion FROM AttendanceEntries");
+            await data.ExecuteQueryAsync("SELECT Id, StudentId, OfferingId, Date, Participation, Engagement, Note, RecordedBy, RecordedAt, RowVersion FROM CourseRecords");
+        }
+
+        [Fact]
+        public async Task Teacher_AddEditDelete()
+        {
+            var data = await _db.StartAsync();
+            var teacher = await data.AddTeacherAsync(new Teacher { Name = "Frau Berg", FullName = "Anna Berg" });
+
+            teacher.Name = "Frau Berg-Lind";
+            await data.UpdateTeacherAsync(teacher);
+            Assert.Equal("Frau Berg-Lind", Assert.Single((await _db.StartAsync()).TeachersCollection).Name);
+
+            await data.DeleteTeacherAsync(teacher.Id);
+            Assert.Empty(data.TeachersCollection);
+            Assert.Empty((await _db.StartAsync()).TeachersCollection);
+        }
+
+        [Fact]
+        public async Task SchoolClass_AddEditDelete_ChildrenStayWithoutClass()
+        {
+            var data = await _db.StartAsync();
+            var teacher = await data.AddTeacherAsync(new Teacher { Name = "Herr Kern" });
+            var schoolClass = await data.AddSchoolClassAsync(new SchoolClass { Name = "1a", Teacher = teacher, TeacherId = teacher.Id });
+            var child = await data.AddStudentAsync(new Student { FirstName = "Mia", LastName = "Roth", SchoolClass = schoolClass, SchoolClassId = schoolClass.Id });
+
+            schoolClass.Name = "1b";
+            schoolClass.Absent = true;
+            await data.UpdateSchoolClassAsync(schoolClass);
+            var read = Assert.Single((await _db.StartAsync()).SchoolClassesCollection);
+            Assert.Equal(("1b", true, "Herr Kern"), (read.Name, read.Absent, read.Teacher.Name));
+
+            await data.DeleteSchoolClassAsync(schoolClass.Id);
+            Assert.Empty(data.SchoolClassesCollection);
+            var other = await _db.StartAsync();
+            Assert.Empty(other.SchoolClassesCollection);
+            Assert.Null(Assert.Single(other.StudentsCollection).SchoolClassId);
+        }
+
+        [Fact]
+        public async Task Student_AddEditDelete()
+        {
+            var data = await _db.StartAsync();
+            var schoolClass = await data.AddSchoolClassAsync(new SchoolClass { Name = "2a" });
+            var child = await data.AddStudentAsync(new Student { FirstName = "Ben", LastName = "Ott", SchoolClass = schoolClass, IsBusChild = true, BusInfo = "Linie 4" });
+
+            child.FirstName = "Benno";
+            child.NeedsSpecialEducation = true;
+            await data.UpdateStudentAsync(child);
+            var read = Assert.Single((await _db.StartAsync()).StudentsCollection);
+            Assert.Equal(("Benno", "Ott", "2a", true, "Linie 4", true), (read.FirstName, read.LastName, read.SchoolClass.Name, read.IsBusChild, read.BusInfo, read.NeedsSpecialEducation));
+
+            await data.DeleteStudentAsync(child.Id);
+            Assert.Empty(data.StudentsCollection);
+            Assert.Empty((await _db.StartAsync()).StudentsCollection);
+        }
+
+        [Fact]
+        public async Task WeeklyOffering_AddEditDelete_WithClassesAndParticipants()
+        {
+            var data = await _db.StartAsync();
+            var teacher = await data.AddTeacherAsync(new Teacher { Name = "Frau Sand" });
+            var class1 = await data.AddSchoolClassAsync(new SchoolClass { Name = "3a" });
+            var class2 = await data.AddSchoolClassAsync(new SchoolClass { Name = "3b" });
+            var offering = new Offering { Acronym = "FB", Name = "Fußball", Day = Day.TUESDAY, OfferingType = OfferingType.AG, Teacher = teacher, Room = "Halle" };
+            offering.OfferingSchoolClasses.Add(new OfferingSchoolClass { Offering = offering, SchoolClass = class1 });
+            offering = await data.AddOfferingAsync(offering);
+
+            // The edit dialog replaces the class links wholesale.
+            offering.Name = "Fußball-AG";
+            offering.Day = Day.THURSDAY;
+            offering.OfferingSchoolClasses.Clear();
+            offering.OfferingSchoolClasses.Add(new OfferingSchoolClass { OfferingId = offering.Id, Offering = offering, SchoolClassId = class2.Id, SchoolClass = class2 });
+            await data.UpdateOfferingAsync(offering);
+            var read = Assert.Single((await _db.StartAsync()).OfferingsCollection);
+            Assert.Equal(("Fußball-AG", Day.THURSDAY, OfferingType.AG, "Frau Sand"), (read.Name, read.Day, read.OfferingType, read.Teacher.Name));
+            Assert.Equal("3b", Assert.Single(read.OfferingSchoolClasses).SchoolClass.Name);
+
+            var child = new Student { FirstName = "Lea", LastName = "Kurz", SchoolClass = class2 };
+            child.AddParticipation(new Participation { Offering = offering, OfferingId = offering.Id });
+            await data.AddStudentAsync(child);
+
+            await data.DeleteOfferingAsync(offering.Id);
+            Assert.Empty(data.OfferingsCollection);
+            Assert.Empty(child.Participations);
+            var other = await _db.StartAsync();
+            Assert.Empty(other.OfferingsCollection);
+            Assert.Empty(Assert.Single(other.StudentsCollection).Participations);
+        }
+
+        [Fact]
+        public async Task DayOffering_AddEditDelete()
+        {
+            var data = await _db.StartAsync();
+            var schoolClass = await data.AddSchoolClassAsync(new SchoolClass { Name = "4a" });
+            var adHoc = new AdHocOffering { Acronym = "SF", Name = "Sommerfest", Emoji = "🎉", Day = Day.FRIDAY, StartTime = "14:00", EndTime = "16:00", MaxParticipants = 20 };
+            adHoc.AdHocOfferingSchoolClasses.Add(new AdHocOfferingSchoolClass { AdHocOffering = adHoc, SchoolClass = schoolClass });
+            adHoc = await data.AddAdHocOfferingAsync(adHoc);
+
+            adHoc.Name = "Sommerfest im Hof";
+            adHoc.IsPublic = true;
+            await data.UpdateAdHocOfferingAsync(adHoc);
+            var read = Assert.Single((await _db.StartAsync()).AdHocOfferingsCollection);
+            Assert.Equal(("Sommerfest im Hof", true, "14:00", 20), (read.Name, read.IsPublic, read.StartTime, read.MaxParticipants));
+            Assert.Equal("4a", Assert.Single(read.AdHocOfferingSchoolClasses).SchoolClass.Name);
+
+            await data.DeleteAdHocOfferingAsync(adHoc.Id);
+            Assert.Empty(data.AdHocOfferingsCollection);
+            Assert.Empty((await _db.StartAsync()).AdHocOfferingsCollection);
+        }
+
+        [Fact]
+        public async Task Participations_SavedWithTheChild_AndReadBack()
+        {
+            var data = await _db.StartAsync();
+            var lunch = await data.AddOfferingAsync(new Offering { Acronym = "M", Name = "Mittagessen", Day = Day.MONDAY, OfferingType = OfferingType.LUNCH });
+            var care = await data.AddOfferingAsync(new Offering { Acronym = "B", Name = "Betreuung", Day = Day.MONDAY, OfferingType = OfferingType.GROUP_UNTIL_13, FullDay = true });
+            var study = await data.AddOfferingAsync(new Offering { Acronym = "LZ", Name = "Lernzeit", Day = Day.WEDNESDAY, OfferingType = OfferingType.LEARN_TIME });
+            var child = await data.AddStudentAsync(new Student { FirstName = "Tom", LastName = "Weiß" });
+
+            // As the grid does it: change the child's list, then save the child.
+            child.AddParticipation(new Participation { Offering = lunch, OfferingId = lunch.Id });
+            child.AddParticipation(new Participation { Offering = care, OfferingId = care.Id });
+            child.AddParticipation(new Participation { Offering = study, OfferingId = study.Id });
+            await data.UpdateStudentAsync(child);
+
+            var read = Assert.Single((await _db.StartAsync()).StudentsCollection);
+            Assert.Equal("B/M", read.OfferingsMondayString);
+            Assert.Equal("LZ", read.OfferingsWednesdayString);
+
+            child.Participations.RemoveAll(p => p.Offering.Day == Day.MONDAY);
+            await data.UpdateStudentAsync(child);
+
+            var other = await _db.StartAsync();
+            read = Assert.Single(other.StudentsCollection);
+            Assert.Equal("", read.OfferingsMondayString);
+            Assert.Equal(study.Id, Assert.Single(await other.GetParticipationsByStudentIdAsync(read.Id)).OfferingId);
+        }
+
+        [Fact]
+        public async Task RawSql_AttendanceAndCourseRecords_BindParameters()
+        {
+            var data = await _db.StartAsync();
+            var child = await data.AddStudentAsync(new Student { FirstName = "Ida", LastName = "Klein" });
+            var offering = await data.AddOfferingAsync(new Offering { Acronym = "KU", Name = "Kunst", Day = Day.MONDAY, OfferingType = OfferingType.AG });
+            var today = DateTime.Today.ToString("yyyy-MM-dd HH:mm:ss");
+
+            // AttendanceViewModel's upsert: a second save of the same child and day updates the row.
+            const string upsert = "INSERT INTO AttendanceEntries (StudentId, Date, Status, EventTime, Reason, RecordedBy, RecordedAt, RowVersion) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, 1) ON CONFLICT(StudentId, Date) DO UPDATE SET Status = excluded.Status, EventTime = excluded.EventTime, Reason = excluded.Reason, RecordedBy = excluded.RecordedBy, RecordedAt = excluded.RecordedAt, RowVersion = RowVersion + 1";
+            await data.ExecuteCommandAsync(upsert, child.Id, today, 0, "08:00", null, "Frau A", "2025-01-01 08:00:00");
+            await data.ExecuteCommandAsync(upsert, child.Id, today, 2, "15:30", "Arzt", "Frau A", "2025-01-01 15:30:00");
+
+            var entries = await data.ExecuteQueryAsync("SELECT StudentId, Status, EventTime, Reason, RecordedBy, RecordedAt, RowVersion FROM AttendanceEntries WHERE Date = @p0", today);
+            Assert.Equal(1, entries.RowCount);
+            Assert.Equal((child.Id, 2, "15:30", "Arzt", 2), (entries.GetValue<int>(0, "StudentId"), entries.GetValue<int>(0, "Status"),
+                entries.GetValue<string>(0, "EventTime"), entries.GetValue<string>(0, "Reason"), entries.GetValue<int>(0, "RowVersion")));
+            Assert.Equal(1, await data.ExecuteCommandAsync("DELETE FROM AttendanceEntries WHERE StudentId = @p0 AND Date = @p1", child.Id, today));
+
+            // CourseDocumentationDialogViewModel's insert and list query.
+            await data.ExecuteCommandAsync(
+                "INSERT INTO CourseRecords (StudentId, OfferingId, Date, Participation, Engagement, Note, RecordedBy, RecordedAt, RowVersion) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, 1)",
+                child.Id, offering.Id, today, 1, null, "malt gern", "Herr B", today);
+            var records = await data.ExecuteQueryAsync(
+                "SELECT Id, Date, Participation, Engagement, Note, RecordedBy, RecordedAt FROM CourseRecords WHERE OfferingId = @p0 AND StudentId = @p1 ORDER BY Date DESC, Id DESC",
+                offering.Id, child.Id);
+            Assert.Equal(1, records.RowCount);
+            Assert.Equal((1, (object?)null, "malt gern"), (records.GetValue<int>(0, "Participation"), records.GetValue(0, "Engagement"), records.GetValue<string>(0, "Note")));
+        }
+
+        [Fact]
+        public async Task ConcurrentEditOfTheSameChild_IsDetected_AndTheLoserSeesTheStoredValues()
+        {
+            var first = await _db.StartAsync();
+            await first.AddStudentAsync(new Student { FirstName = "Noah", LastName = "Brandt" });
+            var second = await _db.StartAsync();
+
+            var mine = Assert.Single(first.StudentsCollection);
+            var theirs = Assert.Single(second.StudentsCollection);
+            mine.FirstName = "Noa";
+            await first.UpdateStudentAsync(mine);
+
+            theirs.LastName = "Brand";
+            await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => second.UpdateStudentAsync(theirs));
+            Assert.Equal(("Noa", "Brandt"), (theirs.FirstName, theirs.LastName));
+
+            // After the conflict the second workstation saves on top of the stored row.
+            theirs.LastName = "Brand";
+            await second.UpdateStudentAsync(theirs);
+            var read = Assert.Single((await _db.StartAsync()).StudentsCollection);
+            Assert.Equal(("Noa", "Brand"), (read.FirstName, read.LastName));
+        }
+    }
+}
