@@ -51,6 +51,7 @@ namespace GTP.Config
         /// so assigning null restores the default.
         /// </summary>
         private string? _onlineManualUrl;
+        string _selectedSqlModel;
         /// <summary>
         /// Backing field for SchoolInfo; the getter creates it on first read, so the property never
         /// hands out null.
@@ -501,6 +502,14 @@ Ihre Schulleitung</p>";
         // AI/ChatBot Configuration
         // Model name for the local AI model
         public string SelectedAIModel { get; set; }
+        public string SelectedSqlModel { 
+            get {
+                return _selectedSqlModel;
+            }
+            set {
+                _selectedSqlModel = value;
+            }
+        } // Currently selected SQL-specific model for chat bot
         // Whether the ChatBot tab is visible
         public bool ShowChatBotTab { get; set; }
 
@@ -657,10 +666,10 @@ Ihre Schulleitung</p>";
                // = 13:45, 13:45 + 45 = 14:30, and the last block runs 60 past 14:30.
                OfferingTimes = new Dictionary<OfferingType, OfferingTimeConfiguration>()
                {
-                   { OfferingType.Morning, new OfferingTimeConfiguration(startTime: "12:15", duration: 45) },
-                   { OfferingType.Mittag, new OfferingTimeConfiguration(startTime: "13:00", duration: 45) },
-                   { OfferingType.Nachmittag, new OfferingTimeConfiguration(startTime: "13:45", duration: 45) },
-                   { OfferingType.Spätnachmittag, new OfferingTimeConfiguration(startTime: "14:30", duration: 60) },
+                   { OfferingType.GROUP_UNTIL_13, new OfferingTimeConfiguration(startTime: "12:15", duration: 45) },
+                   { OfferingType.LUNCH, new OfferingTimeConfiguration(startTime: "13:00", duration: 45) },
+                   { OfferingType.LEARN_TIME, new OfferingTimeConfiguration(startTime: "13:45", duration: 45) },
+                   { OfferingType.AG, new OfferingTimeConfiguration(startTime: "14:30", duration: 60) },
                };
 
             // Default database path

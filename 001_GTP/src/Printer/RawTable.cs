@@ -7,6 +7,7 @@
  * share the column list, and all cell access assumes each row holds exactly one string per column.
  */
 using GTP.Utils;
+using GTP.Extensions;
 using GTP.Wrappers;
 using MigraDoc.DocumentObjectModel;
 using Telerik.Windows.Controls;
@@ -25,7 +26,7 @@ namespace GTP.Printer
 
         public string? Heading { get; set; }
 
-        public RawTable(List<RawColumn> columns, string? heading)
+        public RawTable(List<RawColumn> columns, string? heading = null)
         {
             // A table with no columns is rejected here, so every later column index refers to at
             // least one real column.
@@ -337,28 +338,5 @@ namespace GTP.Printer
                     return ParagraphAlignment.Justify;
             }
         }
-    }
-
-    public class RawRow
-    {
-        public List<string> Cells { get; set; }
-
-        public RawRow()
-        {
-            Cells = new List<string>();
-        }
-    }
-
-    public class RawColumn
-    {
-        public string? Header { get; set; }
-        public ParagraphAlignment Alignment { get; set; }
-
-        /// <summary>
-        /// Set together with AggregationType by FromRadGridView when the grid column defines an
-        /// aggregate function.
-        /// </summary>
-        public bool ShouldAggregate { get; set; }
-        public AggregationType AggregationType { get; set; }
     }
 }
