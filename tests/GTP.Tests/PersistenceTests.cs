@@ -229,3 +229,100 @@ namespace GTP.Tests
         }
     }
 }
+
+namespace GTP.Tests
+{
+    /// <summary>
+    /// Rules of the data layer beyond single edits: schema upgrade of older files, the sample
+    /// school, the school year's class change, backup and restore.
+    /// </summary>
+    public class PersistenceRuleTests : IDisposable
+    {
+        private readonly PersistenceTestDatabase _db = new();
+
+        public void Dispose() => _db.Dispose();
+
+        [Fact]
+        public async Task OlderFile_GetsMissingTablesAndColumns_KeepsItsRows_AndIsLockedOptimistically()
+        {
+            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={_db.FilePath};Pooling=False"))
+            {
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = "CREATE TABLE Students (Id INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, FirstName TEXT NULL, LastName TEXT NULL, SchoolClassId INTEGER NULL); " +
+                                      "INSERT INTO Students (FirstName, LastName) VALUES ('Alt', 'Bestand');";
+                command.ExecuteNonQuery();
+            }
+
+            var data = await _db.StartAsync();
+
+            Assert.Contains("AttendanceEntries", await data.GetDatabaseTablesAsync());
+            var child = Assert.Single(data.StudentsCollection);
+            Assert.Equal(("Alt", "Bestand", false), (child.FirstName, child.LastName, child.IsBusChild));
+            Assert.True(child.LastModified.Year > 2000);
+
+            var other = await _db.StartAsync();
+            child.IsBusChild = true;
+            await data.UpdateStudentAsync(child);
+            var theirs = Assert.Single(other.StudentsCollection);
+            theirs.AddInfo = "x";
+            await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => other.UpdateStudentAsync(theirs));
+        }
+
+        [Fact]
+        public async Task SampleSchoolScript_LoadsClassesTeachersOfferingsChildrenAndParticipations()
+        {
+            var data = await _db.StartAsync();
+            await data.AddTeacherAsync(new Teacher { Name = "wird ersetzt" });
+
+            // As WelcomeService runs it: the whole script in one command, then the schema check and a reload.
+            await data.ExecuteCommandAsync(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "musterschule.sql")));
+            foreach (var load in new Func<Task>[] { data.LoadEntityTypeAsync<AdHocOffering>, data.LoadEntityTypeAsync<Teacher>,
+                data.LoadEntityTypeAsync<SchoolClass>, data.LoadEntityTypeAsync<Student>, data.LoadEntityTypeAsync<Offering> })
+                await load();
+
+            Assert.DoesNotContain(data.TeachersCollection, t => t.Name == "wird ersetzt");
+            Assert.Equal(8, data.SchoolClassesCollection.Count);
+            Assert.All(data.SchoolClassesCollection, c => Assert.NotNull(c.Teacher));
+            Assert.Equal(4, data.OfferingsCollection.Count(o => o.Day == Day.MONDAY));
+            Assert.Equal(2, data.AdHocOfferingsCollection.Count);
+            Assert.Equal(24, data.StudentsCollection.Count);
+            Assert.All(data.StudentsCollection, s => Assert.NotNull(s.SchoolClass));
+            Assert.All(data.StudentsCollection, s => Assert.Contains("M", s.OfferingsMondayString));
+            Assert.Contains(data.OfferingsCollection, o => o.OfferingType == OfferingType.AG && o.OfferingSchoolClasses.Count == 4);
+        }
+
+        [Fact]
+        public async Task ClassChange_MovesChildrenUpOneGrade_WhereTheClassExists()
+        {
+            var data = await _db.StartAsync();
+            var classes = new Dictionary<string, SchoolClass>();
+            foreach (var name in new[] { "1a", "2a", "2b", "4a" })
+                classes[name] = await data.AddSchoolClassAsync(new SchoolClass { Name = name });
+            foreach (var (child, className) in new[] { ("Anna", "1a"), ("Ben", "2a"), ("Cem", "2b"), ("Dana", "4a") })
+                await data.AddStudentAsync(new Student { FirstName = child, SchoolClass = classes[className] });
+
+            await data.PerformClassChangeAsync();
+
+            var read = (await _db.StartAsync()).StudentsCollection.ToDictionary(s => s.FirstName, s => s.SchoolClass?.Name);
+            // 1a -> 2a; 2a -> 3a and 2b -> 3b do not exist, 4a is the last grade: they stay.
+            Assert.Equal(new Dictionary<string, string?> { ["Anna"] = "2a", ["Ben"] = "2a", ["Cem"] = "2b", ["Dana"] = "4a" }, read);
+        }
+
+        [Fact]
+        public async Task Backup_ThenRestore_BringsBackTheSavedState()
+        {
+            var data = await _db.StartAsync();
+            await data.AddTeacherAsync(new Teacher { Name = "Frau Ast" });
+            var backup = Path.Combine(_db.Folder, "Backups", "manual_backup.gtp");
+            Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
+
+            await data.CreateSqliteBackupAsync(backup);
+            await data.AddTeacherAsync(new Teacher { Name = "Herr Zweig" });
+            await data.RestoreSqliteBackupAsync(backup, _db.FilePath);
+
+            Assert.Equal("Frau Ast", Assert.Single(data.TeachersCollection).Name);
+            Assert.Equal("Frau Ast", Assert.Single((await _db.StartAsync()).TeachersCollection).Name);
+        }
+    }
+}
