@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using GTP.Entities;
 using GTP.Types;
-using GTPPersistence.Models;
+using GTP.Services;
 using GTPPersistence.Repositories;
 using Microsoft.EntityFrameworkCore;
 
@@ -17,20 +17,26 @@ namespace GTP.UI.Services.Proxy;
 /// - Teachers can only access their own data 
 /// - Administrative users can access all data within their assigned school scope
 /// </summary>
-public interface IDataServiceProxy
+public interface IDataServiceProxy : IDisposable
 {
-    /// <summary>
-    /// Gets the local application data folder path.
-    /// This method is used to determine where to place database and journal files.
-    /// Returns the folder defined in GTP.App.DataFolder.
-    /// </summary>
-    /// <returns>The path to the application data folder.</returns>
-    string GetLocalApplicationDataFolder();
-
     /// <summary>
     /// Raised when entities of a type have been changed or loaded.
     /// </summary>
     event EventHandler<EntityTypeChangedEventArgs>? EntityTypeChanged;
+
+    /// <summary>
+    /// Set while a bulk import runs, so listeners can wait for its final notification.
+    /// </summary>
+    bool IsBulkImporting { get; set; }
+
+    /// <summary>
+    /// Raises EntityTypeChanged for the type and operation ("Load", "Add", "Update" ...).
+    /// </summary>
+    void RaiseEntityTypeChanged(Type entityType, string operation);
+
+    Task LoadDataAsync();
+    Task LoadFreshDataAsync();
+    Task LoadEntityTypeAsync<T>() where T : BaseEntity;
 
     #region Teachers
 
@@ -38,6 +44,24 @@ public interface IDataServiceProxy
     /// Gets all teachers for the current user's school.
     /// </summary>
     ObservableCollection<Teacher> TeachersCollection { get; }
+    Task<Teacher?> GetTeacherByIdAsync(int id);
+    Task<IEnumerable<Teacher>> GetAllTeachersAsync();
+    Task<IEnumerable<Teacher>> GetAllTeachersFreshAsync();
+    Task<Teacher> AddTeacherAsync(Teacher teacher);
+    Task<IEnumerable<Teacher>> AddTeachersAsync(IEnumerable<Teacher> teachers);
+    Task UpdateTeacherAsync(Teacher teacher);
+    Task UpdateTeachersAsync(IEnumerable<Teacher> teachers);
+    Task DeleteTeacherAsync(int id);
+    Task DeleteTeachersAsync(IEnumerable<int> teacherIds);
+    Task<bool> TeacherExistsAsync(int id);
+    Task DeleteTeacherRelatedEntitiesAsync(int id);
+    void ClearTeacherCache();
+    Task ClearAllTeachersAsync();
+    Task<IReadOnlyList<TeacherDocumentInfo>> GetTeacherDocumentsAsync(int teacherId);
+    Task<byte[]?> GetTeacherDocumentContentAsync(int documentId);
+    Task<TeacherDocumentInfo> AddTeacherDocumentAsync(TeacherDocument document);
+    Task UpdateTeacherDocumentTitleAsync(int documentId, string title);
+    Task DeleteTeacherDocumentAsync(int documentId);
     #endregion
 
     #region SchoolClasses
@@ -46,6 +70,39 @@ public interface IDataServiceProxy
     /// Gets all school classes for the current user's school.
     /// </summary>
     ObservableCollection<SchoolClass> SchoolClassesCollection { get; }
+    Task<SchoolClass?> GetSchoolClassByIdAsync(int id);
+    Task<IEnumerable<SchoolClass>> GetAllSchoolClassesAsync();
+    Task<IEnumerable<SchoolClass>> GetAllSchoolClassesFreshAsync();
+    Task<SchoolClass> AddSchoolClassAsync(SchoolClass schoolClass);
+    Task<IEnumerable<SchoolClass>> AddSchoolClassesAsync(IEnumerable<SchoolClass> schoolClasses);
+    Task UpdateSchoolClassAsync(SchoolClass schoolClass);
+    Task UpdateSchoolClassesAsync(IEnumerable<SchoolClass> schoolClasses);
+    Task DeleteSchoolClassAsync(int id);
+    Task DeleteSchoolClassesAsync(IEnumerable<int> schoolClassIds);
+    Task<bool> SchoolClassExistsAsync(int id);
+    Task DeleteSchoolClassRelatedEntitiesAsync(int id);
+    void ClearSchoolClassCache();
+    Task ClearAllSchoolClassesAsync();
+    #endregion
+
+    #region Students
+
+    ObservableCollection<Student> StudentsCollection { get; }
+    Task<Student?> GetStudentByIdAsync(int id);
+    Task<IEnumerable<Student>> GetAllStudentsAsync();
+    Task<IEnumerable<Student>> GetAllStudentsFreshAsync();
+    Task<Student> AddStudentAsync(Student student);
+    Task<IEnumerable<Student>> AddStudentsAsync(IEnumerable<Student> students);
+    Task UpdateStudentAsync(Student student);
+    Task UpdateStudentsAsync(IEnumerable<Student> students);
+    Task DeleteStudentAsync(int id);
+    Task DeleteStudentsAsync(IEnumerable<int> studentIds);
+    Task<bool> StudentExistsAsync(int id);
+    Task DeleteStudentRelatedEntitiesAsync(int id);
+    void ClearStudentCache();
+    Task ClearAllStudentsAsync();
+    Task ClearAllParticipationsAsync();
+    Task PerformClassChangeAsync();
     #endregion
 
     #region Offerings
@@ -54,92 +111,60 @@ public interface IDataServiceProxy
     /// Gets all offerings for the current user's school.
     /// </summary>
     ObservableCollection<Offering> OfferingsCollection { get; }
-
-    /// <summary>
-    /// Gets all offerings for the current user's school.
-    /// </summary>
-    ObservableCollection<Offering> AllOfferingsCollection { get; }
-
-    /// <summary>
-    /// Gets all offerings for the specified school.
-    /// </summary>
-    /// <param name="schoolId">The ID of the school.</param>
-    ObservableCollection<Offering> GetOfferingsForSchool(int schoolId);
-
-    /// <summary>
-    /// Gets all offerings for the specified day.
-    /// </summary>
-    /// <param name="day">The day to get offerings for.</param>
-    ObservableCollection<Offering> OfferingsOnDay(Day day);
-
-    /// <summary>
-    /// Gets all offerings for the specified day.
-    /// </summary>
-    /// <param name="day">The day to get offerings for.</param>
-    ObservableCollection<Offering> AllOfferingsOnDay(Day day);
+    Task<Offering?> GetOfferingByIdAsync(int id);
+    Task<IEnumerable<Offering>> GetAllOfferingsAsync();
+    Task<IEnumerable<Offering>> GetAllOfferingsFreshAsync();
 
     /// <summary>
     /// Adds a new offering asynchronously.
     /// </summary>
     /// <param name="offering">The offering to add.</param>
-    Task AddOfferingAsync(Offering offering);
+    Task<Offering> AddOfferingAsync(Offering offering);
+    Task<IEnumerable<Offering>> AddOfferingsAsync(IEnumerable<Offering> offerings);
 
     /// <summary>
     /// Updates an existing offering asynchronously.
     /// </summary>
     /// <param name="offering">The offering to update.</param>
     Task UpdateOfferingAsync(Offering offering);
+    Task UpdateOfferingsAsync(IEnumerable<Offering> offerings);
 
     /// <summary>
     /// Deletes an offering asynchronously.
     /// </summary>
-    /// <param name="offering">The offering to delete.</param>
-    Task DeleteOfferingAsync(Offering offering);
+    /// <param name="id">The id of the offering to delete.</param>
+    Task DeleteOfferingAsync(int id);
+    Task DeleteOfferingsAsync(IEnumerable<int> offeringIds);
+    Task<bool> OfferingExistsAsync(int id);
+    Task DeleteOfferingRelatedEntitiesAsync(int id);
+    void ClearOfferingCache();
+    Task ClearAllOfferingsAsync();
+
+    ObservableCollection<AdHocOffering> AdHocOfferingsCollection { get; }
+    Task<AdHocOffering?> GetAdHocOfferingByIdAsync(int id);
+    Task<IEnumerable<AdHocOffering>> GetAllAdHocOfferingsAsync();
+    Task<IEnumerable<AdHocOffering>> GetAllAdHocOfferingsFreshAsync();
+    Task<AdHocOffering> AddAdHocOfferingAsync(AdHocOffering adHocOffering);
+    Task UpdateAdHocOfferingAsync(AdHocOffering adHocOffering);
+    Task DeleteAdHocOfferingAsync(int id);
+    Task<bool> AdHocOfferingExistsAsync(int id);
+    #endregion
+
+    #region Database
+
+    Task<QueryResult> ExecuteQueryAsync(string sqlQuery, params object[] parameters);
+    Task<int> ExecuteCommandAsync(string sqlCommand, params object[] parameters);
+    Task<int> ExecuteCommandInTransactionAsync(string sqlCommand, params object[] parameters);
+    Task<int[]> ExecuteMultipleCommandsInTransactionAsync(params string[] sqlCommands);
+    Task ExecuteVacuumIntoAsync(string targetPath);
+    Task ExecuteWalCheckpointAsync();
+    Task<List<string>> GetDatabaseTablesAsync();
+    Task CreateSqliteBackupAsync(string targetPath);
+    Task RestoreSqliteBackupAsync(string backupPath, string targetDbPath);
 
     /// <summary>
-    /// Obtains or creates an Offering report for the offering, schoolyear and week.
+    /// Checks the data source (the local one is always healthy).
     /// </summary>
-    /// <param name="offering">The offering</param>
-    /// <param name="year">The year</param>
-    /// <param name="weekOfYear">The week of the year</param>
-    /// <returns>A task which returns the report</returns>
-    Task<OfferingReport> GetOfferingReportForWeekAsync(Offering offering, int year, int weekOfYear);
-
-    /// <summary>
-    /// Gets the offering reports for the offering, year and week asynchronously.
-    /// </summary>
-    /// <param name="offering">The offering</param>
-    /// <param name="year">The year</param>
-    /// <param name="weekOfYear">The week of the year</param>
-    Task<OfferingReport> GetOfferingReportsAsync(Offering offering, int year, int weekOfYear);
-
-    /// <summary>
-    /// Gets the status of the network connection: offline or online.
-    /// </summary>
-    bool IsOnline { get; }
-
-    /// <summary>
-    /// Returns a human readable description of the data source.
-    /// </summary>
-    /// <returns>A description of the dataource as suitable to the user</returns>
-    public string GetDataSourceDescription();
-
-    /// <summary>
-    /// Refreshes all entity collections from the repository.
-    /// This should be called after data changes to ensure the UI displays current data.
-    /// </summary>
-    Task RefreshCollectionsAsync();
-
-    /// <summary>
-    /// Checks if the school year is currently active.
-    /// </summary>
-    public bool IsSchoolYearActive();
-
-    /// <summary>
-    /// Gets the current version of the database.
-    /// This is used to check for updates or migrations.
-    /// </summary>
-    /// <returns>The current database version as a string.</returns>
-    string GetDatabaseVersion();
+    Task<HealthStatus> CheckHealthAsync();
     #endregion
 }

@@ -14,7 +14,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using GTP.Entities;
-using GTP.Entities.Commands;
 using GTP.Services;
 using GTP.UI.Services;
 using GTPPersistence.Repositories;
@@ -1608,7 +1607,7 @@ namespace GTP.UI.Services.Proxy
                         // The timestamp is parsed with DateTime.TryParse under the current
                         // culture; missing or unparsable text falls back to local DateTime.Now.
                         // Details reads like "HTTP 200 - OK".
-                        return new GTPPersistence.Services.HealthStatus
+                        return new HealthStatus
                         {
                             Status = healthData.ContainsKey("status") ? healthData["status"].ToString()! : "unknown",
                             Server = healthData.ContainsKey("server") ? healthData["server"].ToString()! : "Unknown",
@@ -1623,7 +1622,7 @@ namespace GTP.UI.Services.Proxy
                         // A success status with a body that is not a JSON object still reports
                         // "healthy", with an unknown server name and the current local time.
                         _logger.LogWarning(jsonEx, "Failed to parse health response JSON");
-                        return new GTPPersistence.Services.HealthStatus
+                        return new HealthStatus
                         {
                             Status = "healthy",
                             Server = "Unknown",
@@ -1638,7 +1637,7 @@ namespace GTP.UI.Services.Proxy
                     // The body is not read here; for example, a 503 reply gives "unhealthy" with
                     // Details built from the code and the server's reason phrase, such as "HTTP
                     // 503 - Service Unavailable".
-                    return new GTPPersistence.Services.HealthStatus
+                    return new HealthStatus
                     {
                         Status = "unhealthy",
                         Server = "Unknown",
@@ -1652,7 +1651,7 @@ namespace GTP.UI.Services.Proxy
             {
                 // HttpClient reports its own timeout as TaskCanceledException; a ResponseTimeMs of
                 // -1 marks that no time was measured.
-                return new GTPPersistence.Services.HealthStatus
+                return new HealthStatus
                 {
                     Status = "timeout",
                     Server = "Unknown",
@@ -1666,7 +1665,7 @@ namespace GTP.UI.Services.Proxy
                 // Covers failures before any reply arrives, such as a failed name lookup, a
                 // refused connection or a TLS error. The message becomes Details and is not
                 // logged, unlike the catch-all below.
-                return new GTPPersistence.Services.HealthStatus
+                return new HealthStatus
                 {
                     Status = "unreachable",
                     Server = "Unknown",
@@ -1680,7 +1679,7 @@ namespace GTP.UI.Services.Proxy
                 // Anything else, including a failure while reading the body, is logged and
                 // reported as "error".
                 _logger.LogError(ex, "Unexpected error during health check");
-                return new GTPPersistence.Services.HealthStatus
+                return new HealthStatus
                 {
                     Status = "error",
                     Server = "Unknown",
