@@ -16,7 +16,6 @@ using GTP.Notification.Services;
 using GTP.Services;
 using GTP.Services.AI;
 using GTP.Services.OnlineParentApp;
-using GTP.Data.Extensions;
 using GTP.UI.Services.Proxy;
 using GTP.UI.Views.Menu;
 using GTP.UI.Views.Setup;

@@ -18,7 +18,7 @@ using GTP.Notification.Services;
 using GTP.Services;
 using GTP.Utils;
 using GTP.ViewModels;
-using GTPPersistence.Context;
+using GTPPersistence.Repositories.Context;
 using GTPPersistence.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using GTP.Config;
 using GTP.Entities;
-using GTP.Persistence.Context;
+using GTPPersistence.Repositories.Context;
 using GTPPersistence.Repositories;
 using Microsoft.Extensions.Logging;
 using GTP.UI.Services.Proxy;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GTP.Data.Model;
 using GTP.Import;
 using GTP.Models;
 using GTP.Services;

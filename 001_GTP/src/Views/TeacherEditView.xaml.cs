@@ -4,7 +4,6 @@
  * the name field with its text selected, so the next record can be typed over it. The name field
  * also gets focus on load, and every text box selects its contents when focused.
  */
-using GTP.Data.Import;
 using GTP.Entities;
 using GTP.Extensions;
 using GTP.Services;

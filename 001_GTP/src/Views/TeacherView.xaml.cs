@@ -4,7 +4,6 @@
  * licence owner. Each preview opens without blocking the owning window. DataContext changes keep
  * the view handling only the current view model's request.
  */
-using GTP.Data.Model;
 using GTP.Entities;
 using GTP.Entities.Abstract;
 using GTP.Extensions;

@@ -2,7 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using GTP.Models;
-using GTP.Data.Entities;
+using GTP.Entities;
 
 namespace GTP.Services.AI
 {

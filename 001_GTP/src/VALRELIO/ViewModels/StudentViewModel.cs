@@ -89,7 +89,7 @@ namespace GTP.ViewModels
 			}
 
 			// Subscribe to data service changes
-			WeakEventManager<IDataServiceProxy, VALRELIOPersistence.Repositories.EntityTypeChangedEventArgs>.AddHandler(
+			WeakEventManager<IDataServiceProxy, GTPPersistence.Repositories.EntityTypeChangedEventArgs>.AddHandler(
 				_dDataService, "EntityTypeChanged", OnEntityTypeChanged);
 		}
 
@@ -1368,7 +1368,7 @@ namespace GTP.ViewModels
 		/// <summary>
 		/// Handle entity type changed events from data service
 		/// </summary>
-		private async void OnEntityTypeChanged(object sender, VALRELIOPersistence.Repositories.EntityTypeChangedEventArgs e)
+		private async void OnEntityTypeChanged(object sender, GTPPersistence.Repositories.EntityTypeChangedEventArgs e)
 		{
 			// Handle specific entity type changes that affect this view
 			if (e.EntityType == typeof(Student) && e.Operation == "Load")

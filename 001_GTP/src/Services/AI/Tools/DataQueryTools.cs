@@ -544,7 +544,7 @@ public class DataQueryTools
     /// null values printed as empty. At most MaxSqlRows rows are printed, while the footer reports
     /// the full RowCount, which can be larger.
     /// </summary>
-    private static string FormatResult(GTP.Data.QueryResult result)
+    private static string FormatResult(GTP.Services.QueryResult result)
     {
         if (result.IsEmpty)
         {
