@@ -61,5 +61,10 @@ namespace GTP.Entities
         public DateTime? OnlineSelectionDeadline { get; set; }
         public string? OfferingTimesJson { get; set; }
         public string? ConsentTopicsJson { get; set; }
+
+        /// <summary>
+        /// When the shareable settings were first copied into this row (null: not yet imported).
+        /// </summary>
+        public DateTime? ImportedAt { get; set; }
     }
 }
