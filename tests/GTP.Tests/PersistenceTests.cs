@@ -1,6 +1,8 @@
 using GTP.Entities;
 using GTP.Types;
+using GTPPersistence.Repositories;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using DataAccess = GTP.Services.IDataService;
 
@@ -323,6 +325,86 @@ namespace GTP.Tests
 
             Assert.Equal("Frau Ast", Assert.Single(data.TeachersCollection).Name);
             Assert.Equal("Frau Ast", Assert.Single((await _db.StartAsync()).TeachersCollection).Name);
+        }
+    }
+}
+
+namespace GTP.Tests
+{
+    /// <summary>
+    /// The stores beside the planning data: shared settings row, school documents, teacher documents.
+    /// </summary>
+    public class PersistenceStoreTests : IDisposable
+    {
+        private readonly PersistenceTestDatabase _db = new();
+
+        public void Dispose() => _db.Dispose();
+
+        [Fact]
+        public async Task SharedSettings_AreOneRowThatEachSaveOverwrites()
+        {
+            var provider = await _db.StartProviderAsync();
+            using (var scope = provider.CreateScope())
+            {
+                var repo = scope.ServiceProvider.GetRequiredService<AppSettingsRepository>();
+                Assert.Null(await repo.GetSingletonAsync());
+                await repo.SaveAsync(new AppSettings { Id = 1, SmtpServer = "127.0.0.1", SmtpPort = 2525, ImportedAt = DateTime.Now });
+                await repo.SaveAsync(new AppSettings { Id = 1, SmtpServer = "127.0.0.1", SmtpPort = 2526, ImportedAt = DateTime.Now });
+            }
+
+            var other = await _db.StartProviderAsync();
+            using var otherScope = other.CreateScope();
+            var read = await otherScope.ServiceProvider.GetRequiredService<AppSettingsRepository>().GetSingletonAsync();
+            Assert.Equal((1, 2526), (read!.Id, read.SmtpPort));
+            Assert.NotNull(read.ImportedAt);
+        }
+
+        [Fact]
+        public async Task SchoolDocuments_ListWithoutContent_ContentOnRequest_MetadataAndPublication()
+        {
+            var provider = await _db.StartProviderAsync();
+            using var scope = provider.CreateScope();
+            var repo = scope.ServiceProvider.GetRequiredService<DocumentRepository>();
+            var document = new Document
+            {
+                Title = "Elternbrief", FileName = "brief.pdf", ContentType = "application/pdf", FileSize = 3, Content = new byte[] { 1, 2, 3 },
+                Scope = (int)DocumentScope.WholeSchool, CreatedBy = "Frau A", CreatedAt = DateTime.Now
+            };
+            await repo.AddAsync(document);
+
+            var info = Assert.Single(await repo.GetAllInfosAsync());
+            Assert.Null(info.Content);
+            Assert.Equal(new byte[] { 1, 2, 3 }, await repo.GetContentAsync(info.Id));
+
+            await repo.UpdateMetadataAsync(info.Id, "Elternbrief Mai", (int)DocumentScope.SchoolClass, 7, null, null, "neu", "Frau B", true,
+                fileName: "mai.pdf", contentType: "application/pdf", content: new byte[] { 9, 9 });
+            await repo.SetOnlinePublicationAsync(info.Id, "doc-42", new DateTime(2025, 5, 1));
+            info = Assert.Single(await repo.GetAllInfosAsync());
+            Assert.Equal(("Elternbrief Mai", 1, 7, "mai.pdf", 2L, true, "doc-42"),
+                (info.Title, info.Scope, info.SchoolClassId, info.FileName, info.FileSize, info.IsInternal, info.OnlineDocumentId));
+
+            await repo.DeleteAsync(info.Id);
+            Assert.Empty(await repo.GetAllInfosAsync());
+        }
+
+        [Fact]
+        public async Task TeacherDocuments_KeepTheirContentInTheDatabase()
+        {
+            var data = await _db.StartAsync();
+            var teacher = await data.AddTeacherAsync(new Teacher { Name = "Herr Lind" });
+            var saved = await data.AddTeacherDocumentAsync(new TeacherDocument
+            {
+                TeacherId = teacher.Id, Title = "Vertrag", FileName = "vertrag.pdf", ContentType = "application/pdf",
+                FileSize = 4, Content = new byte[] { 4, 3, 2, 1 }, UploadedAt = DateTime.Now
+            });
+
+            await data.UpdateTeacherDocumentTitleAsync(saved.Id, "Arbeitsvertrag");
+            var other = await _db.StartAsync();
+            Assert.Equal("Arbeitsvertrag", Assert.Single(await other.GetTeacherDocumentsAsync(teacher.Id)).Title);
+            Assert.Equal(new byte[] { 4, 3, 2, 1 }, await other.GetTeacherDocumentContentAsync(saved.Id));
+
+            await data.DeleteTeacherDocumentAsync(saved.Id);
+            Assert.Empty(await other.GetTeacherDocumentsAsync(teacher.Id));
         }
     }
 }
