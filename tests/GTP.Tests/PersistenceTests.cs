@@ -174,7 +174,7 @@ namespace GTP.Tests
             var other = await _db.StartAsync();
             read = Assert.Single(other.StudentsCollection);
             Assert.Equal("", read.OfferingsMondayString);
-            Assert.Equal(study.Id, Assert.Single(await other.GetParticipationsByStudentIdAsync(read.Id)).OfferingId);
+            Assert.Equal(study.Id, Assert.Single(read.Participations).OfferingId);
         }
 
         [Fact]
