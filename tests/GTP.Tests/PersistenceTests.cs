@@ -4,7 +4,6 @@ using GTPPersistence.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
-using DataAccess = GTP.Services.IDataService;
 
 namespace GTP.Tests
 {
