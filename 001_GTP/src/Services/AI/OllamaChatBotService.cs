@@ -2,6 +2,10 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using GTP.Models;
+<<<<<<< HEAD
+=======
+using GTP.Entities;
+>>>>>>> main
 
 namespace GTP.Services.AI
 {
