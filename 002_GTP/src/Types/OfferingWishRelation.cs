@@ -7,6 +7,7 @@ namespace GTP.Helpers
     {
         None,
         FirstWish,
-        SecondWish
+        SecondWish,
+        ThirdWish
     }
 }
