@@ -2,10 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using GTP.Models;
-<<<<<<< HEAD
-=======
 using GTP.Entities;
->>>>>>> main
 
 namespace GTP.Services.AI
 {
