@@ -85,9 +85,11 @@ namespace GTP.Tests
 
             child.FirstName = "Benno";
             child.NeedsSpecialEducation = true;
+            child.PickupAuthorizations.Add(new PickupAuthorization { Name = "Oma Ott", Relationship = "Großmutter" });
             await data.UpdateStudentAsync(child);
             var read = Assert.Single((await _db.StartAsync()).StudentsCollection);
             Assert.Equal(("Benno", "Ott", "2a", true, "Linie 4", true), (read.FirstName, read.LastName, read.SchoolClass.Name, read.IsBusChild, read.BusInfo, read.NeedsSpecialEducation));
+            Assert.Equal("Großmutter", Assert.Single(read.PickupAuthorizations).Relationship);
 
             await data.DeleteStudentAsync(child.Id);
             Assert.Empty(data.StudentsCollection);

@@ -9,7 +9,9 @@
 using GTP.Entities;
 using GTPPersistence.Extensions;
 using Microsoft.Data.Sqlite;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 
 namespace GTPPersistence.Repositories.Context
@@ -55,6 +57,14 @@ namespace GTPPersistence.Repositories.Context
                 b.ToTable("Students");
                 b.HasOne(s => s.SchoolClass).WithMany().HasForeignKey(s => s.SchoolClassId).OnDelete(DeleteBehavior.SetNull);
                 b.HasMany(s => s.Participations).WithOne(p => p.Student).HasForeignKey(p => p.StudentId).OnDelete(DeleteBehavior.Cascade);
+                // The pickup persons are kept with the child as one JSON text.
+                b.Property(s => s.PickupAuthorizations).HasConversion(
+                    list => JsonSerializer.Serialize(list, JsonSerializerOptions.Default),
+                    json => JsonSerializer.Deserialize<List<PickupAuthorization>>(json, JsonSerializerOptions.Default) ?? new List<PickupAuthorization>(),
+                    new ValueComparer<List<PickupAuthorization>>(
+                        (a, b) => JsonSerializer.Serialize(a, JsonSerializerOptions.Default) == JsonSerializer.Serialize(b, JsonSerializerOptions.Default),
+                        list => list.Count,
+                        list => JsonSerializer.Deserialize<List<PickupAuthorization>>(JsonSerializer.Serialize(list, JsonSerializerOptions.Default), JsonSerializerOptions.Default)!));
             });
             modelBuilder.Entity<Offering>(b =>
             {
