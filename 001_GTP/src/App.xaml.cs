@@ -10,6 +10,7 @@
  */
 using GTP.Common;
 using GTP.Config;
+using ThemeMode = GTP.Config.ThemeMode;
 using GTP.DialogWindows;
 using GTP.Gui;
 using GTP.Notification.Services;
@@ -17,8 +18,6 @@ using GTP.Services;
 using GTP.Services.AI;
 using GTP.Services.OnlineParentApp;
 using GTP.UI.Services.Proxy;
-using GTP.UI.Views.Menu;
-using GTP.UI.Views.Setup;
 using GTP.Utils;
 using GTP.ViewModels;
 using GTP.Windows;

@@ -1,5 +1,3 @@
-using GTP.Configuration;
-using GTP.Enums;
 using GTP.Import;
 using GTP.Models;
 using GTP.Services;

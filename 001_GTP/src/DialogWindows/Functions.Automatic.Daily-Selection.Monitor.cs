@@ -7,6 +7,7 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using GTP.Services;
+using OnlineParentApp = GTP.Services.OnlineParentApp;
 using System.Text;
 using System.Windows;
 using System.Windows.Media;

@@ -4,7 +4,6 @@
  * loaded.
  */
 using GTP.Extensions;
-using GTPUI;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Threading;

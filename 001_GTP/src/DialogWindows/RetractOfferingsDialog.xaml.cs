@@ -1,7 +1,6 @@
 using System.Windows;
 using GTP.Entities;
 using GTP.Extensions;
-using GTP.Resources;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GTP.DialogWindows;

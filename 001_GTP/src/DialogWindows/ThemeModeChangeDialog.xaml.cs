@@ -4,6 +4,7 @@
  */
 using System.Windows;
 using GTP.Config;
+using ThemeMode = GTP.Config.ThemeMode;
 using GTP.Extensions;
 
 namespace GTP.DialogWindows;

@@ -1,4 +1,4 @@
-using GTP.Config.ServiceLocator;
+using static GTP.Config.ServiceLocator;
 using GTP.Entities;
 using GTP.Functions;
 using GTP.Types;

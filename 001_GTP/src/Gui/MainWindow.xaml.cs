@@ -9,10 +9,8 @@
  */
 using GTP.Common;
 using GTP.Config;
-using GTP.Data;
 using GTP.Extensions;
 using GTP.Functions.DialogWindows;
-using GTP.Functions.Menues;
 using GTP.Licence;
 using GTP.Notification.Services;
 using GTP.Services;

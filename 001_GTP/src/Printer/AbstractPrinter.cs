@@ -11,7 +11,6 @@
 using FontAwesome6;
 using GTP.Common;
 using GTP.Config;
-using GTP.Data;
 using GTP.Printer;
 using GTP.Services;
 using GTP.Utils;

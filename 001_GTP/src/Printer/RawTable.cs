@@ -8,7 +8,6 @@
  */
 using GTP.Utils;
 using GTP.Extensions;
-using GTP.Wrappers;
 using MigraDoc.DocumentObjectModel;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;

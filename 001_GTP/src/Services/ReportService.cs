@@ -1,5 +1,4 @@
 using GTP.Config;
-using GTP.Data;
 using GTP.Entities;
 using GTP.Types;
 using Microsoft.Extensions.Logging;

@@ -16,7 +16,6 @@ using System.Data.SQLite;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using GTP.Components;
 using GTP.Entities;
 using GTP.Import;
 using GTP.Dialogs;

@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using GTP.Data;
 using GTP.Entities;
 using GTP.UI.Services.Proxy;
 using GTP.Types;

@@ -4,11 +4,8 @@
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using GTP.Commands;
-using GTP.Data;
 using GTP.Models;
 using GTP.Services;
-using GTPCommon.Services;
 
 namespace GTP.ViewModels
 {

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using GTP.ViewModels;
 using GTP.Extensions;
-using GTP.Classes;
 
 namespace GTP.Views
 {

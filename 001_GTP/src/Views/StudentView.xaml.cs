@@ -25,7 +25,6 @@ using GTP.Models;
 using System.Windows.Documents;
 using GTP.Services;
 using System.Windows.Media.TextFormatting;
-using GTP.Data;
 using Microsoft.Extensions.DependencyInjection;
 using FontAwesome6;
 using FontAwesome6.Fonts;

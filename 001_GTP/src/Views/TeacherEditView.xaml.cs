@@ -16,10 +16,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GTP.Printer;
-using GTP.Printer.ClassbookRenderer;
-using GTP.Messages;
-using GTP.Constants;
-using static GTP.Constants.Constants;
 
 namespace GTP.Views;
 

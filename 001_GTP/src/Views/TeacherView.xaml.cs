@@ -5,15 +5,12 @@
  * the view handling only the current view model's request.
  */
 using GTP.Entities;
-using GTP.Entities.Abstract;
 using GTP.Extensions;
-using GTP.Messages;
 using GTP.Services;
 using GTP.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
-using static GTP.Constants.Constants;
 
 namespace GTP.Views;
 

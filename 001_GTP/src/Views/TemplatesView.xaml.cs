@@ -7,7 +7,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GTP.Printer;
-using GTP.Printer.ClassbookRenderer;
 
 namespace GTP.Views;
 

@@ -1,4 +1,3 @@
-using GTP.Data;
 using GTP.Entities;
 using GTP.Extensions;
 using GTP.Services.AI;

@@ -12,7 +12,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
-using GTP.Services.Utils;
 
 namespace GTP.Services.OnlineParentApp
 {

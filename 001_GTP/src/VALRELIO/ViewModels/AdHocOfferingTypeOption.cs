@@ -2,8 +2,6 @@
  * Pairs an offering type with its display text as an immutable option; the constructor sets both
  * values once and nothing changes them afterwards.
  */
-using GTP.Services.AdHoc;
-using GTP.Services.AdHocPresentation;
 using GTP.Types;
 using Microsoft.Extensions.Logging;
 using System.Runtime.CompilerServices;
