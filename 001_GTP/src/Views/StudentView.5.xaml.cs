@@ -10,7 +10,6 @@
  * configuration.
  */
 using GTP.Common;
-using GTP.Data;
 using GTP.DialogWindows;
 using GTP.Entities;
 using GTP.Services;
