@@ -122,6 +122,12 @@ public class TeacherColorService
         }
     }
 
+    /// <summary>
+    /// Colour shown on the teacher's chip: the stored colour, or the default grey when none is set.
+    /// </summary>
+    public static string ResolveChipColor(string? color) =>
+        string.IsNullOrEmpty(color) ? "#6C757D" : color;
+
     #region Private Helper Methods
 
     private (byte r, byte g, byte b) ParseHexColor(string hexColor)

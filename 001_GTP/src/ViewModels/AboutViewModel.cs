@@ -384,7 +384,7 @@ namespace GTP.ViewModels
                         _notificationService.ShowInfo(
                             "Keine Neuheiten",
                             "Aktuell sind keine neuen Marketing-Benachrichtigungen verfügbar.",
-                            duration: 4000
+                            durationMs: 4000
                         );
                     }
 
@@ -396,7 +396,7 @@ namespace GTP.ViewModels
                     _notificationService.ShowWarning(
                         "Fehler",
                         "Beim Abrufen der Neuheiten ist ein Fehler aufgetreten.",
-                        duration: 4000
+                        durationMs: 4000
                     );
                 }
             }, "Prüfe auf aktuelle Neuheiten...");

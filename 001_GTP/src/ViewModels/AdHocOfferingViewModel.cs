@@ -302,7 +302,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                     }
                 }, "Tagesangebot wird gelöscht...");
             },
-            whatIf: whatIf);
+            warningMessage: whatIf);
     }
 
     [RelayCommand(CanExecute = nameof(CanEditOrDelete))]
@@ -455,7 +455,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                     DialogService.ShowSuccess($"Allen {publicOfferings.Count} öffentlichen Tagesangeboten wurden alle Klassen zugewiesen.");
                 }, "Klassen werden zugewiesen...");
             }, "Alle Klassen zuweisen", ConfirmKind.Primary, "Zuweisen", "Abbrechen",
-               tileIcon: FontAwesome6.EFontAwesomeIcon.Solid_UsersLine);
+               icon: FontAwesome6.EFontAwesomeIcon.Solid_UsersLine);
         }
         catch (Exception ex)
         {
@@ -627,7 +627,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                     }, "Tageswahlen werden zurückgesetzt...");
                 },
                 "Wahlen zurücksetzen", ConfirmKind.Warning, "Zurücksetzen", "Abbrechen",
-                tileIcon: FontAwesome6.EFontAwesomeIcon.Solid_ArrowRotateLeft);
+                icon: FontAwesome6.EFontAwesomeIcon.Solid_ArrowRotateLeft);
         }
         catch (Exception ex)
         {
@@ -693,7 +693,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                     }, "Tageswahl-Verlauf wird gelöscht...");
                 },
                 "Verlauf löschen", ConfirmKind.Warning, "Endgültig löschen", "Abbrechen",
-                tileIcon: FontAwesome6.EFontAwesomeIcon.Solid_TrashCan);
+                icon: FontAwesome6.EFontAwesomeIcon.Solid_TrashCan);
         }
         catch (Exception ex)
         {
@@ -764,7 +764,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                     }, "Tagesangebote werden zurückgezogen...");
                 },
                 "Alle zurückziehen", ConfirmKind.Warning, "Zurückziehen", "Abbrechen",
-                tileIcon: FontAwesome6.EFontAwesomeIcon.Solid_CircleXmark);
+                icon: FontAwesome6.EFontAwesomeIcon.Solid_CircleXmark);
         }
         catch (Exception ex)
         {

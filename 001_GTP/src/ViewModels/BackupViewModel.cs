@@ -1003,7 +1003,7 @@ namespace GTP.ViewModels
                 // Reached only when the two kinds differ, so the migration dialog always receives
                 // two different kinds.
                 var choice = DialogService.ShowNetworkMigration(previousKind, targetKind.Value);
-                if (choice == NetworkMigrationDialog.NetworkMigrationOption.Cancel)
+                if (choice == NetworkMigrationDialog.NetworkMigrationOption.None)
                 {
                     return;
                 }
@@ -1099,10 +1099,10 @@ namespace GTP.ViewModels
 
             _logger.LogInformation("New database path selected: {DatabasePath} ({Kind})", newPath, actualKind);
 
-            // With migrateData false, only the location changes and no data is copied. The
+            // Only the location changes; no data is copied. The
             // configuration is saved before DatabasePath is refreshed from the normalized value,
             // and that refresh re-raises all location properties.
-            _configurationService.Configuration.UpdateDatabaseLocation(newPath, migrateData: false);
+            _configurationService.Configuration.UpdateDatabaseLocation(newPath);
             _configurationService.SaveConfiguration();
 
             DatabasePath = _configurationService.Configuration.DatabasePathNormalized;
@@ -1764,7 +1764,7 @@ namespace GTP.ViewModels
                     if (!string.IsNullOrEmpty(knownFolder))
                     {
                         var folderChoice = DialogService.ShowNetworkLocationConfirm(knownFolder);
-                        if (folderChoice == NetworkLocationConfirmDialog.NetworkLocationChoice.Cancel)
+                        if (folderChoice == NetworkLocationConfirmDialog.NetworkLocationChoice.None)
                         {
                             return;
                         }
@@ -1780,20 +1780,19 @@ namespace GTP.ViewModels
                 {
                     // The description text depends on the target kind, and any result other than
                     // OK aborts the move.
-                    var folderDialog = new System.Windows.Forms.FolderBrowserDialog
+                    var folderDialog = new Microsoft.Win32.OpenFolderDialog
                     {
-                        Description = targetKind == DatabaseConnectionKind.WebDav
+                        Title = targetKind == DatabaseConnectionKind.WebDav
                             ? "Wählen Sie den WebDAV- bzw. Cloud-Ordner für die Datenbank:"
-                            : "Wählen Sie den Ordner auf dem Schulserver (Netzwerklaufwerk):",
-                        ShowNewFolderButton = true
+                            : "Wählen Sie den Ordner auf dem Schulserver (Netzwerklaufwerk):"
                     };
 
-                    if (folderDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                    if (folderDialog.ShowDialog() != true)
                     {
                         return;
                     }
 
-                    chosenFolder = folderDialog.SelectedPath;
+                    chosenFolder = folderDialog.FolderName;
                 }
 
                 // A folder classified as Local is refused outright. A share chosen for WebDav, or
@@ -1905,7 +1904,7 @@ namespace GTP.ViewModels
                 _logger.LogInformation("Switching to local database path: {LocalPath}", localDatabasePath);
 
                 // Update configuration to local path (without copying data)
-                _configurationService.Configuration.UpdateDatabaseLocation(localDatabasePath, migrateData: false);
+                _configurationService.Configuration.UpdateDatabaseLocation(localDatabasePath);
                 _configurationService.SaveConfiguration();
 
                 // Update UI
@@ -1994,7 +1993,7 @@ namespace GTP.ViewModels
                 _logger.LogInformation("Database file copied successfully");
 
                 // Update configuration
-                _configurationService.Configuration.UpdateDatabaseLocation(targetDatabasePath, migrateData: false);
+                _configurationService.Configuration.UpdateDatabaseLocation(targetDatabasePath);
                 _configurationService.SaveConfiguration();
 
                 // Update UI first

@@ -336,7 +336,7 @@ public partial class CancellationNoticeViewModel : ObservableObject
             r => confirmed = r,
             title: "Ausfall melden",
             kind: ConfirmKind.Primary,
-            acceptText: "Senden",
+            confirmText: "Senden",
             cancelText: "Abbrechen",
             icon: EFontAwesomeIcon.Solid_PaperPlane);
 
@@ -618,7 +618,7 @@ public partial class CancellationNoticeViewModel : ObservableObject
             r => confirmed = r,
             title: "Ankündigung zurückziehen",
             kind: ConfirmKind.Warning,
-            acceptText: "Zurückziehen",
+            confirmText: "Zurückziehen",
             cancelText: "Abbrechen",
             icon: EFontAwesomeIcon.Solid_TriangleExclamation);
 

@@ -377,7 +377,7 @@ namespace GTP.ViewModels
             if (!DialogService.ConfirmAction(
                 "Möchten Sie den ausgewählten Eintrag wirklich löschen?\n\nDieser Vorgang kann nicht rückgängig gemacht werden.",
                 DialogWindow, title: "Eintrag löschen", kind: ConfirmKind.Danger,
-                confirmLabel: "Löschen", cancelLabel: "Abbrechen",
+                confirmText: "Löschen", cancelText: "Abbrechen",
                 icon: EFontAwesomeIcon.Solid_TrashCan))
                 return;
 

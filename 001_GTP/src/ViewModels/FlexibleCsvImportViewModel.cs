@@ -211,7 +211,7 @@ namespace GTP.ViewModels
                         if (!string.IsNullOrWhiteSpace(className) && 
                             !importResult.ImportedSchoolClassNames.Any(isc => isc.Name == className))
                         {
-                            importResult.ImportedSchoolClassNames.Add(new ImportedSchoolClass
+                            importResult.ImportedSchoolClassNames.Add(new GTP.Import.ImportedSchoolClass
                             {
                                 Name = className
                             });
@@ -229,7 +229,7 @@ namespace GTP.ViewModels
                         DateTime? birthDate = ParseDate(birthDateStr);
                         
                         // Create student
-                        var student = new ImportedStudent
+                        var student = new GTP.Import.ImportedStudent
                         {
                             FirstName = firstName.Trim(),
                             LastName = lastName.Trim(),

@@ -150,7 +150,7 @@ namespace GTP.Views
                     viewModel.UndoManager.Clear();
 
                     // Stattdessen alle Aktionen außer der zu entfernenden wieder hinzufügen
-                    foreach (var action in currentActions.Reverse<UndoAction>()
+                    foreach (var action in currentActions.Reverse<GTP.Models.UndoAction>()
                         .Where(a => a != actionToRemove))
                     {
                         // Each entry is pushed again from just its student, day and description.
@@ -195,15 +195,15 @@ namespace GTP.Views
             switch (column)
             {
                 case "Montag":
-                    return GTP.Types.Day.Monday;
+                    return GTP.Types.Day.MONDAY;
                 case "Dienstag":
-                    return GTP.Types.Day.Tuesday;
+                    return GTP.Types.Day.TUESDAY;
                 case "Mittwoch":
-                    return GTP.Types.Day.Wednesday;
+                    return GTP.Types.Day.WEDNESDAY;
                 case "Donnerstag":
-                    return GTP.Types.Day.Thursday;
+                    return GTP.Types.Day.THURSDAY;
                 case "Freitag":
-                    return GTP.Types.Day.Friday;
+                    return GTP.Types.Day.FRIDAY;
                 default:
                     return null;
             }
@@ -258,15 +258,15 @@ namespace GTP.Views
                 {
                     switch (day.Value)
                     {
-                        case Day.Monday:
+                        case Day.MONDAY:
                             return student.ShowUndoXMonday;
-                        case Day.Tuesday:
+                        case Day.TUESDAY:
                             return student.ShowUndoXTuesday;
-                        case Day.Wednesday:
+                        case Day.WEDNESDAY:
                             return student.ShowUndoXWednesday;
-                        case Day.Thursday:
+                        case Day.THURSDAY:
                             return student.ShowUndoXThursday;
-                        case Day.Friday:
+                        case Day.FRIDAY:
                             return student.ShowUndoXFriday;
                         default:
                             break;
@@ -331,27 +331,27 @@ namespace GTP.Views
                         // Restore original participations for each day
                         if (student.OldParticipationsMonday != null)
                         {
-                            student.Participations.RemoveAll(p => p.Offering.Day == Day.Monday);
+                            student.Participations.RemoveAll(p => p.Offering.Day == Day.MONDAY);
                             student.Participations.AddRange(student.OldParticipationsMonday);
                         }
                         if (student.OldParticipationsTuesday != null)
                         {
-                            student.Participations.RemoveAll(p => p.Offering.Day == Day.Tuesday);
+                            student.Participations.RemoveAll(p => p.Offering.Day == Day.TUESDAY);
                             student.Participations.AddRange(student.OldParticipationsTuesday);
                         }
                         if (student.OldParticipationsWednesday != null)
                         {
-                            student.Participations.RemoveAll(p => p.Offering.Day == Day.Wednesday);
+                            student.Participations.RemoveAll(p => p.Offering.Day == Day.WEDNESDAY);
                             student.Participations.AddRange(student.OldParticipationsWednesday);
                         }
                         if (student.OldParticipationsThursday != null)
                         {
-                            student.Participations.RemoveAll(p => p.Offering.Day == Day.Thursday);
+                            student.Participations.RemoveAll(p => p.Offering.Day == Day.THURSDAY);
                             student.Participations.AddRange(student.OldParticipationsThursday);
                         }
                         if (student.OldParticipationsFriday != null)
                         {
-                            student.Participations.RemoveAll(p => p.Offering.Day == Day.Friday);
+                            student.Participations.RemoveAll(p => p.Offering.Day == Day.FRIDAY);
                             student.Participations.AddRange(student.OldParticipationsFriday);
                         }
 
@@ -601,11 +601,11 @@ namespace GTP.Views
                 // ends the method.
                 switch (day)
                 {
-                    case Day.Monday: columnHeader = "Montag"; break;
-                    case Day.Tuesday: columnHeader = "Dienstag"; break;
-                    case Day.Wednesday: columnHeader = "Mittwoch"; break;
-                    case Day.Thursday: columnHeader = "Donnerstag"; break;
-                    case Day.Friday: columnHeader = "Freitag"; break;
+                    case Day.MONDAY: columnHeader = "Montag"; break;
+                    case Day.TUESDAY: columnHeader = "Dienstag"; break;
+                    case Day.WEDNESDAY: columnHeader = "Mittwoch"; break;
+                    case Day.THURSDAY: columnHeader = "Donnerstag"; break;
+                    case Day.FRIDAY: columnHeader = "Freitag"; break;
                     default: return; // Not a weekday
                 }
 
@@ -678,7 +678,7 @@ namespace GTP.Views
                 // the row is not tracked here.
                 if (e.Row.DataContext is Student student)
                 {
-                    foreach (var day in new[] { Day.Monday, Day.Tuesday, Day.Wednesday, Day.Thursday, Day.Friday })
+                    foreach (var day in new[] { Day.MONDAY, Day.TUESDAY, Day.WEDNESDAY, Day.THURSDAY, Day.FRIDAY })
                     {
                         EnforceCapacityForDay(student, day);
                     }
@@ -733,23 +733,23 @@ namespace GTP.Views
             // Nur für den angegebenen Tag zurücksetzen, andere Tage nicht berühren
             switch (day)
             {
-                case Day.Monday:
+                case Day.MONDAY:
                     student.ShowUndoXMonday = false;
                     student.OldParticipationsMonday = null;
                     break;
-                case Day.Tuesday:
+                case Day.TUESDAY:
                     student.ShowUndoXTuesday = false;
                     student.OldParticipationsTuesday = null;
                     break;
-                case Day.Wednesday:
+                case Day.WEDNESDAY:
                     student.ShowUndoXWednesday = false;
                     student.OldParticipationsWednesday = null;
                     break;
-                case Day.Thursday:
+                case Day.THURSDAY:
                     student.ShowUndoXThursday = false;
                     student.OldParticipationsThursday = null;
                     break;
-                case Day.Friday:
+                case Day.FRIDAY:
                     student.ShowUndoXFriday = false;
                     student.OldParticipationsFriday = null;
                     break;

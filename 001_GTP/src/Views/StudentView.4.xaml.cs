@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using System.Configuration;
 using Microsoft.Web.WebView2.Core;
 using GTP.Entities;
+using GTP.Extensions;
 using GTP.Notification;
 using GTP.Printer;
 using GTP.ViewModels;
@@ -309,7 +310,7 @@ namespace GTP.Views
                 var foListPrinter = new OfferingListPrinter(
                     ViewModel.Configuration,
                     ViewModel.Students,
-                    ViewModel.Offerings.Where(o => o.OfferingType == OfferingType.NURSERY_AGE_CARE),
+                    ViewModel.Offerings.Where(o => o.OfferingType == OfferingType.GROUP_UNTIL_13),
                     ViewModel.LicenceOwner);
                 await Task.Delay(200);
                 IServiceProvider serviceProvider = (System.Windows.Application.Current as App)?.ServiceProvider;
@@ -347,7 +348,7 @@ namespace GTP.Views
                 var foListPrinter = new OfferingListPrinter(
                     ViewModel.Configuration,
                     ViewModel.Students,
-                    ViewModel.Offerings.Where(o => o.OfferingType == OfferingType.LEARNTIME),
+                    ViewModel.Offerings.Where(o => o.OfferingType == OfferingType.LEARN_TIME),
                     ViewModel.LicenceOwner);
                 await Task.Delay(200);
                 IServiceProvider serviceProvider = (System.Windows.Application.Current as App)?.ServiceProvider;
@@ -386,7 +387,7 @@ namespace GTP.Views
                 var foListPrinter = new OfferingList2Printer(
                     ViewModel.Configuration,
                     ViewModel.Students,
-                    ViewModel.Offerings.Where(o => o.OfferingType == OfferingType.LEARNTIME),
+                    ViewModel.Offerings.Where(o => o.OfferingType == OfferingType.LEARN_TIME),
                     ViewModel.LicenceOwner);
                 await Task.Delay(200);
                 IServiceProvider serviceProvider = (System.Windows.Application.Current as App)?.ServiceProvider;

@@ -202,12 +202,12 @@ namespace GTP.Views
             }
             else if (e.Key == Key.Escape && _isCopyModeActive && _copyCell != null)
             {
-                HandleEscapeKey(revertChanges: false); // Kopiermodus beenden, Änderungen übernehmen
+                HandleEscapeKey(acceptChanges: true); // Kopiermodus beenden, Änderungen übernehmen
                 e.Handled = true;
             }
             else if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.Control && _isCopyModeActive && _copyCell != null)
             {
-                HandleEscapeKey(revertChanges: true); // Kopiermodus beenden, Änderungen rückgängig
+                HandleEscapeKey(acceptChanges: false); // Kopiermodus beenden, Änderungen rückgängig
                 e.Handled = true;
             }
         }
@@ -354,7 +354,7 @@ namespace GTP.Views
                     {
                         if (_isCopyModeActive && _copyCell == clickedCell)
                         {
-                            HandleEscapeKey(revertChanges: true); // Kopiermodus beenden, Änderungen rückgängig
+                            HandleEscapeKey(acceptChanges: false); // Kopiermodus beenden, Änderungen rückgängig
                         }
                         else
                         {

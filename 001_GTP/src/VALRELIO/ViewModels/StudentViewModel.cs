@@ -318,8 +318,8 @@ namespace GTP.ViewModels
 			var dependenciesWarning = _validationService.GetStudentDependenciesWarning(SelectedStudent);
 
 			DialogService.ShowDeleteConfirm(
-				itemName: $"{SelectedStudent.LastName}, {SelectedStudent.FirstName}",
-				onResult: async (bool result) =>
+				objectName: $"{SelectedStudent.LastName}, {SelectedStudent.FirstName}",
+				callback: async (bool result) =>
 				{
 					if (result)
 					{
@@ -340,7 +340,7 @@ namespace GTP.ViewModels
 						}, message: "Kind wird gelöscht...");
 					}
 				},
-				additionalInfo: dependenciesWarning
+				warningMessage: dependenciesWarning
 			);
 			return Task.CompletedTask;
 		}
@@ -416,7 +416,7 @@ namespace GTP.ViewModels
 					_notificationService.ShowSuccess(
 						"Angebote übertragen",
 						"Die Angebote wurden erfolgreich auf die ausgewählten Kinder übertragen.",
-						duration: 4000);
+						durationMs: 4000);
 				}
 			}
 
@@ -441,14 +441,13 @@ namespace GTP.ViewModels
 				// Show confirmation dialog on UI thread
 				DialogService.ShowConfirm(
 					message: "Möchten Sie alle durchgeführten Änderungen übernehmen?",
-					onResult: (acceptChanges) =>
+					callback: (acceptChanges) =>
 					{
 						// Use fire-and-forget pattern for async operations from sync commands
 						_ = Task.Run(async () => await ProcessEscapeDecisionAsync(acceptChanges));
 					},
-					additionalInfo: null,
-					yesText: "Ja",
-					noText: "Nein"
+					confirmText: "Ja",
+					cancelText: "Nein"
 				);
 			}
 		}
@@ -469,14 +468,13 @@ namespace GTP.ViewModels
 				// Show confirmation dialog on UI thread
 				DialogService.ShowConfirm(
 					message: "Möchten Sie alle durchgeführten Änderungen übernehmen?",
-					onResult: (acceptChanges) =>
+					callback: (acceptChanges) =>
 					{
 						// Use fire-and-forget pattern for async operations from sync commands
 						_ = Task.Run(async () => await ProcessEscapeDecisionAsync(acceptChanges));
 					},
-					additionalInfo: null,
-					yesText: "Ja",
-					noText: "Nein"
+					confirmText: "Ja",
+					cancelText: "Nein"
 				);
 			}
 		}
@@ -631,7 +629,7 @@ namespace GTP.ViewModels
 				_notificationService.ShowSuccess(
 					"Datensicherung erfolgreich",
 					"Die Sicherung wurde erfolgreich erstellt.",
-					duration: 4000);
+					durationMs: 4000);
 			}
 			catch (Exception ex)
 			{
@@ -1318,21 +1316,21 @@ namespace GTP.ViewModels
 					_notificationService.ShowSuccess(
 						"Angebote aktualisiert",
 						"1 Tag wurde erfolgreich aktualisiert.",
-						duration: 4000);
+						durationMs: 4000);
 				}
 				else if (numberOfChanges >= 1)
 				{
 					_notificationService.ShowSuccess(
 						"Angebote aktualisiert",
 						$"{numberOfChanges} Tage wurden erfolgreich aktualisiert.",
-						duration: 4000);
+						durationMs: 4000);
 				}
 				else
 				{
 					_notificationService.ShowSuccess(
 						"Angebote aktualisiert",
 						"Es gab keine Änderungen.",
-						duration: 4000);
+						durationMs: 4000);
 				}
 			}
 			else
@@ -1340,7 +1338,7 @@ namespace GTP.ViewModels
 				_notificationService.ShowInfo(
 					"Änderungen rückgängig",
 					"Alle Änderungen wurden rückgängig gemacht.",
-					duration: 3000);
+					durationMs: 3000);
 			}
 
 		}

@@ -122,7 +122,7 @@ namespace GTP.ViewModels
         /// <summary>
         /// Helper method to execute async operations with loading state management
         /// </summary>
-        protected async Task ExecuteWithLoadingAsync(Func<Task> operation, string? loadingMessage = null)
+        protected async Task ExecuteWithLoadingAsync(Func<Task> operation, string? message = null)
         {
             // Only set loading if it's not already true (for nested calls)
             bool wasAlreadyLoading = IsLoading;
@@ -135,9 +135,9 @@ namespace GTP.ViewModels
                     IsLoading = true;
                 }
                 
-                if (!string.IsNullOrEmpty(loadingMessage))
+                if (!string.IsNullOrEmpty(message))
                 {
-                    LoadingMessage = loadingMessage;
+                    LoadingMessage = message;
                 }
                 
                 await operation();
@@ -160,7 +160,7 @@ namespace GTP.ViewModels
         /// <summary>
         /// Helper method to execute async operations with loading state management and return value
         /// </summary>
-        protected async Task<T> ExecuteWithLoadingAsync<T>(Func<Task<T>> operation, string? loadingMessage = null)
+        protected async Task<T> ExecuteWithLoadingAsync<T>(Func<Task<T>> operation, string? message = null)
         {
             // Only set loading if it's not already true (for nested calls)
             bool wasAlreadyLoading = IsLoading;
@@ -173,9 +173,9 @@ namespace GTP.ViewModels
                     IsLoading = true;
                 }
                 
-                if (!string.IsNullOrEmpty(loadingMessage))
+                if (!string.IsNullOrEmpty(message))
                 {
-                    LoadingMessage = loadingMessage;
+                    LoadingMessage = message;
                 }
                 
                 return await operation();
