@@ -91,7 +91,7 @@ namespace GTP
             // This uses the saved brand-specific theme instead of the default Windows8Touch
             AppTheme themeToApply = AppTheme.Default;
             // These defaults stay in effect whenever reading the configuration throws.
-            ThemeMode themeModeToApply = ThemeMode.Light;
+            ThemeMode themeModeToApply = GTP.Config.ThemeMode.Light;
             try
             {
                 // Read theme from configuration file before Telerik loads
@@ -125,7 +125,7 @@ namespace GTP
             catch
             {
                 // Fallback to default theme if custom theme fails
-                ThemeManager.ApplyTheme(AppTheme.Default, ThemeMode.Light);
+                ThemeManager.ApplyTheme(AppTheme.Default, GTP.Config.ThemeMode.Light);
             }
         }
 
@@ -1105,7 +1105,7 @@ namespace GTP
                 CloseProgressWindow();
                 // The progress window is closed first, then the restart is requested with a 500 ms
                 // delay, and the error is reported as handled.
-                ApplicationRestarter.RestartApplicationSafe(delayMs: 500);
+                ApplicationRestarter.RestartApplicationSafe(delay: 500);
                 return true;
             }
             catch (Exception recoveryEx)

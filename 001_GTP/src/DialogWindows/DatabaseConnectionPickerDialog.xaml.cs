@@ -185,7 +185,7 @@ public partial class DatabaseConnectionPickerDialog : Window
 
             // Accessibility was checked just above, so the update skips a second check; the
             // configuration is saved before success is reported.
-            _configurationService.Configuration.UpdateDatabaseLocation(option.Path, validateAccessibility: false);
+            _configurationService.Configuration.UpdateDatabaseLocation(option.Path);
             _configurationService.SaveConfiguration();
 
             ConnectionSelected = true;

@@ -834,7 +834,7 @@ namespace GTP.DialogWindows
             {
                 // Konvertiere zu LicenseRenewalRequest
                 var request = LicenseRenewalRequest.Create(
-                    orderType: formData["order_type"],
+                    licenseType: formData["order_type"],
                     institution: formData["institution"],
                     firstName: formData["firstname"],
                     lastName: formData["lastname"],
@@ -842,12 +842,9 @@ namespace GTP.DialogWindows
                     street: formData["street"],
                     zipCode: formData["zipcode"],
                     city: formData["city"],
-                    message: formData.ContainsKey("message") ? formData["message"] : null,
-                    isRenewal: isRenewalOrder  // True für Lizenz-Verlängerung, False für neue Lizenz
+                    message: formData.ContainsKey("message") ? formData["message"] : null
                 );
                 
-                // The renewal flag passed to the request comes from isRenewalOrder, so it reflects
-                // the licence state found at construction, not anything the user entered.
                 var result = await _licenseRenewalService.SubmitRenewalRequestAsync(request);
                 
                 // A failed result shows the service's own message; a successful one is left for

@@ -226,7 +226,7 @@ public partial class PublishOfferingsDialogViewModel : ObservableObject
                             updated: publishResult.OfferingSyncStats.Updated,
                             deleted: publishResult.OfferingSyncStats.Deleted,
                             unchanged: publishResult.OfferingSyncStats.Unchanged,
-                            enrollmentCodesCount: publishResult.StudentCodesCount)
+                            codesCount: publishResult.StudentCodesCount)
                         {
                             Owner = DialogWindow
                         };

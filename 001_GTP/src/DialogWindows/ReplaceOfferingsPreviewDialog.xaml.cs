@@ -114,7 +114,7 @@ namespace GTP.DialogWindows
             {
                 // ByClass mode: Find students in selected classes
                 var classIds = _replaceResult.SelectedClasses.Select(c => c.Id).ToList();
-                var studentsInClasses = allStudents.Where(s => classIds.Contains(s.SchoolClassId)).ToList();
+                var studentsInClasses = allStudents.Where(s => s.SchoolClassId is int classId && classIds.Contains(classId)).ToList();
                 _logger.LogDebug("Students in selected classes: {Count}", studentsInClasses.Count);
 
                 // Filter for students who are participating in the source offering
@@ -206,7 +206,7 @@ namespace GTP.DialogWindows
                 var violations = OfferingCapacityService.FindProjectedViolations(
                     _dDataService.StudentsCollection,
                     _affectedStudents!.Select(vm => vm.Student),
-                    _replaceResult.TargetOffering);
+                    new[] { _replaceResult.TargetOffering });
 
                 // Any violations go to ConfirmViolations with this window as owner. If the user
                 // declines, the method returns before any control changes, so the preview stays as

@@ -20,7 +20,7 @@ public partial class ThemeModeChangeDialog : Window
     /// This is the German adjective used in the XAML text. Dark gives "dunklen" and every other
     /// mode gives "hellen".
     /// </summary>
-    public string NewModeName => NewMode == ThemeMode.Dark ? "dunklen" : "hellen";
+    public string NewModeName => NewMode == GTP.Config.ThemeMode.Dark ? "dunklen" : "hellen";
 
     public ThemeModeChangeDialog(ThemeMode newMode)
     {

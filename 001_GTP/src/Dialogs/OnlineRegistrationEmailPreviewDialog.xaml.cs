@@ -369,7 +369,7 @@ namespace GTP.Dialogs
             // changed.
             if (!DialogService.ConfirmAction(
                 confirmMessage,
-                owner: this,
+                this,
                 title: "Test-E-Mail senden",
                 kind: ConfirmKind.Primary,
                 confirmText: "Senden",
@@ -386,8 +386,8 @@ namespace GTP.Dialogs
             try
             {
                 // The sample is copied rather than changed, so the preview student keeps its own
-                // address; the SchoolClass object is shared between both. The send call uses no
-                // PIN and no expiry.
+                // address; the SchoolClass object is shared between both. The send call attaches no
+                // PDF.
                 _logger.LogInformation("Sende Test-E-Mail an {Email}", testEmail);
 
                 // Erstelle Student-Objekt mit Test-E-Mail für den Versand
@@ -405,10 +405,8 @@ namespace GTP.Dialogs
                     testStudent,
                     _demoCode!,
                     _demoUrl!,
-                    accessPin: null, // Demo ohne PIN
-                    expiresAt: null,
                     qrCodeBase64: _qrCodeBase64, // Demo QR-Code für die Test-E-Mail
-                    onlineParentAppUrl: _demoBaseUrl);
+                    registrationBaseUrl: _demoBaseUrl);
 
                 // On success the status stays visible for three seconds, and only then is the
                 // button enabled again and the status hidden.

@@ -199,7 +199,7 @@ namespace GTP.Printer
         /// <summary>
         /// Adds a two-column table with a label and its value (or a fill-in line if the value is empty) for each row.
         /// </summary>
-        protected void AddKeyValueFillTable(Document document, IEnumerable<(string label, string value)> rows)
+        protected void AddKeyValueFillTable(Document document, params IEnumerable<(string label, string value)> rows)
         {
             Table table = document.LastSection.AddTable();
             table.Borders.Width = 0.5;

@@ -446,10 +446,10 @@ namespace GTP.Printer {
             
             var s1 = chart.SeriesCollection.AddSeries();
             s1.Add(series);
-            if (s1.Elements.Count > 0) s1.Elements[0].FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x" + Consts.PIE_CHART_BLUE.Substring(1));
-            if (s1.Elements.Count > 1) s1.Elements[1].FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x"+ Consts.PIE_CHART_ORANGE.Substring(1));
-            if (s1.Elements.Count > 2) s1.Elements[2].FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x" + Consts.PIE_CHART_DARK_GREEN.Substring(1));
-            if (s1.Elements.Count > 3) s1.Elements[3].FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x" + Consts.PIE_CHART_LIGHT_GREEN.Substring(1));
+            if (s1.Elements.Count > 0) ((MigraDoc.DocumentObjectModel.Shapes.Charts.Point)s1.Elements[0]!).FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x" + Consts.PIE_CHART_BLUE.Substring(1));
+            if (s1.Elements.Count > 1) ((MigraDoc.DocumentObjectModel.Shapes.Charts.Point)s1.Elements[1]!).FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x"+ Consts.PIE_CHART_ORANGE.Substring(1));
+            if (s1.Elements.Count > 2) ((MigraDoc.DocumentObjectModel.Shapes.Charts.Point)s1.Elements[2]!).FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x" + Consts.PIE_CHART_DARK_GREEN.Substring(1));
+            if (s1.Elements.Count > 3) ((MigraDoc.DocumentObjectModel.Shapes.Charts.Point)s1.Elements[3]!).FillFormat.Color = MigraDoc.DocumentObjectModel.Color.Parse("0x" + Consts.PIE_CHART_LIGHT_GREEN.Substring(1));
 
             chart.XValues.AddXSeries().Add(seriesLabels);
             chart.RightArea.AddLegend();

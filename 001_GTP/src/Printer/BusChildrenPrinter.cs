@@ -41,10 +41,10 @@ namespace GTP.Printer
             // The page is always landscape, because the orientation argument never reaches
             // PrepareDocument.
             var document = PrepareDocument(GTPOrientation.LANDSCAPE);
-            AddHeading(document, document.LastSection, "Buskinderübersicht", finalHeading: true, fullWidth: true);
+            AddHeading(document, document.LastSection, "Buskinderübersicht", firstHeading: true, fullWidth: true);
             var table = CreateBusTable();
             // fullWidth true spreads leftover page width over the columns; firstTable true is
-            // forwarded as finalHeading whenever the raw table carries its own heading.
+            // forwarded as firstHeading whenever the raw table carries its own heading.
             AddCompleteTableWithLargerPadding(document, table, true, true);
             return document;
         }
@@ -58,7 +58,7 @@ namespace GTP.Printer
             // AddHeading is called only for a non-empty RawTable.Heading.
             if (!string.IsNullOrEmpty(rawTable.Heading))
             {
-                AddHeading(document, document.LastSection, rawTable.Heading, finalHeading: firstTable, fullWidth: fullWidth);
+                AddHeading(document, document.LastSection, rawTable.Heading, firstHeading: firstTable, fullWidth: fullWidth);
             }
 
             // Create table

@@ -69,7 +69,7 @@ namespace GTP.Printer
         {
             var document = PrepareDocument(orientation);
             var section = document.LastSection;
-            AddHeading(document, section, "Teilnahmebescheinigung", finalHeading: true, fullWidth: true);
+            AddHeading(document, section, "Teilnahmebescheinigung", firstHeading: true, fullWidth: true);
 
             var paragraph = section.AddParagraph();
             paragraph.Format.SpaceBefore = Unit.FromPoint(8);

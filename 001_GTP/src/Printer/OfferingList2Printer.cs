@@ -121,7 +121,7 @@ namespace GTP.Printer
                 }
 
                 // Add table to document
-                AddCompleteTable(document, table, true);
+                AddCompleteTable(document, table, true, true);
 
                 // Add page break between offerings (except for the last one)
                 if (counter != offerings.Count() - 1)

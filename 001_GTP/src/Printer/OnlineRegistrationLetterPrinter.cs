@@ -55,7 +55,7 @@ namespace GTP.Printer
                     {
                         // The code is set on the student before the URL is built, so the QR code
                         // and the printed code always carry the same value.
-                        s.OnlineRegistrationCode = StudentCodeGenerator.GenerateCode();
+                        StudentCodeGenerator.EnsureDeterministicCode(s, licenceOwner);
                         _logger.LogInformation("Neuer Code generiert für Student {StudentId}: {Code}", 
                             s.Id, s.OnlineRegistrationCode);
                     }

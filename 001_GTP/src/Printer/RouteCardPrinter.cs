@@ -174,6 +174,15 @@ namespace GTP.Printer
             return document;
         }
         /// <summary>
+        /// Every offering type, ordered by its configured start time; types without a usable time
+        /// come last, in their enum order.
+        /// </summary>
+        private IEnumerable<OfferingType> GetOrderedOfferingTypes()
+        {
+            return Enum.GetValues<OfferingType>().OrderBy(GetStartMinutes);
+        }
+
+        /// <summary>
         /// Turns the configured start time of an offering type into minutes since midnight, so
         /// "13:30" gives 810; a missing configuration, a missing entry or an unparsable time gives
         /// int.MaxValue.

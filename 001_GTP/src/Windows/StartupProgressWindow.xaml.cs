@@ -56,7 +56,7 @@ namespace GTP.Windows
                 ProgressText.Text = $"{completedSteps} / {_totalSteps}";
 
                 // Update progress bar width relative to parent width
-                var parent = ProgressBar.Parent as Border;
+                var parent = ProgressBar.Parent as System.Windows.Controls.Border;
                 // This is skipped before layout, while ActualWidth is still zero, so early calls
                 // change only the texts. A track 432 wide at 9 of 18 steps gives a bar 216 wide.
                 if (parent != null && parent.ActualWidth > 0)
