@@ -34,7 +34,7 @@ public class EntitiesTimesTests
     [Fact]
     public void GetDescription_ReadsTheDescriptionOrFallsBackToTheName()
     {
-        Assert.Equal("Mittagessen", OfferingType.LUNCH.GetDescription());
+        Assert.Equal("Mittagessen", ((Enum)OfferingType.LUNCH).GetDescription());
         Assert.Equal("Donnerstag", Day.THURSDAY.GetDescription());
         Assert.Equal("WholeSchool", DocumentScope.WholeSchool.GetDescription());
     }

@@ -4,10 +4,10 @@ using GTPPersistence.Repositories.Context;
 using GTPPersistence.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
-// The data access the tests drive. Once GTP.dll builds, route them through the program's proxy by
-// changing this alias to GTP.UI.Services.Proxy.IDataServiceProxy and Connect below to
-// new LocalDataServiceProxy(sp.GetRequiredService<IDataService>(), NullLogger<LocalDataServiceProxy>.Instance).
-using DataAccess = GTP.Services.IDataService;
+using GTP.UI.Services.Proxy;
+using Microsoft.Extensions.Logging.Abstractions;
+// The data access the tests drive: the program's local proxy over the data service, as App joins them.
+using DataAccess = GTP.UI.Services.Proxy.IDataServiceProxy;
 
 namespace GTP.Tests
 {
@@ -29,7 +29,8 @@ namespace GTP.Tests
         public string Folder { get; }
         public string FilePath { get; }
 
-        public static DataAccess Connect(IServiceProvider sp) => sp.GetRequiredService<IDataService>();
+        public static DataAccess Connect(IServiceProvider sp) =>
+            new LocalDataServiceProxy(sp.GetRequiredService<IDataService>(), NullLogger<LocalDataServiceProxy>.Instance);
 
         public async Task<ServiceProvider> StartProviderAsync()
         {
