@@ -2,7 +2,8 @@
  * Stands in for the fixed web hosts of the program:
  * - SERVER_BASE_URL (Consts): the files in the folder files/ (notifications/notifications.json and
  *   notifications/special-offer.json read by NotificationChecker, with Last-Modified from the file
- *   time) and the update download download-track.php (UpdateAvailableDialog: a zip holding one .exe);
+ *   time; version.json, the latest version UpdateChecker compares with) and the update download
+ *   download-track.php (UpdateAvailableDialog: a zip holding one .exe);
  * - the dashboard download (DashboardDownloadDialog): a small zip;
  * - the diagnostic upload api/upload-diagnostic.php (DiagnosticUploadService): stores the file;
  * - the licence shop contact.php (LicenseRenewalService): always answers that the order was refused.

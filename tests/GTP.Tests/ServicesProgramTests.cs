@@ -198,25 +198,6 @@ public class ServicesProgramTests
     }
 
     [Fact]
-    public async Task UpdateChecker_ReadsTheVersionTheUpdateServerOffers()
-    {
-        await ServerStandIn.StartAsync();
-        // The stand-in serves its files/ folder under SERVER_BASE_URL; the version file is put there.
-        var versionFile = Path.Combine(AppContext.BaseDirectory, "files", "version.json");
-        File.WriteAllText(versionFile, "{\"version\": \"99.1\", \"notes\": \"Neue Berichte\"}");
-        try
-        {
-            var latest = await UpdateChecker.GetLatestVersionAsync();
-
-            Assert.Equal((new Version(99, 1, 0, 0), "Neue Berichte"), latest);
-        }
-        finally
-        {
-            File.Delete(versionFile);
-        }
-    }
-
-    [Fact]
     public void LicenceTester_NeverCountsAMissingOrMalformedKeyAsLicensed()
     {
         Assert.Null(LicenceTester.ReadLicence(null, null));

@@ -119,12 +119,15 @@ namespace GTP.Utils
             }
         }
 
+        /// <summary>
+        /// From the given provider; without one (a window opened with serviceProvider null) from
+        /// the program's own.
+        /// </summary>
         private static T? Resolve<T>(IServiceProvider? serviceProvider) where T : class
         {
             try
             {
-                var provider = serviceProvider ?? (Application.Current as App)?.ServiceProvider ?? ServiceLocator.Current;
-                return provider?.GetService<T>();
+                return (serviceProvider ?? ProgramServiceProvider())?.GetService<T>();
             }
             catch (Exception ex)
             {
@@ -132,5 +135,8 @@ namespace GTP.Utils
                 return null;
             }
         }
+
+        private static IServiceProvider? ProgramServiceProvider()
+            => (Application.Current as App)?.ServiceProvider ?? ServiceLocator.Current;
     }
 }

@@ -38,7 +38,7 @@ namespace GTP.Utils
             (Version Version, string Notes)? latest;
             try
             {
-                latest = await GetLatestVersionAsync();
+                latest = await GetAvailableUpdateAsync();
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is System.Text.Json.JsonException)
             {
@@ -52,7 +52,7 @@ namespace GTP.Utils
                 return;
             }
 
-            if (latest != null && latest.Value.Version > current)
+            if (latest != null)
             {
                 Log.Information("Update verfügbar: {Latest} (installiert: {Current})", latest.Value.Version, current);
                 var message = $"Eine neue Version des Ganztagsplaners ist verfügbar.\n\nInstallierte Version: {current}\nNeue Version: {latest.Value.Version}";
@@ -64,6 +64,15 @@ namespace GTP.Utils
             {
                 OnUiThread(() => DialogService.ShowNoUpdateAvailable(current.ToString()));
             }
+        }
+
+        /// <summary>
+        /// The version the server offers if it is newer than this program, else null.
+        /// </summary>
+        public static async Task<(Version Version, string Notes)?> GetAvailableUpdateAsync()
+        {
+            var latest = await GetLatestVersionAsync();
+            return latest != null && latest.Value.Version > CurrentVersion() ? latest : null;
         }
 
         /// <summary>
