@@ -1,10 +1,12 @@
 /*
  * Stands in for the school's SMTP server (EmailService, MailKit): listens on 127.0.0.1 without TLS,
  * offers AUTH PLAIN/LOGIN and lets any user and password in (EmailService always authenticates),
- * and stores each mail it is given as a .eml file in its folder. Nothing is sent on.
+ * keeps each login it was given (Logins), and stores each mail it is given as a .eml file in its
+ * folder. Nothing is sent on.
  * Program settings: SmtpServer=127.0.0.1, SmtpPort=<port>, SmtpUseSsl=false, any user and password.
  */
 using System.Buffers;
+using System.Collections.Concurrent;
 using System.Net;
 using SmtpServer;
 using SmtpServer.Authentication;
@@ -21,6 +23,7 @@ public sealed class SmtpSink : MessageStore
 
     public int Port { get; }
     public string Folder { get; }
+    public ConcurrentQueue<(string User, string Password)> Logins { get; } = new();
 
     public SmtpSink(int port, string folder)
     {
@@ -32,7 +35,11 @@ public sealed class SmtpSink : MessageStore
             .Build();
         var services = new SmtpServer.ComponentModel.ServiceProvider();
         services.Add(this);
-        services.Add(new DelegatingUserAuthenticator((_, _) => true));
+        services.Add(new DelegatingUserAuthenticator((user, password) =>
+        {
+            Logins.Enqueue((user, password));
+            return true;
+        }));
         _server = new SmtpServer.SmtpServer(options, services);
     }
 

@@ -28,6 +28,7 @@ public sealed class StandIn : IAsyncDisposable
     public int SmtpPort => _smtp.Port;
     public string DataFolder { get; }
     public string MailFolder => _smtp.Folder;
+    public IEnumerable<(string User, string Password)> SmtpLogins => _smtp.Logins;
 
     private StandIn(WebApplication app, WebApplication ollama, SmtpSink smtp, string dataFolder, string portalPath)
     {
