@@ -3,8 +3,8 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Tests that touch this machine's real program folders (DirectoryHelper.DataDirectory(), the
-/// evaluation licence folders under AppData/LocalAppData) run one after another.
+/// Tests that use the machine's real data folders (DirectoryHelper.DataDirectory, the licence
+/// folders) run one at a time and put back what was there.
 /// </summary>
 [CollectionDefinition("MachineFolders", DisableParallelization = true)]
 public class MachineFoldersCollection
