@@ -2,6 +2,7 @@ using GTP.Config;
 using GTP.Entities;
 using GTP.Services;
 using GTP.Utils;
+using GTP.Windows;
 using GTPPersistence.Extensions;
 using GTPPersistence.Repositories;
 using GTPPersistence.Repositories.Context;
@@ -15,15 +16,15 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// App's start-up steps that touch no window, on this machine's data folder: the configuration,
-/// the path check, the registrations and the blocking database steps in App's order. (Reading and
-/// writing gtp-settings.json itself needs WPF here: Configuration has Color properties that
-/// System.Text.Json reflects over, so ConfigurationService keeps its defaults in this process.)
+/// App's start-up steps that touch no window, on this machine's data folder: the configuration
+/// (gtp-settings.json), the path check, the registrations and the blocking database steps in App's
+/// order.
 /// </summary>
 [Collection("MachineFolders")]
 public sealed class StartupTests : IDisposable
 {
     private static readonly string DataFolder = DirectoryHelper.DataDirectory();
+    private static readonly string SettingsFile = Path.Combine(DataFolder, "gtp-settings.json");
     private readonly MachineFiles _startFiles = new(new[] { "gtp-settings.json", "db.gtp", "db.gtp-wal", "db.gtp-shm" }
         .Select(f => Path.Combine(DataFolder, f)).ToArray());
     private readonly List<ServiceProvider> _providers = new();
@@ -36,12 +37,16 @@ public sealed class StartupTests : IDisposable
     }
 
     /// <summary>
-    /// App's Startup handler from the path check to the label cache (the registrations the steps
-    /// need, then ApplySqliteOptimizations, schema upgrade, shared settings, optimistic locking,
-    /// offering-type labels).
+    /// App's OnStartup (the start counter saved) and its Startup handler from the path check to
+    /// the label cache: the registrations the steps need, then ApplySqliteOptimizations, schema
+    /// upgrade, shared settings, optimistic locking, offering-type labels.
     /// </summary>
     private async Task<ServiceProvider> StartAsync(ConfigurationService config)
     {
+        StartupMessages.GetNextMessage(config.Configuration.StartupMessageIndex, out var next);
+        config.Configuration.StartupMessageIndex = next;
+        config.SaveConfiguration();
+
         var path = config.Configuration.DatabasePathNormalized;
         Assert.True(new DatabasePathValidationService().ValidateDatabasePath(path).IsAccessible);
 
@@ -76,11 +81,12 @@ public sealed class StartupTests : IDisposable
     public async Task FirstStart_OnEmptyDataFolder_CreatesCompleteDatabase_SecondStartReadsItBack()
     {
         var first = new ConfigurationService();
-        Assert.Equal(Path.Combine(DataFolder, "gtp-settings.json"), first.GetConfigurationPath());
+        Assert.Equal(SettingsFile, first.GetConfigurationPath());
         Assert.Equal(Path.Combine(DataFolder, "db.gtp"), first.Configuration.DatabasePathNormalized);
 
         var sp = await StartAsync(first);
 
+        Assert.True(File.Exists(SettingsFile));
         Assert.True(File.Exists(Path.Combine(DataFolder, "db.gtp")));
         using (var scope = sp.CreateScope())
         {
@@ -92,7 +98,9 @@ public sealed class StartupTests : IDisposable
         Assert.NotNull((await SharedRowAsync(sp))?.ImportedAt);
         await sp.GetRequiredService<IDataService>().AddTeacherAsync(new Teacher { Name = "Frau Korn", FullName = "Lea Korn" });
 
-        var second = await StartAsync(new ConfigurationService());
+        var secondConfig = new ConfigurationService();
+        Assert.Equal(1, secondConfig.Configuration.StartupMessageIndex);
+        var second = await StartAsync(secondConfig);
         var data = second.GetRequiredService<IDataService>();
         await data.InitialLoadAsync();
         Assert.Equal("Frau Korn", Assert.Single(data.TeachersCollection).Name);
@@ -101,25 +109,26 @@ public sealed class StartupTests : IDisposable
     [Fact]
     public async Task SharedSettings_MoveIntoTheDatabase_AndWinOverTheLocalFile()
     {
-        // The first workstation's own values (as read from its gtp-settings.json) seed the row.
+        // A settings file from before the shared settings still holds them: the first start seeds the row.
+        File.WriteAllText(SettingsFile, """{ "SmtpServer": "mail.schule.example", "KeyAG": 3 }""");
         var first = new ConfigurationService();
-        first.Configuration.SmtpServer = "mail.schule.example";
         var sp = await StartAsync(first);
-        Assert.Equal("mail.schule.example", (await SharedRowAsync(sp))?.SmtpServer);
+        var row = await SharedRowAsync(sp);
+        Assert.Equal(("mail.schule.example", 3), (row?.SmtpServer, row?.KeyAG));
 
-        // A later edit is saved, and written at once on exit (OnExit: FlushPendingSharedSave).
+        // From then on an edit goes to the database (at once on exit: OnExit's flush), not the file.
         first.Configuration.KeyAG = 4;
         first.SaveConfiguration();
         first.FlushPendingSharedSave();
         Assert.Equal(4, (await SharedRowAsync(sp))?.KeyAG);
+        Assert.DoesNotContain("SmtpServer", File.ReadAllText(SettingsFile));
 
-        // Another start with other local values gets the database's.
+        // A workstation whose file has other values gets the database's.
+        File.WriteAllText(SettingsFile, """{ "SmtpServer": "lokal.example", "KeyAG": 1 }""");
         var second = new ConfigurationService();
-        second.Configuration.SmtpServer = "lokal.example";
-        second.Configuration.KeyAG = 1;
+        Assert.Equal("lokal.example", second.Configuration.SmtpServer);
         await StartAsync(second);
-        Assert.Equal("mail.schule.example", second.Configuration.SmtpServer);
-        Assert.Equal(4, second.Configuration.KeyAG);
+        Assert.Equal(("mail.schule.example", 4), (second.Configuration.SmtpServer, second.Configuration.KeyAG));
     }
 
     // An unusable path leads App to the connection picker instead of the start.
@@ -148,7 +157,8 @@ public sealed class StartupTests : IDisposable
 
 /// <summary>
 /// The licence answers start-up and printing rest on, with this machine's evaluation licence
-/// folders set aside: no key, a malformed key and the program's own evaluation licence.
+/// files (and the settings file) set aside: no key, a malformed key and the program's own
+/// evaluation licence.
 /// </summary>
 [Collection("MachineFolders")]
 public sealed class StartupLicenceTests : IDisposable
@@ -157,7 +167,7 @@ public sealed class StartupLicenceTests : IDisposable
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ganztagsplaner", ".system", ".eval_lic");
     private static readonly string LocalFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ganztagsplaner", ".validation", ".eval_token");
-    private readonly MachineFiles _evaluationFiles = new(RoamingFile, LocalFile);
+    private readonly MachineFiles _machineFiles = new(RoamingFile, LocalFile, Path.Combine(DirectoryHelper.DataDirectory(), "gtp-settings.json"));
     private readonly ConfigurationService _config = new();
     private readonly ServiceProvider _sp;
 
@@ -174,7 +184,7 @@ public sealed class StartupLicenceTests : IDisposable
     public void Dispose()
     {
         _sp.Dispose();
-        _evaluationFiles.Dispose();
+        _machineFiles.Dispose();
     }
 
     [Theory]

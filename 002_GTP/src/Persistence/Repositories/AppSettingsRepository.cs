@@ -23,6 +23,7 @@ namespace GTPPersistence.Repositories
 
         /// <summary>
         /// Writes all values of the given object into row 1, inserting the row when it is missing.
+        /// The import mark stays once set: the settings saved while the program runs carry none.
         /// </summary>
         public async Task SaveAsync(AppSettings settings)
         {
@@ -34,6 +35,7 @@ namespace GTPPersistence.Repositories
             }
             else if (!ReferenceEquals(existing, settings))
             {
+                settings.ImportedAt ??= existing.ImportedAt;
                 _context.Entry(existing).CurrentValues.SetValues(settings);
             }
             await _context.SaveChangesAsync();
