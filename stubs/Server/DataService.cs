@@ -1,38 +1,48 @@
 /*
  * Stands in for the remote data service of cloud mode (/api/dataservice/..., HTTP Basic auth), as
- * RemoteDataServiceProxy calls it. The data lives in one SQLite file: each entity kind in a table
- * of its own (id, json) holding the camelCase JSON the program sends, teacher documents in a table
- * with their bytes. Raw query and command requests run against that same file, with the
- * parameters bound as @p0, @p1, ... Any Basic user and password is let in; a request without
- * Basic credentials gets 401.
+ * RemoteDataServiceProxy calls it. The data lives in one SQLite file in the program's own schema:
+ * the routes hand on to the program's data layer (GTP.Core: AddGanztagsplanerPersistence and
+ * IDataService over that file), so the raw query and command requests the program sends (Students,
+ * AttendanceEntries, CourseRecords ...) run against the same tables the entity routes fill, and the
+ * backup download is a database the program can open. Entities go out as camelCase JSON with
+ * repeated references cut (IgnoreCycles); the lists are read again from the file on every request,
+ * so a change made by raw SQL is seen at once. Any Basic user and password is let in; a request
+ * without Basic credentials gets 401.
  */
-using System.Text;
+using System.Collections;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using GTP.Entities;
+using GTP.Services;
+using GTPPersistence.Extensions;
+using GTPPersistence.Repositories.Context;
+using GTPPersistence.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GTP.Stubs.Server;
 
 public static class DataService
 {
-    private static readonly string[] Entities = ["teachers", "schoolclasses", "students", "offerings", "adhocofferings"];
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { ReferenceHandler = ReferenceHandler.IgnoreCycles };
 
-    public static void Map(WebApplication app, string databasePath)
+    public static async Task MapAsync(WebApplication app, string databasePath)
     {
-        var connectionString = new SqliteConnectionStringBuilder { DataSource = databasePath }.ToString();
-        using (var db = Open(connectionString))
+        // Opened as the program opens its file at start: SQLite settings, schema, row stamps.
+        var services = new ServiceCollection().AddLogging().AddGanztagsplanerPersistence(databasePath).AddDataService();
+        var provider = services.BuildServiceProvider();
+        using (var scope = provider.CreateScope())
         {
-            foreach (var entity in Entities)
-            {
-                Execute(db, $"CREATE TABLE IF NOT EXISTS {entity} (id INTEGER PRIMARY KEY AUTOINCREMENT, json TEXT NOT NULL)");
-            }
-            Execute(db, "CREATE TABLE IF NOT EXISTS teacherdocuments (id INTEGER PRIMARY KEY AUTOINCREMENT, teacherId INTEGER, " +
-                        "title TEXT, fileName TEXT, contentType TEXT, fileSize INTEGER, uploadedAt TEXT, content BLOB)");
+            await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().ApplySqliteOptimizationsAsync();
+            await scope.ServiceProvider.GetRequiredService<SchemaUpgradeService>().EnsureSchemaUpToDateAsync();
         }
-        SqliteConnection Db() => Open(connectionString);
+        await provider.EnsureOptimisticLockingAsync();
+        // Resolved on a pool thread, so the service keeps no caller's synchronization context.
+        var data = await Task.Run(() => provider.GetRequiredService<IDataService>());
 
         var api = app.MapGroup("/api/dataservice");
         api.AddEndpointFilter(async (context, next) =>
@@ -40,154 +50,64 @@ public static class DataService
                 ? await next(context)
                 : Results.Json(new { error = "Basic-Anmeldung erforderlich" }, statusCode: 401));
 
-        api.MapPost("load-data", () => Results.Json(new { success = true }));
-        api.MapPost("load-fresh-data", () => Results.Json(new { success = true }));
+        api.MapPost("load-data", async () => { await data.LoadDataAsync(); return Results.Json(new { success = true }); });
+        api.MapPost("load-fresh-data", async () => { await data.LoadFreshDataAsync(); return Results.Json(new { success = true }); });
         api.MapGet("health", () => Results.Json(new { status = "healthy", server = "GTP stand-in", timestamp = DateTime.UtcNow.ToString("o") }));
 
         // Entities
-        api.MapGet("{entity}", (string entity) => Known(entity, () =>
-        {
-            using var db = Db();
-            var rows = Query(db, $"SELECT json FROM {entity} ORDER BY id", []).Select(r => (string)r[0]!);
-            return Results.Text("[" + string.Join(",", rows) + "]", "application/json");
-        }));
-        api.MapGet("{entity}/{id:int}", (string entity, int id) => Known(entity, () =>
-        {
-            using var db = Db();
-            var json = Query(db, $"SELECT json FROM {entity} WHERE id = @p0", [id]).Select(r => (string)r[0]!).FirstOrDefault();
-            return json == null ? Results.NotFound() : Results.Text(json, "application/json");
-        }));
-        api.MapPost("{entity}", (string entity, JsonObject body) => Known(entity, () =>
-        {
-            using var db = Db();
-            var id = Convert.ToInt64(Scalar(db, $"INSERT INTO {entity} (json) VALUES ('{{}}') RETURNING id", []));
-            body["id"] = id;
-            Execute(db, $"UPDATE {entity} SET json = @p0 WHERE id = @p1", body.ToJsonString(), id);
-            return Results.Text(body.ToJsonString(), "application/json", statusCode: 201);
-        }));
-        api.MapPut("{entity}/{id:int}", (string entity, int id, JsonObject body) => Known(entity, () =>
-        {
-            using var db = Db();
-            body["id"] = id;
-            return Execute(db, $"UPDATE {entity} SET json = @p0 WHERE id = @p1", body.ToJsonString(), id) == 0
-                ? Results.NotFound()
-                : Results.Text(body.ToJsonString(), "application/json");
-        }));
-        api.MapDelete("{entity}/{id:int}", (string entity, int id) => Known(entity, () =>
-        {
-            using var db = Db();
-            return Execute(db, $"DELETE FROM {entity} WHERE id = @p0", id) == 0 ? Results.NotFound() : Results.Ok();
-        }));
-        api.MapDelete("{entity}/clear", (string entity) => Known(entity, () =>
-        {
-            using var db = Db();
-            return Results.Json(new { deleted = Execute(db, $"DELETE FROM {entity}") });
-        }));
-        api.MapDelete("students/participations", () =>
-        {
-            using var db = Db();
-            var changed = Execute(db, "UPDATE students SET json = json_set(json, '$.participations', json('[]')) " +
-                                      "WHERE json_type(json, '$.participations') IS NOT NULL");
-            return Results.Json(new { updated = changed });
-        });
-        // The class change rules live in the real service; the stand-in acknowledges the call and
-        // leaves classes and children as they are.
-        api.MapPost("students/class-change", () => Results.Json(new { success = true }));
+        MapEntity(api, "teachers", data.GetAllTeachersFreshAsync, data.AddTeacherAsync, data.UpdateTeacherAsync, data.DeleteTeachersAsync);
+        MapEntity(api, "schoolclasses", data.GetAllSchoolClassesFreshAsync, data.AddSchoolClassAsync, data.UpdateSchoolClassAsync, data.DeleteSchoolClassesAsync);
+        MapEntity(api, "students", data.GetAllStudentsFreshAsync, data.AddStudentAsync, data.UpdateStudentAsync, data.DeleteStudentsAsync);
+        MapEntity(api, "offerings", data.GetAllOfferingsFreshAsync, data.AddOfferingAsync, data.UpdateOfferingAsync, data.DeleteOfferingsAsync);
+        MapEntity(api, "adhocofferings", data.GetAllAdHocOfferingsFreshAsync, data.AddAdHocOfferingAsync, data.UpdateAdHocOfferingAsync,
+            async ids => { foreach (var id in ids) await data.DeleteAdHocOfferingAsync(id); });
+        api.MapDelete("students/participations", async () => { await data.ClearAllParticipationsAsync(); return Results.Ok(); });
+        api.MapPost("students/class-change", async () => { await data.PerformClassChangeAsync(); return Results.Json(new { success = true }); });
 
         // Teacher documents
-        const string info = "id, teacherId, title, fileName, contentType, fileSize, uploadedAt";
-        api.MapGet("teachers/{teacherId:int}/documents", (int teacherId) =>
+        api.MapGet("teachers/{teacherId:int}/documents", async (int teacherId) => Results.Json(await data.GetTeacherDocumentsAsync(teacherId), Json));
+        api.MapPost("teachers/documents", async (TeacherDocument document) => Results.Json(await data.AddTeacherDocumentAsync(document), Json));
+        api.MapGet("teachers/documents/{documentId:int}/content", async (int documentId) =>
+            await data.GetTeacherDocumentContentAsync(documentId) is { } content ? Results.Bytes(content) : Results.NotFound());
+        api.MapPut("teachers/documents/{documentId:int}/title", async (int documentId, JsonObject body) =>
         {
-            using var db = Db();
-            return Results.Json(Query(db, $"SELECT {info} FROM teacherdocuments WHERE teacherId = @p0 ORDER BY id", [teacherId]).Select(DocumentInfo).ToList());
+            await data.UpdateTeacherDocumentTitleAsync(documentId, (string?)body["title"] ?? "");
+            return Results.Ok();
         });
-        api.MapPost("teachers/documents", (JsonObject body) =>
-        {
-            using var db = Db();
-            var content = (string?)body["content"] is { } base64 ? Convert.FromBase64String(base64) : [];
-            var id = Scalar(db, "INSERT INTO teacherdocuments (teacherId, title, fileName, contentType, fileSize, uploadedAt, content) " +
-                                "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6) RETURNING id",
-                [(int?)body["teacherId"] ?? 0, (string?)body["title"], (string?)body["fileName"], (string?)body["contentType"],
-                 content.Length, (string?)body["uploadedAt"] ?? DateTime.Now.ToString("s"), content]);
-            return Results.Json(DocumentInfo(Query(db, $"SELECT {info} FROM teacherdocuments WHERE id = @p0", [id]).First()));
-        });
-        api.MapGet("teachers/documents/{documentId:int}/content", (int documentId) =>
-        {
-            using var db = Db();
-            var row = Query(db, "SELECT content, contentType FROM teacherdocuments WHERE id = @p0", [documentId]).FirstOrDefault();
-            return row == null ? Results.NotFound() : Results.Bytes((byte[]?)row[0] ?? [], (string?)row[1] ?? "application/octet-stream");
-        });
-        api.MapPut("teachers/documents/{documentId:int}/title", (int documentId, JsonObject body) =>
-        {
-            using var db = Db();
-            return Execute(db, "UPDATE teacherdocuments SET title = @p0 WHERE id = @p1", (string?)body["title"], documentId) == 0
-                ? Results.NotFound() : Results.Ok();
-        });
-        api.MapDelete("teachers/documents/{documentId:int}", (int documentId) =>
-        {
-            using var db = Db();
-            return Execute(db, "DELETE FROM teacherdocuments WHERE id = @p0", documentId) == 0 ? Results.NotFound() : Results.Ok();
-        });
+        api.MapDelete("teachers/documents/{documentId:int}", async (int documentId) => { await data.DeleteTeacherDocumentAsync(documentId); return Results.Ok(); });
 
-        // Raw SQL, tables and backup
-        api.MapPost("query", (JsonObject body) =>
+        // Raw SQL, tables and backup. A failed query answers as QueryResult with its error (as the
+        // program's callers read ErrorMessage); a failed command answers 400.
+        api.MapPost("query", async (JsonObject body) =>
         {
-            using var db = Db();
             try
             {
-                using var command = Command(db, (string?)body["query"] ?? "", Values(body["parameters"]));
-                using var reader = command.ExecuteReader();
-                var columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
-                var rows = new List<object?[]>();
-                while (reader.Read())
-                {
-                    rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => Cell(reader.GetValue(i))).ToArray());
-                }
-                return Results.Json(new
-                {
-                    success = true,
-                    errorMessage = (string?)null,
-                    formattedResult = string.Join("\n", new[] { string.Join(" | ", columns) }.Concat(rows.Select(r => string.Join(" | ", r)))),
-                    data = rows,
-                    columnNames = columns,
-                    rowCount = rows.Count
-                });
+                return Results.Json(await data.ExecuteQueryAsync((string?)body["query"] ?? "", Values(body["parameters"])), Json);
             }
             catch (SqliteException ex)
             {
-                return Results.Json(new { success = false, errorMessage = ex.Message, formattedResult = "", data = Array.Empty<object>(), columnNames = Array.Empty<string>(), rowCount = 0 });
+                return Results.Json(new QueryResult { IsSuccess = false, ErrorMessage = ex.Message }, Json);
             }
         });
-        api.MapPost("command", (JsonObject body) =>
+        api.MapPost("command", async (JsonObject body) =>
         {
-            using var db = Db();
             try
             {
-                using var command = Command(db, (string?)body["command"] ?? "", Values(body["parameters"]));
-                return Results.Json(new { rowsAffected = command.ExecuteNonQuery() });
+                return Results.Json(new { rowsAffected = await data.ExecuteCommandAsync((string?)body["command"] ?? "", Values(body["parameters"])) });
             }
             catch (SqliteException ex)
             {
                 return Results.Json(new { error = ex.Message }, statusCode: 400);
             }
         });
-        api.MapGet("database/tables", () =>
-        {
-            using var db = Db();
-            return Results.Json(Query(db, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%' ORDER BY name", [])
-                .Select(r => (string)r[0]!).ToList());
-        });
-        api.MapGet("backup/download", () =>
+        api.MapGet("database/tables", async () => Results.Json(await data.GetDatabaseTablesAsync()));
+        api.MapGet("backup/download", async () =>
         {
             var copy = Path.Combine(Path.GetTempPath(), $"gtp-stand-in-backup-{Guid.NewGuid():N}.db");
             try
             {
-                using (var db = Db())
-                using (var target = Open(new SqliteConnectionStringBuilder { DataSource = copy, Pooling = false }.ToString()))
-                {
-                    db.BackupDatabase(target);
-                }
-                return Results.Bytes(File.ReadAllBytes(copy), "application/octet-stream", "backup.db");
+                await data.CreateSqliteBackupAsync(copy);
+                return Results.Bytes(await File.ReadAllBytesAsync(copy), "application/octet-stream", "backup.db");
             }
             finally
             {
@@ -196,77 +116,106 @@ public static class DataService
         });
     }
 
-    private static IResult Known(string entity, Func<IResult> action) =>
-        Entities.Contains(entity) ? action() : Results.NotFound();
-
-    private static SqliteConnection Open(string connectionString)
+    /// <summary>
+    /// GET list, GET/PUT/DELETE by id, POST and DELETE .../clear for one entity kind. A PUT is
+    /// applied to the entity the data layer holds: its values, and its links (a child's bookings,
+    /// an offering's classes) as sent.
+    /// </summary>
+    private static void MapEntity<T>(RouteGroupBuilder api, string name, Func<Task<IEnumerable<T>>> all, Func<T, Task<T>> add,
+        Func<T, Task> update, Func<IEnumerable<int>, Task> delete) where T : BaseEntity
     {
-        var db = new SqliteConnection(connectionString);
-        db.Open();
-        return db;
-    }
+        async Task<T?> Find(int id) => (await all()).FirstOrDefault(e => e.Id == id);
 
-    private static SqliteCommand Command(SqliteConnection db, string sql, object?[] parameters)
-    {
-        var command = db.CreateCommand();
-        command.CommandText = sql;
-        for (var i = 0; i < parameters.Length; i++)
+        api.MapGet(name, async () => Results.Json(await all(), Json));
+        api.MapGet(name + "/{id:int}", async (int id) => await Find(id) is { } entity ? Results.Json(entity, Json) : Results.NotFound());
+        api.MapPost(name, async (T entity) => Results.Json(await add(Unlink(entity)), Json, statusCode: 201));
+        api.MapPut(name + "/{id:int}", async (int id, T sent) =>
         {
-            command.Parameters.AddWithValue("@p" + i, parameters[i] ?? DBNull.Value);
-        }
-        return command;
-    }
-
-    private static int Execute(SqliteConnection db, string sql, params object?[] parameters)
-    {
-        using var command = Command(db, sql, parameters);
-        return command.ExecuteNonQuery();
-    }
-
-    private static object? Scalar(SqliteConnection db, string sql, object?[] parameters)
-    {
-        using var command = Command(db, sql, parameters);
-        return command.ExecuteScalar();
-    }
-
-    private static List<object?[]> Query(SqliteConnection db, string sql, object?[] parameters)
-    {
-        using var command = Command(db, sql, parameters);
-        using var reader = command.ExecuteReader();
-        var rows = new List<object?[]>();
-        while (reader.Read())
+            if (await Find(id) is not { } held)
+                return Results.NotFound();
+            Unlink(sent);
+            foreach (var property in typeof(T).GetProperties().Where(p => p.CanWrite && p.Name != nameof(BaseEntity.Id)))
+            {
+                if (LinkItemType(property.PropertyType) is { } linkType)
+                {
+                    if (property.GetValue(held) is IList links)
+                        SyncLinks(linkType, links, (IList?)property.GetValue(sent));
+                }
+                else if (!typeof(BaseEntity).IsAssignableFrom(property.PropertyType))
+                    property.SetValue(held, property.GetValue(sent));
+            }
+            await update(held);
+            return Results.Json(held, Json);
+        });
+        api.MapDelete(name + "/{id:int}", async (int id) => { await delete(new[] { id }); return Results.Ok(); });
+        api.MapDelete(name + "/clear", async () =>
         {
-            rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? null : reader.GetValue(i)).ToArray());
-        }
-        return rows;
+            var ids = (await all()).Select(e => e.Id).ToList();
+            await delete(ids);
+            return Results.Json(new { deleted = ids.Count });
+        });
     }
 
-    private static object?[] Values(JsonNode? parameters) =>
+    /// <summary>
+    /// Turns the object references the program sends (a child's class, a booking's offering ...)
+    /// into their ids, so the data layer links the rows it already holds instead of adding copies.
+    /// </summary>
+    private static T Unlink<T>(T entity) where T : class
+    {
+        foreach (var property in entity.GetType().GetProperties().Where(p => p.CanWrite && p.GetIndexParameters().Length == 0))
+        {
+            var value = property.GetValue(entity);
+            if (value is BaseEntity linked)
+            {
+                var id = entity.GetType().GetProperty(property.Name + "Id");
+                if (id != null && id.GetValue(entity) is null or 0)
+                    id.SetValue(entity, linked.Id);
+                property.SetValue(entity, null);
+            }
+            else if (LinkItemType(property.PropertyType) != null && value is IList items)
+            {
+                foreach (var item in items)
+                    Unlink(item);
+            }
+        }
+        return entity;
+    }
+
+    /// <summary>
+    /// The item type of a list of links (Participation, OfferingSchoolClass ...: items that refer
+    /// to entities), or null.
+    /// </summary>
+    private static Type? LinkItemType(Type type) =>
+        type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)
+        && type.GetGenericArguments()[0].GetProperties().Any(p => typeof(BaseEntity).IsAssignableFrom(p.PropertyType))
+            ? type.GetGenericArguments()[0]
+            : null;
+
+    /// <summary>
+    /// Keeps the held links whose target (the offering of a booking, the class of a class link)
+    /// was sent again, drops the others and adds the new ones.
+    /// </summary>
+    private static void SyncLinks(Type linkType, IList held, IList? sent)
+    {
+        var target = linkType.GetProperty("SchoolClassId") ?? linkType.GetProperty("OfferingId")!;
+        var sentTargets = (sent ?? Array.Empty<object>()).Cast<object>().ToList();
+        foreach (var link in held.Cast<object>().Where(l => !sentTargets.Any(s => Equals(target.GetValue(s), target.GetValue(l)))).ToList())
+            held.Remove(link);
+        foreach (var link in sentTargets.Where(s => !held.Cast<object>().Any(l => Equals(target.GetValue(l), target.GetValue(s)))))
+        {
+            linkType.GetProperty("Id")?.SetValue(link, 0);
+            held.Add(link);
+        }
+    }
+
+    private static object[] Values(JsonNode? parameters) =>
         (parameters as JsonArray)?.Select(p => p?.GetValueKind() switch
         {
-            JsonValueKind.String => (object?)p.GetValue<string>(),
+            JsonValueKind.String => (object)p.GetValue<string>(),
             JsonValueKind.Number => p.GetValue<JsonElement>().TryGetInt64(out var l) ? l : p.GetValue<double>(),
             JsonValueKind.True => 1L,
             JsonValueKind.False => 0L,
-            null or JsonValueKind.Null => null,
+            null or JsonValueKind.Null => null!,
             _ => p.ToJsonString()
         }).ToArray() ?? [];
-
-    private static object? Cell(object value) => value switch
-    {
-        DBNull => null,
-        byte[] bytes => Convert.ToBase64String(bytes),
-        _ => value
-    };
-
-    private static object DocumentInfo(object?[] row) => new
-    {
-        id = row[0],
-        teacherId = row[1],
-        title = row[2],
-        fileName = row[3],
-        contentType = row[4],
-        fileSize = row[5],
-        uploadedAt = row[6]
-    };
 }

@@ -61,7 +61,7 @@ public sealed class StandIn : IAsyncDisposable
 
         var app = NewApp(settings.GetValue("HttpPort", 5080));
         ParentPortal.Map(app.MapGroup(portalPath + "/api"));
-        DataService.Map(app, Path.Combine(dataFolder, "dataservice.db"));
+        await DataService.MapAsync(app, Path.Combine(dataFolder, "dataservice.gtp"));
         ServerFiles.Map(app, Path.Combine(AppContext.BaseDirectory, "files"), dataFolder);
 
         var ollama = NewApp(settings.GetValue("OllamaPort", 5081));

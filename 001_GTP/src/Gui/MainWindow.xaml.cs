@@ -537,8 +537,8 @@ namespace GTP.Gui
                 {
                     try
                     {
-                        // These four entries only log text; the mode choice happens inside
-                        // InitialLoadAsync.
+                        // These four entries only log text; InitialLoadAsync reads the local
+                        // file, and the cloud load follows it below.
                         _logger.LogInformation("=== NEW: Using DataService.InitialLoadAsync with pagination support ===");
                         _logger.LogInformation("DataService automatically detects local vs cloud mode and handles pagination");
                         _logger.LogInformation("Cloud mode: Uses proxy endpoints with 'value' and '@odata.nextLink' for automatic pagination");
@@ -547,6 +547,12 @@ namespace GTP.Gui
                         // Must finish before the backup and view model setup below, since the view
                         // models initialise from the loaded data.
                         await dataService.InitialLoadAsync();
+                        // In cloud mode the views bind the remote proxy's collections: load them
+                        // from the server (a failure leads to the cloud dialog below).
+                        if (Configuration?.IsRemoteDataAccess == true)
+                        {
+                            await _serviceProvider.GetRequiredService<GTP.UI.Services.Proxy.IDataServiceProxy>().LoadDataAsync();
+                        }
                         
                         // Logged only when InitialLoadAsync completes without throwing.
                         _logger.LogInformation("Application data loaded successfully via DataService");

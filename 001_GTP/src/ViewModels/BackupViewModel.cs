@@ -1975,8 +1975,10 @@ namespace GTP.ViewModels
 
             try
             {
-                // Dispose current data access to close all connections and flush SQLite WAL
+                // Dispose current data access, then close the pooled SQLite connections: closing
+                // the last one writes the WAL into the database file, which alone is copied below
                 _dDataService.Dispose();
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 
                 // Wait a moment to ensure all database handles are released
                 await Task.Delay(500);
