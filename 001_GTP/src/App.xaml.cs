@@ -522,7 +522,7 @@ namespace GTP
                     {
                         client.Timeout = TimeSpan.FromMinutes(5);
                         // Set base address once for Ollama API calls
-                        client.BaseAddress = new Uri("http://localhost:11434");
+                        client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("GTP_OLLAMA_URL") ?? "http://localhost:11434");
                     });
                     // Forwards IChatBotService to the PlaniAgentService typed client, so consumers
                     // of the interface get the HttpClient configured above rather than a default

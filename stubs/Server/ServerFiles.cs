@@ -4,8 +4,10 @@
  *   notifications/special-offer.json read by NotificationChecker, with Last-Modified from the file
  *   time) and the update download download-track.php (UpdateAvailableDialog: a zip holding one .exe);
  * - the dashboard download (DashboardDownloadDialog): a small zip;
- * - the diagnostic upload api/upload-diagnostic.php (DiagnosticUploadService): stores the file;
- * - the licence shop contact.php (LicenseRenewalService): always answers that the order was refused.
+ * - the diagnostic upload api/upload-diagnostic.php (DiagnosticUploadService): stores the file in
+ *   <DataFolder>/diagnostics and its other form fields beside it (<file>.fields.json);
+ * - the licence shop contact.php (LicenseRenewalService): keeps each order form in
+ *   <DataFolder>/orders (one .json per order) and always answers that the order was refused.
  * GET / answers 200, as the shop's availability check expects.
  */
 using System.IO.Compression;
@@ -48,12 +50,21 @@ public static class ServerFiles
             {
                 await file.CopyToAsync(target);
             }
+            await File.WriteAllTextAsync(Path.Combine(folder, name + ".fields.json"), Fields(form));
             return Results.Json(new { success = true, filename = name, message = "Diagnosepaket empfangen" });
         });
 
-        app.MapPost("/contact.php", () =>
-            Results.Json(new { success = false, message = "Bestellungen werden von diesem Server nicht angenommen." }));
+        app.MapPost("/contact.php", async (HttpContext c) =>
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(dataFolder, "orders")).FullName;
+            await File.WriteAllTextAsync(Path.Combine(folder, $"{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.json"),
+                Fields(await c.Request.ReadFormAsync()));
+            return Results.Json(new { success = false, message = "Bestellungen werden von diesem Server nicht angenommen." });
+        });
     }
+
+    private static string Fields(IFormCollection form) =>
+        System.Text.Json.JsonSerializer.Serialize(form.ToDictionary(f => f.Key, f => f.Value.ToString()));
 
     private static byte[] Zip(string entryName, string text)
     {

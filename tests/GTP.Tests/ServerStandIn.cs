@@ -14,9 +14,10 @@ namespace GTP.Tests;
 internal static class ServerStandIn
 {
     private static readonly int HttpPort = FreePort();
+    private static readonly int OllamaPort = FreePort();
     private static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "gtp-tests-standin-" + Guid.NewGuid().ToString("N"));
     private static readonly Lazy<Task<StandIn>> Started = new(() => StandIn.StartAsync(
-        $"--StandIn:HttpPort={HttpPort}", "--StandIn:OllamaPort=0", "--StandIn:SmtpPort=0", $"--StandIn:DataFolder={DataFolder}"));
+        $"--StandIn:HttpPort={HttpPort}", $"--StandIn:OllamaPort={OllamaPort}", "--StandIn:SmtpPort=0", $"--StandIn:DataFolder={DataFolder}"));
 
     internal static string BaseUrl => $"http://127.0.0.1:{HttpPort}";
 
@@ -28,6 +29,8 @@ internal static class ServerStandIn
         Environment.SetEnvironmentVariable("GTP_DIAGNOSTIC_URL", BaseUrl + "/api/upload-diagnostic.php");
         Environment.SetEnvironmentVariable("GTP_LICENCE_SHOP_URL", BaseUrl);
         Environment.SetEnvironmentVariable("GTP_DASHBOARD_URL", BaseUrl + "/dashboard/Ganztagsplaner-Dashboard.zip");
+        // Plani's Ollama: the stand-in lists the models of its appsettings.json (qwen3:4b-instruct).
+        Environment.SetEnvironmentVariable("GTP_OLLAMA_URL", $"http://127.0.0.1:{OllamaPort}");
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             try

@@ -1421,15 +1421,16 @@ namespace GTP.Gui
                 // Re-evaluate license from configuration
                 if (!string.IsNullOrEmpty(_configurationService.Configuration.LicenceKey))
                 {
-                    // A key that cannot be read is logged as a warning; the refresh still
-                    // continues with the previous licence.
+                    // A key that cannot be read keeps the previous licence; the refresh still
+                    // continues.
                     try
                     {
-                        // Reads the key text straight from the configuration.
-                        var newLicenseInfo = LicenceKeyReader.ReadKey(_configurationService.Configuration.LicenceKey);
-                        // Uses local time; a key with ValidUntil equal to or before now is
-                        // ignored.
-                        if (newLicenseInfo.ValidUntil > DateTime.Now)
+                        // Reads the key text from the configuration as the start-up check does, so
+                        // the evaluation licence ("EVALUATION_LICENSE") is adopted too; null when
+                        // the key is unreadable or ValidUntil lies at or before now.
+                        var newLicenseInfo = LicenceTester.ReadLicence(_configurationService.Configuration.LicenceKey,
+                            _serviceProvider.GetService<IEvaluationLicenseService>());
+                        if (newLicenseInfo != null)
                         {
                             // Only this line replaces the licence information in this method.
                             LicenceInformation = newLicenseInfo;

@@ -159,8 +159,10 @@ namespace GTP.Services
                 }
 
                 // This is a whole-day count. Four days and six or more days show nothing, and 5 is
-                // the only reminder outside the last three days.
-                var daysRemaining = _evaluationLicenseService.GetRemainingDays();
+                // the only reminder outside the last three days. GetRemainingDays stops at 0, so a
+                // trial whose end has passed is counted as -1 here.
+                var trial = _evaluationLicenseService.GetEvaluationLicense();
+                var daysRemaining = trial != null && trial.ValidUntil <= DateTime.Now ? -1 : _evaluationLicenseService.GetRemainingDays();
                 _logger?.LogInformation("Evaluation license: {Days} days remaining", daysRemaining);
 
                 // License has expired

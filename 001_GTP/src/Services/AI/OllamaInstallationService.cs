@@ -26,7 +26,7 @@ public interface IOllamaInstallationService
 /// </summary>
 public class OllamaInstallationService : IOllamaInstallationService
 {
-    private const string OllamaUrl = "http://localhost:11434";
+    private static readonly string OllamaUrl = Environment.GetEnvironmentVariable("GTP_OLLAMA_URL") ?? "http://localhost:11434";
 
     /// <summary>The tool-capable models Plani prefers, in that order (see PlaniAgentService).</summary>
     private static readonly string[] PreferredModels = { "qwen3:4b-instruct", "llama3.2:3b" };

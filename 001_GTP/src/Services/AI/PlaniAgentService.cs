@@ -44,7 +44,7 @@ namespace GTP.Services.AI
         /// Used as the base address only when the injected HttpClient has none; it also appears in
         /// the "unreachable" log messages.
         /// </summary>
-        private const string OLLAMA_URL = "http://localhost:11434";
+        private static readonly string OLLAMA_URL = Environment.GetEnvironmentVariable("GTP_OLLAMA_URL") ?? "http://localhost:11434";
 
         /// <summary>Maximale Anzahl bisheriger Gesprächsnachrichten, die mitgesendet werden.</summary>
         private const int MaxHistoryMessages = 8;

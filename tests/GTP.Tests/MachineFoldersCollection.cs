@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace GTP.Tests;
+
+/// <summary>
+/// Tests that use the machine's real folders (%ProgramData%\GTP, the evaluation licence files in
+/// %AppData%/%LocalAppData%, the notification cache) or process-wide settings run here, one at a
+/// time and apart from all other tests.
+/// </summary>
+[CollectionDefinition("MachineFolders", DisableParallelization = true)]
+public sealed class MachineFoldersCollection
+{
+}

@@ -1,0 +1,136 @@
+using System.Text.Json;
+using GTP.Licence;
+using GTP.Services;
+using GTP.Utils;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace GTP.Tests;
+
+/// <summary>
+/// J70 below LicenseKeyDialog: the key check of the dialog and of LicenceTester, and the 10-day
+/// evaluation licence, whose files lie in the user's real folders (saved and restored here).
+/// No key is made: only malformed keys are tried.
+/// </summary>
+[Collection("MachineFolders")]
+public sealed class SupportLicenceTests
+{
+    // J70: the dialog enables "Aktivieren" only when LicenceKeyReader reads the 128 or 160
+    // characters (in groups of 5); LicenceTester tries the old format (LicenceReader) as well.
+    [Theory]
+    [InlineData('A', 128)]
+    [InlineData('Z', 160)]
+    [InlineData('0', 31)]
+    public void J70_MalformedKey_IsRefusedByBothReaders(char character, int length)
+    {
+        var key = string.Join("-", new string(character, length).Chunk(5).Select(c => new string(c)));
+
+        Assert.Throws<InvalidLicenceException>(() => LicenceKeyReader.ReadKey(key));
+        Assert.Throws<InvalidLicenceException>(() => LicenceReader.TestLicence(key));
+    }
+
+    // J70: "Testlizenz starten" runs EvaluationLicenseService.CreateEvaluationLicense; the dialog
+    // then hands on the key "EVALUATION_LICENSE", which LicenceTester reads as this trial.
+    [Fact]
+    public void J70_EvaluationLicence_StartsOncePerMachine()
+    {
+        using var folders = new EvaluationFolders();
+        var service = new EvaluationLicenseService(NullLogger<EvaluationLicenseService>.Instance);
+        Assert.False(service.HasEvaluationLicenseBeenUsed());
+        Assert.Null(LicenceTester.ReadLicence(LicenceTester.EvaluationLicenceKey, service));
+
+        var trial = service.CreateEvaluationLicense();
+
+        Assert.NotNull(trial);
+        Assert.Matches(@"^Evaluierung - nicht zum Schulbetrieb freigegeben \([A-Z2-9]{8}\)$", trial.LicenceOwner);
+        Assert.Equal(("Ganztagsplaner 2.0", "EVAL"), (trial.Product, trial.Version));
+        Assert.InRange(trial.ValidUntil, DateTime.Now.AddDays(9.99), DateTime.Now.AddDays(10));
+        Assert.Equal(trial.LicenceOwner, LicenceTester.ReadLicence(LicenceTester.EvaluationLicenceKey, service)?.LicenceOwner);
+        // The whole days left, as the title and the reminders show them.
+        Assert.Equal(9, service.GetRemainingDays());
+
+        // A second trial is refused, also by a new service and after one of the two files is gone.
+        Assert.Null(new EvaluationLicenseService(NullLogger<EvaluationLicenseService>.Instance).CreateEvaluationLicense());
+        File.Delete(Path.Combine(folders.Local, ".validation", ".eval_token"));
+        Assert.Null(service.GetEvaluationLicense());
+        Assert.Null(service.CreateEvaluationLicense());
+    }
+
+    /// <summary>
+    /// The program's folders for the evaluation licence files; what was there is put aside and
+    /// comes back afterwards.
+    /// </summary>
+    private sealed class EvaluationFolders : IDisposable
+    {
+        public string Roaming { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ganztagsplaner");
+        public string Local { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ganztagsplaner");
+
+        public EvaluationFolders()
+        {
+            foreach (var folder in new[] { Roaming, Local })
+                if (Directory.Exists(folder))
+                    Directory.Move(folder, folder + ".gtp-tests");
+        }
+
+        public void Dispose()
+        {
+            foreach (var folder in new[] { Roaming, Local })
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+                if (Directory.Exists(folder + ".gtp-tests"))
+                    Directory.Move(folder + ".gtp-tests", folder);
+            }
+        }
+    }
+}
+
+/// <summary>
+/// J71: LicenseRenewalDialog orders or renews through LicenseRenewalService; the stand-in shop
+/// keeps each order form and always refuses it.
+/// </summary>
+public sealed class SupportLicenceShopTests
+{
+    private static LicenseRenewalRequest Order(string institution, string email = "anna.berg@schule.example", string zipCode = "12345", string licenseType = "yearly") =>
+        LicenseRenewalRequest.Create(licenseType, institution, "Anna", "Berg", email, "Bachweg 1", zipCode, "Musterort", " Bitte mit Rechnung ");
+
+    private static async Task<List<Dictionary<string, string>>> OrdersOfAsync(string institution)
+    {
+        var folder = Path.Combine((await ServerStandIn.StartAsync()).DataFolder, "orders");
+        return Directory.Exists(folder)
+            ? Directory.GetFiles(folder).Select(f => JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(f))!)
+                .Where(o => o["institution"] == institution).ToList()
+            : new();
+    }
+
+    // J71: the About view checks the shop first (CheckInternetConnectionAsync), then the dialog
+    // sends the form; a refused order is shown with the shop's message and the dialog stays open.
+    [Fact]
+    public async Task J71_Order_ReachesTheShop_WhichRefusesIt()
+    {
+        await ServerStandIn.StartAsync();
+        var service = new LicenseRenewalService();
+        Assert.True(await service.CheckWebsiteAvailabilityAsync());
+
+        var result = await service.SubmitRenewalRequestAsync(Order(" Grundschule Am Bach "));
+
+        Assert.False(result.IsSuccess);
+        Assert.Equal("Server-Fehler: Bestellungen werden von diesem Server nicht angenommen.", result.Message);
+        var order = Assert.Single(await OrdersOfAsync("Grundschule Am Bach"));
+        Assert.Equal(("order", "yearly", "Anna", "Berg", "12345", "Bitte mit Rechnung"),
+            (order["form_type"], order["order_type"], order["firstname"], order["lastname"], order["zipcode"], order["message"]));
+    }
+
+    // J71: a form with a mistake is answered by the service itself and never sent.
+    [Theory]
+    [InlineData("anna.berg@", "12345", "yearly", "Gültige E-Mail-Adresse ist erforderlich")]
+    [InlineData("anna.berg@schule.example", "1234", "yearly", "Gültige 5-stellige deutsche Postleitzahl ist erforderlich")]
+    [InlineData("anna.berg@schule.example", "12345", "monatlich", "Ungültiger Lizenztyp")]
+    public async Task J71_OrderWithAMistake_IsNotSent(string email, string zipCode, string licenseType, string message)
+    {
+        var result = await new LicenseRenewalService().SubmitRenewalRequestAsync(Order("Schule mit Tippfehler", email, zipCode, licenseType));
+
+        Assert.Equal((false, message), (result.IsSuccess, result.Message));
+        Assert.Empty(await OrdersOfAsync("Schule mit Tippfehler"));
+    }
+}
