@@ -9,7 +9,7 @@ namespace GTP.Tests;
 
 /// <summary>
 /// J70 below LicenseKeyDialog: the key check of the dialog and of LicenceTester, and the 10-day
-/// evaluation licence, whose files lie in the user's real folders (saved and restored here).
+/// evaluation licence, whose files lie in the user's folders (moved to a temp folder here).
 /// No key is made: only malformed keys are tried.
 /// </summary>
 [Collection("MachineFolders")]
@@ -57,30 +57,28 @@ public sealed class SupportLicenceTests
     }
 
     /// <summary>
-    /// The program's folders for the evaluation licence files; what was there is put aside and
-    /// comes back afterwards.
+    /// %AppData% and %LocalAppData% (on Linux XDG_CONFIG_HOME and XDG_DATA_HOME) point at a temp
+    /// folder while the test runs, so the user's own evaluation licence files stay untouched.
     /// </summary>
     private sealed class EvaluationFolders : IDisposable
     {
-        public string Roaming { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ganztagsplaner");
-        public string Local { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ganztagsplaner");
+        private readonly Dictionary<string, string?> _saved = new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME" }
+            .ToDictionary(v => v, Environment.GetEnvironmentVariable);
+        private readonly string _root = Directory.CreateTempSubdirectory("gtp-tests-home-").FullName;
 
         public EvaluationFolders()
         {
-            foreach (var folder in new[] { Roaming, Local })
-                if (Directory.Exists(folder))
-                    Directory.Move(folder, folder + ".gtp-tests");
+            foreach (var variable in _saved.Keys)
+                Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(_root, variable)).FullName);
         }
+
+        public string Local => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ganztagsplaner");
 
         public void Dispose()
         {
-            foreach (var folder in new[] { Roaming, Local })
-            {
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
-                if (Directory.Exists(folder + ".gtp-tests"))
-                    Directory.Move(folder + ".gtp-tests", folder);
-            }
+            foreach (var (variable, value) in _saved)
+                Environment.SetEnvironmentVariable(variable, value);
+            Directory.Delete(_root, true);
         }
     }
 }
