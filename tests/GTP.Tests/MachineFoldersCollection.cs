@@ -3,10 +3,11 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Tests that touch the machine's real folders (the program's data folder, the user's Documents and
-/// AppData) run one after another.
+/// Tests that use the machine's real folders (%ProgramData%\GTP, the evaluation licence files in
+/// %AppData%/%LocalAppData%, the notification cache) or process-wide settings run here, one at a
+/// time and apart from all other tests.
 /// </summary>
 [CollectionDefinition("MachineFolders", DisableParallelization = true)]
-public class MachineFoldersCollection
+public sealed class MachineFoldersCollection
 {
 }
