@@ -4,17 +4,9 @@ using Xunit;
 
 namespace GTP.Tests;
 
-/// <summary>
-/// The notification cache always lives in CommonApplicationData/GTP/Notifications and cannot be
-/// redirected, so every test that touches it runs in this collection (one after another) and
-/// leaves the cache empty.
-/// </summary>
-[CollectionDefinition("NotificationCache")]
-public class NotificationCacheCollection
-{
-}
-
-[Collection("NotificationCache")]
+// The notification cache always lives in CommonApplicationData/GTP/Notifications and cannot be
+// redirected, so these tests run in the MachineFolders collection and leave the cache empty.
+[Collection("MachineFolders")]
 public sealed class NotificationCacheManagerTests : IDisposable
 {
     private readonly NotificationCacheManager _cache = new();

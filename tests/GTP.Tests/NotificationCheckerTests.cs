@@ -8,7 +8,7 @@ namespace GTP.Tests;
 /// The notification jobs against the stand-in server, which serves
 /// stubs/Server/files/notifications/*.json at GTP_SERVER_BASE_URL.
 /// </summary>
-[Collection("NotificationCache")]
+[Collection("MachineFolders")]
 public sealed class NotificationCheckerTests : IAsyncLifetime
 {
     private readonly NotificationCacheManager _cache = new();
