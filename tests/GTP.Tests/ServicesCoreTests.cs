@@ -36,7 +36,7 @@ public class ServicesCoreTests
     [Fact]
     public void ParseDBF_ReadsFieldsSkipsDeletedRecordsAndDecodesTheDosCodePage()
     {
-        var table = ParseDBF.ReadDBF(DataFile("schueler.dbf"));
+        var table = ParseDBF.ReadDBF(DataFile("Import/schueler.dbf"));
 
         Assert.Equal(new[] { "VORNAME", "NAME", "KLASSE" }, table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
         Assert.Equal(2, table.Rows.Count);

@@ -12,109 +12,12 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// The import, export, planning and help services of the program (GTP.dll), called as their view
+/// The planning, help, update and licence services of the program (GTP.dll), called as their view
 /// models call them.
 /// </summary>
 public class ServicesProgramTests
 {
     private static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
-
-    private sealed class NoProgress : IProgress<double>
-    {
-        public void Report(double value) { }
-    }
-
-    private static ImportResult Import(IImporter importer, string file)
-        => importer.Import(DataFile(file), new ObservableCollection<Student>(), new ObservableCollection<SchoolClass>(), new NoProgress());
-
-    [Fact]
-    public void WinSchoolImport_ReadsTheDbfThroughParseDbf()
-    {
-        var result = Import(new DBFImporter(), "schueler.dbf");
-
-        Assert.Equal(new[] { "Jörg Müller 3a", "Anna Özdemir 1" },
-            result.ImportedStudents.Select(s => $"{s.FirstName} {s.LastName} {s.SchoolClassName}"));
-        Assert.Equal(new[] { "3a", "1" }, result.ImportedSchoolClassNames.Select(c => c.Name));
-    }
-
-    [Fact]
-    public void SibankImport_ReadsBirthDateAndBusData()
-    {
-        var result = Import(new SibankImporter(), "sibank.dbf");
-
-        var jörg = result.ImportedStudents[0];
-        Assert.Equal(("Jörg", "Müller", "3a"), (jörg.FirstName, jörg.LastName, jörg.SchoolClassName));
-        Assert.Equal(new DateTime(2016, 3, 4), jörg.BirthDate);
-        Assert.Equal(("12345", "Musterort"), (jörg.ZipCode, jörg.City));
-        Assert.True(jörg.IsBusChild);
-        Assert.Equal("Linie 5, Markt", jörg.BusInfo);
-        Assert.False(result.ImportedStudents[1].IsBusChild);
-        Assert.True(result.ImportedStudents[2].IsBusChild);
-        Assert.Equal(new[] { "3a", "4b" }, result.ImportedSchoolClassNames.Select(c => c.Name));
-    }
-
-    [Fact]
-    public void SchoolShImport_FindsColumnsByHeaderInAWindowsFile()
-    {
-        var result = Import(new SchoolShImporter(), "schoolsh.csv");
-
-        Assert.Equal(2, result.ImportedStudents.Count);
-        var jörg = result.ImportedStudents[0];
-        Assert.Equal(("Jörg", "Müller", "3a"), (jörg.FirstName, jörg.LastName, jörg.SchoolClassName));
-        Assert.Equal(new DateTime(2016, 3, 4), jörg.BirthDate);
-        Assert.Equal("mama@x.de; papa@x.de", jörg.Email);
-        Assert.Null(result.ImportedStudents[1].Email);
-    }
-
-    [Fact]
-    public void DanisExport_IsReadBackByTheDanisImporter()
-    {
-        var file = Path.Combine(Path.GetTempPath(), $"danis_{Guid.NewGuid():N}.csv");
-        try
-        {
-            File.WriteAllBytes(file, DanisExporter.BuildCsvBytes(new[]
-            {
-                new DanisExporter.Row { ForeignKey = "1", FirstName = "Jörg", LastName = "Müller", ClassName = "3a", Email = "mama@x.de; papa@x.de" },
-                new DanisExporter.Row { ForeignKey = "2", FirstName = "Lea", LastName = "Schmidt", ClassName = "4b" }
-            }));
-
-            var result = new DanisImporter().Import(file, new ObservableCollection<Student>(), new ObservableCollection<SchoolClass>(), new NoProgress());
-
-            Assert.Equal(new[] { "Jörg Müller 3a mama@x.de; papa@x.de", "Lea Schmidt 4b " },
-                result.ImportedStudents.Select(s => $"{s.FirstName} {s.LastName} {s.SchoolClassName} {s.Email}"));
-        }
-        finally
-        {
-            File.Delete(file);
-        }
-    }
-
-    [Fact]
-    public void FlexibleCsvParser_DetectsTheFormatAndSuggestsTheMapping()
-    {
-        var mapping = new FlexibleCsvParserService().ParseCsvFile(DataFile("flexibel.csv"));
-
-        Assert.Equal(",", mapping.Delimiter);
-        Assert.Equal("UTF-8", mapping.EncodingName);
-        Assert.Equal(new[] { CsvFieldType.LastName, CsvFieldType.FirstName, CsvFieldType.Ignore, CsvFieldType.Class, CsvFieldType.AdditionalInfo },
-            mapping.ColumnMappings.Select(m => m.MappedField));
-        Assert.Equal(2, mapping.AllRows.Count);
-        Assert.Equal("Allergie: Nüsse, Milch", mapping.AllRows[0][4]);
-        Assert.Equal(new[] { "Jörg", "Lea" }, mapping.ColumnMappings[1].SampleValues);
-        Assert.True(mapping.IsValid(out _));
-    }
-
-    [Fact]
-    public void FlexibleCsvParser_ReadsSemicolonWindowsFiles()
-    {
-        var mapping = new FlexibleCsvParserService().ParseCsvFile(DataFile("schoolsh.csv"));
-
-        Assert.Equal(";", mapping.Delimiter);
-        Assert.Equal("Windows-1252", mapping.EncodingName);
-        Assert.Equal("Müller", mapping.AllRows[0][0]);
-        Assert.Equal(CsvFieldType.Email, mapping.ColumnMappings[4].MappedField);
-        Assert.Equal(CsvFieldType.Ignore, mapping.ColumnMappings[5].MappedField);
-    }
 
     [Fact]
     public void HandbookSearch_FindsLinesWithTheirChapterAndSection()

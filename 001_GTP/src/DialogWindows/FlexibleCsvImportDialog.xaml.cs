@@ -248,6 +248,8 @@ namespace GTP.DialogWindows
                     _logger.LogInformation("Showing import preview dialog with {Count} students",
                         _importResult.ImportedStudents.Count);
 
+                    await new DuplicateDetectionService(_dDataService, _logger).MarkDuplicatesAsync(_importResult);
+
                     // Show import preview dialog
                     var previewDialog = new GTP.Dialogs.ImportPreviewDialog(
                         _importResult,

@@ -45,6 +45,9 @@ public class ImportService : IImportService
             // failure message is shown.
             if (importResult != null && importResult.ImportedStudents.Any())
             {
+                // Children already stored (same name and class) start deselectable in the preview.
+                await new DuplicateDetectionService(_dDataService, _logger).MarkDuplicatesAsync(importResult);
+
                 // Show preview dialog
                 var previewDialog = new ImportPreviewDialog(importResult, _dDataService, _logger)
                 {
@@ -157,8 +160,8 @@ public class ImportService : IImportService
         {
             ImportType.DaNiS => ("ZIP-Dateien (*.zip)|*.zip|Alle Dateien (*.*)|*.*", "zip"),
             ImportType.SibankPlus => ("DBF-Dateien (*.dbf)|*.dbf|Alle Dateien (*.*)|*.*", "dbf"),
-            ImportType.Magellan => ("DBF-Dateien (*.dbf)|*.dbf|Alle Dateien (*.*)|*.*", "dbf"),
-            ImportType.LuSD => ("Textdateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*", "txt"),
+            ImportType.Magellan => ("Textdateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*", "txt"),
+            ImportType.LuSD => ("Excel-Dateien (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*", "xlsx"),
             ImportType.WinSchool => ("DBF-Dateien (*.dbf)|*.dbf|Alle Dateien (*.*)|*.*", "dbf"),
             ImportType.Excel => ("Excel/CSV-Dateien (*.xlsx;*.csv)|*.xlsx;*.csv|Excel-Dateien (*.xlsx)|*.xlsx|CSV-Dateien (*.csv)|*.csv|Alle Dateien (*.*)|*.*", "xlsx"),
             ImportType.AsvBw => ("ASV-BW Excel-Dateien (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*", "xlsx"),

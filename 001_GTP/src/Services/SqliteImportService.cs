@@ -594,7 +594,7 @@ namespace GTP.Services
                                 Id = reader.GetInt32(0),
                                 FirstName = reader.IsDBNull(1) ? null : reader.GetString(1),
                                 LastName = reader.IsDBNull(2) ? null : reader.GetString(2),
-                                SchoolClassId = reader.GetInt32(3),
+                                SchoolClassId = reader.IsDBNull(3) ? 0 : reader.GetInt32(3),
                                 NeedsSpecialEducation = reader.GetBoolean(4),
                                 AddInfo = reader.IsDBNull(5) ? null : reader.GetString(5),
                                 SchoolClassName = reader.IsDBNull(6) ? null : reader.GetString(6),
