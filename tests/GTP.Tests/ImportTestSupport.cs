@@ -21,6 +21,19 @@ internal static class ImportTestSupport
         (T)target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
             .Invoke(target, args)!;
 
+    /// <summary>
+    /// A service whose constructor takes the WPF main window (which tests cannot load), with the
+    /// data service and logger set as that constructor sets them.
+    /// </summary>
+    public static T WithoutWindow<T>(IDataServiceProxy data, object logger)
+    {
+        var service = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(T));
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        typeof(T).GetField("_dDataService", flags)!.SetValue(service, data);
+        typeof(T).GetField("_logger", flags)!.SetValue(service, logger);
+        return (T)service;
+    }
+
     public sealed class NoProgress : IProgress<double>
     {
         public void Report(double value) { }
