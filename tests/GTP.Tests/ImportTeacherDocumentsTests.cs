@@ -1,5 +1,7 @@
 using System.Text;
+using GTP.Entities;
 using GTP.Services;
+using GTP.UI.Services.Proxy;
 using GTP.ViewModels;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -9,7 +11,8 @@ namespace GTP.Tests;
 /// <summary>
 /// J27: a teacher's personnel PDFs, kept in the database. TeacherEditViewModel holds a file added
 /// to a new teacher and stores it with the teacher; opening, renaming and deleting go through the
-/// data service calls its commands make (their file, title and confirm dialogs are WPF).
+/// data service calls its commands make (their file, title and confirm dialogs are WPF), locally
+/// and in cloud mode.
 /// </summary>
 public class ImportTeacherDocumentsTests : IDisposable
 {
@@ -44,6 +47,28 @@ public class ImportTeacherDocumentsTests : IDisposable
         Assert.Equal("Arbeitsvertrag 2024", Assert.Single(await data.GetTeacherDocumentsAsync(vm.GetTeacher().Id)).Title);
         await other.DeleteTeacherDocumentAsync(document.Id);
         Assert.Empty(await data.GetTeacherDocumentsAsync(vm.GetTeacher().Id));
+    }
+
+    [Fact]
+    public async Task TeacherDocument_InCloudMode_IsKeptByTheRemoteDataService()
+    {
+        await ServerStandIn.StartAsync();
+        using var cloud = new RemoteDataServiceProxy(new HttpClient(), NullLogger<RemoteDataServiceProxy>.Instance, "schule", "geheim");
+        var teacherId = Random.Shared.Next(100_000, int.MaxValue);
+
+        var added = await cloud.AddTeacherDocumentAsync(new TeacherDocument
+        {
+            TeacherId = teacherId, Title = "Vertrag", FileName = "Vertrag.pdf", ContentType = "application/pdf",
+            FileSize = Pdf.Length, Content = Pdf, UploadedAt = DateTime.Now
+        });
+        await cloud.UpdateTeacherDocumentTitleAsync(added.Id, "Arbeitsvertrag 2024");
+
+        var listed = Assert.Single(await cloud.GetTeacherDocumentsAsync(teacherId));
+        Assert.Equal(("Arbeitsvertrag 2024", "Vertrag.pdf", (long)Pdf.Length), (listed.Title, listed.FileName, listed.FileSize));
+        Assert.Equal(Pdf, await cloud.GetTeacherDocumentContentAsync(added.Id));
+        await cloud.DeleteTeacherDocumentAsync(added.Id);
+        Assert.Empty(await cloud.GetTeacherDocumentsAsync(teacherId));
+        Assert.Null(await cloud.GetTeacherDocumentContentAsync(added.Id));
     }
 
     [Theory]
