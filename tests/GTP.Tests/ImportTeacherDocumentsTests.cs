@@ -54,7 +54,7 @@ public class ImportTeacherDocumentsTests : IDisposable
     {
         await ServerStandIn.StartAsync();
         using var cloud = new RemoteDataServiceProxy(new HttpClient(), NullLogger<RemoteDataServiceProxy>.Instance, "schule", "geheim");
-        var teacherId = Random.Shared.Next(100_000, int.MaxValue);
+        var teacherId = (await cloud.AddTeacherAsync(new Teacher { Name = "Frau Weiß " + Guid.NewGuid().ToString("N") })).Id;
 
         var added = await cloud.AddTeacherDocumentAsync(new TeacherDocument
         {
