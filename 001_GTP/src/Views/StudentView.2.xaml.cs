@@ -682,6 +682,14 @@ namespace GTP.Views
                     {
                         EnforceCapacityForDay(student, day);
                     }
+
+                    // The committed row is saved; the edited column's undo X and snapshot are
+                    // dropped only when the save succeeds.
+                    var columnHeader = StudentGridView.CurrentCell?.Column?.Header?.ToString();
+                    if (await ViewModel.SafeSaveStudentAsync(student))
+                    {
+                        ResetShowUndoXForColumn(student, columnHeader);
+                    }
                 }
             }
         }

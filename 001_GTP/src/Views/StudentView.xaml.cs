@@ -657,17 +657,14 @@ namespace GTP.Views
                                     saved = await ViewModel.SafeSaveStudentAsync(student);
                                 }
 
-                                // After a successful save, the day's snapshot and undo X are
-                                // cleared again by ResetShowUndoXForDay, and undo then goes
-                                // through the UndoManager step. After a failed save they stay as
-                                // StoreOldParticipations set them, and no step is pushed.
+                                // The day's snapshot and undo X stay as StoreOldParticipations
+                                // set them: the cell's X, the Undo button (through the
+                                // UndoManager step pushed after a successful save) and declining
+                                // on Esc all restore the day from that snapshot.
                                 if (saved)
                                 {
                                     // Event für Teilnehmeranzahl-Update feuern
                                     RaiseParticipationPropertyChanges(student, selectedDay.Value);
-
-                                    // Show X Undo Buttons in aktueller Zeile
-                                    ResetShowUndoXForDay(student, selectedDay.Value);
 
                                     // Undo-Aktion zu ViewModel.UndoManager hinzufügen
                                     ViewModel.UndoManager.PushAction(student, selectedDay.Value, "Paste operation (View)");
