@@ -13,8 +13,9 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Wish-planner moves (J35), attendance (J42), report figures (J43) and clearing data (J61) over
-/// a temp database, with the calls and SQL their view models and dialogs send.
+/// Wish-planner moves (J35), attendance (J42), course records (J32), report figures (J43) and
+/// clearing data (J61) over a temp database, with the calls and SQL their view models and dialogs
+/// send.
 /// </summary>
 public class PlanningDailyTests : IDisposable
 {
@@ -97,6 +98,34 @@ public class PlanningDailyTests : IDisposable
 
         await s.Data.ExecuteCommandAsync("DELETE FROM AttendanceEntries");
         Assert.True((await s.Data.ExecuteQueryAsync("SELECT StudentId FROM AttendanceEntries")).IsEmpty);
+    }
+
+    /// <summary>
+    /// CourseDocumentationDialogViewModel's statements on CourseRecords (the view model's load and
+    /// save paths report errors in a window, so the test sends its SQL with its arguments): an
+    /// entry for the child, the entry changed, the list for the child, the entry deleted.
+    /// </summary>
+    [Fact]
+    public async Task J32_CourseRecords_AddChangeListDelete()
+    {
+        var s = await PlanningSchool.SeedAsync(await _db.StartAsync());
+        var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+
+        await s.Data.ExecuteCommandAsync(
+            "INSERT INTO CourseRecords (StudentId, OfferingId, Date, Participation, Engagement, Note, RecordedBy, RecordedAt, RowVersion) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, 1)",
+            s.Mia.Id, s.MonAg1.Id, Today, 1, null!, "baut eine Brücke", "Frau Berg", now);
+        var id = (await s.Data.ExecuteQueryAsync("SELECT Id FROM CourseRecords")).GetValue<int>(0, "Id");
+        await s.Data.ExecuteCommandAsync(
+            "UPDATE CourseRecords SET Date = @p0, Participation = @p1, Engagement = @p2, Note = @p3, RecordedBy = @p4, RecordedAt = @p5, RowVersion = RowVersion + 1 WHERE Id = @p6",
+            Today, 1, 2, "baut eine Brücke", "Frau Berg", now, id);
+        var list = await (await _db.StartAsync()).ExecuteQueryAsync(
+            "SELECT Id, Date, Participation, Engagement, Note, RecordedBy, RecordedAt FROM CourseRecords WHERE OfferingId = @p0 AND StudentId = @p1 ORDER BY Date DESC, Id DESC",
+            s.MonAg1.Id, s.Mia.Id);
+
+        Assert.Equal(1, list.RowCount);
+        Assert.Equal((Today, 1, 2, "baut eine Brücke"), (list.GetValue<string>(0, "Date"), list.GetValue<int>(0, "Participation"), list.GetValue<int>(0, "Engagement"), list.GetValue<string>(0, "Note")));
+        await s.Data.ExecuteCommandAsync("DELETE FROM CourseRecords WHERE Id = @p0", id);
+        Assert.True((await s.Data.ExecuteQueryAsync("SELECT Id FROM CourseRecords")).IsEmpty);
     }
 
     /// <summary>
