@@ -37,10 +37,19 @@ namespace Telerik.Windows.Controls
 
     public class RadMenuItem : MenuItem { }
 
-    /// <summary>Editable combo box: typing picks the matching item.</summary>
+    /// <summary>Editable combo box: typing picks the matching item; SelectedItems keeps the bound list.</summary>
     public class RadAutoCompleteBox : ComboBox
     {
+        public static readonly DependencyProperty SelectedItemsProperty =
+            DependencyProperty.Register(nameof(SelectedItems), typeof(IEnumerable), typeof(RadAutoCompleteBox));
+
         public RadAutoCompleteBox() => IsEditable = true;
+
+        public IEnumerable SelectedItems
+        {
+            get => (IEnumerable)GetValue(SelectedItemsProperty);
+            set => SetValue(SelectedItemsProperty, value);
+        }
     }
 
     public class RadWatermarkTextBox : TextBox
