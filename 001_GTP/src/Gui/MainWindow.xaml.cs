@@ -537,8 +537,8 @@ namespace GTP.Gui
                 {
                     try
                     {
-                        // These four entries only log text; the mode choice happens inside
-                        // InitialLoadAsync.
+                        // These four entries only log text; InitialLoadAsync reads the local
+                        // file, and the cloud load follows it below.
                         _logger.LogInformation("=== NEW: Using DataService.InitialLoadAsync with pagination support ===");
                         _logger.LogInformation("DataService automatically detects local vs cloud mode and handles pagination");
                         _logger.LogInformation("Cloud mode: Uses proxy endpoints with 'value' and '@odata.nextLink' for automatic pagination");
@@ -547,6 +547,12 @@ namespace GTP.Gui
                         // Must finish before the backup and view model setup below, since the view
                         // models initialise from the loaded data.
                         await dataService.InitialLoadAsync();
+                        // In cloud mode the views bind the remote proxy's collections: load them
+                        // from the server (a failure leads to the cloud dialog below).
+                        if (Configuration?.IsRemoteDataAccess == true)
+                        {
+                            await _serviceProvider.GetRequiredService<GTP.UI.Services.Proxy.IDataServiceProxy>().LoadDataAsync();
+                        }
                         
                         // Logged only when InitialLoadAsync completes without throwing.
                         _logger.LogInformation("Application data loaded successfully via DataService");
@@ -1421,15 +1427,16 @@ namespace GTP.Gui
                 // Re-evaluate license from configuration
                 if (!string.IsNullOrEmpty(_configurationService.Configuration.LicenceKey))
                 {
-                    // A key that cannot be read is logged as a warning; the refresh still
-                    // continues with the previous licence.
+                    // A key that cannot be read keeps the previous licence; the refresh still
+                    // continues.
                     try
                     {
-                        // Reads the key text straight from the configuration.
-                        var newLicenseInfo = LicenceKeyReader.ReadKey(_configurationService.Configuration.LicenceKey);
-                        // Uses local time; a key with ValidUntil equal to or before now is
-                        // ignored.
-                        if (newLicenseInfo.ValidUntil > DateTime.Now)
+                        // Reads the key text from the configuration as the start-up check does, so
+                        // the evaluation licence ("EVALUATION_LICENSE") is adopted too; null when
+                        // the key is unreadable or ValidUntil lies at or before now.
+                        var newLicenseInfo = LicenceTester.ReadLicence(_configurationService.Configuration.LicenceKey,
+                            _serviceProvider.GetService<IEvaluationLicenseService>());
+                        if (newLicenseInfo != null)
                         {
                             // Only this line replaces the licence information in this method.
                             LicenceInformation = newLicenseInfo;
