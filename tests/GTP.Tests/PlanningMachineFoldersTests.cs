@@ -10,8 +10,8 @@ namespace GTP.Tests;
 
 /// <summary>
 /// Planning jobs whose services read or write the machine's folders: the settings file
-/// gtp-settings.json (ConfigurationService) and the backup folder in the documents folder. What
-/// was there is put back afterwards.
+/// gtp-settings.json (ConfigurationService), put back afterwards, and the backup folder in the
+/// account's documents folder, which the test keeps in its temp folder.
 /// </summary>
 [Collection("MachineFolders")]
 public class PlanningMachineFoldersTests : IDisposable
@@ -19,20 +19,10 @@ public class PlanningMachineFoldersTests : IDisposable
     private readonly PersistenceTestDatabase _db = new();
     private readonly string _settingsFile = Path.Combine(DirectoryHelper.DataDirectory(), "gtp-settings.json");
     private readonly byte[]? _settings;
-    private readonly string? _createdDocuments;
-    private readonly string _backupRoot;
-    private readonly bool _backupRootExisted;
-    private readonly string[] _backups;
 
     public PlanningMachineFoldersTests()
     {
         _settings = File.Exists(_settingsFile) ? File.ReadAllBytes(_settingsFile) : null;
-        // The backups go to the documents folder, which a Linux account may not have yet.
-        if (Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) == "")
-            Directory.CreateDirectory(_createdDocuments = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
-        _backupRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GTP");
-        _backupRootExisted = Directory.Exists(_backupRoot);
-        _backups = _backupRootExisted ? Directory.GetFiles(_backupRoot, "*", SearchOption.AllDirectories) : Array.Empty<string>();
     }
 
     public void Dispose()
@@ -42,12 +32,6 @@ public class PlanningMachineFoldersTests : IDisposable
             File.WriteAllBytes(_settingsFile, _settings);
         else
             File.Delete(_settingsFile);
-        if (_createdDocuments != null)
-            Directory.Delete(_createdDocuments, true);
-        else if (!_backupRootExisted && Directory.Exists(_backupRoot))
-            Directory.Delete(_backupRoot, true);
-        else if (_backupRootExisted)
-            Directory.GetFiles(_backupRoot, "*", SearchOption.AllDirectories).Except(_backups).ToList().ForEach(File.Delete);
     }
 
     /// <summary>
@@ -68,11 +52,23 @@ public class PlanningMachineFoldersTests : IDisposable
         var backups = scope.ServiceProvider.GetRequiredService<BackupRepository>();
         var backupService = new BackupService(NullLogger<BackupService>.Instance, config, backups, s.Data);
 
-        await new StudentClassChangeService(s.Data, backupService, NullLogger<StudentClassChangeService>.Instance).PerformSchoolYearChangeAsync(classChange);
+        // The backup goes to the account's documents folder: while it is made, the account's home
+        // is the test's temp folder, with a Documents folder.
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Directory.CreateDirectory(Path.Combine(_db.Folder, "Documents"));
+        Environment.SetEnvironmentVariable("HOME", _db.Folder);
+        try
+        {
+            await new StudentClassChangeService(s.Data, backupService, NullLogger<StudentClassChangeService>.Instance).PerformSchoolYearChangeAsync(classChange);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
 
         var backup = Assert.Single(await backups.GetAllAsync());
         Assert.Equal("Schuljahreswechsel", backup.Name);
-        Assert.StartsWith(Path.Combine(_backupRoot, "Backups", "Schuljahreswechsel_"), backup.FullPath);
+        Assert.StartsWith(Path.Combine(_db.Folder, "Documents", "GTP", "Backups", "Schuljahreswechsel_"), backup.FullPath);
         Assert.True(new FileInfo(backup.FullPath).Length > 0);
         var other = await _db.StartAsync();
         Assert.All(other.StudentsCollection, c => Assert.Empty(c.Participations));
