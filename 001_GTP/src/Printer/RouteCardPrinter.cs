@@ -81,7 +81,7 @@ namespace GTP.Printer
             double pageWidth = GetPageWidth(document.LastSection);
 
             // Gehe durch studentenliste
-            foreach (var student in students.Where((s) => s.Participations.Any()).OrderBy(e => e.LastName).OrderBy(e => e.SchoolClass.Name))
+            foreach (var student in students.Where((s) => s.Participations.Any()).OrderBy(e => e.LastName).OrderBy(e => e.SchoolClass?.Name))
             {
                 // The Friday column is decided per student, so cards in one document can have four
                 // or five columns.
@@ -100,7 +100,7 @@ namespace GTP.Printer
 
                 RawTable rawTable = new RawTable(columns, null);
 
-                // Every card gets one row per offering type, in the order GetOrderedOfferingTypes
+                // Every card gets one row per weekly offering type, in the order GetOrderedOfferingTypes
                 // gives, even when the student has nothing of that type.
                 foreach (var offeringType in GetOrderedOfferingTypes())
                 {
@@ -139,7 +139,7 @@ namespace GTP.Printer
 
                 // The last student gets no gap paragraph and no count-based page break, so the
                 // document ends with that card.
-                if (student != students.Where((s) => s.Participations.Any()).OrderBy(e => e.LastName).OrderBy(e => e.SchoolClass.Name).Last())
+                if (student != students.Where((s) => s.Participations.Any()).OrderBy(e => e.LastName).OrderBy(e => e.SchoolClass?.Name).Last())
                 {
                     // Füge einen Zeilenumbruch ein, um den Abstand zwischen den Kärtchen zu erhöhen
                     Paragraph spaceParagraph = document.LastSection.AddParagraph();
@@ -174,12 +174,15 @@ namespace GTP.Printer
             return document;
         }
         /// <summary>
-        /// Every offering type, ordered by its configured start time; types without a usable time
-        /// come last, in their enum order.
+        /// The weekly offering types, ordered by their configured start time; types without a
+        /// usable time come last, in their enum order. The day-offering types are left out: a
+        /// route card lists weekly participations, which never hold day offerings.
         /// </summary>
         private IEnumerable<OfferingType> GetOrderedOfferingTypes()
         {
-            return Enum.GetValues<OfferingType>().OrderBy(GetStartMinutes);
+            return Enum.GetValues<OfferingType>()
+                .Where(t => t is not (OfferingType.TageFixedSchedule or OfferingType.TageAdHoc))
+                .OrderBy(GetStartMinutes);
         }
 
         /// <summary>
