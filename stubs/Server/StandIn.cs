@@ -28,6 +28,7 @@ public sealed class StandIn : IAsyncDisposable
     public int SmtpPort => _smtp.Port;
     public string DataFolder { get; }
     public string MailFolder => _smtp.Folder;
+    public IEnumerable<(string User, string Password)> SmtpLogins => _smtp.Logins;
 
     private StandIn(WebApplication app, WebApplication ollama, SmtpSink smtp, string dataFolder, string portalPath)
     {
@@ -61,7 +62,7 @@ public sealed class StandIn : IAsyncDisposable
 
         var app = NewApp(settings.GetValue("HttpPort", 5080));
         ParentPortal.Map(app.MapGroup(portalPath + "/api"));
-        DataService.Map(app, Path.Combine(dataFolder, "dataservice.db"));
+        await DataService.MapAsync(app, Path.Combine(dataFolder, "dataservice.gtp"));
         ServerFiles.Map(app, Path.Combine(AppContext.BaseDirectory, "files"), dataFolder);
 
         var ollama = NewApp(settings.GetValue("OllamaPort", 5081));
