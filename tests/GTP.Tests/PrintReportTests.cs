@@ -177,6 +177,42 @@ public class PrintReportTests
         Assert.Throws<ArgumentException>(() => table.Group("Klasse", "Klasse {0}"));
     }
 
+    [Fact]
+    public async Task ReportCharts_BelowTheGrids_DrawTheReportFigures()
+    {
+        // With PrintCharts the grid reports add charts of the report's figures under each grid:
+        // pies of the full-time days (FulltimeStudentCountPrinter), bars per weekday (FullTimeOverviewPrinter).
+        var c1a = new SchoolClass { Id = 1, Name = "1a" };
+        var m1 = Offering("M1", Day.MONDAY, OfferingType.LUNCH, fullDay: true);
+        var m2 = Offering("M2", Day.TUESDAY, OfferingType.LUNCH, fullDay: true);
+        var students = new ObservableCollection<Student> { Student("Anna", "Becker", c1a, m1, m2), Student("Ben", "Schulz", c1a, m1) };
+        var report = await new ReportService(NullLogger<ReportService>.Instance)
+            .CalculateReportAsync(students, new ObservableCollection<Offering> { m1, m2 }, new ObservableCollection<SchoolClass> { c1a }, new Configuration());
+
+        var pdf = PrintedPdf.Render(new ChartsPrinter(report).Print(GTPOrientation.PORTRAIT));
+
+        Assert.Equal(1, pdf.Pages.Count);
+        pdf.Shows("5 Tage", "1 Tag", "1 Kinder", "Kinder (angemeldet)", "Mo Di Mi Do Fr", "Gruppen");
+    }
+
+    /// <summary>The chart part of the grid reports, as they call it with the report.</summary>
+    private sealed class ChartsPrinter(Report report) : AbstractPrinter(new Configuration(), "Testschule")
+    {
+        public override Document Print(GTPOrientation orientation)
+        {
+            var document = PrepareDocument(orientation);
+            var row = AddTable(document);
+            row.AddColumn(GetPageWidth(document.LastSection) / 2);
+            row.AddColumn(GetPageWidth(document.LastSection) / 2);
+            var cells = row.AddRow();
+            var days = new[] { 5, 4, 3, 2, 1 }.Select(d => report.FulltimeStudentCount.Single(o => o.DaysInFulltime == d).ActualStudentCount).ToArray();
+            AddPieChart(cells.Cells[0], new[] { "5 Tage", "4 Tage", "3 Tage", "2 Tage", "1 Tag" }, days, "Kinder (angemeldet)");
+            var lunch = report.LunchTime[Report.GROUP_COUNT];
+            AddBarChart(cells.Cells[1], "Gruppen", new[] { "Mo", "Di", "Mi", "Do", "Fr" }, new[] { new[] { lunch.Mon, lunch.Tue, lunch.Wed, lunch.Thu, lunch.Fri } });
+            return document;
+        }
+    }
+
     /// <summary>ClassListPrinter's document without its grid: the tables on pages of their own.</summary>
     private sealed class TablesPrinter(List<RawTable> tables) : AbstractPrinter(new Configuration(), "Testschule")
     {
