@@ -1,6 +1,6 @@
 /*
  * Builds a landscape document of weekly route cards, one for each student with at least one
- * participation. Each card is a table with a column per weekday and a row per offering type. For
+ * participation. Each card is a table with a column per weekday and a row per weekly offering type. For
  * every student the table is filled from the per-day offering lists through AddCardRow and
  * ToDetailString, then measured and placed either on the current page or after a page break. The
  * vertical space used on the page is tracked in currentY alongside a count of cards. A new page
