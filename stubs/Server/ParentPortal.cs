@@ -274,7 +274,8 @@ public static class ParentPortal
                     ["fileName"] = meta["fileName"]?.DeepClone() ?? file.FileName,
                     ["audienceCount"] = audience?.Count ?? t.StudentCodes.Count,
                     ["createdAt"] = DateTime.UtcNow,
-                    ["size"] = file.Length
+                    ["size"] = file.Length,
+                    ["encrypted"] = (bool?)meta["protection"]?["encrypted"] ?? false
                 };
                 return Results.Json(new { success = true, id });
             });

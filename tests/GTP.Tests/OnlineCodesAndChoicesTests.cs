@@ -1,0 +1,164 @@
+using GTP.DialogWindows;
+using GTP.Entities;
+using GTP.Helpers;
+using GTP.Services.OnlineParentApp;
+using Xunit;
+
+namespace GTP.Tests;
+
+/// <summary>
+/// Codes, parents' weekly choices and the weekly offerings on the parent portal (J15, J20-J25,
+/// J33-J35), through the calls the dialogs make, against the stand-in.
+/// </summary>
+[Collection("MachineFolders")]
+public class OnlineCodesAndChoicesTests
+{
+    [Fact]
+    public async Task Codes_J15_MissingCodesAreCreatedOnceAndStored_ExistingOnesKept()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        var (_, _, mia, ben) = await portal.SchoolAsync();
+        mia.OnlineRegistrationCode = "ABCDE-FGHJK-LMNPQ-RSTUV";
+        await portal.Data.UpdateStudentOnlineRegistrationFieldsAsync(new[] { mia });
+
+        var codes = portal.Get<StudentCodeManagementService>();
+        var (generated, _) = await codes.EnsureAllStudentsHaveCodesAsync(portal.Data);
+
+        Assert.Equal(1, generated);
+        var stored = (await portal.ReadBackAsync()).StudentsCollection.ToDictionary(s => s.FirstName, s => s.OnlineRegistrationCode);
+        Assert.Equal("ABCDE-FGHJK-LMNPQ-RSTUV", stored["Mia"]);
+        Assert.True(StudentCodeGenerator.IsValidCode(stored["Ben"]));
+        Assert.Equal(0, (await codes.EnsureAllStudentsHaveCodesAsync(portal.Data)).generatedCodes);
+    }
+
+    [Fact]
+    public async Task RegisterCodes_J21_SendsTheCodesTheServerLacks_AndMarksTheChildrenUploaded()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        await portal.SchoolAsync();
+        var codes = portal.Get<StudentCodeManagementService>();
+
+        // RegisterStudentCodesDialogViewModel: LoadDataAsync, then RegisterAsync.
+        var pending = await codes.GetStudentsNotOnlineAsync(portal.Data, portal.Client);
+        var result = await portal.Client.RegisterStudentCodesAsync(pending, portal.Data);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(2, result.StudentCodesCount);
+        var onServer = await portal.Client.GetRegisteredCodesAsync();
+        Assert.Equal(pending.Select(s => s.OnlineRegistrationCode).Order(), onServer.Order());
+        Assert.All((await portal.ReadBackAsync()).StudentsCollection, s => Assert.True(s.IsOnlineRegistrationActive));
+        Assert.Empty(await codes.GetStudentsNotOnlineAsync(portal.Data, portal.Client));
+    }
+
+    [Fact]
+    public async Task RegisterCodes_ChildrenWithoutCode_SendNothing()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+
+        var result = await portal.Client.RegisterStudentCodesAsync(new List<Student> { new() { FirstName = "Ida" } }, portal.Data);
+
+        Assert.False(result.Success);
+        Assert.Equal("Keine Codes zum Registrieren vorhanden", result.Message);
+        Assert.Empty(await portal.Client.GetRegisteredCodesAsync());
+    }
+
+    [Fact]
+    public async Task PushChoices_J25_OverwriteTheServersChoices_WhichImportStatusAndPlannerRead()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        var (ag, lunch, mia, _) = await portal.RegisteredSchoolAsync();
+        mia.AddParticipation(new Participation { Offering = ag, OfferingId = ag.Id });
+        mia.AddParticipation(new Participation { Offering = lunch, OfferingId = lunch.Id });
+        await portal.Data.UpdateStudentAsync(mia);
+
+        // PushLocalSelectionsDialogViewModel: the code upper-cased, only public offerings.
+        var selections = new List<ParentSelectionDto>
+        {
+            new() { StudentCode = mia.OnlineRegistrationCode.ToUpperInvariant(), SelectedOfferingIds = new List<int> { ag.Id } },
+            new() { StudentCode = "UNBEK-ANNTE-RCODE-22222", SelectedOfferingIds = new List<int> { ag.Id } }
+        };
+        var first = await portal.Client.PushLocalSelectionsAsync(selections);
+        var second = await portal.Client.PushLocalSelectionsAsync(selections.Take(1).ToList());
+
+        Assert.True(first.Success, first.Message);
+        Assert.Equal((1, 1, 0, 1), (first.Saved, first.Created, first.Updated, first.Skipped));
+        Assert.Equal((1, 0, 1, 0), (second.Saved, second.Created, second.Updated, second.Skipped));
+        // What the import (J20), the status view (J22) and the wish planner (J35) read back.
+        var online = Assert.Single(await portal.Client.GetParentSelectionsAsync());
+        Assert.Equal(mia.OnlineRegistrationCode, online.StudentCode, ignoreCase: true);
+        Assert.Equal(new[] { ag.Id }, online.SelectedOfferingIds);
+        var offerings = new Dictionary<int, OfferingWishInfo> { [ag.Id] = new(ag.Id, ag.Acronym, ag.Name, ag.Day, ag.OfferingType, ag.MaxParticipants) };
+        Assert.Equal(OfferingWishRelation.FirstWish,
+            OfferingWishPlanner.Classify(online.SelectedOfferingIds, online.AgSecondWishOfferingIds, online.AgThirdWishOfferingIds, offerings, ag.Id).Relation);
+        Assert.Equal("Fußball (FB)", Assert.Single(OfferingWishPlanner.BuildWeek(online.SelectedOfferingIds, online.AgSecondWishOfferingIds, online.AgThirdWishOfferingIds, offerings)).FirstWish!.Display);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task RetractChoices_J23_DeletesChoicesAndOptionallyCodes_AndResetsTheUploadFlags(bool includeCodes)
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        var (ag, _, mia, _) = await portal.RegisteredSchoolAsync();
+        await portal.Client.PushLocalSelectionsAsync(new List<ParentSelectionDto> { new() { StudentCode = mia.OnlineRegistrationCode, SelectedOfferingIds = new List<int> { ag.Id } } });
+
+        // RetractSelectionsDialogViewModel: the children with an upload stamp.
+        var uploaded = (await portal.Data.GetAllStudentsAsync()).Where(s => s.OnlineRegistrationUploadedAt.HasValue).ToList();
+        var result = await portal.Client.RetractAllSelectionsAsync(includeCodes, portal.Data, uploaded);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal((1, includeCodes ? 2 : 0), (result.DeletedSelections, result.DeletedStudentCodes));
+        Assert.Empty(await portal.Client.GetParentSelectionsAsync());
+        Assert.Equal(includeCodes ? 0 : 2, (await portal.Client.GetRegisteredCodesAsync()).Count);
+        Assert.All((await portal.ReadBackAsync()).StudentsCollection, s => Assert.Null(s.OnlineRegistrationUploadedAt));
+    }
+
+    [Fact]
+    public async Task PublishOfferings_J33_OffersThePublicOfferingsOnly_AndSaysWhenThereAreNone()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        var (ag, _, _, _) = await portal.SchoolAsync();
+
+        var dialog = portal.Get<PublishOfferingsDialogViewModel>();
+        await dialog.LoadDataAsync();
+        Assert.Equal(new[] { "FB" }, dialog.UploadItems.Select(i => i.Offering.Acronym));
+        Assert.True(dialog.CanPublish);
+
+        ag.IsPublic = false;
+        await portal.Data.UpdateOfferingAsync(ag);
+        var empty = portal.Get<PublishOfferingsDialogViewModel>();
+        await empty.LoadDataAsync();
+        Assert.True(empty.HasError);
+        Assert.False(empty.CanPublish);
+        Assert.StartsWith("Es wurden keine öffentlichen Angebote gefunden.", empty.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task RetractOfferings_J34_CountsWhatIsOnline_DeletesIt_AndClearsThePublishedStamps()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        var (ag, _, mia, _) = await portal.RegisteredSchoolAsync();
+        await portal.Client.PushLocalSelectionsAsync(new List<ParentSelectionDto> { new() { StudentCode = mia.OnlineRegistrationCode, SelectedOfferingIds = new List<int> { ag.Id } } });
+        ag.OnlinePublishedAt = DateTime.Now.AddDays(-1);
+        await portal.Data.UpdateOfferingAsync(ag);
+
+        // RetractOfferingsDialogViewModel.LoadDataAsync (its constructor touches WPF).
+        var stats = await portal.Client.GetStatsAsync();
+        Assert.Equal((0L, 1L), (stats.PublishedOfferings, stats.ParentSelections));
+        Assert.Equal(portal.Client.ApiKey, stats.Tenant);
+
+        // RetractAsync: the children with an upload stamp, the offerings with a publish stamp.
+        var students = (await portal.Data.GetAllStudentsAsync()).Where(s => s.OnlineRegistrationUploadedAt.HasValue).ToList();
+        var offerings = (await portal.Data.GetAllOfferingsAsync()).Where(o => o.OnlinePublishedAt.HasValue).ToList();
+        var result = await portal.Client.RetractAllOfferingsAsync(true, portal.Data, students, offerings);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal((1, 2), (result.DeletedSelections, result.DeletedStudentCodes));
+        Assert.Equal(0L, (await portal.Client.GetStatsAsync()).ParentSelections);
+        Assert.Empty(await portal.Client.GetRegisteredCodesAsync());
+        Assert.Empty(await portal.Client.GetPublishedOfferingsWithStatsAsync());
+        var stored = await portal.ReadBackAsync();
+        Assert.All(stored.OfferingsCollection, o => Assert.Null(o.OnlinePublishedAt));
+        Assert.All(stored.StudentsCollection, s => Assert.Null(s.OnlineRegistrationUploadedAt));
+    }
+}

@@ -1,0 +1,149 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using GTP.Config;
+using GTP.DialogWindows;
+using GTP.Entities;
+using GTP.Services;
+using GTP.Services.OnlineParentApp;
+using GTP.Stubs.Server;
+using GTP.Types;
+using GTP.Utils;
+using GTP.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace GTP.Tests;
+
+/// <summary>
+/// One workstation pointed at the stand-in's parent portal: a temp database, OnlineParentAppUrl set
+/// to the stand-in, and the licence owner of the program's own evaluation licence, stored as
+/// LicenceTester stores it (each start creates a new one, so each test is its own tenant). The
+/// online services are registered as App registers them. Runs in "MachineFolders": the evaluation
+/// licence folders are moved aside and put back.
+/// </summary>
+internal sealed class OnlinePortal : IAsyncDisposable
+{
+    private readonly PersistenceTestDatabase _db = new();
+    private readonly List<(string Folder, string? Saved)> _licenceFolders = new();
+    private ServiceProvider _services = null!;
+
+    public IDataService Data { get; private set; } = null!;
+    public Configuration Configuration { get; } = new();
+    public StandIn StandIn { get; private set; } = null!;
+
+    public static async Task<OnlinePortal> StartAsync(string? portalUrl = null)
+    {
+        var portal = new OnlinePortal();
+        portal.StandIn = await ServerStandIn.StartAsync();
+        portal.SetAsideLicenceFolders();
+        var licence = LicenceTester.ReadLicence(LicenceTester.EvaluationLicenceKey,
+            EvaluationLicences(new EvaluationLicenseService(NullLogger<EvaluationLicenseService>.Instance)));
+        portal.Configuration.LicenceKey = LicenceTester.EvaluationLicenceKey;
+        portal.Configuration.LicenceOwner = licence!.LicenceOwner;
+        portal.Configuration.OnlineParentAppUrl = portalUrl ?? portal.StandIn.ParentPortalUrl;
+
+        var dbProvider = await portal._db.StartProviderAsync();
+        portal.Data = dbProvider.GetRequiredService<IDataService>();
+        await portal.Data.InitialLoadAsync();
+
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IConfigurationService>(new Settings(portal.Configuration));
+        services.AddSingleton(portal.Data);
+        services.AddSingleton(dbProvider.GetRequiredService<GTPPersistence.Repositories.DocumentRepository>());
+        // As App.xaml.cs registers them.
+        services.AddHttpClient<OnlineParentAppApiClient>();
+        services.AddTransient<StudentCodeManagementService>();
+        services.AddTransient<PublishOfferingsDialogViewModel>();
+        services.AddTransient<PublishAdHocOfferingsDialogViewModel>();
+        services.AddTransient<ViewDailySelectionsDialogViewModel>();
+        services.AddTransient<RetractOfferingsDialogViewModel>();
+        services.AddHttpClient<ConsentApiService>();
+        services.AddTransient<ConsentManagementDialogViewModel>();
+        services.AddHttpClient<AnnouncementApiService>();
+        services.AddHttpClient<DocumentApiService>();
+        portal._services = services.BuildServiceProvider();
+        return portal;
+    }
+
+    private static IEvaluationLicenseService EvaluationLicences(EvaluationLicenseService service)
+    {
+        Assert.NotNull(service.CreateEvaluationLicense());
+        return service;
+    }
+
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    public OnlineParentAppApiClient Client => Get<OnlineParentAppApiClient>();
+
+    /// <summary>What the stand-in holds for this workstation's tenant (X-API-Key as the client sends it).</summary>
+    public async Task<JsonNode> ServerAsync(string route)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("X-API-Key", Client.ApiKey);
+        return (await http.GetFromJsonAsync<JsonNode>(StandIn.ParentPortalUrl + "/api/" + route))!;
+    }
+
+    /// <summary>Another workstation started on the same database file: what was stored.</summary>
+    public Task<GTP.UI.Services.Proxy.IDataServiceProxy> ReadBackAsync() => _db.StartAsync();
+
+    /// <summary>SchoolAsync, with both children's codes created and registered online (J15, J21).</summary>
+    public async Task<(Offering Ag, Offering Lunch, Student Mia, Student Ben)> RegisteredSchoolAsync()
+    {
+        var school = await SchoolAsync();
+        var pending = await Get<StudentCodeManagementService>().GetStudentsNotOnlineAsync(Data, Client);
+        Assert.True((await Client.RegisterStudentCodesAsync(pending, Data)).Success);
+        return school;
+    }
+
+    /// <summary>Class 3a with a public Monday AG (max 2), a non-public lunch and two children.</summary>
+    public async Task<(Offering Ag, Offering Lunch, Student Mia, Student Ben)> SchoolAsync()
+    {
+        var schoolClass = await Data.AddSchoolClassAsync(new SchoolClass { Name = "3a" });
+        var ag = await Data.AddOfferingAsync(new Offering { Acronym = "FB", Name = "Fußball", Day = Day.MONDAY, OfferingType = OfferingType.AG, IsPublic = true, MaxParticipants = 2 });
+        var lunch = await Data.AddOfferingAsync(new Offering { Acronym = "M", Name = "Mittagessen", Day = Day.MONDAY, OfferingType = OfferingType.LUNCH });
+        var mia = await Data.AddStudentAsync(new Student { FirstName = "Mia", LastName = "Roth", SchoolClass = schoolClass, SchoolClassId = schoolClass.Id, Email = "Mama.Roth@Example.org; papa@example.org" });
+        var ben = await Data.AddStudentAsync(new Student { FirstName = "Ben", LastName = "Ott", SchoolClass = schoolClass, SchoolClassId = schoolClass.Id });
+        return (ag, lunch, mia, ben);
+    }
+
+    private void SetAsideLicenceFolders()
+    {
+        foreach (var root in new[] { Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData })
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(root), "Ganztagsplaner");
+            string? saved = null;
+            if (Directory.Exists(folder))
+            {
+                saved = folder + ".saved-" + Guid.NewGuid().ToString("N");
+                Directory.Move(folder, saved);
+            }
+            _licenceFolders.Add((folder, saved));
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _services.DisposeAsync();
+        _db.Dispose();
+        foreach (var (folder, saved) in _licenceFolders)
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            if (saved != null) Directory.Move(saved, folder);
+        }
+    }
+
+    private sealed class Settings : IConfigurationService
+    {
+        public Settings(Configuration configuration) => Configuration = configuration;
+        public event EventHandler? SharedSettingsChanged { add { } remove { } }
+        public Configuration Configuration { get; }
+        public void NotifySharedSettingsChanged() { }
+        public void SaveConfiguration() { }
+        public string GetConfigurationPath() => "";
+        public Task InitializeSharedSettingsAsync(IServiceProvider rootProvider, ILogger? logger = null) => Task.CompletedTask;
+        public void FlushPendingSharedSave() { }
+    }
+}
