@@ -134,6 +134,24 @@ public class OnlineCodesAndChoicesTests
     }
 
     [Fact]
+    public async Task OnlineOfferings_J33_ShowHowManyChildrenChoseEach()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        var (ag, _, mia, _) = await portal.RegisteredSchoolAsync();
+        // The offering as PublishOfferingsAsync sends it (that call reaches WPF for its labels).
+        await portal.ServerPostAsync("offerings/publish", new PublishRequestDto
+        {
+            Offerings = new() { new() { ExternalId = ag.Id, Acronym = ag.Acronym, Name = ag.Name, DayOfWeek = (int)ag.Day, OfferingType = (int)ag.OfferingType, MaxParticipants = 2, AllowedSchoolClassIds = new() { mia.SchoolClassId!.Value } } },
+            StudentCodes = new(), SchoolClassNames = new()
+        });
+        await portal.Client.PushLocalSelectionsAsync(new List<ParentSelectionDto> { new() { StudentCode = mia.OnlineRegistrationCode, SelectedOfferingIds = new List<int> { ag.Id } } });
+
+        // ViewOnlineOfferingsDialogViewModel.LoadDataAsync (its constructor touches WPF).
+        var item = new OnlineOfferingDisplayItem(Assert.Single(await portal.Client.GetPublishedOfferingsWithStatsAsync()), portal.Data.SchoolClassesCollection.ToList());
+        Assert.Equal(("FB", "Montag", 1L, 2, "Alle Klassen"), (item.Acronym, item.DayName, item.SelectionsCount, item.Offering.MaxParticipants, item.AllowedClassesDisplay));
+    }
+
+    [Fact]
     public async Task RetractOfferings_J34_CountsWhatIsOnline_DeletesIt_AndClearsThePublishedStamps()
     {
         await using var portal = await OnlinePortal.StartAsync();

@@ -1,5 +1,7 @@
 using GTP.DialogWindows;
 using GTP.Entities;
+using GTP.Models;
+using GTP.Services.OnlineParentApp;
 using GTP.Types;
 using Xunit;
 
@@ -137,17 +139,30 @@ public class OnlineDayOfferingsTests
         var (fest, _) = await PublishedAsync(portal);
         var seeded = await portal.Client.SeedDailySelectionHistoryDemoAsync();
         Assert.True(seeded.Success && seeded.Seeded);
+        var (from, to) = (DateTime.Today.AddDays(-28), DateTime.Today);
 
-        // ReportViewModel: the last four weeks; the detail dialog marks a day not held.
-        var rows = await portal.Client.GetDailySelectionHistoryAsync(DateTime.Today.AddDays(-28), DateTime.Today);
+        // ReportViewModel: the last four weeks.
+        var rows = await portal.Client.GetDailySelectionHistoryAsync(from, to);
         Assert.Equal(seeded.Rows, rows.Count);
         Assert.All(rows, r => Assert.Equal((fest.Id, "SF"), (r.OfferingExternalId, r.Acronym)));
-        var day = rows[^1].Date;
-        Assert.True(await portal.Client.SetDailySelectionHistoryStatusAsync(day, fest.Id, true, "Regen"));
 
-        var marked = (await portal.Client.GetDailySelectionHistoryAsync(day, day)).Single();
-        Assert.Equal((true, "Regen"), (marked.Cancelled, marked.CancelReason));
+        // The detail dialog toggles the newest day; ReportViewModel.SetHistoryDayStatusAsync sends
+        // the opposite of the day's state and reloads.
+        DailySelectionHistoryReportItem Item(List<DailySelectionHistoryRowDto> r) => new()
+        {
+            OfferingExternalId = fest.Id, Acronym = "SF",
+            Points = r.Select(x => new HistoryChartPoint { Date = x.Date, Value = x.SelectionCount, NotHeld = x.Cancelled }).ToList()
+        };
+        var detail = new DailySelectionHistoryDetailDialogViewModel(Item(rows), async (id, day, reason) =>
+            await portal.Client.SetDailySelectionHistoryStatusAsync(day.Date, id, !day.NotHeld, reason)
+                ? Item(await portal.Client.GetDailySelectionHistoryAsync(from, to))
+                : null);
+        var day = detail.Days[0].Date;
+        await detail.ToggleDayCommand.ExecuteAsync(detail.Days[0]);
+
+        Assert.Equal((day, true), (detail.Days[0].Date, detail.Days[0].NotHeld));
+        Assert.True(Assert.Single(await portal.Client.GetDailySelectionHistoryAsync(day, day)).Cancelled);
         Assert.Equal(1, await portal.Client.DeleteDailySelectionHistoryAsync(day, day));
-        Assert.Equal(seeded.Rows - 1, (await portal.Client.GetDailySelectionHistoryAsync(DateTime.Today.AddDays(-28), DateTime.Today)).Count);
+        Assert.Equal(seeded.Rows - 1, (await portal.Client.GetDailySelectionHistoryAsync(from, to)).Count);
     }
 }

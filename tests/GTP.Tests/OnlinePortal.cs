@@ -86,6 +86,14 @@ internal sealed class OnlinePortal : IAsyncDisposable
         return (await http.GetFromJsonAsync<JsonNode>(StandIn.ParentPortalUrl + "/api/" + route))!;
     }
 
+    /// <summary>Sends to the stand-in for this tenant what a call the tests cannot run would send.</summary>
+    public async Task ServerPostAsync(string route, object body)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("X-API-Key", Client.ApiKey);
+        (await http.PostAsJsonAsync(StandIn.ParentPortalUrl + "/api/" + route, body)).EnsureSuccessStatusCode();
+    }
+
     /// <summary>Another workstation started on the same database file: what was stored.</summary>
     public Task<GTP.UI.Services.Proxy.IDataServiceProxy> ReadBackAsync() => _db.StartAsync();
 
