@@ -3,8 +3,8 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Tests that touch the real machine folders (the program's data folder, the evaluation licence
-/// files) run one after another and restore what was there.
+/// Tests that use the machine's real data folders (DirectoryHelper.DataDirectory, the licence
+/// folders) run one at a time and put back what was there.
 /// </summary>
 [CollectionDefinition("MachineFolders", DisableParallelization = true)]
 public class MachineFoldersCollection
