@@ -114,41 +114,48 @@ public class OnlineCodesAndChoicesTests
     }
 
     [Fact]
-    public async Task PublishOfferings_J33_OffersThePublicOfferingsOnly_AndSaysWhenThereAreNone()
+    public async Task PublishOfferings_NoPublicOffering_SaysSoAndCannotPublish()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (ag, _, _, _) = await portal.SchoolAsync();
+        ag.IsPublic = false;
+        await portal.Data.UpdateOfferingAsync(ag);
 
         var dialog = portal.Get<PublishOfferingsDialogViewModel>();
         await dialog.LoadDataAsync();
-        Assert.Equal(new[] { "FB" }, dialog.UploadItems.Select(i => i.Offering.Acronym));
-        Assert.True(dialog.CanPublish);
 
-        ag.IsPublic = false;
-        await portal.Data.UpdateOfferingAsync(ag);
-        var empty = portal.Get<PublishOfferingsDialogViewModel>();
-        await empty.LoadDataAsync();
-        Assert.True(empty.HasError);
-        Assert.False(empty.CanPublish);
-        Assert.StartsWith("Es wurden keine öffentlichen Angebote gefunden.", empty.ErrorMessage);
+        Assert.Empty(dialog.UploadItems);
+        Assert.True(dialog.HasError);
+        Assert.False(dialog.CanPublish);
+        Assert.StartsWith("Es wurden keine öffentlichen Angebote gefunden.", dialog.ErrorMessage);
     }
 
     [Fact]
-    public async Task OnlineOfferings_J33_ShowHowManyChildrenChoseEach()
+    public async Task PublishOfferings_J33_SendsOfferingsAndCodes_StampsThem_AndShowsHowManyChose()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (ag, _, mia, _) = await portal.RegisteredSchoolAsync();
-        // The offering as PublishOfferingsAsync sends it (that call reaches WPF for its labels).
-        await portal.ServerPostAsync("offerings/publish", new PublishRequestDto
-        {
-            Offerings = new() { new() { ExternalId = ag.Id, Acronym = ag.Acronym, Name = ag.Name, DayOfWeek = (int)ag.Day, OfferingType = (int)ag.OfferingType, MaxParticipants = 2, AllowedSchoolClassIds = new() { mia.SchoolClassId!.Value } } },
-            StudentCodes = new(), SchoolClassNames = new()
-        });
-        await portal.Client.PushLocalSelectionsAsync(new List<ParentSelectionDto> { new() { StudentCode = mia.OnlineRegistrationCode, SelectedOfferingIds = new List<int> { ag.Id } } });
 
-        // ViewOnlineOfferingsDialogViewModel.LoadDataAsync (its constructor touches WPF).
-        var item = new OnlineOfferingDisplayItem(Assert.Single(await portal.Client.GetPublishedOfferingsWithStatsAsync()), portal.Data.SchoolClassesCollection.ToList());
-        Assert.Equal(("FB", "Montag", 1L, 2, "Alle Klassen"), (item.Acronym, item.DayName, item.SelectionsCount, item.Offering.MaxParticipants, item.AllowedClassesDisplay));
+        // PublishOfferingsDialogViewModel.PublishAsync: its rows and the children with codes.
+        var dialog = portal.Get<PublishOfferingsDialogViewModel>();
+        await dialog.LoadDataAsync();
+        var students = (await portal.Data.GetAllStudentsAsync()).Where(s => !string.IsNullOrEmpty(s.OnlineRegistrationCode)).ToList();
+        var result = await portal.Client.PublishOfferingsAsync(dialog.UploadItems.Select(i => i.Offering).ToList(), students, portal.Data);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal((1, 0, 2), (result.OfferingSyncStats.Added, result.OfferingSyncStats.Unchanged, result.StudentCodesCount));
+        var stored = (await portal.ReadBackAsync()).OfferingsCollection.ToDictionary(o => o.Acronym);
+        Assert.NotNull(stored["FB"].OnlinePublishedAt);
+        Assert.Null(stored["M"].OnlinePublishedAt);
+        Assert.Equal(1L, (await portal.Client.GetStatsAsync()).PublishedOfferings);
+
+        // ViewOnlineOfferingsDialogViewModel: what is online, with the children who chose it.
+        await portal.Client.PushLocalSelectionsAsync(new List<ParentSelectionDto> { new() { StudentCode = mia.OnlineRegistrationCode, SelectedOfferingIds = new List<int> { ag.Id } } });
+        var view = portal.Get<ViewOnlineOfferingsDialogViewModel>();
+        await view.LoadDataAsync();
+        var item = Assert.Single(view.Monday_Type3);
+        Assert.Equal(("FB", 1L, 2, "Alle Klassen"), (item.Acronym, item.SelectionsCount, item.Offering.MaxParticipants, item.AllowedClassesDisplay));
+        Assert.Equal((1, 1), (view.TotalOfferingsCount, view.TotalSelectionsCount));
     }
 
     [Fact]

@@ -24,32 +24,27 @@ public class OnlineParentServicesTests
     private static readonly byte[] Pdf = "%PDF-1.4 Elternbrief"u8.ToArray();
 
     [Fact]
-    public async Task Configuration_J51_TheServersValuesAreReadAndTakenOverLocally()
+    public async Task Configuration_J51_IsSentToTheServer_AndAConflictCanTakeTheServersValues()
     {
         await using var portal = await OnlinePortal.StartAsync();
-        Assert.Null(await portal.Client.GetServerConfigurationAsync());
-
-        // Another workstation synced its options, as SyncConfigurationAsync sends them (header X-Configuration).
-        var sent = new OnlineParentAppConfigurationDto
-        {
-            ShowOfferingRooms = true, AllowAgWishRanking = true, OnlineTitle = "Anmeldung für 2025/26", SelectionDeadline = new DateTime(2025, 7, 15),
-            OfferingTimes = new() { ["AG"] = new() { ["startTime"] = "14:00", ["durationMinutes"] = 90 } }
-        };
-        using var http = new HttpClient();
-        using var request = new HttpRequestMessage(HttpMethod.Post, portal.StandIn.ParentPortalUrl + "/api/configuration/sync");
-        request.Headers.Add("X-API-Key", portal.Client.ApiKey);
-        request.Headers.Add("X-Configuration", JsonSerializer.Serialize(sent));
-        (await http.SendAsync(request)).EnsureSuccessStatusCode();
-
-        // AdministrationViewModel.SyncOnlineConfigurationAsync, choice "use the server's".
-        var server = await portal.Client.GetServerConfigurationAsync();
-        Assert.True(server.IsEquivalentTo(sent));
-        server.ApplyToConfiguration(portal.Configuration);
-
         var local = portal.Configuration;
-        Assert.Equal((true, true, "Anmeldung für 2025/26", new DateTime(2025, 7, 15)),
-            (local.OnlineShowOfferingRooms, local.OnlineAllowAgWishRanking, local.OnlineTitle, local.OnlineSelectionDeadline));
-        Assert.Equal(("14:00", 90), (local.OfferingTimes[OfferingType.AG].StartTime, local.OfferingTimes[OfferingType.AG].DurationMinutes));
+        (local.OnlineShowOfferingRooms, local.OnlineTitle, local.OnlineSelectionDeadline) = (true, "Anmeldung für 2025/26", new DateTime(2025, 7, 15));
+        local.OfferingTimes[OfferingType.AG] = new OfferingTimeConfiguration { StartTime = "14:00", DurationMinutes = 90 };
+
+        // AdministrationViewModel.SyncOnlineConfigurationAsync: nothing on the server yet, so the local values are sent.
+        Assert.Null(await portal.Client.GetServerConfigurationAsync());
+        var first = await portal.Client.SyncConfigurationAsync();
+        var second = await portal.Client.SyncConfigurationAsync();
+        Assert.Equal((true, true, false), (first.Success, first.Updated, second.Updated));
+        Assert.True((await portal.Client.GetServerConfigurationAsync()).IsEquivalentTo(OnlineParentAppConfigurationDto.FromConfiguration(local)));
+
+        // Changed locally: the server's values differ; the user takes them over.
+        local.OnlineTitle = "Entwurf";
+        local.OfferingTimes[OfferingType.AG] = new OfferingTimeConfiguration { StartTime = "13:30", DurationMinutes = 60 };
+        var server = await portal.Client.GetServerConfigurationAsync();
+        Assert.False(server.IsEquivalentTo(OnlineParentAppConfigurationDto.FromConfiguration(local)));
+        server.ApplyToConfiguration(local);
+        Assert.Equal(("Anmeldung für 2025/26", "14:00", 90), (local.OnlineTitle, local.OfferingTimes[OfferingType.AG].StartTime, local.OfferingTimes[OfferingType.AG].DurationMinutes));
     }
 
     [Fact]

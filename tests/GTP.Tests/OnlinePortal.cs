@@ -60,6 +60,8 @@ internal sealed class OnlinePortal : IAsyncDisposable
         services.AddTransient<PublishAdHocOfferingsDialogViewModel>();
         services.AddTransient<ViewDailySelectionsDialogViewModel>();
         services.AddTransient<RetractOfferingsDialogViewModel>();
+        services.AddTransient<ViewOnlineOfferingsDialogViewModel>();
+        services.AddSingleton<GTP.UI.Services.Proxy.IDataServiceProxy>(new GTP.UI.Services.Proxy.LocalDataServiceProxy(portal.Data, NullLogger<GTP.UI.Services.Proxy.LocalDataServiceProxy>.Instance));
         services.AddHttpClient<ConsentApiService>();
         services.AddTransient<ConsentManagementDialogViewModel>();
         services.AddHttpClient<AnnouncementApiService>();
@@ -84,14 +86,6 @@ internal sealed class OnlinePortal : IAsyncDisposable
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Add("X-API-Key", Client.ApiKey);
         return (await http.GetFromJsonAsync<JsonNode>(StandIn.ParentPortalUrl + "/api/" + route))!;
-    }
-
-    /// <summary>Sends to the stand-in for this tenant what a call the tests cannot run would send.</summary>
-    public async Task ServerPostAsync(string route, object body)
-    {
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("X-API-Key", Client.ApiKey);
-        (await http.PostAsJsonAsync(StandIn.ParentPortalUrl + "/api/" + route, body)).EnsureSuccessStatusCode();
     }
 
     /// <summary>Another workstation started on the same database file: what was stored.</summary>
