@@ -20,13 +20,14 @@ namespace GTP.Tests;
 /// One workstation pointed at the stand-in's parent portal: a temp database, OnlineParentAppUrl set
 /// to the stand-in, and the licence owner of the program's own evaluation licence, stored as
 /// LicenceTester stores it (each start creates a new one, so each test is its own tenant). The
-/// online services are registered as App registers them. Runs in "MachineFolders": the evaluation
-/// licence folders are moved aside and put back.
+/// online services are registered as App registers them. Runs in "MachineFolders": the licence
+/// files go to a temp home while the test runs.
 /// </summary>
 internal sealed class OnlinePortal : IAsyncDisposable
 {
     private readonly PersistenceTestDatabase _db = new();
-    private readonly List<(string Folder, string? Saved)> _licenceFolders = new();
+    private readonly Dictionary<string, string?> _savedHome = new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME" }.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly string _home = Directory.CreateTempSubdirectory("gtp-tests-home-").FullName;
     private ServiceProvider _services = null!;
 
     public IDataService Data { get; private set; } = null!;
@@ -37,7 +38,7 @@ internal sealed class OnlinePortal : IAsyncDisposable
     {
         var portal = new OnlinePortal();
         portal.StandIn = await ServerStandIn.StartAsync();
-        portal.SetAsideLicenceFolders();
+        portal.UseTempHome();
         var licence = LicenceTester.ReadLicence(LicenceTester.EvaluationLicenceKey,
             EvaluationLicences(new EvaluationLicenseService(NullLogger<EvaluationLicenseService>.Instance)));
         portal.Configuration.LicenceKey = LicenceTester.EvaluationLicenceKey;
@@ -59,7 +60,6 @@ internal sealed class OnlinePortal : IAsyncDisposable
         services.AddTransient<PublishOfferingsDialogViewModel>();
         services.AddTransient<PublishAdHocOfferingsDialogViewModel>();
         services.AddTransient<ViewDailySelectionsDialogViewModel>();
-        services.AddTransient<RetractOfferingsDialogViewModel>();
         services.AddTransient<ViewOnlineOfferingsDialogViewModel>();
         services.AddSingleton<GTP.UI.Services.Proxy.IDataServiceProxy>(new GTP.UI.Services.Proxy.LocalDataServiceProxy(portal.Data, NullLogger<GTP.UI.Services.Proxy.LocalDataServiceProxy>.Instance));
         services.AddHttpClient<ConsentApiService>();
@@ -111,30 +111,23 @@ internal sealed class OnlinePortal : IAsyncDisposable
         return (ag, lunch, mia, ben);
     }
 
-    private void SetAsideLicenceFolders()
+    /// <summary>
+    /// %AppData% and %LocalAppData% (on Linux XDG_CONFIG_HOME and XDG_DATA_HOME) point at a temp
+    /// folder while the test runs, so the user's own evaluation licence files stay untouched.
+    /// </summary>
+    private void UseTempHome()
     {
-        foreach (var root in new[] { Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData })
-        {
-            var folder = Path.Combine(Environment.GetFolderPath(root), "Ganztagsplaner");
-            string? saved = null;
-            if (Directory.Exists(folder))
-            {
-                saved = folder + ".saved-" + Guid.NewGuid().ToString("N");
-                Directory.Move(folder, saved);
-            }
-            _licenceFolders.Add((folder, saved));
-        }
+        foreach (var variable in _savedHome.Keys)
+            Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(_home, variable)).FullName);
     }
 
     public async ValueTask DisposeAsync()
     {
         await _services.DisposeAsync();
         _db.Dispose();
-        foreach (var (folder, saved) in _licenceFolders)
-        {
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-            if (saved != null) Directory.Move(saved, folder);
-        }
+        foreach (var (variable, value) in _savedHome)
+            Environment.SetEnvironmentVariable(variable, value);
+        Directory.Delete(_home, true);
     }
 
     private sealed class Settings : IConfigurationService
