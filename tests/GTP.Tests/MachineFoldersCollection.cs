@@ -3,10 +3,11 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Tests that use the machine's real data folders (DirectoryHelper.DataDirectory, the licence
-/// folders) run one at a time and put back what was there.
+/// Tests that use the machine's real folders (%ProgramData%\GTP, the evaluation licence files in
+/// %AppData%/%LocalAppData%, the notification cache) or process-wide settings run here, one at a
+/// time and apart from all other tests.
 /// </summary>
 [CollectionDefinition("MachineFolders", DisableParallelization = true)]
-public class MachineFoldersCollection
+public sealed class MachineFoldersCollection
 {
 }
