@@ -81,6 +81,7 @@ namespace Telerik.Windows.Controls
             {
                 if (DropDownContent is not ContextMenu menu) return;
                 menu.PlacementTarget = this;
+                menu.DataContext = DataContext;
                 menu.Placement = PlacementMode.Bottom;
                 menu.IsOpen = value;
             }
