@@ -87,6 +87,9 @@ public partial class OnlineSelectionStatusDialogViewModel : ObservableObject
     [ObservableProperty]
     private bool showWishWeek;
 
+    [ObservableProperty]
+    private bool isLoading;
+
     /// <summary>
     /// The week view is shown only when wish ranking is enabled and the student has a submitted
     /// selection with a non-empty week. A student who has not submitted yields false even with
@@ -131,6 +134,7 @@ public partial class OnlineSelectionStatusDialogViewModel : ObservableObject
         // Any failure from the data service or the API is logged and shown in a dialog, not
         // rethrown. Because AllStudents is assigned near the end, the previous list stays visible
         // after a failure.
+        IsLoading = true;
         try
         {
             _logger.LogInformation("Lade Wahl-Status aller Kinder");
@@ -229,6 +233,10 @@ public partial class OnlineSelectionStatusDialogViewModel : ObservableObject
         {
             _logger.LogError(ex, "Fehler beim Laden des Wahl-Status");
             DialogService.ShowError($"Fehler beim Laden der Daten:\n{ex.Message}", DialogWindow, "Fehler");
+        }
+        finally
+        {
+            IsLoading = false;
         }
     }
 
