@@ -1,4 +1,5 @@
 using System.Text;
+using GTP.Extensions;
 using GTP.Types;
 
 namespace GTP.Helpers
@@ -51,15 +52,7 @@ namespace GTP.Helpers
     {
         public static IReadOnlyList<Day> WeekDays { get; } = new[] { Day.MONDAY, Day.TUESDAY, Day.WEDNESDAY, Day.THURSDAY, Day.FRIDAY };
 
-        public static string DayName(Day day) => day switch
-        {
-            Day.MONDAY => "Montag",
-            Day.TUESDAY => "Dienstag",
-            Day.WEDNESDAY => "Mittwoch",
-            Day.THURSDAY => "Donnerstag",
-            Day.FRIDAY => "Freitag",
-            _ => day.ToString()
-        };
+        public static string DayName(Day day) => day.GetDescription();
 
         /// <summary>
         /// True when an AG with a maximum (above 0) has reached or passed it; without a maximum never.

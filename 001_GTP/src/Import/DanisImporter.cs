@@ -124,7 +124,7 @@ public class DanisImporter : IImporter
     }
 
     // Helper to find header by candidate names
-    private static int FindHeader(string[] headers, params string[] candidates)
+    internal static int FindHeader(string[] headers, params string[] candidates)
     {
         foreach (var candidate in candidates)
         {

@@ -33,8 +33,8 @@ namespace GTP.Import
             var delimiter = lines[0].Count(c => c == ';') >= lines[0].Count(c => c == ',') ? ';' : ',';
             var headers = Split(lines[0], delimiter);
 
-            int lastNameIndex = FindHeader(headers, "Nachname", "Familienname", "Name", "SchuelerNachname");
-            int firstNameIndex = FindHeader(headers, "Rufname", "Vorname", "Vornamen", "SchuelerRufname", "SchuelerVorname");
+            int lastNameIndex = DanisImporter.FindHeader(headers, "Nachname", "Familienname", "Name", "SchuelerNachname");
+            int firstNameIndex = DanisImporter.FindHeader(headers, "Rufname", "Vorname", "Vornamen", "SchuelerRufname", "SchuelerVorname");
             if (lastNameIndex == -1)
             {
                 throw new Exception("Erforderliche Spalte 'Nachname' bzw. 'Name' nicht gefunden");
@@ -43,11 +43,11 @@ namespace GTP.Import
             {
                 throw new Exception("Erforderliche Spalte 'Vorname' bzw. 'Rufname' nicht gefunden");
             }
-            int classIndex = FindHeader(headers, "Klasse", "Klassenbezeichnung", "Lerngruppe");
-            int birthDateIndex = FindHeader(headers, "Geburtsdatum", "Geboren", "Geburtstag");
-            int streetIndex = FindHeader(headers, "Straße", "Strasse", "Anschrift");
-            int zipIndex = FindHeader(headers, "PLZ", "Postleitzahl");
-            int cityIndex = FindHeader(headers, "Ort", "Wohnort");
+            int classIndex = DanisImporter.FindHeader(headers, "Klasse", "Klassenbezeichnung", "Lerngruppe");
+            int birthDateIndex = DanisImporter.FindHeader(headers, "Geburtsdatum", "Geboren", "Geburtstag");
+            int streetIndex = DanisImporter.FindHeader(headers, "Straße", "Strasse", "Anschrift");
+            int zipIndex = DanisImporter.FindHeader(headers, "PLZ", "Postleitzahl");
+            int cityIndex = DanisImporter.FindHeader(headers, "Ort", "Wohnort");
 
             var importResult = new ImportResult();
             double count = 0;
@@ -108,16 +108,5 @@ namespace GTP.Import
 
         private static string Get(string[] columns, int index)
             => index >= 0 && index < columns.Length ? columns[index] : "";
-
-        private static int FindHeader(string[] headers, params string[] candidates)
-        {
-            foreach (var candidate in candidates)
-            {
-                var want = DanisEmailColumns.NormalizeHeader(candidate);
-                var idx = Array.FindIndex(headers, h => DanisEmailColumns.NormalizeHeader(h) == want);
-                if (idx >= 0) return idx;
-            }
-            return -1;
-        }
     }
 }
