@@ -10,7 +10,9 @@ using GTP.Entities;
 using GTP.Extensions;
 using GTP.Services;
 using GTP.UI.Services.Proxy;
+using GTP.Utils;
 using Microsoft.Extensions.Logging;
+using Microsoft.Win32;
 using Telerik.Windows.Controls;
 
 namespace GTP.Dialogs;
@@ -21,6 +23,68 @@ public partial class MasterdataImportPreviewDialog : Window
     private readonly IDataServiceProxy _dDataService;
     private readonly ILogger _logger;
     private int _importedCount;
+
+    /// <summary>
+    /// Asks for the Excel file of a master-data tab; whose is "Lehrkräften", "Klassen" or "Angeboten".
+    /// </summary>
+    public static string? AskForExcelFile(string whose)
+    {
+        var openDialog = new OpenFileDialog
+        {
+            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
+            Title = $"Excel-Datei mit {whose} auswählen"
+        };
+        return openDialog.ShowDialog() == true ? openDialog.FileName : null;
+    }
+
+    /// <summary>
+    /// Reads the file and shows what it holds; true when rows were stored. A read error is logged
+    /// and shown.
+    /// </summary>
+    public static async Task<bool> ReadAndShowAsync(Func<Task<MasterdataImportResult>> read, string what, IDataServiceProxy data, ILogger logger)
+    {
+        try
+        {
+            var dialog = new MasterdataImportPreviewDialog(await read(), data, logger)
+            {
+                Owner = WindowHelper.GetSafeOwner(),
+                Title = $"Excel-Import - {what}"
+            };
+            return dialog.ShowDialog() == true;
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "Error importing {What} from Excel", what);
+            DialogService.ShowError($"Fehler beim Import: {ex.Message}", "Import-Fehler");
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Saves the Excel template of a master-data tab ("Lehrkräfte", "Klassen", "Angebote") where
+    /// the user chooses.
+    /// </summary>
+    public static void SaveTemplate(string what, Action<string> create, ILogger logger)
+    {
+        var saveDialog = new SaveFileDialog
+        {
+            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
+            FileName = $"{what}_Vorlage.xlsx",
+            Title = $"Vorlage für {what} speichern"
+        };
+        if (saveDialog.ShowDialog() != true) return;
+
+        try
+        {
+            create(saveDialog.FileName);
+            DialogService.ShowSuccess($"Die Vorlage wurde erfolgreich nach\n{saveDialog.FileName}\ngespeichert.", "Vorlage erstellt");
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "Error creating the {What} template", what);
+            DialogService.ShowError($"Fehler beim Erstellen der Vorlage: {ex.Message}", "Fehler");
+        }
+    }
 
     public MasterdataImportPreviewDialog(MasterdataImportResult importResult, IDataServiceProxy unitOfWork, ILogger logger)
     {

@@ -30,7 +30,6 @@ using GTPPersistence.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
 
 namespace GTP.ViewModels;
 
@@ -382,34 +381,15 @@ public partial class OfferingViewModel : ViewModelBase
     [RelayCommand]
     private async Task ImportOfferingsFromExcelAsync()
     {
-        var openDialog = new OpenFileDialog
-        {
-            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
-            Title = "Excel-Datei mit Angeboten auswählen"
-        };
-        if (openDialog.ShowDialog() != true) return;
+        var file = MasterdataImportPreviewDialog.AskForExcelFile("Angeboten");
+        if (file == null) return;
 
         await ExecuteWithLoadingAsync(async () =>
         {
-            try
+            if (await MasterdataImportPreviewDialog.ReadAndShowAsync(
+                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportOfferingsFromExcelAsync(file), "Angebote", _dDataService, _logger))
             {
-                var importService = _serviceProvider.GetRequiredService<ImportMasterdataService>();
-                var preview = await importService.ImportOfferingsFromExcelAsync(openDialog.FileName);
-
-                var dialog = new MasterdataImportPreviewDialog(preview, _dDataService, _logger)
-                {
-                    Owner = WindowHelper.GetSafeOwner(),
-                    Title = "Excel-Import - Angebote"
-                };
-                if (dialog.ShowDialog() == true)
-                {
-                    await LoadOfferingsAsync();
-                }
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error importing offerings from Excel");
-                DialogService.ShowError($"Fehler beim Import: {ex.Message}", "Import-Fehler");
+                await LoadOfferingsAsync();
             }
         }, "Excel-Datei wird eingelesen...");
     }
@@ -417,24 +397,7 @@ public partial class OfferingViewModel : ViewModelBase
     [RelayCommand]
     private void CreateOfferingsTemplate()
     {
-        var saveDialog = new SaveFileDialog
-        {
-            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
-            FileName = "Angebote_Vorlage.xlsx",
-            Title = "Vorlage für Angebote speichern"
-        };
-        if (saveDialog.ShowDialog() != true) return;
-
-        try
-        {
-            _serviceProvider.GetRequiredService<ImportMasterdataService>().CreateOfferingsTemplate(saveDialog.FileName);
-            DialogService.ShowSuccess($"Die Vorlage wurde erfolgreich nach\n{saveDialog.FileName}\ngespeichert.", "Vorlage erstellt");
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error creating offerings template");
-            DialogService.ShowError($"Fehler beim Erstellen der Vorlage: {ex.Message}", "Fehler");
-        }
+        MasterdataImportPreviewDialog.SaveTemplate("Angebote", file => _serviceProvider.GetRequiredService<ImportMasterdataService>().CreateOfferingsTemplate(file), _logger);
     }
 
     /// <summary>

@@ -28,7 +28,6 @@ using GTPPersistence.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
 
 namespace GTP.ViewModels;
 
@@ -216,34 +215,15 @@ public partial class SchoolClassViewModel : ViewModelBase
     [RelayCommand]
     private async Task ImportSchoolClassesFromExcelAsync()
     {
-        var openDialog = new OpenFileDialog
-        {
-            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
-            Title = "Excel-Datei mit Klassen auswählen"
-        };
-        if (openDialog.ShowDialog() != true) return;
+        var file = MasterdataImportPreviewDialog.AskForExcelFile("Klassen");
+        if (file == null) return;
 
         await ExecuteWithLoadingAsync(async () =>
         {
-            try
+            if (await MasterdataImportPreviewDialog.ReadAndShowAsync(
+                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportSchoolClassesFromExcelAsync(file), "Klassen", _dDataService, _logger))
             {
-                var importService = _serviceProvider.GetRequiredService<ImportMasterdataService>();
-                var preview = await importService.ImportSchoolClassesFromExcelAsync(openDialog.FileName);
-
-                var dialog = new MasterdataImportPreviewDialog(preview, _dDataService, _logger)
-                {
-                    Owner = WindowHelper.GetSafeOwner(),
-                    Title = "Excel-Import - Klassen"
-                };
-                if (dialog.ShowDialog() == true)
-                {
-                    await LoadSchoolClassesAsync();
-                }
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error importing school classes from Excel");
-                DialogService.ShowError($"Fehler beim Import: {ex.Message}", "Import-Fehler");
+                await LoadSchoolClassesAsync();
             }
         }, "Excel-Datei wird eingelesen...");
     }
@@ -251,24 +231,7 @@ public partial class SchoolClassViewModel : ViewModelBase
     [RelayCommand]
     private void CreateSchoolClassesTemplate()
     {
-        var saveDialog = new SaveFileDialog
-        {
-            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
-            FileName = "Klassen_Vorlage.xlsx",
-            Title = "Vorlage für Klassen speichern"
-        };
-        if (saveDialog.ShowDialog() != true) return;
-
-        try
-        {
-            _serviceProvider.GetRequiredService<ImportMasterdataService>().CreateSchoolClassesTemplate(saveDialog.FileName);
-            DialogService.ShowSuccess($"Die Vorlage wurde erfolgreich nach\n{saveDialog.FileName}\ngespeichert.", "Vorlage erstellt");
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error creating school classes template");
-            DialogService.ShowError($"Fehler beim Erstellen der Vorlage: {ex.Message}", "Fehler");
-        }
+        MasterdataImportPreviewDialog.SaveTemplate("Klassen", file => _serviceProvider.GetRequiredService<ImportMasterdataService>().CreateSchoolClassesTemplate(file), _logger);
     }
 
     private bool CanEditOrDelete() => SelectedSchoolClass != null;

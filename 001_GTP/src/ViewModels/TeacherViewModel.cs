@@ -28,7 +28,6 @@ using GTPPersistence.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
 
 namespace GTP.ViewModels;
 
@@ -217,34 +216,15 @@ public partial class TeacherViewModel : ViewModelBase
     [RelayCommand]
     private async Task ImportTeachersFromExcelAsync()
     {
-        var openDialog = new OpenFileDialog
-        {
-            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
-            Title = "Excel-Datei mit Lehrkräften auswählen"
-        };
-        if (openDialog.ShowDialog() != true) return;
+        var file = MasterdataImportPreviewDialog.AskForExcelFile("Lehrkräften");
+        if (file == null) return;
 
         await ExecuteWithLoadingAsync(async () =>
         {
-            try
+            if (await MasterdataImportPreviewDialog.ReadAndShowAsync(
+                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportTeachersFromExcelAsync(file), "Lehrkräfte", _dDataService, _logger))
             {
-                var importService = _serviceProvider.GetRequiredService<ImportMasterdataService>();
-                var preview = await importService.ImportTeachersFromExcelAsync(openDialog.FileName);
-
-                var dialog = new MasterdataImportPreviewDialog(preview, _dDataService, _logger)
-                {
-                    Owner = WindowHelper.GetSafeOwner(),
-                    Title = "Excel-Import - Lehrkräfte"
-                };
-                if (dialog.ShowDialog() == true)
-                {
-                    await LoadTeachersAsync();
-                }
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error importing teachers from Excel");
-                DialogService.ShowError($"Fehler beim Import: {ex.Message}", "Import-Fehler");
+                await LoadTeachersAsync();
             }
         }, "Excel-Datei wird eingelesen...");
     }
@@ -252,24 +232,7 @@ public partial class TeacherViewModel : ViewModelBase
     [RelayCommand]
     private void CreateTeachersTemplate()
     {
-        var saveDialog = new SaveFileDialog
-        {
-            Filter = "Excel Dateien (*.xlsx)|*.xlsx",
-            FileName = "Lehrkräfte_Vorlage.xlsx",
-            Title = "Vorlage für Lehrkräfte speichern"
-        };
-        if (saveDialog.ShowDialog() != true) return;
-
-        try
-        {
-            _serviceProvider.GetRequiredService<ImportMasterdataService>().CreateTeachersTemplate(saveDialog.FileName);
-            DialogService.ShowSuccess($"Die Vorlage wurde erfolgreich nach\n{saveDialog.FileName}\ngespeichert.", "Vorlage erstellt");
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error creating teachers template");
-            DialogService.ShowError($"Fehler beim Erstellen der Vorlage: {ex.Message}", "Fehler");
-        }
+        MasterdataImportPreviewDialog.SaveTemplate("Lehrkräfte", file => _serviceProvider.GetRequiredService<ImportMasterdataService>().CreateTeachersTemplate(file), _logger);
     }
 
     private bool CanEditOrDelete() => SelectedTeacher != null;
