@@ -157,8 +157,8 @@ public sealed class StartupTests : IDisposable
 
 /// <summary>
 /// The licence answers start-up and printing rest on, with this machine's evaluation licence
-/// files (and the settings file) set aside: no key, a malformed key and the program's own
-/// evaluation licence.
+/// files (and the settings file) set aside: no key, a malformed key, a self-made key in the old
+/// format and the program's own evaluation licence.
 /// </summary>
 [Collection("MachineFolders")]
 public sealed class StartupLicenceTests : IDisposable
@@ -199,6 +199,18 @@ public sealed class StartupLicenceTests : IDisposable
         Assert.Null(LicenceTester.ReadLicence(key, _sp.GetRequiredService<IEvaluationLicenseService>()));
         Assert.True(LicenceTester.IsEvaluationLicenseActive(_sp));
         Assert.Equal(0, LicenceTester.GetEvaluationRemainingDays(_sp));
+    }
+
+    // The old format (LicenceReader) is plain Base64 of "Product-Owner-Version-dd.MM.yyyy" with no
+    // secret: a self-made one for this product that has not expired must leave the program unlicensed.
+    [Fact]
+    public void SelfMadeOldFormatKey_NeverCountsAsLicensed()
+    {
+        var key = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+            $"{Common.Consts.APP_TITLE}-Schule-2.1-{DateTime.Now.AddYears(1):dd.MM.yyyy}"));
+        Assert.Equal(Common.Consts.APP_TITLE, Licence.LicenceReader.TestLicence(key).Product); // well-formed
+
+        NoValidKey_NeverCountsAsLicensed(key);
     }
 
     [Fact]

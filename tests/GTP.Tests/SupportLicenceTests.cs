@@ -16,7 +16,7 @@ namespace GTP.Tests;
 public sealed class SupportLicenceTests
 {
     // J70: the dialog enables "Aktivieren" only when LicenceKeyReader reads the 128 or 160
-    // characters (in groups of 5); LicenceTester tries the old format (LicenceReader) as well.
+    // characters (in groups of 5); LicenceTester reads only what LicenceKeyReader reads.
     [Theory]
     [InlineData('A', 128)]
     [InlineData('Z', 160)]

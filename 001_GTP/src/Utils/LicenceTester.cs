@@ -1,9 +1,9 @@
 /*
- * Checks the licence key stored in the configuration with the program's own readers: the current
- * key format (LicenceKeyReader), the old format (LicenceReader) and the evaluation licence of this
- * computer (key "EVALUATION_LICENSE", EvaluationLicenseService). A missing, unreadable or expired
- * key never counts as licensed; without a valid full licence the program runs as evaluation, so
- * printing stays restricted.
+ * Checks the licence key stored in the configuration as LicenseKeyDialog and LicenseExpiryHandler
+ * do: the key format LicenceKeyReader reads and the evaluation licence of this computer
+ * (key "EVALUATION_LICENSE", EvaluationLicenseService); the old format (LicenceReader) is refused.
+ * A missing, unreadable or expired key never counts as licensed; without a valid full licence the
+ * program runs as evaluation, so printing stays restricted.
  */
 using GTP.Config;
 using GTP.DialogWindows;
@@ -86,7 +86,7 @@ namespace GTP.Utils
 
         /// <summary>
         /// The licence a key stands for, if it is valid now: the evaluation licence for
-        /// "EVALUATION_LICENSE", otherwise the key read in the current or the old format.
+        /// "EVALUATION_LICENSE", otherwise the key as LicenceKeyReader reads it.
         /// </summary>
         public static LicenceInformation? ReadLicence(string? licenceKey, IEvaluationLicenseService? evaluationLicenseService)
         {
@@ -104,14 +104,6 @@ namespace GTP.Utils
             {
                 var licence = LicenceKeyReader.ReadKey(licenceKey);
                 return licence.ValidUntil > DateTime.Now ? licence : null;
-            }
-            catch (Exception)
-            {
-            }
-
-            try
-            {
-                return LicenceReader.TestLicence(licenceKey);
             }
             catch (Exception)
             {
