@@ -1,6 +1,9 @@
 using System.IO.Compression;
 using System.Text.Json;
 using GTP.Services;
+using GTP.ViewModels;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging.Abstractions;
 using Serilog;
 using Xunit;
 
@@ -58,6 +61,29 @@ public sealed class SupportDiagnosticsTests
         {
             Directory.Delete(folder, true);
         }
+    }
+
+    // J72 with "Datenbank einschließen": the packed database holds the data the program sees,
+    // also the changes not yet merged from the WAL journal into the file. The package's dialogs
+    // are WPF windows, so the test calls the step that puts the database into the package folder.
+    [Fact]
+    public async Task J72_DiagnosticPackage_DatabaseHoldsTheChangesStillInTheJournal()
+    {
+        using var db = new PersistenceTestDatabase();
+        await PlanningSchool.SeedAsync(await db.StartAsync());
+        var settings = new SupportConfiguration();
+        settings.Configuration.DatabasePath = "Data Source=" + db.FilePath;
+        var package = Directory.CreateDirectory(Path.Combine(db.Folder, "package")).FullName;
+
+        await ImportTestSupport.Call<Task>(new AboutViewModel(settings, NullLogger<AboutViewModel>.Instance, null!, null!, null!),
+            "CopyDatabaseToTempDirectory", package);
+
+        Assert.True(new FileInfo(db.FilePath + "-wal").Length > 0);
+        using var copy = new SqliteConnection($"Data Source={Path.Combine(package, "db.gtp")};Pooling=false");
+        copy.Open();
+        string Read(string sql) { using var c = copy.CreateCommand(); c.CommandText = sql; return Convert.ToString(c.ExecuteScalar())!; }
+        Assert.Equal(("Ben,Lea,Mia", "3", "5"), (Read("SELECT group_concat(FirstName) FROM (SELECT FirstName FROM Students ORDER BY FirstName)"),
+            Read("SELECT COUNT(*) FROM SchoolClasses"), Read("SELECT COUNT(*) FROM Offerings")));
     }
 
     [Fact]

@@ -18,6 +18,7 @@ using GTP.Notification.Models;
 using GTP.Notification.Services;
 using GTP.Services;
 using GTP.Utils;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
 namespace GTP.ViewModels
@@ -749,17 +750,14 @@ namespace GTP.ViewModels
 
                 try
                 {
-                    // Kopie mit ReadWrite-Sharing, damit eine geöffnete Datenbank gelesen werden kann
-                    using var sourceStream = new FileStream(databasePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    using var targetStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write);
-
-                    // A larger 80 KB buffer is used for the database, which is usually far bigger
-                    // than a log file.
-                    var buffer = new byte[81920]; // 80KB Buffer
-                    int bytesRead;
-                    while ((bytesRead = await sourceStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                    // SQLite backup instead of a file copy: the copy also holds the changes still in
+                    // the WAL journal (-wal file) of the open database.
+                    using (var source = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath, Pooling = false }.ToString()))
+                    using (var target = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = targetPath, Pooling = false }.ToString()))
                     {
-                        await targetStream.WriteAsync(buffer, 0, bytesRead);
+                        source.Open();
+                        target.Open();
+                        source.BackupDatabase(target);
                     }
 
                     _logger?.LogInformation("Datenbank erfolgreich kopiert: {FileName}, Größe: {Size} Bytes",
