@@ -11,8 +11,10 @@ namespace GTP.Tests;
 
 /// <summary>
 /// Diagnostic packages sent to the support upload (GTP_DIAGNOSTIC_URL, the stand-in keeps each
-/// file and its form fields).
+/// file and its form fields). They run in the MachineFolders collection: tests elsewhere clear the
+/// process-wide SQLite connection pools, which would merge the journal that one test checks.
 /// </summary>
+[Collection("MachineFolders")]
 public sealed class SupportDiagnosticsTests
 {
     internal static async Task<(string File, Dictionary<string, string> Fields)[]> ReceivedAsync(string namePart)
