@@ -1,5 +1,9 @@
 using Xunit;
 
+// The test classes run one after another: tests clear the process-wide SQLite connection pools
+// and the print tests share AbstractPrinter's static measuring surface, which the program uses from one thread only.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GTP.Tests;
 
 /// <summary>
