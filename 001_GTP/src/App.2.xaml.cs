@@ -699,6 +699,11 @@ public partial class App
 
     private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
+        // The same exception reaches this handler through both subscriptions; only the first
+        // call reports it.
+        if (e.Handled)
+            return;
+
         Log.Error(e.Exception, "Unhandled dispatcher exception occurred");
         // Marking the exception handled keeps the dispatcher running and leaves the decision to
         // quit to the user.
