@@ -777,6 +777,12 @@ namespace GTP
         /// </summary>
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
+            // Both the application and dispatcher events deliver the same arguments; handle once.
+            if (e.Handled)
+            {
+                return;
+            }
+
             // Set first, so the exception never terminates the process, whichever branch returns.
             e.Handled = true;
 
