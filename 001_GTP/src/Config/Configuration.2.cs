@@ -78,7 +78,7 @@ Ihre Schulleitung</p>";
             // 60-minute group until 15:30.
             OfferingTimes = new Dictionary<OfferingType, OfferingTimeConfiguration>
             {
-                [OfferingType.Unknown] = new OfferingTimeConfiguration("12:15", 45),
+                [OfferingType.AG] = new OfferingTimeConfiguration("12:15", 45),
                 [OfferingType.LearnTime] = new OfferingTimeConfiguration("13:00", 45),
                 [OfferingType.Lunch] = new OfferingTimeConfiguration("13:45", 45),
                 [OfferingType.Group] = new OfferingTimeConfiguration("14:30", 60)
