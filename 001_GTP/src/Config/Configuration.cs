@@ -982,8 +982,8 @@ Ihre Schulleitung</p>";
                 return false;
             }
 
-            // Only migrate into the matching slot if no slot holds this path yet.
-            if (FindSlotContaining(LocalDatabasePath) is null)
+            // Only migrate into the matching slot if no other slot holds this path yet.
+            if (FindSlotContaining(LocalDatabasePath) is null or DatabaseConnectionKind.Local)
             {
                 SetPathForKind(kind, LocalDatabasePath);
             }
