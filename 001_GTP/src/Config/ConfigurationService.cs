@@ -203,6 +203,16 @@ public class ConfigurationService : IConfigurationService
         }
         catch (Exception)
         {
+            // Keep a copy of the unreadable file so the next save does not lose its settings.
+            try
+            {
+                if (File.Exists(_configPath))
+                    File.Copy(_configPath, _configPath + ".bak", true);
+            }
+            catch (Exception)
+            {
+                // Ignore backup errors
+            }
             config = new Configuration();
         }
 
