@@ -22,6 +22,7 @@ namespace GTP.DialogWindows
         private ObservableCollection<ApplyToClassStudentViewModel> _affectedStudents;
         private int _successCount = 0;
         private int _errorCount = 0;
+        private bool _cancelRequested = false;
 
         public ApplyToClassPreviewDialog(
             ApplyToClassResult applyResult,
@@ -151,6 +152,9 @@ namespace GTP.DialogWindows
             // continues with the next student.
             foreach (var studentViewModel in _affectedStudents)
             {
+                if (_cancelRequested)
+                    break;
+
                 // Mark as processing
                 studentViewModel.IsWaiting = false;
                 studentViewModel.IsProcessing = true;
@@ -201,10 +205,12 @@ namespace GTP.DialogWindows
 
         /// <summary>
         /// The student's participations are replaced in memory before saving; if the update throws,
-        /// the in-memory object keeps the new list.
+        /// the old list is put back.
         /// </summary>
         private async Task ApplyOfferingsToStudent(Student targetStudent)
         {
+            var previousParticipations = targetStudent.Participations.ToList();
+
             // Clear existing participations
             targetStudent.Participations.Clear();
 
@@ -220,7 +226,17 @@ namespace GTP.DialogWindows
             }
 
             // Save student
-            await _dataService.UpdateStudentAsync(targetStudent);
+            try
+            {
+                await _dataService.UpdateStudentAsync(targetStudent);
+            }
+            catch
+            {
+                targetStudent.Participations.Clear();
+                foreach (var previousParticipation in previousParticipations)
+                    targetStudent.Participations.Add(previousParticipation);
+                throw;
+            }
 
             // Notify bindings of the updated offering strings
             targetStudent.RaisePropertyChanged(nameof(Student.OfferingsMondayString));
@@ -265,6 +281,7 @@ namespace GTP.DialogWindows
         {
             // DialogResult is true if at least one student was updated, even when others failed,
             // so the caller can reload.
+            _cancelRequested = true;
             DialogResult = _successCount > 0;
             Close();
         }
