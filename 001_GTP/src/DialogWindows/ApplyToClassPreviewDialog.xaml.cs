@@ -38,6 +38,7 @@ public partial class ApplyToClassPreviewDialog : Window
     /// </summary>
     private int _successCount = 0;
     private int _errorCount = 0;
+    private bool _cancelRequested = false;
 
     public ApplyToClassPreviewDialog(
         ApplyToClassResult applyResult,
@@ -200,6 +201,9 @@ public partial class ApplyToClassPreviewDialog : Window
 
         foreach (var studentViewModel in _affectedStudents)
         {
+            if (_cancelRequested)
+                break;
+
             // UI aktualisieren
             studentViewModel.IsWaiting = false;
             studentViewModel.IsProcessing = true;
@@ -253,6 +257,8 @@ public partial class ApplyToClassPreviewDialog : Window
     /// </summary>
     private async Task ApplyOfferingsToStudent(Student targetStudent)
     {
+        var previousParticipations = targetStudent.Participations.ToList();
+
         // Bestehende Teilnahmen löschen
         targetStudent.Participations.Clear();
 
@@ -267,7 +273,17 @@ public partial class ApplyToClassPreviewDialog : Window
         }
 
         // Student speichern
-        await _dataService.UpdateStudentAsync(targetStudent);
+        try
+        {
+            await _dataService.UpdateStudentAsync(targetStudent);
+        }
+        catch
+        {
+            targetStudent.Participations.Clear();
+            foreach (var previousParticipation in previousParticipations)
+                targetStudent.Participations.Add(previousParticipation);
+            throw;
+        }
 
         // Benachrichtigungen auslösen
         targetStudent.RaisePropertyChanged(nameof(Student.OfferingsMondayString));
@@ -313,6 +329,7 @@ public partial class ApplyToClassPreviewDialog : Window
     {
         // Returns true only if at least one child was saved. Closing before Apply, or after every
         // save failed, returns false.
+        _cancelRequested = true;
         DialogResult = _successCount > 0;
         Close();
     }
