@@ -61,9 +61,10 @@ public partial class ColumnChooserDialog
         // First mark all columns visible
         foreach (var column in Columns)
         {
-            // Only the list entry is changed here; the first column itself becomes visible again
-            // through the checkbox's Checked handler.
+            // The grid column is set directly as well, because the Checked handler fires only for
+            // checkboxes that currently exist.
             column.IsVisible = true;
+            column.Column.IsVisible = true;
         }
 
         // Then deselect all except the first one
