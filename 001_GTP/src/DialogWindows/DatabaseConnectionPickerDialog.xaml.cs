@@ -33,6 +33,7 @@ public partial class DatabaseConnectionPickerDialog : Window
     /// True for the whole validation, so clicks on other tiles are ignored until it ends.
     /// </summary>
     private bool _isSelecting;
+    private bool _isClosed;
 
     public ObservableCollection<DatabaseConnectionOption> Options { get; } = new();
 
@@ -77,6 +78,7 @@ public partial class DatabaseConnectionPickerDialog : Window
         InitializeComponent();
         this.ApplyThemeTitleBar();
         DataContext = this;
+        Closed += (_, _) => _isClosed = true;
     }
 
     private void BuildOptions(Configuration config)
@@ -165,6 +167,10 @@ public partial class DatabaseConnectionPickerDialog : Window
             // Runs on the thread pool so a slow path does not freeze the window; the await returns
             // to the UI thread for the tile updates.
             var validation = await Task.Run(() => _validationService.ValidateDatabasePath(option.Path));
+
+            // The window may have been closed while the check was running; nothing is changed then.
+            if (_isClosed)
+                return;
 
             if (!validation.IsAccessible)
             {
