@@ -36,6 +36,14 @@ namespace GTP.DialogWindows
         /// Caption shown only until the window has loaded and the countdown replaces it.
         /// </summary>
         private string _restartButtonText = "Jetzt neu starten";
+        /// <summary>
+        /// Set while a restart is in progress, so a close request raised by it does not start another.
+        /// </summary>
+        private bool _isRestarting;
+        /// <summary>
+        /// Set once a restart has failed and the user was warned; the window may then close.
+        /// </summary>
+        private bool _restartFailed;
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -139,6 +147,8 @@ namespace GTP.DialogWindows
 
         private void RestartApplication()
         {
+            if (_isRestarting) return;
+            _isRestarting = true;
             try
             {
                 // Stopped first so no further tick can trigger another restart, for example while
@@ -178,6 +188,7 @@ namespace GTP.DialogWindows
             catch (Exception ex)
             {
                 // If process start fails, show warning and close dialog
+                _restartFailed = true;
                 MessageBox.Show(
                     $"Fehler beim Neustart: {ex.Message}\n\nBitte starten Sie die Anwendung manuell neu.",
                     "Neustart fehlgeschlagen",
@@ -185,7 +196,8 @@ namespace GTP.DialogWindows
                     MessageBoxImage.Warning);
                 
                 DialogResult = false;
-                Close();
+                // Deferred, because Close may not be called while the window is already closing.
+                Dispatcher.BeginInvoke(new Action(Close));
             }
         }
 
@@ -205,9 +217,10 @@ namespace GTP.DialogWindows
         {
             // Prevent closing via X button, force restart
             e.Cancel = true;
-            // Every close request, such as one from the frame's close button, is cancelled and
-            // turned into a restart attempt.
+            // Every close request, such as one from the frame's close button, is turned into a
+            // restart attempt; only after a failed restart does the window close.
             RestartApplication();
+            e.Cancel = !_restartFailed;
         }
     }
 }
