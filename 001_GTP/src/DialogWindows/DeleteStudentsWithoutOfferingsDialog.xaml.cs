@@ -39,6 +39,10 @@ namespace GTP.DialogWindows
         /// result.
         /// </summary>
         private int _deletedCount = 0;
+        /// <summary>
+        /// Set when the user cancels during a batch; the loop stops before the next pupil.
+        /// </summary>
+        private bool _cancelRequested = false;
 
         public DeleteStudentsWithoutOfferingsDialog(
             IEnumerable<Student> studentsWithoutOfferings, 
@@ -169,6 +173,7 @@ namespace GTP.DialogWindows
 
             _isDeleting = true;
             _deletedCount = 0;
+            _cancelRequested = false;
             DeleteButton.IsEnabled = false;
             CloseButton.Content = "Abbrechen";
             DeleteProgressBar.Maximum = studentsToDelete.Count;
@@ -179,6 +184,8 @@ namespace GTP.DialogWindows
             // so status and progress update between deletions.
             foreach (var item in studentsToDelete)
             {
+                if (_cancelRequested) break;
+
                 // Update status to processing
                 item.IsWaiting = false;
                 item.IsProcessing = true;
@@ -232,6 +239,13 @@ namespace GTP.DialogWindows
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
+            if (_isDeleting)
+            {
+                // Stops the batch after the current pupil; the summary then shows what was done.
+                _cancelRequested = true;
+                return;
+            }
+
             // True when at least one pupil was deleted, even if others failed.
             DialogResult = _deletedCount > 0;
             Close();
