@@ -142,7 +142,7 @@ namespace GTP.DialogWindows
 
                 CompleteSection(DownloadSection, DownloadIcon);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 throw new Exception($"Download fehlgeschlagen: {ex.Message}", ex);
             }
@@ -161,6 +161,7 @@ namespace GTP.DialogWindows
 
                 var zipFilePath = Path.Combine(tempFolderPath, "update.zip");
                 var extractPath = Path.Combine(tempFolderPath, "extracted");
+                var token = cancellationTokenSource.Token;
 
                 await Task.Run(() =>
                 {
@@ -168,13 +169,13 @@ namespace GTP.DialogWindows
                         Directory.Delete(extractPath, true);
 
                     ZipFile.ExtractToDirectory(zipFilePath, extractPath, true);
-                }, cancellationTokenSource.Token);
+                }, token);
 
                 // Simuliere Progress für Extraktion
                 for (int i = 0; i <= 100; i += 10)
                 {
                     ExtractProgressBar.Value = i;
-                    await Task.Delay(50, cancellationTokenSource.Token);
+                    await Task.Delay(50, token);
                 }
 
                 ExtractStatusText.Text = "Entpackung abgeschlossen";
@@ -182,7 +183,7 @@ namespace GTP.DialogWindows
 
                 CompleteSection(ExtractSection, ExtractIcon);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 throw new Exception($"Entpackung fehlgeschlagen: {ex.Message}", ex);
             }
@@ -249,7 +250,7 @@ namespace GTP.DialogWindows
                 await Task.Delay(1000, cancellationTokenSource.Token);
                 Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 throw new Exception($"Installation fehlgeschlagen: {ex.Message}", ex);
             }
@@ -305,7 +306,7 @@ namespace GTP.DialogWindows
                 From = 0.5,
                 To = 1.0,
                 Duration = TimeSpan.FromMilliseconds(300),
-
+                FillBehavior = FillBehavior.Stop
             };
             
             section.BeginAnimation(OpacityProperty, animation);
@@ -392,6 +393,8 @@ namespace GTP.DialogWindows
             {
                 // Position und Größe des Elements berechnen
                 var elementPosition = targetElement.TransformToAncestor(MainScrollViewer).Transform(new Point(0, 0));
+                // Die Position ist relativ zum sichtbaren Bereich, daher plus aktuellen Offset
+                var elementTop = elementPosition.Y + MainScrollViewer.VerticalOffset;
                 var elementHeight = targetElement.ActualHeight;
                 var viewportHeight = MainScrollViewer.ActualHeight;
                 
@@ -401,12 +404,12 @@ namespace GTP.DialogWindows
                 if (elementHeight < viewportHeight * 0.6)
                 {
                     // Element in die Mitte des Viewports scrollen
-                    targetOffset = Math.Max(0, elementPosition.Y - (viewportHeight - elementHeight) / 2);
+                    targetOffset = Math.Max(0, elementTop - (viewportHeight - elementHeight) / 2);
                 }
                 else
                 {
                     // Für größere Elemente: oberen Rand positionieren mit kleinem Abstand
-                    targetOffset = Math.Max(0, elementPosition.Y - 40);
+                    targetOffset = Math.Max(0, elementTop - 40);
                 }
                 
                 // Smooth-Scrolling durch schrittweise Animation
@@ -564,7 +567,8 @@ namespace GTP.DialogWindows
             cancellationTokenSource?.Dispose();
 
             // Temp-Dateien löschen
-            CleanupTempFiles();
+            if (!isOperationCompleted)
+                CleanupTempFiles();
 
             base.OnClosed(e);
         }
