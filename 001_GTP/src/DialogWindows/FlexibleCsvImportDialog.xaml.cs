@@ -37,8 +37,9 @@ namespace GTP.DialogWindows
             _viewModel = new FlexibleCsvImportViewModel(
                 parserService,
                 dDataService,
-                logger as Microsoft.Extensions.Logging.ILogger<FlexibleCsvImportViewModel> ?? 
-                    Microsoft.Extensions.Logging.Abstractions.NullLogger<FlexibleCsvImportViewModel>.Instance);
+                logger != null
+                    ? new ForwardingLogger(logger)
+                    : Microsoft.Extensions.Logging.Abstractions.NullLogger<FlexibleCsvImportViewModel>.Instance);
 
             // Set up data context
             DataContext = _viewModel;
@@ -46,8 +47,8 @@ namespace GTP.DialogWindows
             // Load the CSV file
             try
             {
-                // This runs inside the constructor. If loading fails, the error is shown and Close
-                // is called before the window is ever displayed.
+                // This runs inside the constructor. If loading fails, the error is shown and the
+                // window closes itself as soon as it is loaded.
                 _viewModel.LoadCsvFile(csvFilePath);
 
                 // Setup the preview grid after loading the file
@@ -57,7 +58,7 @@ namespace GTP.DialogWindows
             {
                 _logger.LogError(ex, "Error loading CSV file in dialog");
                 DialogService.ShowError($"Fehler beim Laden der CSV-Datei:\n{ex.Message}", "Fehler");
-                Close();
+                Loaded += (s, e) => Close();
             }
         }
 
@@ -288,6 +289,20 @@ namespace GTP.DialogWindows
             // Setting DialogResult on a modally shown window also closes it.
             DialogResult = false;
             Close();
+        }
+
+        private sealed class ForwardingLogger : Microsoft.Extensions.Logging.ILogger<FlexibleCsvImportViewModel>
+        {
+            private readonly Microsoft.Extensions.Logging.ILogger _inner;
+
+            public ForwardingLogger(Microsoft.Extensions.Logging.ILogger inner) => _inner = inner;
+
+            IDisposable? Microsoft.Extensions.Logging.ILogger.BeginScope<TState>(TState state) => _inner.BeginScope(state);
+
+            bool Microsoft.Extensions.Logging.ILogger.IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel) => _inner.IsEnabled(logLevel);
+
+            void Microsoft.Extensions.Logging.ILogger.Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+                => _inner.Log(logLevel, eventId, state, exception, formatter);
         }
     }
 }
