@@ -598,6 +598,10 @@ namespace GTP.DialogWindows
             // Keys with no matching tree item are ignored, and nothing is shown.
             if (treeItem != null)
             {
+                // An item that is already selected raises no SelectionChanged, so its content is
+                // shown directly.
+                if (treeItem.IsSelected)
+                    ShowContent(contentKey);
                 treeItem.IsSelected = true;
                 treeItem.BringIntoView();
                 
