@@ -148,6 +148,7 @@ namespace GTP.DialogWindows
                 SqlDetailText.Text = "Musterschule-Datenbank wird geladen...";
 
                 // Simulate SQL import progress
+                var token = cancellationTokenSource.Token;
                 await Task.Run(async () =>
                 {
                     // The loop variable is captured by each Dispatcher lambda. Awaiting each
@@ -176,7 +177,7 @@ namespace GTP.DialogWindows
                             await Dispatcher.InvokeAsync(() => SqlDetailText.Text = "SQL-Import abgeschlossen");
                         }
                         
-                        await Task.Delay(80, cancellationTokenSource.Token);
+                        await Task.Delay(80, token);
                     }
                 });
 
@@ -288,7 +289,8 @@ namespace GTP.DialogWindows
             {
                 From = 0.5,
                 To = 1.0,
-                Duration = TimeSpan.FromMilliseconds(300)
+                Duration = TimeSpan.FromMilliseconds(300),
+                FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop
             };
             section.BeginAnimation(OpacityProperty, pulseAnimation);
             
@@ -385,7 +387,7 @@ namespace GTP.DialogWindows
                     .Transform(new System.Windows.Point(0, 0));
                 
                 // Calculate the target scroll position
-                double targetOffset = elementPosition.Y;
+                double targetOffset = elementPosition.Y + MainScrollViewer.VerticalOffset;
                 
                 // Add some padding to show a bit of context above
                 double topPadding = 40;
