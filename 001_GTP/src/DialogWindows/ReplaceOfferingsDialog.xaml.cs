@@ -18,6 +18,7 @@ namespace GTP.DialogWindows
         private readonly ReplaceMode _mode;
         private readonly List<SchoolClass>? _schoolClasses;
         private readonly List<Student>? _students;
+        private List<Student>? _orderedStudents;
         private System.Collections.ObjectModel.ObservableCollection<object>? _allItems;
         private System.Collections.ObjectModel.ObservableCollection<object>? _filteredItems;
 
@@ -107,9 +108,11 @@ namespace GTP.DialogWindows
                 {
                     // Students are grouped by class name, with no class sorting first as "", then
                     // by last name; every student starts selected.
+                    _orderedStudents = _students.OrderBy(s => s.SchoolClass?.Name ?? "")
+                        .ThenBy(s => s.LastName)
+                        .ToList();
                     _allItems = new System.Collections.ObjectModel.ObservableCollection<object>(
-                        _students.OrderBy(s => s.SchoolClass?.Name ?? "")
-                            .ThenBy(s => s.LastName)
+                        _orderedStudents
                             .Select(s => new StudentSelectionItem
                             {
                                 FirstName = s.FirstName,
@@ -447,14 +450,12 @@ namespace GTP.DialogWindows
                         .Where(s => s.IsSelected)
                         .ToList();
                     
-                    if (_students != null)
+                    if (_orderedStudents != null)
                     {
-                        // Selected items are mapped back to students by first name, last name and
-                        // class name, not by reference. Students sharing all three values are all
-                        // returned once any one of their items is selected. A student without a
-                        // class matches an item whose class name is the empty string.
-                        result.SelectedStudents = _students
-                            .Where(s => selectedStudentItems.Any(si => si.FirstName == s.FirstName && si.LastName == s.LastName && si.ClassName == (s.SchoolClass?.Name ?? "")))
+                        // Selected items are mapped back to students by position, since the item
+                        // list was built from the ordered student list in the same order.
+                        result.SelectedStudents = _orderedStudents
+                            .Where((s, i) => ((StudentSelectionItem)_allItems[i]).IsSelected)
                             .ToList();
                     }
                 }
