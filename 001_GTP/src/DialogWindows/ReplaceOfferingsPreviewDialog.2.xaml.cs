@@ -193,11 +193,13 @@ namespace GTP.DialogWindows
             // After a run the changes are saved, so the button no longer cancels anything and is
             // relabelled to "close".
             CloseButton.Content = "Schließen";
+            CloseButton.IsEnabled = false;
 
             // Show progress bar
             ReplaceProgressBar.Visibility = Visibility.Visible;
 
             await PerformReplacement();
+            CloseButton.IsEnabled = true;
 
             // Show summary
             ShowSummary();
@@ -267,9 +269,10 @@ namespace GTP.DialogWindows
                         _logger.LogDebug($"After removal, student has {student.Participations.Count} participations");
 
                         // Add new participation with target offering (only if NOT delete-only mode)
+                        Participation newParticipation = null;
                         if (!_replaceResult.DeleteOnly)
                         {
-                            var newParticipation = new Participation
+                            newParticipation = new Participation
                             {
                                 StudentId = student.Id,
                                 OfferingId = _replaceResult.TargetOffering.Id,
@@ -287,9 +290,19 @@ namespace GTP.DialogWindows
                         }
 
                         // The student entity is changed in memory before this call; if the save
-                        // throws, the in-memory Participations already hold the removal and
-                        // addition even though the row is marked as failed.
-                        await _dDataService.UpdateStudentAsync(student);
+                        // throws, the removal and addition are undone in memory before the row
+                        // is marked as failed.
+                        try
+                        {
+                            await _dDataService.UpdateStudentAsync(student);
+                        }
+                        catch
+                        {
+                            if (newParticipation != null)
+                                student.Participations.Remove(newParticipation);
+                            student.Participations.Add(participationToRemove);
+                            throw;
+                        }
 
                         // Update status to success
                         studentVm.IsProcessing = false;
