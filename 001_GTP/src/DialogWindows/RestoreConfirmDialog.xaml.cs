@@ -432,6 +432,11 @@ public partial class RestoreConfirmDialog : Window, INotifyPropertyChanged
             e.Cancel = true;
             RestartApplication();
         }
+        else if (IsProgressPhase)
+        {
+            // The restore is still running; the window stays open until a result is shown.
+            e.Cancel = true;
+        }
         else
         {
             _countdownTimer?.Stop();
