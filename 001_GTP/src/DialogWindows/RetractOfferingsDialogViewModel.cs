@@ -156,7 +156,7 @@ namespace GTP.DialogWindows
                 {
                     _logger.LogWarning("Konnte Statistiken nicht vom Server laden");
                     HasError = true;
-                    // HasError is set but never cleared in this class, so a later successful load
+                    // HasError is cleared only when a retract starts, so a later successful load
                     // still shows the earlier error.
                     ErrorMessage = "Konnte die aktuellen Daten nicht vom Server laden.\n\n" +
                                   "Möglicherweise sind noch keine Daten veröffentlicht oder der Server ist nicht erreichbar.";
@@ -222,6 +222,8 @@ namespace GTP.DialogWindows
             // The log is cleared only after confirmation, so a cancelled attempt keeps the
             // previous run's output visible.
             IsRetracting = true;
+            HasError = false;
+            ErrorMessage = string.Empty;
             CanRetract = false;
             // Closing is blocked during the operation; only the failure and exception paths
             // restore these flags, because success closes the window.
