@@ -35,6 +35,13 @@ namespace GTP.DialogWindows
             {
                 offering.PropertyChanged += Offering_PropertyChanged;
             }
+            Closed += (s, args) =>
+            {
+                foreach (var offering in Offerings)
+                {
+                    offering.PropertyChanged -= Offering_PropertyChanged;
+                }
+            };
             
             UpdateOkButtonState();
         }
