@@ -4,7 +4,8 @@
  * setup without waiting for it; once the core exists, the local Resources folder is served under
  * the virtual host gtp-video.local, so pages can load bundled files by that name. Clicking a video
  * item passes its SimpleVideo to the view model's select command. Closing the window navigates to
- * about:blank to stop playback, and every failure in these steps is swallowed.
+ * about:blank to stop playback. A failed WebView2 setup is logged and shown to the user; other
+ * failures in these steps are swallowed.
  */
 using System;
 using System.IO;
@@ -31,7 +32,7 @@ public partial class VideoHelpDialog : Window
         InitializeComponent();
         this.ApplyThemeTitleBar();
         // InitializeWebView is async void, so the constructor returns before the core is ready,
-        // and any exception ends silently inside it.
+        // and any exception is reported from inside it.
         InitializeWebView();
 
         // Window-Close-Event für Video-Stopp
@@ -93,8 +94,14 @@ public partial class VideoHelpDialog : Window
                 }
             };
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Debug.WriteLine($"WebView2 initialization failed: {ex}");
+            MessageBox.Show(
+                $"Die Video-Hilfe konnte nicht initialisiert werden:\n{ex.Message}",
+                Title,
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
         }
     }
 
