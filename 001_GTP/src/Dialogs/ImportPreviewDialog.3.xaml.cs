@@ -132,6 +132,13 @@ namespace GTP.Dialogs
             for (int i = 0; i < _students.Count; i++)
             {
                 var studentVm = _students[i];
+                if (studentVm.IsDuplicate)
+                {
+                    studentVm.IsWaiting = false;
+                    currentItem++;
+                    UpdateProgress(currentItem, totalItems);
+                    continue;
+                }
                 // Row flags and status text change while the import runs, which the grid can show
                 // live only if the view model raises change notifications.
                 studentVm.IsWaiting = false;
@@ -212,8 +219,8 @@ namespace GTP.Dialogs
             ImportProgressBar.Visibility = Visibility.Collapsed;
             SummaryPanel.Visibility = Visibility.Visible;
 
-            // Rows marked as duplicates still count toward the total and are imported like any
-            // other row.
+            // Rows marked as duplicates still count toward the total but are skipped, not
+            // imported.
             var message = $"Es wurden {_successCount} von {_students.Count} Kinder erfolgreich importiert.";
 
             if (_errorCount > 0)
