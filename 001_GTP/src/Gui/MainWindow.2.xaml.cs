@@ -462,7 +462,7 @@ namespace GTP.Gui
         private async System.Threading.Tasks.Task InitializeViewModelsAsync()
         {
             // Lazy-loading for ViewModels mit Delays für UI-Aktualisierung
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 // Initialisiere ViewModels schrittweise mit Delays für UI-Updates
                 // Kinder-Tab (Standard-Tab)
