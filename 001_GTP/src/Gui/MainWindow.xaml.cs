@@ -664,7 +664,7 @@ namespace GTP.Gui
 
             // The lambda runs on the UI thread, so DataContext assignments and control access
             // below need no further marshalling.
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
+            await await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 // Initialize StudentView
                 await Task.Delay(50);
@@ -1663,6 +1663,12 @@ namespace GTP.Gui
                 {
                     // Same pattern for the day offering view model.
                     adHocVm.TabSwitchAllowedChanged -= OnTabSwitchAllowedChanged;
+                }
+                
+                if (AttendanceView.DataContext is AttendanceViewModel attendanceVm)
+                {
+                    // Same pattern for the attendance view model.
+                    attendanceVm.TabSwitchAllowedChanged -= OnTabSwitchAllowedChanged;
                 }
                 
                 if (BackupView.DataContext is BackupViewModel backupVm)
