@@ -19,7 +19,9 @@ namespace GTP.Import
         {
 
             // Single() throws unless the archive holds exactly one entry.
-            var file = ZipFile.OpenRead(path).Entries.Single();
+            using (var archive = ZipFile.OpenRead(path))
+            {
+            var file = archive.Entries.Single();
             // The format is picked from the end of the entry name, ignoring case, so a name ending
             // in "xml" or "csv" without a dot also matches.
             if (file.FullName.ToLower().EndsWith("xml"))
@@ -33,6 +35,7 @@ namespace GTP.Import
             }
 
             else throw new Exception("Unbekanntes Dateiformat (.csv und .xml wird unterstützt)");
+            }
 
         }
         
@@ -75,7 +78,7 @@ namespace GTP.Import
                 var importResult = new ImportResult();
                 // maxStep counts all non-empty lines, including ones skipped below for too few
                 // fields, so progress can stop short of 100.
-                var data = reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                var data = reader.ReadToEnd().Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
                 var maxStep = data.Length;
                 double step = 0;
 
@@ -134,7 +137,10 @@ namespace GTP.Import
         /// </summary>
         public ImportResult ImportXml(ZipArchiveEntry xmlFile, ObservableCollection<Student> students, ObservableCollection<SchoolClass> schoolClasses, IProgress<double> progress)
         {
-            var personElements = XElement.Load(xmlFile.Open()).Elements();
+            XElement root;
+            using (var xmlStream = xmlFile.Open())
+                root = XElement.Load(xmlStream);
+            var personElements = root.Elements();
             var count = personElements.Count();
             var importResult = new ImportResult();
             double step = 0;
