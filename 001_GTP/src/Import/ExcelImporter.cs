@@ -198,9 +198,9 @@ namespace GTP.Import
             // Maps header texts in row 1 to column numbers. If two headers match the same field,
             // the later column wins.
             var indices = new ExcelColumnIndices();
-            // The column count comes from the used range, so the header is assumed to start in
-            // column A.
-            int colCount = worksheet.RangeUsed()?.ColumnCount() ?? 0;
+            // The column count is the number of the last used column, so every column from A up
+            // to it is checked.
+            int colCount = worksheet.LastColumnUsed()?.ColumnNumber() ?? 0;
             int rowCount = worksheet.RangeUsed()?.RowCount() ?? 0;
 
             // Header-Zeile (Zeile 1) auf Spaltennamen prüfen
@@ -369,9 +369,9 @@ namespace GTP.Import
             {
                 try
                 {
-                    // Trimming the whole line also removes leading and trailing tabs. This can
-                    // shift fields in a tab-separated file whose first field is empty.
-                    string line = lines[i].Trim();
+                    // The whole line is not trimmed, so leading and trailing tabs keep their empty
+                    // fields. Each field is trimmed when the line is parsed.
+                    string line = lines[i];
                     // A blank or whitespace-only line is skipped without being counted as an
                     // error.
                     if (string.IsNullOrWhiteSpace(line)) continue; // Leere Zeilen werden übersprungen
@@ -835,10 +835,10 @@ namespace GTP.Import
             // 6. UTF-16 (Unicode) wird von einigen Programmen verwendet, besonders Windows-Anwendungen
             try
             {
-                // Encoding.Unicode and BigEndianUnicode have BOM preambles, so they also get the
-                // +10 bonus.
-                encodingsToTry.Add(Encoding.Unicode);
-                encodingsToTry.Add(Encoding.BigEndianUnicode);
+                // These UTF-16 encodings report no BOM preamble, so they do not get the +10
+                // bonus. A BOM in the file is still detected by ReadAllLines.
+                encodingsToTry.Add(new UnicodeEncoding(false, false));
+                encodingsToTry.Add(new UnicodeEncoding(true, false));
             }
             catch { /* Fehler ignorieren */ }
 
