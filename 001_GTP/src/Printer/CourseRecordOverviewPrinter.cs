@@ -98,8 +98,7 @@ namespace GTP.Printer
             AddBlankLine(document, 1);
             // The legend follows the table after one blank line.
             AddSubHeading(document,
-                "Teilnahme: 1 = regelmäßig, 2 = unregelmäßig, 3 = selten  |  "
-                + "Mitarbeit: 1 = sehr engagiert, 2 = engagiert, 3 = zurückhaltend  |  "
+                "Teilnahme / Mitarbeit: zuletzt eingeschätzte Wertung im Klartext  |  "
                 + "keine Angabe = nicht eingeschätzt", true);
 
             return document;
