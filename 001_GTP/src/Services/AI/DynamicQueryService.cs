@@ -224,7 +224,8 @@ namespace GTP.Services.AI
             }
 
             // Buskinder-Abfragen
-            if (query.Contains("buskinder") || query.Contains("bus"))
+            if ((query.Contains("buskinder") || query.Contains("bus")) &&
+                !(query.Contains("klasse") && query.Contains("buskinder") && !string.IsNullOrEmpty(ExtractClassName(userQuery))))
             {
                 if (query.Contains("wie viele"))
                 {
@@ -237,7 +238,8 @@ namespace GTP.Services.AI
             }
 
             // Sonderpädagogischer Bedarf
-            if (query.Contains("sonderpädagogisch"))
+            if (query.Contains("sonderpädagogisch") &&
+                !(query.Contains("klasse") && !string.IsNullOrEmpty(ExtractClassName(userQuery))))
             {
                 if (query.Contains("wie viele"))
                 {
@@ -317,7 +319,7 @@ namespace GTP.Services.AI
             }
 
             // AG-Abfragen (enthält "AG" in Frage, aber nicht "Angebote")
-            if (query.Contains("ag") && query.Contains("haben") && query.Contains("kinder") && !query.Contains("angebote"))
+            if (query.Contains("ag") && query.Contains("haben") && query.Contains("kinder") && !query.Contains("angebote") && !query.Contains("lernzeit"))
             {
                 var dayNumber = ExtractDayNumber(userQuery);
                 var offeringName = ExtractOfferingName(userQuery);
@@ -771,7 +773,7 @@ namespace GTP.Services.AI
             }
 
             // Versuche spezifischere Antworten basierend auf Query-Typ
-            if (sqlQuery.ToUpperInvariant().StartsWith("SELECT COUNT(*)"))
+            if (sqlQuery.Trim().ToUpperInvariant().StartsWith("SELECT COUNT("))
             {
                 var countValue = queryResult.Data?[0]?[0]?.ToString() ?? "0";
                 
@@ -949,7 +951,7 @@ namespace GTP.Services.AI
             }
 
             // Einzelner Schüler Station-Info
-            if (queryResult.ColumnNames?.Contains("Station") == true && queryResult.RowCount == 1)
+            if (queryResult.ColumnNames?.Contains("Station") == true && queryResult.ColumnNames?.Contains("FirstName") == true && queryResult.RowCount == 1)
             {
                 var firstName = queryResult.Data?[0]?[0]?.ToString() ?? "";
                 var lastName = queryResult.Data?[0]?[1]?.ToString() ?? "";
