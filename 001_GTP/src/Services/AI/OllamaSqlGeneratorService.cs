@@ -446,8 +446,7 @@ Antwort:";
             
             // Leere Zeilen und Kommentare überspringen
             if (string.IsNullOrEmpty(trimmedLine) || 
-                trimmedLine.StartsWith("--") || 
-                trimmedLine.StartsWith("*"))
+                trimmedLine.StartsWith("--"))
                 continue;
 
             // Erkenne den Start der SQL-Query (SELECT)
@@ -482,9 +481,9 @@ Antwort:";
         }
         else
         {
-            // Joining with spaces keeps the query as one line; line comments were dropped above,
-            // so a trailing -- cannot swallow the following lines.
-            sqlQuery = string.Join(" ", sqlLines);
+            // Joining with newlines keeps line breaks, so a trailing -- comment ends at its own
+            // line and cannot swallow the following lines.
+            sqlQuery = string.Join("\n", sqlLines);
         }
 
         return sqlQuery.Trim();
