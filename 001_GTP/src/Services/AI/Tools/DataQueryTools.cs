@@ -502,12 +502,14 @@ public class DataQueryTools
             return "Die Abfrage enthält nicht erlaubte Schlüsselwörter (nur lesende SELECT-Abfragen sind zulässig).";
         }
 
-        // One source in a FROM or JOIN list: either a parenthesised subquery, balanced through the
-        // .NET balancing group "d", or a bare name. The bare name may be wrapped in double quotes,
-        // brackets, backticks or single quotes and is captured as "table". An optional alias, with
-        // or without AS, may follow.
+        // One source in a FROM or JOIN list: either a parenthesised subquery beginning with SELECT,
+        // balanced through the .NET balancing group "d", or a bare name, possibly inside
+        // parentheses. The bare name may be wrapped in double quotes, brackets, backticks or single
+        // quotes and is captured as "table". An optional alias, with or without AS, may follow.
+        // Group "p" counts the parentheses opened before the name, so only as many are closed
+        // before or after the alias and a list never runs past the end of a subquery.
         const string sourceItem =
-            @"(?:\((?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!))\)|[""\[`']?(?<table>\w+)[""\]`']?)(?:\s+(?:AS\s+)?\w+)?";
+            @"(?:\((?=[\s(]*SELECT\b)(?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!))\)|(?:\(\s*(?<p>))*[""\[`']?(?<table>\w+)[""\]`']?)(?:\s*\)(?<-p>))*(?:\s+(?:AS\s+)?\w+)?(?:\s*\)(?<-p>))*";
         // The lookahead consumes nothing, so the FROM inside a subquery is matched again on its
         // own. Each match collects one "table" capture per name in a comma-separated list. For
         // example, "FROM students s, teachers t" captures "students" and "teachers", while "FROM
