@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 
@@ -24,6 +25,7 @@ namespace GTP.Services
         /// MinValue so the first exception always passes the interval check.
         /// </summary>
         private static DateTime _lastAutomaticUpload = DateTime.MinValue;
+        private static int _uploadInProgress;
         /// <summary>
         /// Only successful uploads move the timestamp, so failed attempts are retried on the next
         /// exception without waiting an hour.
@@ -54,12 +56,18 @@ namespace GTP.Services
             // handling and must never throw back into it.
             try
             {
+                if (Interlocked.CompareExchange(ref _uploadInProgress, 1, 0) != 0)
+                {
+                    Logger.Debug("Automatischer Diagnose-Upload übersprungen (Upload läuft bereits)");
+                    return;
+                }
+
                 // Mindestintervall zwischen automatischen Uploads prüfen
                 if (DateTime.Now - _lastAutomaticUpload < MinimumUploadInterval)
                 {
-                    // The check and the later write of _lastAutomaticUpload are not synchronized.
-                    // Two exceptions arriving close together can both pass before either upload
-                    // finishes.
+                    // Only one package is built and uploaded at a time; the in-progress flag is
+                    // held until the background upload finishes.
+                    Interlocked.Exchange(ref _uploadInProgress, 0);
                     Logger.Debug("Automatischer Diagnose-Upload übersprungen (zu früh nach letztem Upload)");
                     return;
                 }
@@ -75,6 +83,7 @@ namespace GTP.Services
                 if (string.IsNullOrEmpty(diagnosticFilePath) || !File.Exists(diagnosticFilePath))
                 {
                     Logger.Warning("Automatisches Diagnose-Paket konnte nicht erstellt werden");
+                    Interlocked.Exchange(ref _uploadInProgress, 0);
                     return;
                 }
 
@@ -142,11 +151,16 @@ namespace GTP.Services
                             // Ignorieren
                         }
                     }
+                    finally
+                    {
+                        Interlocked.Exchange(ref _uploadInProgress, 0);
+                    }
                 });
             }
             catch (Exception ex)
             {
                 // Alle Fehler werden geloggt, aber nicht dem Benutzer angezeigt
+                Interlocked.Exchange(ref _uploadInProgress, 0);
                 Logger.Debug(ex, "Fehler im automatischen Diagnose-Service (wird ignoriert)");
             }
         }
@@ -226,10 +240,10 @@ namespace GTP.Services
                 await CreateSystemInfoFile(tempDir);
 
                 // ZIP-Datei erstellen
-                zipPath = Path.Combine(Path.GetTempPath(), $"GTP-AutoDiag-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
+                zipPath = Path.Combine(Path.GetTempPath(), $"GTP-AutoDiag-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.zip");
                 
-                // The zip name only has one-second resolution. Two packages built in the same
-                // second would collide, and CreateFromDirectory throws if the file already exists.
+                // A GUID in the zip name keeps packages built in the same second apart;
+                // CreateFromDirectory throws if the file already exists.
                 if (File.Exists(zipPath))
                 {
                     File.Delete(zipPath);
