@@ -97,6 +97,10 @@ namespace GTP.Services;
         }
         catch (Exception ex)
         {
+            // The session file and switch are not used by either fallback logger
+            _currentLogFile = null;
+            _levelSwitch = null;
+
             // Fallback: try to log to temp directory if ProgramData fails
             try
             {
