@@ -155,10 +155,15 @@ public class ManualService : IManualService
             if (File.Exists(targetFilePath))
             {
                 var existingFileInfo = new FileInfo(targetFilePath);
-                var assemblyFileInfo = new FileInfo(Assembly.GetExecutingAssembly().Location);
+                var assemblyLocation = Assembly.GetExecutingAssembly().Location;
+                if (string.IsNullOrEmpty(assemblyLocation))
+                {
+                    assemblyLocation = Environment.ProcessPath;
+                }
+                var assemblyFileInfo = string.IsNullOrEmpty(assemblyLocation) ? null : new FileInfo(assemblyLocation);
 
                 // Vergleiche die Änderungszeit (Timestamp der Assembly als Proxy)
-                if (existingFileInfo.LastWriteTime >= assemblyFileInfo.LastWriteTime)
+                if (assemblyFileInfo != null && existingFileInfo.LastWriteTime >= assemblyFileInfo.LastWriteTime)
                 {
                     var existingFileUri = new Uri(targetFilePath).AbsoluteUri;
                     return existingFileUri; // Datei ist aktuell
