@@ -466,9 +466,8 @@ public class MarkdownService
             // Only single quotes are escaped because the text is inserted into a single-quoted
             // JavaScript string. Example: "Kind's Tag" becomes Kind\'s Tag.
             var escapedSection = scrollToSection.Replace("'", "\\'");
-            // The script runs on load so all headings exist. Within each heading, an exact match
-            // and a substring match are both checked before the next heading, so an earlier
-            // heading that only contains the text wins over a later exact match. The 20 px offset
+            // The script runs on load so all headings exist. An exact match anywhere wins; the
+            // first heading that only contains the text is used when no exact match exists. The 20 px offset
             // keeps the heading below the top edge. The highlight fades over 2 s and is then
             // removed.
             scrollScript = $@"
@@ -488,10 +487,9 @@ public class MarkdownService
                     break;
                 }}
                 
-                // Try partial match (contains)
-                if (headingText.indexOf(searchText) !== -1) {{
+                // Remember the first partial match (contains)
+                if (!targetHeading && headingText.indexOf(searchText) !== -1) {{
                     targetHeading = headings[i];
-                    break;
                 }}
             }}
             
