@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -15,6 +16,7 @@ namespace GTP.Services
     public class NotificationService : INotificationService
     {
         private readonly ILogger<NotificationService> _logger;
+        private readonly Dictionary<FrameworkElement, (object Original, Brush Foreground, System.Windows.Threading.DispatcherTimer Timer)> _pendingFeedback = new();
         
         public NotificationService(ILogger<NotificationService> logger)
         {
@@ -248,10 +250,15 @@ namespace GTP.Services
             {
                 // The current text and brush are captured before overwriting so the tick handler
                 // can restore them after durationMs. If feedback is triggered again before the
-                // timer fires, the temporary text is captured as the "original" and stays on the
-                // button.
+                // timer fires, the pending timer is stopped and the first captured values are kept.
                 var originalText = ribbonButton.Text;
                 var originalForeground = ribbonButton.Foreground;
+                if (_pendingFeedback.TryGetValue(ribbonButton, out var pending))
+                {
+                    pending.Timer.Stop();
+                    originalText = (string)pending.Original;
+                    originalForeground = pending.Foreground;
+                }
                 
                 ribbonButton.Text = text;
                 ribbonButton.Foreground = color;
@@ -270,14 +277,22 @@ namespace GTP.Services
                     // Stopping inside the handler makes the restore run exactly once. Otherwise
                     // the timer would fire again every interval.
                     timer.Stop();
+                    _pendingFeedback.Remove(ribbonButton);
                 };
                 
+                _pendingFeedback[ribbonButton] = (originalText, originalForeground, timer);
                 timer.Start();
             }
             else if (element is Button stdButton)
             {
                 var originalContent = stdButton.Content;
                 var originalForeground = stdButton.Foreground;
+                if (_pendingFeedback.TryGetValue(stdButton, out var pending))
+                {
+                    pending.Timer.Stop();
+                    originalContent = pending.Original;
+                    originalForeground = pending.Foreground;
+                }
                 
                 stdButton.Content = text;
                 stdButton.Foreground = color;
@@ -292,8 +307,10 @@ namespace GTP.Services
                     stdButton.Content = originalContent;
                     stdButton.Foreground = originalForeground ?? SystemColors.ControlTextBrush;
                     timer.Stop();
+                    _pendingFeedback.Remove(stdButton);
                 };
                 
+                _pendingFeedback[stdButton] = (originalContent, originalForeground, timer);
                 timer.Start();
             }
         }
