@@ -108,7 +108,7 @@ namespace GTP.Services
                     if (unitOfWork != null)
                     {
                         // Load fresh labels synchronously to ensure they're available immediately
-                        GetLabelsAsync(unitOfWork).Wait();
+                        Task.Run(() => GetLabelsAsync(unitOfWork)).Wait();
                         _logger.LogInformation("Neue Labels geladen und im Cache");
                     }
                 }
