@@ -129,7 +129,7 @@ namespace GTP.Services
                     if (unitOfWork != null)
                     {
                         // Synchrone Laden durch .Wait()
-                        var loadTask = GetLabelsAsync(unitOfWork);
+                        var loadTask = Task.Run(() => GetLabelsAsync(unitOfWork));
                         // Blocks until GetLabelsAsync has filled the cache, so subscribers
                         // notified below read the new values. GetLabelsAsync catches load errors
                         // itself and then returns a default without caching it.
