@@ -193,7 +193,7 @@ public class QRCodeService
     {
         try
         {
-            var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
+            using var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
             bitmap.Save(outputPath, System.Drawing.Imaging.ImageFormat.Png);
             _logger.LogInformation("QR-Code gespeichert: {Path}", outputPath);
             return outputPath;
@@ -212,7 +212,7 @@ public class QRCodeService
     {
         try
         {
-            var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
+            using var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
             using var ms = new System.IO.MemoryStream();
             bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
             return Convert.ToBase64String(ms.ToArray());
@@ -357,7 +357,7 @@ public static class StudentCodeGenerator
         if (!IsValidCode(code))
             return false;
 
-        var parts = code.Split('-');
+        var parts = NormalizeCode(code).Split('-');
         var firstThree = string.Join("", parts.Take(3));
         var expectedChecksum = CalculateChecksum(firstThree);
 
