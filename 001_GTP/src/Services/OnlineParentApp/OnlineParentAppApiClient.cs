@@ -106,8 +106,8 @@ namespace GTP.Services.OnlineParentApp
                     .ToList();
 
                 // SchoolClass Names für Serverseitige Filterung
-                var schoolClasses = await dataService.GetAllSchoolClassesAsync();
-                var schoolClassNames = schoolClasses.ToDictionary(sc => sc.Id, sc => sc.Name);
+                var schoolClasses = dataService != null ? await dataService.GetAllSchoolClassesAsync() : null;
+                var schoolClassNames = schoolClasses?.ToDictionary(sc => sc.Id, sc => sc.Name) ?? new Dictionary<int, string>();
 
                 // Labels der OfferingTypes lesen
                 var groupUntil13Label = "Betreuung"; // Fallback
@@ -779,8 +779,8 @@ namespace GTP.Services.OnlineParentApp
                     .ToList();
 
                 // SchoolClass Names für Serverseitige Filterung
-                var schoolClasses = await dataService.GetAllSchoolClassesAsync();
-                var schoolClassNames = schoolClasses.ToDictionary(sc => sc.Id, sc => sc.Name);
+                var schoolClasses = dataService != null ? await dataService.GetAllSchoolClassesAsync() : null;
+                var schoolClassNames = schoolClasses?.ToDictionary(sc => sc.Id, sc => sc.Name) ?? new Dictionary<int, string>();
 
                 // An Server senden
                 var publishRequest = new AdHocPublishRequestDto
