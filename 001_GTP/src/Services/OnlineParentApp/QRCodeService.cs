@@ -68,7 +68,7 @@ public class QRCodeService
     {
         try
         {
-            var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
+            using var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
             // An existing file at outputPath is overwritten, and any missing directory or I/O
             // error ends up in the catch below.
             bitmap.Save(outputPath, ImageFormat.Png);
@@ -92,7 +92,7 @@ public class QRCodeService
     {
         try
         {
-            var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
+            using var bitmap = GenerateQRCodeBitmap(url, pixelsPerModule);
             using var ms = new MemoryStream();
             // The PNG goes through a MemoryStream, so no temporary file is written. ToArray copies
             // out exactly the bytes that were written.
