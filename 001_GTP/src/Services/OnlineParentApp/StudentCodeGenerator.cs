@@ -260,7 +260,7 @@ public static class StudentCodeGenerator
         
         // The checksum input is the first three groups joined without dashes; for AAAAA, BBBBB and
         // CCCCC the input is "AAAAABBBBBCCCCC".
-        var parts = code.Split('-');
+        var parts = NormalizeCode(code).Split('-');
         string expectedChecksum = CalculateChecksum(string.Join("", parts.Take(3)));
         
         // The comparison is ordinal and case-sensitive against the fourth group.
