@@ -103,10 +103,10 @@ namespace GTP.Services
 				var reportLine = new FullTimeOverviewReportLine
 				{
 					DaysInFulltime = days,
-					FirstClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name.StartsWith("1")).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
-					SecondClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name.StartsWith("2")).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
-					ThirdClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name.StartsWith("3")).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
-					ForthClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name.StartsWith("4")).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
+					FirstClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name?.StartsWith("1") == true).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
+					SecondClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name?.StartsWith("2") == true).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
+					ThirdClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name?.StartsWith("3") == true).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
+					ForthClassFulltime = fulltimeStudents.Where(s => s.SchoolClass.Name?.StartsWith("4") == true).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
 					StudentCount = fulltimeStudents.Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1),
 					ActualStudentCount = fulltimeStudents.Count()
 				};
@@ -303,7 +303,7 @@ namespace GTP.Services
 			foreach (var gradeGroup in allClassesGroups)
 			{
 				var regularClasses = students
-					.Where(s => s.SchoolClass != null && s.SchoolClass.Name.StartsWith(gradeGroup.Key.ToString()))
+					.Where(s => s.SchoolClass != null && !string.IsNullOrEmpty(s.SchoolClass.Name) && s.SchoolClass.Name.StartsWith(gradeGroup.Key.ToString()))
 					.Select(s => s.SchoolClass.Name)
 					.Distinct()
 					.OrderBy(name => name)
@@ -325,7 +325,7 @@ namespace GTP.Services
 					// The grade row is computed directly from the students, not by adding its
 					// detail rows. Both rely on the same weighting.
 					var targetClassStudents = students
-						.Where(s => s.SchoolClass != null && s.SchoolClass.Name.StartsWith(gradeGroup.Key.ToString()) && GetFulltimeDaysCount(s) == days).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1);
+						.Where(s => s.SchoolClass != null && !string.IsNullOrEmpty(s.SchoolClass.Name) && s.SchoolClass.Name.StartsWith(gradeGroup.Key.ToString()) && GetFulltimeDaysCount(s) == days).Sum(s => s.NeedsSpecialEducation ? configuration.FactorSpecialEducation : 1);
 
 					switch (days)
 					{
