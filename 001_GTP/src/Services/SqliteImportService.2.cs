@@ -970,10 +970,11 @@ public class SqliteImportService
                     string.Equals(s.LastName, originalStudent.LastName, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(s.SchoolClass?.Name, originalStudent.SchoolClassName, StringComparison.OrdinalIgnoreCase));
 
-                // Find matching existing offering in database by acronym and day (not name, since name can be too long)
+                // Find matching existing offering in database by acronym, day and type (not name, since name can be too long)
                 Offering? offering = existingOfferings.FirstOrDefault(o => 
                     string.Equals(o.Acronym, originalOffering.Acronym, StringComparison.OrdinalIgnoreCase) &&
-                    o.Day == originalOffering.Day);
+                    o.Day == originalOffering.Day &&
+                    o.OfferingType == originalOffering.OfferingType);
 
                 if (student != null && offering != null)
                 {
