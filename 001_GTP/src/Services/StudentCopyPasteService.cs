@@ -280,23 +280,23 @@ namespace GTP.Services
             switch (day)
             {
                 case Day.MONDAY:
-                    student.OldParticipationsMonday = participations;
+                    student.OldParticipationsMonday ??= participations;
                     student.ShowUndoXMonday = true;
                     break;
                 case Day.TUESDAY:
-                    student.OldParticipationsTuesday = participations;
+                    student.OldParticipationsTuesday ??= participations;
                     student.ShowUndoXTuesday = true;
                     break;
                 case Day.WEDNESDAY:
-                    student.OldParticipationsWednesday = participations;
+                    student.OldParticipationsWednesday ??= participations;
                     student.ShowUndoXWednesday = true;
                     break;
                 case Day.THURSDAY:
-                    student.OldParticipationsThursday = participations;
+                    student.OldParticipationsThursday ??= participations;
                     student.ShowUndoXThursday = true;
                     break;
                 case Day.FRIDAY:
-                    student.OldParticipationsFriday = participations;
+                    student.OldParticipationsFriday ??= participations;
                     student.ShowUndoXFriday = true;
                     break;
             }
