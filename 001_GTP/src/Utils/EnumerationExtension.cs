@@ -47,7 +47,7 @@ namespace GTP.Utils
 
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            var enumValues = Enum.GetValues(EnumType)
+            var enumValues = Enum.GetValues(Nullable.GetUnderlyingType(EnumType) ?? EnumType)
                 .Cast<object>()
                 .Select(enumValue => new EnumerationMember
                 {
@@ -62,7 +62,7 @@ namespace GTP.Utils
         private string GetDescription(object enumValue)
         {
 #pragma warning disable CS8603 // Possible null reference return.
-            return EnumType.GetField(enumValue.ToString())
+            return (Nullable.GetUnderlyingType(EnumType) ?? EnumType).GetField(enumValue.ToString())
                 .GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false)
                 .FirstOrDefault() is System.ComponentModel.DescriptionAttribute descriptionAttribute
                 ? descriptionAttribute.Description
