@@ -766,6 +766,7 @@ namespace VALRELIO.DialogWindows
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
+            if (isSubmitting) return;
             this.DialogResult = false;
             this.Close();
         }
