@@ -351,10 +351,12 @@ namespace GTP.ViewModels
 			if (SelectedStudent == null) return Task.CompletedTask;
 
 			// Get all students from the same class except the selected one
-			var classStudents = Students
+			var classMates = Students
 				.Where(s => s.SchoolClassId == SelectedStudent.SchoolClassId && s.Id != SelectedStudent.Id)
 				.OrderBy(s => s.LastName)
 				.ThenBy(s => s.FirstName)
+				.ToList();
+			var classStudents = classMates
 				.Select(s => new StudentSelectionItem 
 				{ 
 					FirstName = s.FirstName, 
@@ -392,11 +394,9 @@ namespace GTP.ViewModels
 					return Task.CompletedTask;
 				}
 
-				// Find the actual student entities for the selected items
-				var selectedStudents = Students.Where(s => 
-					selectedStudentItems.Any(si => si.FirstName == s.FirstName && si.LastName == s.LastName) && 
-					s.SchoolClassId == SelectedStudent.SchoolClassId && 
-					s.Id != SelectedStudent.Id).ToList();
+				// Find the actual student entities for the selected items by position, not by name
+				var tickedStudents = classMates.Where((s, i) => classStudents[i].IsSelected).ToList();
+				var selectedStudents = Students.Where(s => tickedStudents.Contains(s)).ToList();
 
 				// Open preview dialog
 				var previewResult = new ApplyToClassResult
@@ -559,33 +559,43 @@ namespace GTP.ViewModels
 								var allOfferings = await dataService.GetAllOfferingsAsync();
 								var uploadedStudents = allStudents.Where(s => s.OnlineRegistrationUploadedAt.HasValue).ToList();
 								var publishedOfferings = allOfferings.Where(o => o.OnlinePublishedAt.HasValue).ToList();
+								GTP.Services.OnlineParentApp.RetractAllResult retractResult = null;
 
 								// If offerings are being retracted, also unpublish everything
 								if (schoolYearDialog.RetractOfferings)
 								{
 									Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger,
 										"Ziehe Angebote und Anmeldungen während Schuljahreswechsel zurück");
-									await apiClient.RetractAllOfferingsAsync(schoolYearDialog.RetractCodes, dataService, uploadedStudents, publishedOfferings);
+									retractResult = await apiClient.RetractAllOfferingsAsync(schoolYearDialog.RetractCodes, dataService, uploadedStudents, publishedOfferings);
 								}
 								else if (schoolYearDialog.RetractSelections)
 								{
 									// Only retract selections if offerings weren't retracted
 									Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger,
 										"Ziehe Anmeldungen während Schuljahreswechsel zurück");
-									await apiClient.RetractAllSelectionsAsync(schoolYearDialog.RetractCodes, dataService, uploadedStudents);
+									retractResult = await apiClient.RetractAllSelectionsAsync(schoolYearDialog.RetractCodes, dataService, uploadedStudents);
 								}
 								else if (schoolYearDialog.RetractCodes)
 								{
 									// Only delete code if nothing else was selected (orphaned code scenario)
 									Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger,
 										"Lösche Anmelde-Codes während Schuljahreswechsel");
-									await apiClient.RetractAllSelectionsAsync(true, dataService, uploadedStudents);
+									retractResult = await apiClient.RetractAllSelectionsAsync(true, dataService, uploadedStudents);
 								}
+
+								// The client reports a failed server call in its result instead of throwing.
+								if (retractResult?.Success == false)
+									DialogService.ShowError(
+										$"Die Online-Daten konnten nicht zurückgezogen werden:\n{retractResult.Message}",
+										"Fehler");
 							}
 							catch (Exception ex)
 							{
 								Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, ex,
 									"Fehler beim Zurückziehen der Online-Daten während Schuljahreswechsel");
+								DialogService.ShowError(
+									$"Die Online-Daten konnten nicht zurückgezogen werden:\n{ex.Message}",
+									"Fehler");
 							}
 						}
 					}
