@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -11,6 +12,7 @@ namespace GTP.ViewModels
     public partial class VideoHelpViewModel : ObservableObject
     {
         private readonly ISimpleVideoService _videoService;
+        private int _loadVersion;
 
         public ObservableCollection<SimpleVideo> Videos { get; }
 
@@ -75,9 +77,13 @@ namespace GTP.ViewModels
                     UpdateSearchResultInfo(searchResults.Count, SearchText);
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handle exception silently
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    HasSearchResults = true;
+                    SearchResultInfo = $"Fehler bei der Suche: {ex.Message}";
+                });
             }
             finally
             {
@@ -88,6 +94,7 @@ namespace GTP.ViewModels
         [RelayCommand]
         private async Task LoadHelpVideosAsync()
         {
+            var version = Interlocked.Increment(ref _loadVersion);
             try
             {
                 IsLoading = true;
@@ -98,6 +105,7 @@ namespace GTP.ViewModels
                 // Update UI on main thread
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (version != Volatile.Read(ref _loadVersion)) return;
                     Videos.Clear();
                     foreach (var video in helpVideos) // Zeige alle Hilfevideos an
                     {
@@ -114,13 +122,21 @@ namespace GTP.ViewModels
                     SearchResultInfo = string.Empty;
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handle exception silently
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    if (version != Volatile.Read(ref _loadVersion)) return;
+                    HasSearchResults = true;
+                    SearchResultInfo = $"Fehler beim Laden der Videos: {ex.Message}";
+                });
             }
             finally
             {
-                IsLoading = false;
+                if (version == Volatile.Read(ref _loadVersion))
+                {
+                    IsLoading = false;
+                }
             }
         }
 
@@ -128,6 +144,7 @@ namespace GTP.ViewModels
 
         public async Task LoadVideosForCategoryAsync(string category)
         {
+            var version = Interlocked.Increment(ref _loadVersion);
             try
             {
                 IsLoading = true;
@@ -137,6 +154,7 @@ namespace GTP.ViewModels
                 // Update UI on main thread
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (version != Volatile.Read(ref _loadVersion)) return;
                     Videos.Clear();
                     foreach (var video in videos)
                     {
@@ -147,15 +165,28 @@ namespace GTP.ViewModels
                     {
                         SelectedVideo = Videos[0];
                     }
+
+                    HasSearchResults = false;
+                    SearchResultInfo = string.Empty;
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handle exception silently
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    if (version != Volatile.Read(ref _loadVersion)) return;
+                    Videos.Clear();
+                    SelectedVideo = null;
+                    HasSearchResults = true;
+                    SearchResultInfo = $"Fehler beim Laden der Videos: {ex.Message}";
+                });
             }
             finally
             {
-                IsLoading = false;
+                if (version == Volatile.Read(ref _loadVersion))
+                {
+                    IsLoading = false;
+                }
             }
         }
 
