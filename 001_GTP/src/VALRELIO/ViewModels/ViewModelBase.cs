@@ -97,10 +97,12 @@ namespace GTP.ViewModels
                 var pdfWindow = new PDFWindow(Application.Current.MainWindow);
                 pdfWindow.ShowDialog();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // PDF viewer could not be opened, but no exception is thrown
+                avb?.LogError(ex, "Fehler beim Öffnen des PDF-Viewers");
+                // PDF viewer could not be opened; the user is told, but no exception is thrown
                 // since this is a non-critical operation
+                GTP.Services.DialogService.ShowError($"Fehler beim Öffnen des PDF-Viewers:\n{ex.Message}");
             }
         }
         [RelayCommand]
