@@ -140,10 +140,14 @@ namespace GTP.ViewModels
                     var item = Offerings[i];
                     CurrentItem = item;
                     item.StatusMessage = "Wird verarbeitet...";
+                    List<OfferingSchoolClass> previousClasses = null;
 
                     try
                     {
                         var offering = item.Offering;
+
+                        // Bisherige Zuordnungen merken, um sie bei Fehlern wiederherzustellen
+                        previousClasses = new List<OfferingSchoolClass>(offering.OfferingSchoolClasses);
 
                         // Alle Klassen entfernen (falls vorhanden)
                         offering.OfferingSchoolClasses.Clear();
@@ -161,9 +165,8 @@ namespace GTP.ViewModels
                             offering.OfferingSchoolClasses.Add(offeringSchoolClass);
                         }
 
-                        // If this save fails, the in-memory list keeps the new links anyway, so
-                        // the item shows an error while its offering object already holds the full
-                        // class set.
+                        // If this save fails, the previous links are restored in the catch block,
+                        // so the offering object keeps its stored class set.
                         await _dataService.UpdateOfferingAsync(offering);
 
                         item.Status = AssignmentStatus.Success;
@@ -179,6 +182,14 @@ namespace GTP.ViewModels
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "Fehler bei Offering {OfferingId}", item.Offering.Id);
+                        if (previousClasses != null)
+                        {
+                            item.Offering.OfferingSchoolClasses.Clear();
+                            foreach (var previous in previousClasses)
+                            {
+                                item.Offering.OfferingSchoolClasses.Add(previous);
+                            }
+                        }
                         item.Status = AssignmentStatus.Error;
                         // A failure marks only this item and the loop goes on; CompletedCount is
                         // not raised, so "Verarbeitet: n von m" counts successes only. Example: 5
