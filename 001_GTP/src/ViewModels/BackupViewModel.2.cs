@@ -1185,6 +1185,21 @@ private Brush _connectionStatusColor = Brushes.Gray;
                  var databaseFileName = Path.GetFileName(_configurationService.Configuration.DatabasePathNormalized);
                  var networkDatabasePath = Path.Combine(selectedNetworkPath, databaseFileName);
 
+                 // Check if a network database already exists at the target
+                 if (File.Exists(networkDatabasePath))
+                 {
+                     var overwrite = DialogService.Confirm(
+                         $"Im Netzwerkordner existiert bereits eine Datenbank.\n\nPfad: {networkDatabasePath}\n\nMöchten Sie diese überschreiben?\n\nACHTUNG: Die bestehende gemeinsame Datenbank wird unwiderruflich ersetzt!",
+                         "Netzwerkdatenbank überschreiben?",
+                         "Ja, überschreiben",
+                         "Nein, abbrechen");
+
+                     if (!overwrite)
+                     {
+                         return;
+                     }
+                 }
+
                  // Perform the migration
                  await PerformDatabaseMigrationAsync(networkDatabasePath);
              }
@@ -1305,7 +1320,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
                  await Task.Run(() =>
                  {
                      // overwrite: true replaces a file already at the target. MigrateToLocalAsync
-                     // confirms that case with the user before calling.
+                     // and MigrateToNetworkAsync confirm that case with the user before calling.
                      File.Copy(currentDatabasePath, targetDatabasePath, overwrite: true);
                  });
 
