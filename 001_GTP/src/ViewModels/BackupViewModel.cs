@@ -1134,11 +1134,10 @@ namespace GTP.ViewModels
         [RelayCommand]
         private async Task ExportToExcelAsync()
         {
-            // The content written is always the same XML spreadsheet, whichever extension is
-            // chosen in the filter.
+            // The content written is an XML 2003 spreadsheet, so only the .xls filter is offered.
             var saveDialog = new SaveFileDialog
             {
-                Filter = "Excel Dateien (*.xlsx)|*.xlsx|Excel 2003 (*.xls)|*.xls",
+                Filter = "Excel 2003 (*.xls)|*.xls",
                 FileName = $"Kinder_{DateTime.Now:yyyyMMdd_HHmmss}.xls",
                 Title = "Kinder als Excel exportieren"
             };
@@ -1816,6 +1815,25 @@ namespace GTP.ViewModels
                 // folder \\srv\gtp gives \\srv\gtp\data.gtp.
                 var fileName = Path.GetFileName(_configurationService.Configuration.DatabasePathNormalized);
                 var newDatabasePath = Path.Combine(chosenFolder, fileName);
+
+                // PerformDatabaseMigrationAsync copies with overwrite enabled, so an existing
+                // file needs explicit consent, as in MigrateToLocalAsync.
+                if (File.Exists(newDatabasePath))
+                {
+                    var overwrite = DialogService.Confirm(
+                        $"Am Zielort existiert bereits eine Datenbank.\n\n" +
+                        $"Pfad: {newDatabasePath}\n\n" +
+                        $"Möchten Sie diese überschreiben?\n\n" +
+                        $"ACHTUNG: Die bestehende Datenbank wird unwiderruflich ersetzt!",
+                        "Datenbank überschreiben?",
+                        "Ja, überschreiben",
+                        "Nein, abbrechen");
+
+                    if (!overwrite)
+                    {
+                        return;
+                    }
+                }
 
                 // Perform migration
                 await PerformDatabaseMigrationAsync(newDatabasePath);
