@@ -321,12 +321,12 @@ namespace GTP.ViewModels
             }
         }
 
-        public void ExecuteAssignment()
+        public Task ExecuteAssignment()
         {
             var result = CreateAssignmentResult();
-            // The task is discarded, so errors rethrown by ExecuteAssignmentAsync are logged but
-            // never reach the caller.
-            _ = ExecuteAssignmentAsync(result);
+            // The task is returned, so errors rethrown by ExecuteAssignmentAsync reach the caller
+            // that awaits it.
+            return ExecuteAssignmentAsync(result);
         }
 
         public async Task ExecuteAssignmentWithProgressAsync(BatchOfferingsAssignmentResult result)
