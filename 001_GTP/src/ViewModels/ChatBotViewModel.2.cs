@@ -738,6 +738,7 @@ public partial class ChatBotViewModel : ViewModelBase
                 // Setze das neue Modell als aktiv
                 _modelManagementService.SelectedModel = model;
                 await _modelManagementService.SaveSelectedModelAsync();
+                await _chatBotService.SetModelAsync(model.Name);
             }
             else
             {
@@ -876,14 +877,30 @@ public partial class ChatBotViewModel : ViewModelBase
             // Save selection in background
             _ = Task.Run(async () =>
             {
-                await _modelManagementService.SaveSelectedModelAsync();
-
-                // Update chat service with new model
-                if (_chatBotService != null)
+                try
                 {
-                    _logger.LogInformation("🔄 Benutzer hat Modell gewechselt - setze im ChatBot-Service: {ModelName}", value.Name);
-                    await _chatBotService.SetModelAsync(value.Name);
-                    _logger.LogInformation("✅ Chat-Modell erfolgreich gewechselt zu: {ModelName}", value.Name);
+                    await _modelManagementService.SaveSelectedModelAsync();
+
+                    // Update chat service with new model
+                    if (_chatBotService != null)
+                    {
+                        _logger.LogInformation("🔄 Benutzer hat Modell gewechselt - setze im ChatBot-Service: {ModelName}", value.Name);
+                        await _chatBotService.SetModelAsync(value.Name);
+                        _logger.LogInformation("✅ Chat-Modell erfolgreich gewechselt zu: {ModelName}", value.Name);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "❌ Fehler beim Wechseln des Chat-Modells: {ModelName}", value.Name);
+                    System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+                    {
+                        ChatMessages.Add(new ChatMessage
+                        {
+                            Message = $"❌ Fehler beim Wechseln des Modells **{value.DisplayName}**: {ex.Message}",
+                            IsUser = false,
+                            Timestamp = DateTime.Now
+                        });
+                    });
                 }
             });
         }
@@ -935,7 +952,9 @@ public partial class ChatBotViewModel : ViewModelBase
                 _logger.LogWarning("⚠️ Ungültiges oder fehlendes SQL-Modell: {CurrentModel}", currentSqlModel?.Name ?? "null");
 
                 // Suche bevorzugtes Modell in AvailableSqlModels
-                var defaultSqlModel = AvailableSqlModels.FirstOrDefault(m => m.Name == "sqlcoder:7b")
+                var defaultSqlModel = AvailableSqlModels.FirstOrDefault(m => m.Name == "sqlcoder:7b" && m.IsInstalled)
+                                   ?? AvailableSqlModels.FirstOrDefault(m => m.Name == "duckdb-nsql:7b" && m.IsInstalled)
+                                   ?? AvailableSqlModels.FirstOrDefault(m => m.Name == "sqlcoder:7b")
                                    ?? AvailableSqlModels.FirstOrDefault(m => m.Name == "duckdb-nsql:7b")
                                    ?? AvailableSqlModels.FirstOrDefault(m => m.IsInstalled)
                                    ?? AvailableSqlModels.FirstOrDefault();
