@@ -778,9 +778,10 @@ public partial class ChatBotViewModel : ViewModelBase
                 
                 // Modell automatisch auswählen nach erfolgreichem Download
                 _modelManagementService.SelectedModel = model;
-                // The selection is set on the service and saved, but SelectedModel here is not
-                // assigned in this method, and SetModelAsync is not called.
+                // The selection is set on the service and saved, and the chat service is switched
+                // to it via SetModelAsync. SelectedModel here is not assigned in this method.
                 await _modelManagementService.SaveSelectedModelAsync();
+                await _chatBotService.SetModelAsync(model.Name);
             }
             else
             {
@@ -841,10 +842,12 @@ public partial class ChatBotViewModel : ViewModelBase
             _modelManagementService.SelectedModel = value;
             
             // Runs in the background, so the property setter returns before the save and the chat
-            // service model switch are done. Exceptions in this task are not caught, logged or
-            // shown in the chat.
+            // service model switch are done. Exceptions in this task are logged and shown in the
+            // chat.
             _ = Task.Run(async () =>
             {
+                try
+                {
                 await _modelManagementService.SaveSelectedModelAsync();
                 
                 // Setze auch im ChatBot-Service für Chat-Funktionalität
@@ -854,6 +857,13 @@ public partial class ChatBotViewModel : ViewModelBase
                     _logger.LogInformation("🔄 Benutzer hat Modell gewechselt - setze im ChatBot-Service: {ModelName}", value.Name);
                     await _chatBotService.SetModelAsync(value.Name);
                     _logger.LogInformation("✅ Chat-Modell erfolgreich gewechselt zu: {ModelName}", value.Name);
+                }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "❌ Fehler beim Modellwechsel: {ModelName}", value.Name);
+                    System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+                        AddAssistantMessage($"❌ Fehler beim Wechseln des Modells **{value.DisplayName}**: {ex.Message}"));
                 }
             });
         }
