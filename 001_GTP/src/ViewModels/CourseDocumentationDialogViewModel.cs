@@ -94,6 +94,11 @@ namespace GTP.ViewModels
         private int _editingRecordId;
 
         /// <summary>
+        /// Counts entry loads, so only the latest load may write Records and clear IsBusy.
+        /// </summary>
+        private int _loadVersion;
+
+        /// <summary>
         /// Bewertungsskalen mit einer Option für "keine Angabe" – die pädagogische Einschätzung ist immer optional,
         /// damit auch reine Beobachtungen ohne Bewertung möglich sind.
         /// </summary>
@@ -189,10 +194,12 @@ namespace GTP.ViewModels
         {
             // Resets the form before loading so that no entry id from the previous child stays
             // active for save or delete.
+            int version = ++_loadVersion;
             ResetEditor();
             if (SelectedParticipant == null || _offering == null)
             {
                 Records = new ObservableCollection<CourseRecordListItem>();
+                IsBusy = false;
                 return;
             }
 
@@ -204,6 +211,7 @@ namespace GTP.ViewModels
                 var result = await _dataService.ExecuteQueryAsync(
                     "SELECT Id, Date, Participation, Engagement, Note, RecordedBy, RecordedAt FROM CourseRecords WHERE OfferingId = @p0 AND StudentId = @p1 ORDER BY Date DESC, Id DESC",
                     _offering.Id, SelectedParticipant.Id);
+                if (version != _loadVersion) return;
 
                 // The list is built first and then assigned as a new collection, so the view gets
                 // a single change notification.
@@ -232,7 +240,7 @@ namespace GTP.ViewModels
             }
             finally
             {
-                IsBusy = false;
+                if (version == _loadVersion) IsBusy = false;
             }
         }
 
