@@ -192,6 +192,8 @@ namespace GTP.ViewModels
                         // Skip empty rows (but we still require first and last name for non-empty rows)
                         if (string.IsNullOrWhiteSpace(firstName) && string.IsNullOrWhiteSpace(lastName))
                         {
+                            processedRows++;
+                            progress.Report((processedRows / totalRows) * 100);
                             continue;
                         }
                         
@@ -205,7 +207,7 @@ namespace GTP.ViewModels
                             throw new Exception($"Zeile {processedRows + 2}: Nachname ist erforderlich.");
 
                         // Handle school class
-                        var className = GetMappedValue(row, CsvFieldType.Class);
+                        var className = GetMappedValue(row, CsvFieldType.Class)?.Trim();
                    
                         // Add to class names list
                         if (!string.IsNullOrWhiteSpace(className) && 
