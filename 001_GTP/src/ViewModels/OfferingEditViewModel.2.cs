@@ -170,9 +170,9 @@ namespace GTP.ViewModels
             var labelSvc = (Application.Current as App)?.ServiceProvider?.GetService(typeof(GTP.Services.OfferingTypeLabelService)) as GTP.Services.OfferingTypeLabelService;
             if (labelSvc != null)
             {
-                // This lambda keeps the view model reachable from the label service for as long as
-                // that service lives; unlike the data service subscription above, it is not weak.
-                labelSvc.LabelsChanged += (s, e) =>
+                // Weak like the data service subscription above, so the label service does not keep
+                // the view model alive.
+                WeakEventManager<GTP.Services.OfferingTypeLabelService, EventArgs>.AddHandler(labelSvc, nameof(GTP.Services.OfferingTypeLabelService.LabelsChanged), (s, e) =>
                 {
                     // The label service may raise LabelsChanged off the UI thread, and a
                     // collection bound to the view has to be replaced on the dispatcher thread.
@@ -185,7 +185,7 @@ namespace GTP.ViewModels
                         OfferingTypes = new ObservableCollection<OfferingType>(Enum.GetValues(typeof(OfferingType)).Cast<OfferingType>());
                         SelectedOfferingType = previous;
                     });
-                };
+                });
             }
         }
 
@@ -382,6 +382,8 @@ namespace GTP.ViewModels
                 return false;
             }
 
+            var restoreOffering = CaptureOfferingState();
+
             try
             {
                 // Update offering properties
@@ -421,6 +423,7 @@ namespace GTP.ViewModels
                 // A conflict reported directly by EF Core, that is another user changed the row
                 // since it was loaded.
                 _logger.LogWarning(ex, "Direct concurrency conflict while saving offering {OfferingId}", _originalOffering.Id);
+                restoreOffering();
                 CustomErrorMessage = "Der Datensatz wurde zwischenzeitlich von einem anderen Benutzer geändert. Bitte laden Sie die Daten neu und versuchen Sie es erneut.";
                 return false;
             }
@@ -430,16 +433,59 @@ namespace GTP.ViewModels
                 // matched, and any other InvalidOperationException falls through to the general
                 // catch below.
                 _logger.LogWarning(ex, "Concurrency conflict while saving offering {OfferingId}", _originalOffering.Id);
+                restoreOffering();
                 CustomErrorMessage = "Das Angebot wurde von einem anderen Benutzer geändert. Bitte laden Sie die Daten neu und versuchen Sie es erneut.";
                 return false;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error saving offering: {ErrorMessage}", ex.Message);
+                restoreOffering();
                 // The raw exception message is shown to the user next to a short German prefix.
                 CustomErrorMessage = $"Fehler beim Speichern: {ex.Message}";
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Captures the current values of the offering and returns an action that puts them back.
+        /// </summary>
+        private Action CaptureOfferingState()
+        {
+            var o = _originalOffering;
+            var acronym = o.Acronym;
+            var name = o.Name;
+            var day = o.Day;
+            var offeringType = o.OfferingType;
+            var teacherId = o.TeacherId;
+            var teacher = o.Teacher;
+            var fullDay = o.FullDay;
+            var isPublic = o.IsPublic;
+            var room = o.Room;
+            var additionalInformation = o.AdditionalInformation;
+            var links = o.OfferingSchoolClasses?.ToList();
+
+            return () =>
+            {
+                o.Acronym = acronym;
+                o.Name = name;
+                o.Day = day;
+                o.OfferingType = offeringType;
+                o.TeacherId = teacherId;
+                o.Teacher = teacher;
+                o.FullDay = fullDay;
+                o.IsPublic = isPublic;
+                o.Room = room;
+                o.AdditionalInformation = additionalInformation;
+                if (links != null && o.OfferingSchoolClasses != null)
+                {
+                    o.OfferingSchoolClasses.Clear();
+                    foreach (var link in links)
+                    {
+                        o.OfferingSchoolClasses.Add(link);
+                    }
+                }
+            };
         }
 
         /// <summary>
