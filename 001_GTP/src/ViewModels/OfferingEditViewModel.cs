@@ -181,7 +181,7 @@ namespace GTP.ViewModels
             // simply not reflected.
             if (labelService != null)
             {
-                labelService.LabelsChanged += (s, e) =>
+                System.Windows.WeakEventManager<OfferingTypeLabelService, EventArgs>.AddHandler(labelService, nameof(OfferingTypeLabelService.LabelsChanged), (s, e) =>
                 {
                     // Runs the refresh on the UI thread, whichever thread raised LabelsChanged.
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -194,7 +194,7 @@ namespace GTP.ViewModels
                         OfferingTypes = [.. Enum.GetValues(typeof(OfferingType)).Cast<OfferingType>()];
                         SelectedOfferingType = currentSelection; // Restore selection
                     });
-                };
+                });
             }
         }
 
@@ -428,7 +428,7 @@ namespace GTP.ViewModels
 
             // Validate time logic
             if (!string.IsNullOrWhiteSpace(StartTime) && !string.IsNullOrWhiteSpace(EndTime)
-                && TimeSpan.TryParse(StartTime.Trim(), out var startTs) && TimeSpan.TryParse(EndTime.Trim(), out var endTs)
+                && TryParseTime(StartTime.Trim(), out var startTs) && TryParseTime(EndTime.Trim(), out var endTs)
                 && endTs <= startTs)
             {
                 // Example: a start of "12:00" and an end of "11:30" is rejected, and so are equal
@@ -510,6 +510,19 @@ namespace GTP.ViewModels
                 CustomErrorMessage = $"Fehler beim Speichern: {ex.Message}";
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Reads a bare number as whole hours; other text is parsed by TimeSpan.TryParse.
+        /// </summary>
+        private static bool TryParseTime(string text, out TimeSpan value)
+        {
+            if (int.TryParse(text, out var hours))
+            {
+                value = TimeSpan.FromHours(hours);
+                return true;
+            }
+            return TimeSpan.TryParse(text, out value);
         }
 
         /// <summary>
