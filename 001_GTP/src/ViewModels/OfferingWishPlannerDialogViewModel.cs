@@ -138,10 +138,12 @@ namespace GTP.ViewModels
             try
             {
                 // Read again on each load, so Refresh picks up a changed setting; when it is off,
-                // no data is loaded and the caches keep their previous contents.
+                // no data is loaded and the offering cache is emptied, so no cards remain.
                 RankingEnabled = _configurationService.Configuration.OnlineAllowAgWishRanking;
                 if (!RankingEnabled)
                 {
+                    _offeringsById = new Dictionary<int, OfferingWishInfo>();
+                    RebuildDayOfferings();
                     StatusText = "Der Schalter „AG-Wünsche 2 und 3“ ist aus. Diese Ansicht ist dann leer.";
                     HasLoaded = true;
                     return;
