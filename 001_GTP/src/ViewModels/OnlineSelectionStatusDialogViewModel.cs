@@ -147,11 +147,13 @@ public partial class OnlineSelectionStatusDialogViewModel : ObservableObject
 
             TotalStudentsCount = studentsWithCodes.Count;
 
-            // This early return happens before AllStudents is replaced. The list and the
-            // completed/pending counts therefore keep their previous values, while
-            // TotalStudentsCount is already zero.
+            // Before this early return the list, the filtered view and the completed/pending
+            // counts are cleared, so they agree with TotalStudentsCount of zero.
             if (studentsWithCodes.Count == 0)
             {
+                AllStudents = new ObservableCollection<StudentSelectionStatusItem>();
+                UpdateStatistics();
+                ApplyFilter();
                 DialogService.ShowInfo(
                     "Keine Kinder mit Online-Codes gefunden.\n\n" +
                     "Bitte erstellen Sie zuerst Codes für die Kinder.",
