@@ -220,6 +220,7 @@ namespace GTP.ViewModels
         [RelayCommand]
         private async Task GenerateOnlineRegistrationLettersAsync()
         {
+            OnlineRegistrationLetterPrinter printer = null;
             try
             {
                 _logger.LogInformation("Generiere Onlineanmeldungs-Briefe");
@@ -262,7 +263,7 @@ namespace GTP.ViewModels
                 var printerLogger = ((App)System.Windows.Application.Current).ServiceProvider
                     .GetRequiredService<ILogger<OnlineRegistrationLetterPrinter>>();
 
-                var printer = new OnlineRegistrationLetterPrinter(
+                printer = new OnlineRegistrationLetterPrinter(
                     Configuration,
                     selectedStudents,
                     Configuration.LicenceOwner ?? "Schule",
@@ -287,8 +288,6 @@ namespace GTP.ViewModels
                 if (saveDialog.ShowDialog() == true)
                 {
                     renderer.PdfDocument.Save(saveDialog.FileName);
-                    // Cleanup runs only after a successful save.
-                    printer.Cleanup();
 
                     DialogService.ShowSuccess(
                         $"PDF erfolgreich erstellt!\n\n{saveDialog.FileName}", "Erfolg");
@@ -310,6 +309,11 @@ namespace GTP.ViewModels
             {
                 _logger.LogError(ex, "Fehler beim Erstellen der Onlineanmeldungs-Briefe");
                 DialogService.ShowError("Fehler: " + ex.Message, "Fehler");
+            }
+            finally
+            {
+                // Cleanup runs whether the save succeeded, was cancelled or failed.
+                printer?.Cleanup();
             }
         }
 
