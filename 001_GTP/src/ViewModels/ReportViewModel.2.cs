@@ -471,6 +471,7 @@ namespace GTP.ViewModels
             if (!await _eventRefreshLock.WaitAsync(0))
             {
                 _logger.LogDebug("Skipping entity change refresh - event refresh already in progress");
+                _entityChangeDebounceTimer?.Start();
                 return;
             }
 
@@ -544,6 +545,10 @@ namespace GTP.ViewModels
                 // Errors are logged and not rethrown. LoadDataAsync therefore still goes on to
                 // rebuild the filter lists when the calculation fails.
                 _logger.LogError(ex, "Error refreshing report data");
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    DialogService.ShowError($"Die Berichte konnten nicht berechnet werden:\n{ex.Message}", "Fehler beim Berechnen");
+                });
             }
         }
 
