@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -21,6 +22,7 @@ namespace GTP.ViewModels
         private readonly MarkdownService _markdownService;
         private readonly HandbookSearchService _handbookSearchService;
         private readonly IConfigurationService _configurationService;
+        private int _categoryLoadVersion;
 
         [ObservableProperty]
         private string _navigationDisabledReason;
@@ -230,7 +232,7 @@ namespace GTP.ViewModels
         partial void OnSelectedCategoryChanged(string value)
         {
             // Each category change starts its own background load. Two quick changes can overlap,
-            // and whichever load finishes last fills the list.
+            // and only the most recently started load fills the list.
             _ = Task.Run(async () => await FilterVideosByCategoryAsync());
         }
 
@@ -265,6 +267,7 @@ namespace GTP.ViewModels
             try
             {
                 IsLoading = true;
+                var loadVersion = Interlocked.Increment(ref _categoryLoadVersion);
                 
                 // The service call runs on the calling thread, which can be a pool thread after a
                 // category change. The Videos collection is bound to the UI, so it is only
@@ -274,6 +277,10 @@ namespace GTP.ViewModels
                 // UI-Thread: Videos-Liste aktualisieren
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (loadVersion != Volatile.Read(ref _categoryLoadVersion))
+                    {
+                        return;
+                    }
                     Videos.Clear();
                     foreach (var video in videos)
                     {
@@ -359,12 +366,17 @@ namespace GTP.ViewModels
             try
             {
                 IsLoading = true;
+                var loadVersion = Interlocked.Increment(ref _categoryLoadVersion);
                 
                 var helpVideos = await _videoService.GetAllVideosAsync();
                 
                 // UI-Thread: Videos-Liste aktualisieren
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    if (loadVersion != Volatile.Read(ref _categoryLoadVersion))
+                    {
+                        return;
+                    }
                     Videos.Clear();
                     foreach (var video in helpVideos)
                     {
