@@ -83,9 +83,9 @@ namespace GTP.ViewModels
                 // Find and update the step
                 foreach (var step in Steps)
                 {
-                    // Names compare case-sensitively, and because of the break only the first step
-                    // with a matching name is changed.
-                    if (step.Name == stepName)
+                    // Names compare case-sensitively, and because of the break only the first not
+                    // yet completed step with a matching name is changed.
+                    if (step.Name == stepName && step.Status != StepStatus.Completed)
                     {
                         step.Status = StepStatus.InProgress;
                         break;
@@ -100,7 +100,7 @@ namespace GTP.ViewModels
             {
                 foreach (var step in Steps)
                 {
-                    if (step.Name == stepName)
+                    if (step.Name == stepName && step.Status != StepStatus.Completed)
                     {
                         step.Status = StepStatus.Completed;
                         // The counter grows only when a matching step is found, e.g. completing 2
