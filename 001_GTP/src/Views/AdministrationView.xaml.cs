@@ -70,8 +70,8 @@ namespace GTP.Views
 
         /// <summary>
         /// Filters typed characters so the box can only build H:MM or HH:MM. A colon is refused at
-        /// the start or when one is already present, and nothing is accepted once the text is five
-        /// characters long.
+        /// the start or when one is already present, and nothing is accepted once the text, less any
+        /// selected characters, is five characters long.
         /// </summary>
         private void TimeTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
@@ -99,7 +99,7 @@ namespace GTP.Views
             }
 
             // Limit to HH:MM format (5 characters max)
-            if (textBox.Text.Length >= 5)
+            if (textBox.Text.Length - textBox.SelectionLength >= 5)
             {
                 e.Handled = true;
                 return;
