@@ -62,8 +62,10 @@ public partial class ChatBotView : UserControl
                 _viewModel.ChatMessages.CollectionChanged += _collectionChangedHandler;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Debug.WriteLine($"Chat view failed to load: {ex}");
+            MessageBox.Show($"Der Chat konnte nicht geladen werden: {ex.Message}", "Chat", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
     
