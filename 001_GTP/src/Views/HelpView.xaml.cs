@@ -153,6 +153,7 @@ namespace GTP.Views
             }
             catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError($"Handbook WebView2 initialization failed: {ex}");
             }
         }
 
@@ -296,8 +297,15 @@ namespace GTP.Views
 </html>";
                 
                 // This runs inside the catch block; if the WebView itself failed, this call can
-                // throw again with no handler.
-                HandbookWebView.NavigateToString(errorHtml);
+                // throw again, so it is guarded by its own handler.
+                try
+                {
+                    HandbookWebView?.NavigateToString(errorHtml);
+                }
+                catch (Exception innerEx)
+                {
+                    System.Diagnostics.Trace.TraceError($"Handbook error page could not be shown: {innerEx}");
+                }
             }
         }
        
