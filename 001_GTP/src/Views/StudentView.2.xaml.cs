@@ -46,8 +46,8 @@ namespace GTP.Views
         /// </summary>
         private async void UndoX_Click(object sender, RoutedEventArgs e)
         {
-            // Every exception is caught and dropped here, so a failing step ends the handler
-            // without a message and skips the steps after it.
+            // Every exception is caught and shown here, so a failing step ends the handler
+            // with a message and skips the steps after it.
             try
             {
                 // Convert sender to Button and get the parent GridViewCell.
@@ -109,9 +109,9 @@ namespace GTP.Views
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                DialogService.ShowError($"Fehler beim Rückgängigmachen: {ex.Message}");
             }
         }
 
@@ -397,7 +397,7 @@ namespace GTP.Views
             catch (Exception ex)
             {
                 // Any exception from restoring, saving or resetting is shown with its message,
-                // unlike the silent handlers used for single-cell undo.
+                // like the handlers used for single-cell undo.
                 DialogService.ShowError($"Fehler beim Verarbeiten der Änderungen: {ex.Message}");
             }
         }
@@ -576,9 +576,10 @@ namespace GTP.Views
                 // Highlight the affected UI cell
                 HighlightUndoCell(student, day);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Error handling without alerting the user
+                // The user is told that the undo did not complete
+                DialogService.ShowError($"Fehler beim Rückgängigmachen: {ex.Message}");
             }
         }
 
