@@ -502,9 +502,11 @@ namespace GTP.Views
                 await System.Threading.Tasks.Task.Delay(10);
 
                 // Erstelle StudentSelectionItems basierend auf AllStudents
-                var studentSelectionItems = ViewModel.Students
+                var orderedStudents = ViewModel.Students
                     .OrderBy(s => s.LastName)
                     .ThenBy(s => s.FirstName)
+                    .ToList();
+                var studentSelectionItems = orderedStudents
                     .Select(s => new StudentSelectionItem
                     {
                         FirstName = s.FirstName,
@@ -524,8 +526,7 @@ namespace GTP.Views
                     // Umfangreiche Arbeit im Hintergrund - zeige zuerst IsLoading an
                     ViewModel.LoadingMessage = "Laufzettel werden vorbereitet...";
 
-                    // ToList takes a snapshot of the selection, because the name comparison below
-                    // enumerates it once for every student.
+                    // ToList takes a snapshot of the selection for the count check below.
                     var selectedStudents = dialog.SelectedStudents.ToList();
 
                     if (selectedStudents.Count == 0)
@@ -535,16 +536,12 @@ namespace GTP.Views
                     }
 
                     // Filter die AllStudents Liste basierend auf den ausgewählten StudentSelectionItems
-                    // Verwende FirstName UND LastName als Schlüssel
+                    // Zuordnung über die Position in orderedStudents, nicht über den Namen
+                    var tickedStudents = orderedStudents.Where((s, i) => studentSelectionItems[i].IsSelected).ToList();
                     var selectedStudentEntities = ViewModel.Students
-                        .Where(s => selectedStudents.Any(ss =>
-                            ss.FirstName == s.FirstName &&
-                            ss.LastName == s.LastName))
+                        .Where(s => tickedStudents.Contains(s))
                         .ToList();
 
-                    // selectedStudentEntities holds every student whose first and last name both
-                    // equal those of a selected item, because selection items carry no entity
-                    // reference; the class name is not compared.
                     var printer = new RouteCardPrinter(ViewModel.Configuration, selectedStudentEntities, ViewModel.Offerings, ViewModel.LicenceOwner);
 
                     // Kurze Verzögerung damit IsLoading sichtbar ist bevor das Preview-Fenster öffnet
