@@ -493,12 +493,14 @@ namespace GTP.Views
             try
             {
                 await Task.Delay(10);
-                // The selection items copy only first name, last name and class name, with no
-                // reference back to the student. They are sorted by last name, then first name,
-                // and a student without a class gets an empty class name.
-                var allStudents = ViewModel.Students
+                // The selection items copy only first name, last name and class name; they are
+                // mapped back through orderedStudents by position. They are sorted by last name,
+                // then first name, and a student without a class gets an empty class name.
+                var orderedStudents = ViewModel.Students
                            .OrderBy(s => s.LastName)
                            .ThenBy(s => s.FirstName)
+                           .ToList();
+                var allStudents = orderedStudents
                            .Select(s => new StudentSelectionItem
                            {
                                FirstName = s.FirstName,
@@ -528,13 +530,11 @@ namespace GTP.Views
                         DialogService.ShowInfo("Bitte wählen Sie mindestens einen Schüler aus.", Consts.APP_TITLE);
                         return;
                     }
-                    // Selected items are mapped back to students by first and last name only, and
-                    // the class name is ignored. For example, if two students in different classes
-                    // are both named Anna Schmidt, ticking either one puts both into the letters.
+                    // Selected items are mapped back to students by position, not by name, so
+                    // of two students both named Anna Schmidt only the ticked one gets a letter.
+                    var tickedStudents = orderedStudents.Where((s, i) => allStudents[i].IsSelected).ToList();
                     var filteredStudents = ViewModel.Students
-                                       .Where(s => selectedStudents.Any(ss =>
-                                           ss.FirstName == s.FirstName &&
-                                           ss.LastName == s.LastName))
+                                       .Where(s => tickedStudents.Contains(s))
                                        .ToList();
                     // The printer receives the students in their order in the view model, not in
                     // the alphabetical order shown in the dialog.
