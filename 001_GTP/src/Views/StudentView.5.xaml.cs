@@ -180,8 +180,9 @@ namespace GTP.Views
 
                 // The dialog gets plain selection items sorted by last name, then first name. Each
                 // item carries the first name, last name and class name text, starts unticked, and
-                // keeps no reference to its Student.
-                var students = ViewModel.Students.OrderBy(s => s.LastName).ThenBy(s => s.FirstName).Select(s => new DialogWindows.StudentSelectionItem
+                // stands at the same position as its Student in orderedStudents.
+                var orderedStudents = ViewModel.Students.OrderBy(s => s.LastName).ThenBy(s => s.FirstName).ToList();
+                var students = orderedStudents.Select(s => new DialogWindows.StudentSelectionItem
                 {
                     FirstName = s.FirstName,
                     LastName = s.LastName,
@@ -200,8 +201,7 @@ namespace GTP.Views
                 {
                     ViewModel.LoadingMessage = "Online-Anmeldung wird vorbereitet...";
 
-                    // The selected items are copied into a list so they can be counted and
-                    // searched repeatedly below.
+                    // The selected items are copied into a list so they can be counted below.
                     List<DialogWindows.StudentSelectionItem> selectedStudents = [.. selectStudentsDialog.SelectedStudents];
 
                     // Confirming with nobody ticked shows a hint and stops before any codes are
@@ -212,12 +212,11 @@ namespace GTP.Views
                         return;
                     }
 
-                    // Students are matched back using only first name and last name; the item's
-                    // ClassName is not compared. For example, two pupils both named "Anna Berg" in
-                    // different classes are both printed when either one is ticked. The result is
-                    // then sorted by class, last name and first name.
+                    // Students are matched back by position, not by name. The result is then
+                    // sorted by class, last name and first name.
+                    var tickedStudents = orderedStudents.Where((s, i) => students[i].IsSelected).ToList();
                     List<Student> studentsToPrint = [.. ViewModel.Students
-                                                                  .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                                                                  .Where(s => tickedStudents.Contains(s))
                                                                   .OrderBy(s => s.SchoolClass?.Name ?? "")
                                                                   .ThenBy(s => s.LastName ?? "")
                                                                   .ThenBy(s => s.FirstName ?? "")];
@@ -354,7 +353,8 @@ namespace GTP.Views
 
                 // The items are built the same way as for the name-based letters: sorted by last
                 // and first name, all unticked.
-                var students = ViewModel.Students.OrderBy(s => s.LastName).ThenBy(s => s.FirstName).Select(s => new DialogWindows.StudentSelectionItem
+                var orderedStudents = ViewModel.Students.OrderBy(s => s.LastName).ThenBy(s => s.FirstName).ToList();
+                var students = orderedStudents.Select(s => new DialogWindows.StudentSelectionItem
                 {
                     FirstName = s.FirstName,
                     LastName = s.LastName,
@@ -379,10 +379,10 @@ namespace GTP.Views
                         return;
                     }
 
-                    // Matching is again by first and last name only, so same-named students in
-                    // other classes are included too.
+                    // Matching is again by position.
+                    var tickedStudents = orderedStudents.Where((s, i) => students[i].IsSelected).ToList();
                     List<Student> studentsToPrint = [.. ViewModel.Students
-                                                                  .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                                                                  .Where(s => tickedStudents.Contains(s))
                                                                   .OrderBy(s => s.SchoolClass?.Name ?? "")
                                                                   .ThenBy(s => s.LastName ?? "")
                                                                   .ThenBy(s => s.FirstName ?? "")];
