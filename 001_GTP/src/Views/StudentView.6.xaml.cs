@@ -187,10 +187,12 @@ namespace GTP.Views
                 await Task.Delay(10); // Kurze Pause für UI-Update
                 
                 // Alle Schüler mit gültiger E-Mail-Adresse holen
-                var studentsWithEmail = ViewModel.Students
+                var orderedStudents = ViewModel.Students
                     .Where(s => ParentEmailHelper.HasAnyValid(s.Email))
                     .OrderBy(s => s.LastName)
                     .ThenBy(s => s.FirstName)
+                    .ToList();
+                var studentsWithEmail = orderedStudents
                     .Select(s => new StudentSelectionItem
                     {
                         FirstName = s.FirstName,
@@ -202,8 +204,8 @@ namespace GTP.Views
 
                 // The address filter runs before the dialog, so only pupils with a usable parent
                 // address are offered, ordered by last then first name. The items carry just names
-                // and class name, with no link to the pupil object. If no pupil qualifies, a hint
-                // is shown and the dialog never opens.
+                // and class name; orderedStudents holds the pupil at each item's position. If no
+                // pupil qualifies, a hint is shown and the dialog never opens.
                 if (studentsWithEmail.Count == 0)
                 {
                     GTP.Services.DialogService.ShowInfo("Es sind keine Schüler mit hinterlegter E-Mail-Adresse vorhanden.\n\nBitte pflegen Sie zunächst E-Mail-Adressen in der Schülerverwaltung.",
@@ -221,8 +223,7 @@ namespace GTP.Views
                 if (dlg.ShowDialog() == true)
                 {
                     ViewModel.LoadingMessage = "Empfänger werden vorbereitet...";
-                    // The selection is copied into a list so the Any lookups below run against a
-                    // fixed set.
+                    // The selection is copied into a list so it is counted against a fixed set.
                     var selectedStudents = dlg.SelectedStudents.ToList();
                     if (selectedStudents.Count == 0)
                     {
@@ -230,17 +231,17 @@ namespace GTP.Views
                         return;
                     }
 
-                    // Finde die vollständigen Schüler-Objekte basierend auf den ausgewählten Namen
+                    // Finde die vollständigen Schüler-Objekte über die Position der ausgewählten Einträge
+                    var tickedStudents = orderedStudents.Where((s, i) => studentsWithEmail[i].IsSelected).ToList();
                     var students = ViewModel.Students
-                        .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                        .Where(s => tickedStudents.Contains(s))
                         .OrderBy(s => s.LastName ?? "")
                         .ThenBy(s => s.FirstName ?? "")
                         .ToList();
 
-                    // Pupils are found again by matching first and last name against the
-                    // selection, so every pupil in ViewModel.Students sharing a selected name pair
-                    // is included. The list is then ordered by last then first name before
-                    // sending.
+                    // Pupils are found again by the position of their ticked item, so a pupil
+                    // sharing name and class with a ticked one is not included. The list is then
+                    // ordered by last then first name before sending.
                     await SendParentLetterEmails(students);
                 }
             }
@@ -333,10 +334,12 @@ namespace GTP.Views
                 await Task.Delay(10); // Kurze Pause für UI-Update
                 
                 // Alle Schüler mit gültiger E-Mail-Adresse holen
-                var studentsWithEmail = ViewModel.Students
+                var orderedStudents = ViewModel.Students
                     .Where(s => ParentEmailHelper.HasAnyValid(s.Email))
                     .OrderBy(s => s.LastName)
                     .ThenBy(s => s.FirstName)
+                    .ToList();
+                var studentsWithEmail = orderedStudents
                     .Select(s => new StudentSelectionItem
                     {
                         FirstName = s.FirstName,
@@ -372,12 +375,13 @@ namespace GTP.Views
                         return;
                     }
 
-                    // Finde die vollständigen Schüler-Objekte basierend auf den ausgewählten Namen
+                    // Finde die vollständigen Schüler-Objekte über die Position der ausgewählten Einträge
+                    var tickedStudents = orderedStudents.Where((s, i) => studentsWithEmail[i].IsSelected).ToList();
                     var students = ViewModel.Students
-                        .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                        .Where(s => tickedStudents.Contains(s))
                         .ToList();
 
-                    // The selection is resolved by first and last name as in the parent-letter
+                    // The selection is resolved by position as in the parent-letter
                     // path, but the result is left in the order of ViewModel.Students.
                     await SendOnlineRegistrationEmails(students);
                 }
@@ -469,9 +473,11 @@ namespace GTP.Views
                 await Task.Delay(10); // Kurze Pause für UI-Update
 
                 // Alle Schüler holen
-                var allStudents = ViewModel.Students
+                var orderedStudents = ViewModel.Students
                     .OrderBy(s => s.LastName)
                     .ThenBy(s => s.FirstName)
+                    .ToList();
+                var allStudents = orderedStudents
                     .Select(s => new StudentSelectionItem
                     {
                         FirstName = s.FirstName,
@@ -491,7 +497,7 @@ namespace GTP.Views
                     return;
                 }
 
-                // As in the other name-based paths, the items hold only names and class name.
+                // As in the other paths, the items hold only names and class name.
                 var dlg = new GTP.DialogWindows.SelectStudentsDialog(allStudents, "Schülerauswahl für Elterndokumente-Versand", "Bitte wählen Sie die Schüler aus, deren Eltern die Elterndokumente per E-Mail erhalten sollen:")
                 {
                     Owner = Window.GetWindow(this)
@@ -507,12 +513,13 @@ namespace GTP.Views
                         return;
                     }
 
-                    // Finde die vollständigen Schüler-Objekte basierend auf den ausgewählten Namen
+                    // Finde die vollständigen Schüler-Objekte über die Position der ausgewählten Einträge
+                    var tickedStudents = orderedStudents.Where((s, i) => allStudents[i].IsSelected).ToList();
                     var students = ViewModel.Students
-                        .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                        .Where(s => tickedStudents.Contains(s))
                         .ToList();
 
-                    // Pupils are resolved by first and last name and passed on unsorted, with no
+                    // Pupils are resolved by position and passed on unsorted, with no
                     // address filter.
                     await SendParentDocumentsEmails(students);
                 }
