@@ -112,7 +112,7 @@ namespace GTP.Views
             bool flag = student.Participations.Any(p => p.Offering.Day == selectedDay.Value) && _copyCell == null;
             // Double-clicking the active copy source again leaves copy mode through
             // HandleEscapeKey instead of pasting the cell onto itself.
-            if (_copyCell != null && _copyCell == cell)
+            if (_copyCell != null && cell.DataContext == _copyCellData && cell.Column == _copyCell.Column)
             {
                 HandleEscapeKey(true);
                 return;
@@ -190,15 +190,15 @@ namespace GTP.Views
             {
                 return;
             }
-            // The previous courses for the day are stored before they are removed, so the earlier
-            // state is still captured.
-            StoreOldParticipations(student, selectedDay.Value);
-            student.Participations.RemoveAll(p => p.Offering.Day == selectedDay.Value);
             CopyItem[] data = dataObject1.GetData(fullName) as CopyItem[];
             if (data == null || data.Length == 0)
             {
                 return;
             }
+            // The previous courses for the day are stored before they are removed, so the earlier
+            // state is still captured.
+            StoreOldParticipations(student, selectedDay.Value);
+            student.Participations.RemoveAll(p => p.Offering.Day == selectedDay.Value);
             foreach (CopyItem copyItem in data)
             {
                 // Acronyms are compared without regard to case, so a copied "MAT" matches an
@@ -321,7 +321,7 @@ namespace GTP.Views
                 ViewModel.IsLoading = true;
                 ViewModel.LoadingMessage = "Elterndokumente werden als PDF erstellt...";
                 byte[] pdfBytes = null;
-                await Task.Run(() => pdfBytes = new PdfReportGenerator(_logger).GenerateOfflineStudentReportsPdf(ViewModel.Students.ToList<ReportData>(), null, ViewModel.Configuration._loadedSchuleProperties, ViewModel.Configuration._loadedBildungsgangProperties, null, null, default, null, true));
+                await Task.Run(() => pdfBytes = new PdfReportGenerator(_logger).GenerateOfflineStudentReportsPdf(emailStudents.ToList<ReportData>(), null, ViewModel.Configuration._loadedSchuleProperties, ViewModel.Configuration._loadedBildungsgangProperties, null, null, default, null, true));
                 ViewModel.IsLoading = false;
                 // A null or empty result is reported as an error, and no dialog opens.
                 if (pdfBytes == null || pdfBytes.Length == 0)
