@@ -60,6 +60,7 @@ namespace GTP.Views
         /// it, and CellLoaded points it at the current container again.
         /// </summary>
         private GridViewCell? _highlightedCell;
+        private Window? _keyWindow;
 
         public StudentView()
         {
@@ -75,6 +76,7 @@ namespace GTP.Views
                 if (window != null)
                 {
                     window.PreviewKeyDown += Window_PreviewKeyDown;
+                    _keyWindow = window;
                 }
 
                 // Runs on every load, and again when a new view model arrives, so the stored
@@ -86,7 +88,8 @@ namespace GTP.Views
             // view and sending keys to it. Column visibility is saved at the same moment.
             Unloaded += (s, e) =>
             {
-                Window window = System.Windows.Window.GetWindow(this);
+                Window? window = _keyWindow ?? System.Windows.Window.GetWindow(this);
+                _keyWindow = null;
                 if (window != null)
                 {
                     window.PreviewKeyDown -= Window_PreviewKeyDown;
@@ -352,7 +355,7 @@ namespace GTP.Views
 
                     if (IsWeekdayColumn(headerText))
                     {
-                        if (_isCopyModeActive && _copyCell == clickedCell)
+                        if (_isCopyModeActive && _copyCell != null && clickedCell.DataContext == _copyCellData && clickedCell.Column == _copyCell.Column)
                         {
                             HandleEscapeKey(acceptChanges: false); // Kopiermodus beenden, Änderungen rückgängig
                         }
@@ -510,8 +513,8 @@ namespace GTP.Views
                     cell.Foreground = new SolidColorBrush(Colors.White);
                     SetTextBlockForeground(cell, new SolidColorBrush(Colors.White));
 
-                    // _copyCell is compared by reference on double-click and on a second trigger.
-                    // CellLoaded instead compares DataContext and column, because the container
+                    // _copyCell is compared by reference on a second trigger. CellLoaded and the
+                    // double-click instead compare DataContext and column, because the container
                     // may have been replaced in the meantime.
                     _copyCell = cell;
                     _copyCellData = _copyCell.DataContext;
@@ -604,18 +607,18 @@ namespace GTP.Views
 
                         if (dataObject.GetDataPresent(dataFormatName))
                         {
-                            // Speichere alte Angebote für diesen Wochentag
-                            var currentStudent = student;
-                            // The snapshot must be taken before the RemoveAll below; otherwise it
-                            // would capture a day that is already emptied.
-                            StoreOldParticipations(currentStudent, selectedDay.Value);
-
-                            // Entferne die bisherigen Angebote des Tages
-                            student.Participations.RemoveAll(p => p.Offering.Day == selectedDay);
-
                             // Einfügen-Operation
                             if (dataObject.GetData(dataFormatName) is CopyItem[] cellOfferings && cellOfferings.Length > 0)
                             {
+                                // Speichere alte Angebote für diesen Wochentag
+                                var currentStudent = student;
+                                // The snapshot must be taken before the RemoveAll below; otherwise it
+                                // would capture a day that is already emptied.
+                                StoreOldParticipations(currentStudent, selectedDay.Value);
+
+                                // Entferne die bisherigen Angebote des Tages
+                                student.Participations.RemoveAll(p => p.Offering.Day == selectedDay);
+
                                 var pastedOfferings = cellOfferings;
 
                                 // Einfügen ohne Konflikte
@@ -687,7 +690,8 @@ namespace GTP.Views
         /// only OfferingId and Offering copied. Later changes to the student's Participations list
         /// therefore do not alter the saved list, although the Offering objects are shared. For
         /// example, Monday assignments A and B produce two new entries in OldParticipationsMonday,
-        /// and the Monday undo mark is shown. Values other than Monday to Friday save nothing.
+        /// and the Monday undo mark is shown. A snapshot already taken for the day is kept, so a
+        /// second paste does not overwrite it. Values other than Monday to Friday save nothing.
         /// </summary>
         private void StoreOldParticipations(Student student, Day day)
         {
@@ -695,23 +699,23 @@ namespace GTP.Views
             switch (day)
             {
                 case Day.MONDAY:
-                    student.OldParticipationsMonday = oldList;
+                    student.OldParticipationsMonday ??= oldList;
                     student.ShowUndoXMonday = true;
                     break;
                 case Day.TUESDAY:
-                    student.OldParticipationsTuesday = oldList;
+                    student.OldParticipationsTuesday ??= oldList;
                     student.ShowUndoXTuesday = true;
                     break;
                 case Day.WEDNESDAY:
-                    student.OldParticipationsWednesday = oldList;
+                    student.OldParticipationsWednesday ??= oldList;
                     student.ShowUndoXWednesday = true;
                     break;
                 case Day.THURSDAY:
-                    student.OldParticipationsThursday = oldList;
+                    student.OldParticipationsThursday ??= oldList;
                     student.ShowUndoXThursday = true;
                     break;
                 case Day.FRIDAY:
-                    student.OldParticipationsFriday = oldList;
+                    student.OldParticipationsFriday ??= oldList;
                     student.ShowUndoXFriday = true;
                     break;
             }
