@@ -21,13 +21,14 @@ namespace GTP.Notification.Examples
                 Console.WriteLine("=== Cache-Clear Test ===");
                 // The application name passed here selects which cache gets cleared, so it must
                 // match the name the running app uses.
-                var checker = new NotificationChecker("Ganztagsplaner");
-                
-                Console.WriteLine("Lösche kompletten Cache...");
-                checker.ClearCompleteCache();
-                
-                Console.WriteLine("Cache erfolgreich geleert!");
-                Console.WriteLine("Beim nächsten App-Start wird kein alter Cache verwendet.");
+                using (var checker = new NotificationChecker("Ganztagsplaner"))
+                {
+                    Console.WriteLine("Lösche kompletten Cache...");
+                    checker.ClearCompleteCache();
+                    
+                    Console.WriteLine("Cache erfolgreich geleert!");
+                    Console.WriteLine("Beim nächsten App-Start wird kein alter Cache verwendet.");
+                }
             }
             catch (Exception ex)
             {

@@ -21,7 +21,7 @@ namespace GTP.Notification.Services
     /// <summary>
     /// Service zum Prüfen und Herunterladen einheitlicher Benachrichtigungen
     /// </summary>
-    public class NotificationChecker
+    public class NotificationChecker : IDisposable
     {
         private readonly NotificationCacheManager _cacheManager;
         private readonly NotificationContentParser _contentParser;
