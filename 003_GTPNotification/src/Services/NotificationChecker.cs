@@ -148,7 +148,7 @@ _httpClient = new HttpClient();
         {
             try
             {
-                var response = await _httpClient.GetAsync(url);
+                using var response = await _httpClient.GetAsync(url);
 
                 // A 404 means the server withdrew the announcement, so its cached entry and
                 // content file are dropped.
