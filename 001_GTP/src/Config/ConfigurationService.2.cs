@@ -57,6 +57,16 @@ namespace GTP.Config
             }
             catch (Exception)
             {
+                // Keep a copy of the unreadable file so the next save does not lose its settings.
+                try
+                {
+                    if (File.Exists(_configPath))
+                        File.Copy(_configPath, _configPath + ".bak", true);
+                }
+                catch (Exception)
+                {
+                    // Ignore backup errors
+                }
                 config = new Configuration();
             }
 
