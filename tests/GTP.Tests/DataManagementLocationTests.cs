@@ -134,4 +134,16 @@ public class DataManagementLocationTests : DataManagementTestBase
         Assert.NotEmpty(errors);
         Assert.All(errors, e => Assert.True(SqliteRetryHelper.IsTransientLockError(e) && !SqliteRetryHelper.IsUnableToOpenError(e)));
     }
+
+    // A share path stored in the Local slot moves to the network slot at start instead of being lost.
+    [Fact]
+    public void ShareInTheLocalSlot_MovesToTheNetworkSlot_AtStart()
+    {
+        var config = new DataManagementSettings(Path.Combine(Db.Folder, "db.gtp")).Configuration;
+        config.LocalDatabasePath = @"\\schulserver\gtp\db.gtp";
+
+        config.MigrateDatabaseConnectionSlots();
+
+        Assert.Equal(@"\\schulserver\gtp\db.gtp", config.NetworkDatabasePath);
+    }
 }
