@@ -153,6 +153,22 @@ public sealed class StartupTests : IDisposable
             Directory.Delete(folder, true);
         }
     }
+
+    // A settings file that no longer reads (a value of another type) is kept as .bak before the
+    // defaults that replace it are saved over it.
+    [Fact]
+    public void UnreadableSettingsFile_IsKeptAsBackup_BeforeTheDefaultsAreSaved()
+    {
+        using var backup = new MachineFiles(SettingsFile + ".bak");
+        const string stored = """{ "SmtpServer": "mail.schule.example", "KeyAG": "drei" }""";
+        File.WriteAllText(SettingsFile, stored);
+
+        var config = new ConfigurationService();
+        config.SaveConfiguration();
+
+        Assert.Equal(15, config.Configuration.KeyAG);
+        Assert.Equal(stored, File.ReadAllText(SettingsFile + ".bak"));
+    }
 }
 
 /// <summary>
