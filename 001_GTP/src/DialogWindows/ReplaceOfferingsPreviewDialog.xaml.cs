@@ -220,9 +220,11 @@ namespace GTP.DialogWindows
             // Disable buttons during operation
             ReplaceButton.IsEnabled = false;
             CloseButton.Content = "Schließen";
+            CloseButton.IsEnabled = false;
             ReplaceProgressBar.Visibility = Visibility.Visible;
 
             await PerformReplacement();
+            CloseButton.IsEnabled = true;
 
             // Show summary
             ShowSummary();
@@ -296,11 +298,12 @@ namespace GTP.DialogWindows
                         _logger.LogDebug("After removal, student has {ParticipationCount} participations", student.Participations.Count);
 
                         // Add the new participation if we're not deleting
+                        Participation? newParticipation = null;
                         if (!_replaceResult.DeleteOnly)
                         {
                             // The new participation carries the student id, the target offering id
                             // and the offering reference together.
-                            var newParticipation = new Participation
+                            newParticipation = new Participation
                             {
                                 StudentId = student.Id,
                                 OfferingId = _replaceResult.TargetOffering!.Id, // Set ID explicitly
@@ -316,8 +319,19 @@ namespace GTP.DialogWindows
                             _logger.LogDebug("Delete-only mode: No new participation added");
                         }
 
-                        // Update only the student in the database
-                        await _dDataService.UpdateStudentAsync(student);
+                        // Update only the student in the database; if the save throws, the
+                        // removal and addition are undone in memory.
+                        try
+                        {
+                            await _dDataService.UpdateStudentAsync(student);
+                        }
+                        catch
+                        {
+                            if (newParticipation != null)
+                                student.Participations.Remove(newParticipation);
+                            student.Participations.Add(participationToRemove);
+                            throw;
+                        }
 
                         studentVm.IsProcessing = false;
                         studentVm.IsSuccess = true;
