@@ -23,6 +23,8 @@ namespace GTP.DialogWindows
         private DispatcherTimer? _countdownTimer;
         private int _countdownSeconds = 60;
         private string _restartButtonText = "Jetzt neu starten";
+        private bool _isRestarting;
+        private bool _restartFailed;
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -179,6 +181,8 @@ namespace GTP.DialogWindows
         /// </summary>
         private void RestartApplication()
         {
+            if (_isRestarting) return;
+            _isRestarting = true;
             try
             {
                 // Stop the countdown timer
@@ -213,6 +217,7 @@ namespace GTP.DialogWindows
             }
             catch (Exception ex)
             {
+                _restartFailed = true;
                 MessageBox.Show(
                     $"Fehler beim Neustart: {ex.Message}\n\nBitte starten Sie die Anwendung manuell neu.",
                     "Neustart fehlgeschlagen",
@@ -220,9 +225,8 @@ namespace GTP.DialogWindows
                     MessageBoxImage.Warning);
 
                 DialogResult = false;
-                // Close also passes through OnClosing, which cancels it and calls this method
-                // again, so the restart is attempted again.
-                Close();
+                // Deferred, because Close may not be called while the window is already closing.
+                Dispatcher.BeginInvoke(new Action(Close));
             }
         }
 
@@ -239,8 +243,8 @@ namespace GTP.DialogWindows
         }
 
         /// <summary>
-        /// Every close request, including the X button and Alt+F4, is cancelled and turned into a
-        /// restart attempt.
+        /// Every close request, including the X button and Alt+F4, is turned into a restart
+        /// attempt; only after a failed restart does the window close.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
@@ -249,6 +253,7 @@ namespace GTP.DialogWindows
             
             // If user tries to close without clicking restart button, trigger restart
             RestartApplication();
+            e.Cancel = !_restartFailed;
         }
     }
 }
