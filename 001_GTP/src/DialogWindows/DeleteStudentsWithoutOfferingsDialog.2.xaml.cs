@@ -31,6 +31,7 @@ namespace GTP.DialogWindows
         /// above zero even if later rows fail.
         /// </summary>
         private int _deletedCount;
+        private bool _cancelRequested;
 
         public DeleteStudentsWithoutOfferingsDialog(
             IEnumerable<Student> studentsWithoutOfferings,
@@ -161,9 +162,10 @@ namespace GTP.DialogWindows
 
             _isDeleting = true;
             _deletedCount = 0;
+            _cancelRequested = false;
             DeleteButton.IsEnabled = false;
-            // The close button is relabelled, but its handler only closes the window; it does not
-            // stop the loop.
+            // The close button is relabelled; during the run its handler stops the loop after the
+            // current student.
             CloseButton.Content = "Abbrechen";
 
             DeleteProgressBar.Maximum = studentsToDelete.Count;
@@ -172,6 +174,8 @@ namespace GTP.DialogWindows
 
             foreach (var student in studentsToDelete)
             {
+                if (_cancelRequested) break;
+
                 // Clearing IsWaiting disables this row's checkbox through its binding, so its
                 // selection can't change once processing starts.
                 student.IsWaiting = false;
@@ -220,8 +224,14 @@ namespace GTP.DialogWindows
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            // Returns true when at least one student was deleted, including when the window is
-            // closed in the middle of a run.
+            if (_isDeleting)
+            {
+                // Stops the batch after the current student; the summary then shows what was done.
+                _cancelRequested = true;
+                return;
+            }
+
+            // Returns true when at least one student was deleted.
             DialogResult = _deletedCount > 0;
             Close();
         }
