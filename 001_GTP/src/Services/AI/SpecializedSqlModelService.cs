@@ -413,7 +413,8 @@ A: SELECT DISTINCT o.Name, o.Acronym FROM Offerings o WHERE o.Day IN (1, 4) ORDE
                 return sqlQuery.Trim();
             }
 
-            return string.Join(" ", cleanLines).Trim();
+            // Mit Zeilenumbrüchen verbinden, damit ein Kommentar am Zeilenende nicht die folgenden Zeilen verschluckt
+            return string.Join("\n", cleanLines).Trim();
         }
 
         /// <summary>
