@@ -130,4 +130,15 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
         var setup = await provider.GetRequiredService<IOllamaInstallationService>().AutoInstallAsync();
         Assert.Equal((true, "Plani ist einsatzbereit."), (setup.Success, setup.Message));
     }
+
+    // J68: RunSqlQuery checks a table in parentheses and every table of a FROM list with aliases;
+    // a column after a subquery in the column list is no table.
+    [Fact]
+    public async Task J68_RunSqlQuery_ChecksEveryTableOfTheFromList()
+    {
+        const string refused = "Abfrage abgelehnt: Zugriff auf Tabelle 'AppSettings' ist nicht erlaubt.";
+        Assert.Equal(refused, await DataTools.RunSqlQuery("SELECT * FROM (AppSettings)"));
+        Assert.Equal(refused, await DataTools.RunSqlQuery("SELECT s.FirstName FROM Students s, AppSettings a"));
+        Assert.EndsWith("\n2 | 3a\n(1 Zeilen)\n", (await DataTools.RunSqlQuery("SELECT (SELECT COUNT(*) FROM Students), Name FROM SchoolClasses")).ReplaceLineEndings("\n"));
+    }
 }
