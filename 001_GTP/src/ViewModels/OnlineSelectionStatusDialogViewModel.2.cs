@@ -86,12 +86,15 @@ public partial class OnlineSelectionStatusDialogViewModel : ObservableObject
                 .Where(s => !string.IsNullOrWhiteSpace(s.OnlineRegistrationCode))
                 .ToList();
 
-            // The total is set before the empty check, so with no codes the counter shows 0 while
-            // the lists and other counts keep their values from any earlier load.
+            // The total is set before the empty check; with no codes the lists and other counts
+            // are cleared as well, so they agree with the counter of 0.
             TotalStudentsCount = studentsWithCodes.Count;
 
             if (studentsWithCodes.Count == 0)
             {
+                AllStudents = new ObservableCollection<StudentSelectionStatusItem>();
+                UpdateStatistics();
+                ApplyFilter();
                 DialogService.ShowInfo(
                     "Keine Kinder mit Online-Codes gefunden.\n\n" +
                     "Bitte erstellen Sie zuerst Codes für die Kinder.",
