@@ -186,4 +186,17 @@ public class OnlineCodesAndChoicesTests
         Assert.All(stored.OfferingsCollection, o => Assert.Null(o.OnlinePublishedAt));
         Assert.All(stored.StudentsCollection, s => Assert.Null(s.OnlineRegistrationUploadedAt));
     }
+
+    [Fact]
+    public async Task PublishOfferings_WithoutDataService_StillSendsTheOfferings()
+    {
+        await using var portal = await OnlinePortal.StartAsync();
+        var (ag, _, _, _) = await portal.SchoolAsync();
+
+        // dataService is optional; without it the class names are sent empty.
+        var result = await portal.Client.PublishOfferingsAsync(new List<Offering> { ag }, new List<Student>());
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(1L, (await portal.Client.GetStatsAsync()).PublishedOfferings);
+    }
 }
