@@ -77,6 +77,7 @@ namespace GTP.Views
         /// that same cell.
         /// </summary>
         private GridViewCell? _highlightedCell = null;
+        private Window? _keyWindow;
 
         public StudentView()
         {
@@ -102,6 +103,7 @@ namespace GTP.Views
                     // open cell editor can consume them, whichever control in the window has
                     // focus.
                     window.PreviewKeyDown += Window_PreviewKeyDown;
+                    _keyWindow = window;
                 }
 
                 // Lade gespeicherte Spalten-Sichtbarkeit
@@ -112,7 +114,8 @@ namespace GTP.Views
             // Window_PreviewKeyDown twice for a single key press.
             this.Unloaded += (s, e) =>
             {
-                var window = Window.GetWindow(this);
+                var window = _keyWindow ?? Window.GetWindow(this);
+                _keyWindow = null;
                 if (window != null)
                 {
                     window.PreviewKeyDown -= Window_PreviewKeyDown;
@@ -334,7 +337,7 @@ namespace GTP.Views
                     if (IsWeekdayColumn(columnHeader))
                     {
                         // WICHTIG: Im Kopiermodus - Kopiermodus mit Übernahme beenden
-                        if (_isCopyModeActive && _copyCell == cell)
+                        if (_isCopyModeActive && _copyCell != null && cell.DataContext == _copyCellData && cell.Column == _copyCell.Column)
                         {
                             HandleEscapeKey(true);
                         }
@@ -421,23 +424,23 @@ namespace GTP.Views
             switch (day)
             {
                 case Day.Monday:
-                    student.OldParticipationsMonday = oldParticipations;
+                    student.OldParticipationsMonday ??= oldParticipations;
                     student.ShowUndoXMonday = true;
                     break;
                 case Day.Tuesday:
-                    student.OldParticipationsTuesday = oldParticipations;
+                    student.OldParticipationsTuesday ??= oldParticipations;
                     student.ShowUndoXTuesday = true;
                     break;
                 case Day.Wednesday:
-                    student.OldParticipationsWednesday = oldParticipations;
+                    student.OldParticipationsWednesday ??= oldParticipations;
                     student.ShowUndoXWednesday = true;
                     break;
                 case Day.Thursday:
-                    student.OldParticipationsThursday = oldParticipations;
+                    student.OldParticipationsThursday ??= oldParticipations;
                     student.ShowUndoXThursday = true;
                     break;
                 case Day.Friday:
-                    student.OldParticipationsFriday = oldParticipations;
+                    student.OldParticipationsFriday ??= oldParticipations;
                     student.ShowUndoXFriday = true;
                     break;
             }
@@ -611,7 +614,7 @@ namespace GTP.Views
         /// <summary>
         /// The X button's Tag holds the German day header, which HeaderToDay turns into the
         /// weekday. The undo runs in the view model, the matching UndoManager entry is dropped, and
-        /// the cell is flashed. Any exception ends the handler without a message.
+        /// the cell is flashed. Any exception ends the handler with a message.
         /// </summary>
         private async void UndoX_Click(object sender, RoutedEventArgs e)
         {
@@ -665,8 +668,9 @@ namespace GTP.Views
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DialogService.ShowError($"Fehler beim Rückgängigmachen: {ex.Message}");
             }
         }
 
@@ -1103,7 +1107,7 @@ namespace GTP.Views
 
         /// <summary>
         /// Runs the undo in the view model, rebinds, waits 50 ms so the rows are regenerated, and
-        /// then flashes the cell. Exceptions are dropped without a message.
+        /// then flashes the cell. Exceptions are shown with a message.
         /// </summary>
         private async void TriggerUndoForStudentAndDay(Student student, Day day)
         {
@@ -1123,8 +1127,9 @@ namespace GTP.Views
                 // Highlight die betroffene Zelle, wenn sie angezeigt wird
                 HighlightUndoCell(student, day);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DialogService.ShowError($"Fehler beim Rückgängigmachen: {ex.Message}");
             }
         }
 
@@ -1858,7 +1863,7 @@ namespace GTP.Views
 
                         // Filtere Schüler nach ausgewählten Namen - sichere Namensabgleich
                         var filteredStudents = ViewModel.Students
-                            .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                            .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName && ss.ClassName == (s.SchoolClass?.Name ?? "")))
                             .ToList();
 
                         // Drucke Laufzettel
@@ -2421,7 +2426,7 @@ namespace GTP.Views
 
                         // Filtere Schüler nach ausgewählten Namen - sichere Namensabgleich
                         var filteredStudents = ViewModel.Students
-                            .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                            .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName && ss.ClassName == (s.SchoolClass?.Name ?? "")))
                             .ToList();
 
                         // Drucke Elternbriefe
@@ -2606,7 +2611,7 @@ namespace GTP.Views
 
                         // Filtere Schüler nach ausgewählten Namen und sortiere nach: Klasse -> Nachname -> Vorname - sichere Namensabgleich
                         var studentsToPrint = ViewModel.Students
-                            .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                            .Where(s => selectedStudents.Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName && ss.ClassName == (s.SchoolClass?.Name ?? "")))
                             .OrderBy(s => s.SchoolClass?.Name ?? "")
                             .ThenBy(s => s.LastName ?? "")
                             .ThenBy(s => s.FirstName ?? "")
@@ -3142,7 +3147,7 @@ namespace GTP.Views
                     // Filtere Schüler nach ausgewählten Namen - sichere Namensabgleich
                     var filteredStudents = ViewModel.Students
                         .Where(s => selectedStudents
-                            .Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                            .Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName && ss.ClassName == (s.SchoolClass?.Name ?? "")))
                         .ToList();
 
                     // Sende Elternbriefe per E-Mail
@@ -3306,7 +3311,7 @@ namespace GTP.Views
                     // Filtere Schüler nach ausgewählten Namen - sichere Namensabgleich
                     var filteredStudents = ViewModel.Students
                         .Where(s => selectedStudents
-                            .Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName))
+                            .Any(ss => ss.FirstName == s.FirstName && ss.LastName == s.LastName && ss.ClassName == (s.SchoolClass?.Name ?? "")))
                         .ToList();
 
                     // Sende Online-Registrierungscodes per E-Mail
