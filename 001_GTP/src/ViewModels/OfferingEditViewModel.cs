@@ -38,8 +38,8 @@ namespace GTP.ViewModels
         private readonly IDataServiceProxy _dDataService;
         private readonly ILogger<OfferingEditViewModel> _logger;
         /// <summary>
-        /// The entity being edited. SaveAsync writes the fields onto it before the database call,
-        /// so the object holds the edited values even when that call throws.
+        /// The entity being edited. SaveAsync writes the fields onto it before the database call
+        /// and puts the previous values back when that call throws.
         /// </summary>
         private Offering _originalOffering = null!;
         /// <summary>
@@ -452,6 +452,8 @@ namespace GTP.ViewModels
                 maxParticipants = parsed;
             }
 
+            var restoreOffering = CaptureOfferingState();
+
             try
             {
                 // Update the existing offering
@@ -493,6 +495,7 @@ namespace GTP.ViewModels
                 // A concurrency conflict can arrive directly or as the inner exception of an
                 // InvalidOperationException. Both return false so the user can reload the data.
                 _logger.LogWarning(concurrencyEx, "Direct concurrency conflict while saving offering {OfferingId}", _originalOffering.Id);
+                restoreOffering();
                 CustomErrorMessage = "Der Datensatz wurde zwischenzeitlich von einem anderen Benutzer geändert. Bitte laden Sie die Daten neu und versuchen Sie es erneut.";
                 return false;
             }
@@ -500,6 +503,7 @@ namespace GTP.ViewModels
             {
                 // Handle concurrency exceptions from the data service operation
                 _logger.LogWarning(concurrencyEx, "Concurrency conflict while saving offering {OfferingId}", _originalOffering.Id);
+                restoreOffering();
                 CustomErrorMessage = "Das Angebot wurde von einem anderen Benutzer geändert. Bitte laden Sie die Daten neu und versuchen Sie es erneut.";
                 return false;
             }
@@ -507,9 +511,57 @@ namespace GTP.ViewModels
             {
                 // Any other failure also keeps the dialog open and shows the exception text.
                 _logger.LogError(ex, "Error saving offering: {ErrorMessage}", ex.Message);
+                restoreOffering();
                 CustomErrorMessage = $"Fehler beim Speichern: {ex.Message}";
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Captures the current values of the offering and returns an action that puts them back.
+        /// </summary>
+        private Action CaptureOfferingState()
+        {
+            var o = _originalOffering;
+            var acronym = o.Acronym;
+            var name = o.Name;
+            var day = o.Day;
+            var offeringType = o.OfferingType;
+            var teacherId = o.TeacherId;
+            var teacher = o.Teacher;
+            var fullDay = o.FullDay;
+            var isPublic = o.IsPublic;
+            var maxParticipants = o.MaxParticipants;
+            var room = o.Room;
+            var startTime = o.StartTime;
+            var endTime = o.EndTime;
+            var additionalInformation = o.AdditionalInformation;
+            var links = o.OfferingSchoolClasses?.ToList();
+
+            return () =>
+            {
+                o.Acronym = acronym;
+                o.Name = name;
+                o.Day = day;
+                o.OfferingType = offeringType;
+                o.TeacherId = teacherId;
+                o.Teacher = teacher;
+                o.FullDay = fullDay;
+                o.IsPublic = isPublic;
+                o.MaxParticipants = maxParticipants;
+                o.Room = room;
+                o.StartTime = startTime;
+                o.EndTime = endTime;
+                o.AdditionalInformation = additionalInformation;
+                if (links != null && o.OfferingSchoolClasses != null)
+                {
+                    o.OfferingSchoolClasses.Clear();
+                    foreach (var link in links)
+                    {
+                        o.OfferingSchoolClasses.Add(link);
+                    }
+                }
+            };
         }
 
         /// <summary>
@@ -526,8 +578,7 @@ namespace GTP.ViewModels
         }
 
         /// <summary>
-        /// Leaves _originalOffering as it is, unless an earlier failed save already wrote the
-        /// fields onto it.
+        /// Leaves _originalOffering as it is; a failed save has already put its values back.
         /// </summary>
         [RelayCommand]
         private void Cancel()
