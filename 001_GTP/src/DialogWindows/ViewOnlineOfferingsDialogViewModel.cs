@@ -125,7 +125,7 @@ public partial class ViewOnlineOfferingsDialogViewModel : ObservableObject
 	/// <summary>
 	/// The service is resolved from the running App and not injected, so without an App instance or
 	/// a registered OfferingTypeLabelService the labels still show but never update. The handler is
-	/// never removed, so the service keeps this view model alive as long as it lives itself.
+	/// weak, so the service does not keep this view model alive.
 	/// </summary>
 	private void SubscribeToLabelChanges()
 	{
@@ -136,17 +136,22 @@ public partial class ViewOnlineOfferingsDialogViewModel : ObservableObject
 
 			if (labelService != null)
 			{
-				// The four label properties are computed from the enum description, so they must
-				// be raised by hand when the labels change.
-				labelService.LabelsChanged += (s, e) =>
-				{
-					OnPropertyChanged(nameof(GroupUntil13LabelDisplay));
-					OnPropertyChanged(nameof(LunchLabelDisplay));
-					OnPropertyChanged(nameof(LearnTimeLabelDisplay));
-					OnPropertyChanged(nameof(AgLabelDisplay));
-				};
+				AddWeakLabelsChangedHandler(labelService);
 			}
 		}
+	}
+
+	private void AddWeakLabelsChangedHandler(GTP.Services.OfferingTypeLabelService labelService)
+	{
+		// The four label properties are computed from the enum description, so they must
+		// be raised by hand when the labels change.
+		WeakEventManager<GTP.Services.OfferingTypeLabelService, EventArgs>.AddHandler(labelService, nameof(GTP.Services.OfferingTypeLabelService.LabelsChanged), (s, e) =>
+		{
+			OnPropertyChanged(nameof(GroupUntil13LabelDisplay));
+			OnPropertyChanged(nameof(LunchLabelDisplay));
+			OnPropertyChanged(nameof(LearnTimeLabelDisplay));
+			OnPropertyChanged(nameof(AgLabelDisplay));
+		});
 	}
 
 	// Konvertierte Display-Strings
