@@ -40,7 +40,8 @@ namespace GTP.ViewModels
         private readonly OfferingTypeLabelService _offeringTypeLabelService;
         /// <summary>
         /// The entity being edited. SaveAsync writes into this object in place and hands the same
-        /// instance to add or update, so GetAdHocOffering returns the edited object.
+        /// instance to add or update, so GetAdHocOffering returns the edited object; a failed save
+        /// puts the previous values back.
         /// </summary>
         private AdHocOffering _originalAdHocOffering;
         /// <summary>
@@ -385,6 +386,8 @@ namespace GTP.ViewModels
                 maxParticipants = parsedMaxParticipants;
             }
 
+            var restoreAdHocOffering = CaptureAdHocOfferingState();
+
             try
             {
                 // Update the ad-hoc offering from UI properties
@@ -429,21 +432,71 @@ namespace GTP.ViewModels
             catch (DbUpdateConcurrencyException cEx)
             {
                 _logger.LogWarning(cEx, "Direct concurrency conflict while saving ad-hoc offering {AdHocOfferingId}", _originalAdHocOffering.Id);
+                restoreAdHocOffering();
                 CustomErrorMessage = "Der Datensatz wurde zwischenzeitlich von einem anderen Benutzer geändert. Bitte laden Sie die Daten neu und versuchen Sie es erneut.";
                 return false;
             }
             catch (InvalidOperationException cEx) when (cEx.InnerException is DbUpdateConcurrencyException)
             {
                 _logger.LogWarning(cEx, "Concurrency conflict while saving ad-hoc offering {AdHocOfferingId}", _originalAdHocOffering.Id);
+                restoreAdHocOffering();
                 CustomErrorMessage = "Das Tagesangebot wurde von einem anderen Benutzer geändert. Bitte laden Sie die Daten neu und versuchen Sie es erneut.";
                 return false;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error saving ad-hoc offering: {ErrorMessage}", ex.Message);
+                restoreAdHocOffering();
                 CustomErrorMessage = $"Fehler beim Speichern: {ex.Message}";
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Captures the current values of the ad-hoc offering and returns an action that puts them back.
+        /// </summary>
+        private Action CaptureAdHocOfferingState()
+        {
+            var o = _originalAdHocOffering;
+            var acronym = o.Acronym;
+            var name = o.Name;
+            var offeringType = o.OfferingType;
+            var emoji = o.Emoji;
+            var day = o.Day;
+            var startTime = o.StartTime;
+            var endTime = o.EndTime;
+            var teacherId = o.TeacherId;
+            var teacher = o.Teacher;
+            var isPublic = o.IsPublic;
+            var maxParticipants = o.MaxParticipants;
+            var room = o.Room;
+            var additionalInformation = o.AdditionalInformation;
+            var links = o.AdHocOfferingSchoolClasses?.ToList();
+
+            return () =>
+            {
+                o.Acronym = acronym;
+                o.Name = name;
+                o.OfferingType = offeringType;
+                o.Emoji = emoji;
+                o.Day = day;
+                o.StartTime = startTime;
+                o.EndTime = endTime;
+                o.TeacherId = teacherId;
+                o.Teacher = teacher;
+                o.IsPublic = isPublic;
+                o.MaxParticipants = maxParticipants;
+                o.Room = room;
+                o.AdditionalInformation = additionalInformation;
+                if (links != null && o.AdHocOfferingSchoolClasses != null)
+                {
+                    o.AdHocOfferingSchoolClasses.Clear();
+                    foreach (var link in links)
+                    {
+                        o.AdHocOfferingSchoolClasses.Add(link);
+                    }
+                }
+            };
         }
 
         /// <summary>
@@ -506,8 +559,8 @@ namespace GTP.ViewModels
         /// <returns>The ad-hoc offering.</returns>
         public AdHocOffering GetAdHocOffering()
         {
-            // Returns the same instance the dialog edited. After a save that reached the
-            // write-back step, it holds the new values even if persisting failed.
+            // Returns the same instance the dialog edited. After a successful save it holds the
+            // new values; a failed save has put the previous ones back.
             return _originalAdHocOffering;
         }
 
