@@ -426,7 +426,8 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                     // separately. Offerings that are not public keep their existing links.
                     foreach (var offering in publicOfferings)
                     {
-                        // Löschen alle bisherigen Klassenzuweisungen
+                        // Löschen alle bisherigen Klassenzuweisungen (gemerkt für einen Fehler beim Speichern)
+                        var previousClasses = offering.AdHocOfferingSchoolClasses.ToList();
                         offering.AdHocOfferingSchoolClasses.Clear();
 
                         // Alle Klassen zuweisen
@@ -443,8 +444,18 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                             });
                         }
 
-                        // Aktualisieren der AdHocOffering in der Datenbank
-                        await _dDataService.UpdateAdHocOfferingAsync(offering);
+                        // Aktualisieren der AdHocOffering in der Datenbank; schlägt es fehl, erhält
+                        // das Angebot seine bisherigen Klassenzuweisungen zurück
+                        try
+                        {
+                            await _dDataService.UpdateAdHocOfferingAsync(offering);
+                        }
+                        catch
+                        {
+                            offering.AdHocOfferingSchoolClasses.Clear();
+                            offering.AdHocOfferingSchoolClasses.AddRange(previousClasses);
+                            throw;
+                        }
                     }
 
                     // UI aktualisieren
