@@ -6,7 +6,7 @@
  * preview, then reload the affected entity caches. Order matters because links are resolved by
  * name rather than by file id. Teachers must exist before offerings can find them by teacher name,
  * and pupils and offerings must exist before assignments can be matched by pupil name plus class
- * and by acronym plus day. Every public method returns false on cancel, on empty data or after an
+ * and by acronym, day and type. Every public method returns false on cancel, on empty data or after an
  * exception, and in the last two cases it first shows an error dialog.
  */
 using Microsoft.Extensions.Logging;
@@ -1246,12 +1246,11 @@ namespace GTP.Services
                     continue;
                 }
 
-                // An offering matches on acronym ignoring case plus day; offering type is not
-                // compared, so when two types share an acronym and day, the first offering in the
-                // list wins.
+                // An offering matches on acronym ignoring case plus day and offering type.
                 var offering = offerings.FirstOrDefault(o =>
                     string.Equals(o.Acronym, originalOffering.Acronym, StringComparison.OrdinalIgnoreCase) &&
-                    o.Day == originalOffering.Day);
+                    o.Day == originalOffering.Day &&
+                    o.OfferingType == originalOffering.OfferingType);
 
                 if (offering == null)
                 {
