@@ -77,9 +77,14 @@ public partial class VideoHelpDialog : Window
                 }
             };
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Silently handle WebView2 initialization failures
+            System.Diagnostics.Debug.WriteLine($"WebView2 initialization failed: {ex}");
+            MessageBox.Show(
+                $"Die Video-Hilfe konnte nicht initialisiert werden:\n{ex.Message}",
+                Title,
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
         }
     }
 
