@@ -97,7 +97,7 @@ public class AsvBwImporter : IImporter
         private ColumnIndices FindColumnIndices(IXLWorksheet worksheet)
         {
             var indices = new ColumnIndices();
-            var lastColumn = worksheet.RangeUsed()?.ColumnCount() ?? 0;
+            var lastColumn = worksheet.LastColumnUsed()?.ColumnNumber() ?? 0;
 
             for (var col = 1; col <= lastColumn; col++)
             {
