@@ -134,7 +134,7 @@ namespace GTP.Import
         private ColumnIndices FindColumnIndices(IXLWorksheet worksheet)
         {
             var indices = new ColumnIndices();
-            var maxColumns = worksheet.RangeUsed()?.ColumnCount() ?? 0;
+            var maxColumns = worksheet.LastColumnUsed()?.ColumnNumber() ?? 0;
 
             // Header-Zeile durchsuchen
             for (int col = 1; col <= maxColumns; col++)
