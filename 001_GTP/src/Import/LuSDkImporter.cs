@@ -42,8 +42,8 @@ namespace GTP.Import
 
                 // Spaltenüberschriften lesen (aus der ersten Zeile)
                 List<string> columnHeaders = new List<string>();
-                // The headers are read from row 1, assuming the used range starts at column A.
-                for (int col = 1; col <= range.ColumnCount(); col++)
+                // The headers are read from row 1, from column A up to the last used column.
+                for (int col = 1; col <= range.RangeAddress.LastAddress.ColumnNumber; col++)
                 {
                     string header = ws.Cell(1, col).GetString() ?? "";
                     columnHeaders.Add(header);
@@ -65,7 +65,7 @@ namespace GTP.Import
                     string lastName = "";
 
                     // Iteriere über alle Zellen der aktuellen Zeile
-                    for (int colNum = 1; colNum <= range.ColumnCount(); colNum++)
+                    for (int colNum = 1; colNum <= range.RangeAddress.LastAddress.ColumnNumber; colNum++)
                     {
                         // Empty cells keep the default values above.
                         string cellValue = ws.Cell(r, colNum).GetString();
