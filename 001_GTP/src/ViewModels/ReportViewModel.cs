@@ -1018,12 +1018,13 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
         else
         {
             _logger.LogDebug("Skipping entity change refresh - event refresh already in progress");
+            _entityChangeDebounceTimer.Start();
         }
     }
 
     /// <summary>
-    /// Shared by LoadDataAsync and the timer callback. It only logs errors and never rethrows, so a
-    /// failed event refresh shows no dialog and leaves the previous report in place.
+    /// Shared by LoadDataAsync and the timer callback. It logs and shows errors but never rethrows,
+    /// so a failed refresh leaves the previous report in place.
     /// </summary>
     private async Task RefreshReportDataSafe()
     {
@@ -1067,6 +1068,10 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error refreshing report data");
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                DialogService.ShowError(
+                    $"Die Berichte konnten nicht berechnet werden:\n{ex.Message}",
+                    "Fehler beim Berechnen"));
         }
     }
 
