@@ -95,4 +95,32 @@ public class ImportSchoolFilesTests : IDisposable
         var ex = Assert.ThrowsAny<Exception>(() => importer.Import(DataFile(file), new(), new(), new NoProgress()));
         Assert.Contains(message, ex.Message);
     }
+
+    /// <summary>
+    /// "Excel-Datei" with a CSV written by hand: the file's bytes as given, read by the Excel importer.
+    /// </summary>
+    private string[] ReadCsv(byte[] bytes)
+    {
+        var file = Path.Combine(_db.Folder, "eigene.csv");
+        File.WriteAllBytes(file, bytes);
+        var importer = Call<IImporter>(Service(), "GetImporter", ImportType.Excel);
+        return importer.Import(file, new(), new(), new NoProgress()).ImportedStudents
+            .Select(s => $"{s.FirstName} {s.LastName} {s.SchoolClassName}").ToArray();
+    }
+
+    [Fact]
+    public void ExcelCsv_TabSeparatedRowWithoutClass_KeepsItsColumns()
+    {
+        var csv = "Klasse\tNachname\tVorname\r\n\tMüller\tJörg\r\n4b\tWeiß\tTom\r\n";
+
+        Assert.Equal(new[] { "Jörg Müller ", "Tom Weiß 4b" }, ReadCsv(System.Text.Encoding.UTF8.GetBytes(csv)));
+    }
+
+    [Fact]
+    public void ExcelCsv_SmallLatin1File_IsReadAsLatin1()
+    {
+        var csv = "Klasse;Nachname;Vorname\r\n3a;Müller;Jonas\r\n";
+
+        Assert.Equal(new[] { "Jonas Müller 3a" }, ReadCsv(System.Text.Encoding.Latin1.GetBytes(csv)));
+    }
 }
