@@ -365,4 +365,21 @@ public class PlanningChildrenTests : IDisposable
 
         Assert.Contains("Erwartet wird 'Klasse' in Spalte 1", error.Message);
     }
+
+    /// <summary>
+    /// The same day pasted twice, then Esc with "nein": the day comes back as before the first paste.
+    /// </summary>
+    [Fact]
+    public async Task J02_PasteTwiceOnADay_DiscardRestoresTheDayBeforeTheFirstPaste()
+    {
+        var s = await SchoolAsync();
+        var copyPaste = new StudentCopyPasteService(s.Data, NullLogger<StudentCopyPasteService>.Instance);
+        copyPaste.HandleCopyOperation(s.Mia, Day.MONDAY, new[] { new CopyItem { Acronym = "BT" } });
+        await copyPaste.HandlePasteOperationAsync(s.Lea, Day.WEDNESDAY);
+        await copyPaste.HandlePasteOperationAsync(s.Lea, Day.WEDNESDAY);
+
+        await copyPaste.RevertAllChangesAsync();
+
+        Assert.Equal("LZ", PlanningSchool.Read(await _db.StartAsync(), s.Lea).OfferingsWednesdayString);
+    }
 }
