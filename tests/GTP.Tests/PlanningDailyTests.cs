@@ -198,4 +198,21 @@ public class PlanningDailyTests : IDisposable
         if (offerings && !students)
             Assert.All(other.StudentsCollection, c => Assert.Empty(c.Participations));
     }
+
+    /// <summary>
+    /// A class stored without a name: its children (Mia full-time on Monday) stop no report.
+    /// </summary>
+    [Fact]
+    public async Task J43_ChildrenOfAClassWithoutName_DoNotStopTheReport()
+    {
+        var s = await PlanningSchool.SeedAsync(await _db.StartAsync());
+        s.Class1a.Name = null;
+        await s.Data.UpdateSchoolClassAsync(s.Class1a);
+        var other = await _db.StartAsync();
+
+        var report = await new ReportService(NullLogger<ReportService>.Instance).CalculateReportAsync(
+            other.StudentsCollection, other.OfferingsCollection, other.SchoolClassesCollection, new Configuration());
+
+        Assert.Equal(new[] { "4. Klasse", "4a", "Gesamt" }, report.FulltimeClassOverviewDetailed.Select(l => l.ClassName));
+    }
 }
