@@ -59,6 +59,6 @@ namespace Telerik.Windows.Controls.ChartView
 
 namespace Telerik.Windows.Controls.Chart
 {
-    // No type of this namespace is used; the anchor keeps the namespace that StudentView.5.xaml.cs imports.
+    // No type of this namespace is used; the anchor keeps the namespace that StudentView.CodeAndBusPrints.cs imports.
     internal static class NamespaceAnchor { }
 }

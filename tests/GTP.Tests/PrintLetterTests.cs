@@ -12,8 +12,8 @@ using static GTP.Tests.PrintData;
 namespace GTP.Tests;
 
 /// <summary>
-/// Letters and cards for parents: parent letters (StudentView.4, the Vorlagen preview),
-/// online-registration letters with their codes (StudentView.5, the Online-Anmeldung tab),
+/// Letters and cards for parents: parent letters (StudentView.OfferingListAndLetterPrints, the Vorlagen preview),
+/// online-registration letters with their codes (StudentView.CodeAndBusPrints, the Online-Anmeldung tab),
 /// daily-choice QR cards and the parent-document bundle (StudentView.7).
 /// </summary>
 public class PrintLetterTests
@@ -25,7 +25,7 @@ public class PrintLetterTests
     [InlineData(false)]
     public void J14_ParentLetters_OnePagePerChild_WithTemplateAndWeeklyOfferings(bool tableFormat)
     {
-        // StudentView.4 by class (sortByName false); the Vorlagen preview prints the same printer
+        // StudentView.OfferingListAndLetterPrints by class (sortByName false); the Vorlagen preview prints the same printer
         // with one sample child.
         var config = new Configuration { UseTableFormatInLetter = tableFormat, ShowOfferingRooms = true };
         config.LetterToParentsHeading = "Ganztag für **[Vorname]**";
@@ -50,7 +50,7 @@ public class PrintLetterTests
     [Fact]
     public async Task J15_RegistrationLetters_PrintTheCodesTheDatabaseKeeps()
     {
-        // StudentView.5 / Online-Anmeldung tab: missing codes are made and saved first, then the
+        // StudentView.CodeAndBusPrints / Online-Anmeldung tab: missing codes are made and saved first, then the
         // letter printer gets the chosen students (sorted by class, last and first name).
         using var db = new PersistenceTestDatabase();
         var provider = await db.StartProviderAsync();
@@ -102,7 +102,7 @@ public class PrintLetterTests
     [Fact]
     public void J16_DailyChoiceCards_EightPerPage_EveryChildGetsACode()
     {
-        // StudentView.5: the chosen students after their codes were ensured; one still without.
+        // StudentView.CodeAndBusPrints: the chosen students after their codes were ensured; one still without.
         var students = Enumerable.Range(1, 9).Select(i => Student("Kind" + i, "Nachname" + i, C4a)).ToList();
         students.ForEach(s => s.OnlineRegistrationCode = StudentCodeGenerator.GenerateSecureRandomCode());
         students[8].OnlineRegistrationCode = null;

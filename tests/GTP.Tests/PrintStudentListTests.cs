@@ -9,7 +9,7 @@ using static GTP.Tests.PrintData;
 namespace GTP.Tests;
 
 /// <summary>
-/// The "Drucken" menu of the children tab (StudentView.3/.4/.5): the printers get the students,
+/// The "Drucken" menu of the children tab (StudentView: QuickFiltersAndClassPrints, OfferingListAndLetterPrints, CodeAndBusPrints): the printers get the students,
 /// offerings, configuration and licence owner the handlers pass, and the preview renders them.
 /// </summary>
 public class PrintStudentListTests
@@ -27,7 +27,7 @@ public class PrintStudentListTests
     [Fact]
     public void J10_RouteCardsByName_OneCardPerChildWithOfferings()
     {
-        // StudentView.3: the chosen students (one has no class), all offerings, portrait preview.
+        // StudentView.QuickFiltersAndClassPrints: the chosen students (one has no class), all offerings, portrait preview.
         var anna = Student("Anna", "Becker", C4a, LunchMon, AgTue, LearnFri);
         var ben = Student("Ben", "Ohneklasse", null, LunchTue);
         var idle = Student("Clara", "Leer", C4a);
@@ -60,7 +60,7 @@ public class PrintStudentListTests
     [InlineData(true)]
     public void J11_LunchList_OnePagePerOffering_WithItsParticipants(bool compact)
     {
-        // StudentView.4: all students with the LUNCH offerings ("Essensliste Mittag"), or the
+        // StudentView.OfferingListAndLetterPrints: all students with the LUNCH offerings ("Essensliste Mittag"), or the
         // compact list (OfferingList2Printer) with the same arguments.
         var anna = Student("Anna", "Becker", C4a, LunchMon, AgTue);
         var ben = Student("Ben", "Schulz", C4a, LunchTue);
@@ -81,7 +81,7 @@ public class PrintStudentListTests
     [Fact]
     public void J12_AllDayTimetable_ShowsTypesWithTimesAndTeachers()
     {
-        // StudentView.5 / Berichte: all offerings and teachers, landscape.
+        // StudentView.CodeAndBusPrints / Berichte: all offerings and teachers, landscape.
         var config = Config();
         var group = Offering("BTX", Day.MONDAY, OfferingType.GROUP_UNTIL_13, "Betreuung");
 
@@ -104,7 +104,7 @@ public class PrintStudentListTests
     [MemberData(nameof(BusPrints))]
     public void J13_BusChildrenLists_ListOnlyBusChildren(string menuItem, string[] expected)
     {
-        // StudentView.5: every student of the view is passed; the printers keep the bus children.
+        // StudentView.CodeAndBusPrints: every student of the view is passed; the printers keep the bus children.
         var students = new List<Student>
         {
             Bus(Student("Anna", "Becker", C4a, LunchMon, AgTue), "Linie 12"),
