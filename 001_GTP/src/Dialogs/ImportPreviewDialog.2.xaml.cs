@@ -1,6 +1,0 @@
-namespace GTP.Dialogs
-{
-    public partial class ImportPreviewDialog
-    {
-    }
-}
