@@ -8,7 +8,7 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// J67 cloud data access: the connection test and the data jobs through RemoteDataServiceProxy
+/// Cloud data access: the connection test and the data jobs through RemoteDataServiceProxy
 /// against the stand-in's data service (GTP_CLOUD_URL points at it).
 /// </summary>
 public class DataManagementCloudTests : DataManagementTestBase

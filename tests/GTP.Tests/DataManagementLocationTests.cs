@@ -8,7 +8,7 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// J66 moving or switching the database (a network share is a folder given by path here) and the
+/// Moving or switching the database (a network share is a folder given by path here) and the
 /// start-up checks: path validation, the connection picker's choices, locked and unopenable files.
 /// </summary>
 public class DataManagementLocationTests : DataManagementTestBase

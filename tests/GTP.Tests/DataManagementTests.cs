@@ -70,7 +70,7 @@ public abstract class DataManagementTestBase : IDisposable
 }
 
 /// <summary>
-/// J58 manual backup, J59 restore from a backup or a .db file.
+/// Manual backup, restore from a backup or a .db file.
 /// </summary>
 public class DataManagementBackupTests : DataManagementTestBase
 {
@@ -151,7 +151,7 @@ public class DataManagementBackupTests : DataManagementTestBase
 }
 
 /// <summary>
-/// Backups without a chosen file go to Documents\GTP\Backups (J77 at each start, the backup
+/// Backups without a chosen file go to Documents\GTP\Backups (at each start, the backup
 /// before the sample school). The folder is created for the tests where the machine has none.
 /// </summary>
 public sealed class DocumentsFolder : IDisposable

@@ -10,7 +10,7 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// J47: the SMTP fields of the administration tab, shared through the database, then the
+/// The SMTP fields of the administration tab, shared through the database, then the
 /// connection test and the test mail against the stand-in's SMTP sink. ConfigurationService keeps
 /// gtp-settings.json in the machine's data folder; the file is put back afterwards.
 /// </summary>
@@ -48,8 +48,8 @@ public class EmailSmtpSettingsTests : IDisposable
         admin.SmtpServer = "127.0.0.1";
         admin.SmtpPort = sink.SmtpPort;
         admin.SmtpUseSsl = false;
-        admin.SmtpUsername = "sekretariat-j47";
-        admin.SmtpPassword = "Geheim-J47";
+        admin.SmtpUsername = "sekretariat-smtp";
+        admin.SmtpPassword = "Geheim-Smtp";
         admin.SmtpFromEmail = "ganztag@schule.example";
         admin.SmtpDelayBetweenEmails = 250;
         settings.FlushPendingSharedSave();
@@ -58,7 +58,7 @@ public class EmailSmtpSettingsTests : IDisposable
         {
             var stored = (await scope.ServiceProvider.GetRequiredService<AppSettingsRepository>().GetSingletonAsync())!.SmtpPassword;
             Assert.StartsWith("enc:", stored);
-            Assert.DoesNotContain("Geheim-J47", stored);
+            Assert.DoesNotContain("Geheim-Smtp", stored);
         }
 
         // A second workstation on the same database tests the connection with what it reads.
@@ -67,12 +67,12 @@ public class EmailSmtpSettingsTests : IDisposable
         Assert.Equal(250, other.Configuration.SmtpDelayBetweenEmails);
         Assert.Equal((true, "Verbindung erfolgreich hergestellt und authentifiziert!"),
             await new EmailService(other.Configuration, NullLogger<EmailService>.Instance).TestSmtpConnectionAsync());
-        Assert.Contains(("sekretariat-j47", "Geheim-J47"), sink.SmtpLogins);
+        Assert.Contains(("sekretariat-smtp", "Geheim-Smtp"), sink.SmtpLogins);
 
         // SendTestEmailCommand
-        admin.TestEmailRecipient = "admin-j47@schule.example";
+        admin.TestEmailRecipient = "admin-smtp@schule.example";
         Assert.Equal((true, "Test-E-Mail erfolgreich gesendet!"), await emailService.SendTestEmailAsync(admin.TestEmailRecipient));
-        var mail = Assert.Single(EmailTests.MailsTo(sink, "admin-j47@schule.example"));
+        var mail = Assert.Single(EmailTests.MailsTo(sink, "admin-smtp@schule.example"));
         Assert.Equal("[TEST] E-Mail-Konfiguration Ganztagsplaner", mail.Subject);
         Assert.Equal("ganztag@schule.example", mail.From.Mailboxes.Single().Address);
     }

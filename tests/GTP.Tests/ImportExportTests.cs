@@ -15,8 +15,8 @@ using static GTP.Tests.ImportTestSupport;
 namespace GTP.Tests;
 
 /// <summary>
-/// J65 (children to DaNiS, Excel and CSV, BackupViewModel's export commands) and J45 (the class
-/// distribution to Excel, ReportService), from a database made with the program's persistence.
+/// Exports (children to DaNiS, Excel and CSV, BackupViewModel's export commands) and the class
+/// distribution to Excel (ReportService), from a database made with the program's persistence.
 /// </summary>
 public class ImportExportTests : IDisposable
 {

@@ -9,7 +9,7 @@ using static GTP.Tests.ImportTestSupport;
 namespace GTP.Tests;
 
 /// <summary>
-/// J63: any CSV file, read by FlexibleCsvParserService, mapped column by column in
+/// Any CSV file, read by FlexibleCsvParserService, mapped column by column in
 /// FlexibleCsvImportViewModel (as FlexibleCsvImportDialog drives it), stored through the preview.
 /// </summary>
 public class ImportFlexibleCsvTests : IDisposable

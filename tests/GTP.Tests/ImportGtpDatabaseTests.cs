@@ -10,7 +10,7 @@ using static GTP.Tests.ImportTestSupport;
 namespace GTP.Tests;
 
 /// <summary>
-/// J64: teachers, offerings, children and their assignments from another GTP database file (made
+/// Teachers, offerings, children and their assignments from another GTP database file (made
 /// with the program's own persistence), read by SqliteImportService and stored as its previews
 /// store them; the assignments are matched by SqliteImportService itself.
 /// </summary>

@@ -6,7 +6,7 @@ using static GTP.Tests.ImportTestSupport;
 namespace GTP.Tests;
 
 /// <summary>
-/// J28: the Excel templates of the teacher and class tabs, read back by ImportMasterdataService and
+/// The Excel templates of the teacher and class tabs, read back by ImportMasterdataService and
 /// stored as the master-data preview stores them. (The offering template and import name the
 /// offering types through OfferingType.GetDescription, which asks the running WPF App for the
 /// school's labels, so they do not run here.)

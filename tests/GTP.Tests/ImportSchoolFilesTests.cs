@@ -10,7 +10,7 @@ using static GTP.Tests.ImportTestSupport;
 namespace GTP.Tests;
 
 /// <summary>
-/// J62: children and classes from the school-admin exports, read by the importer ImportService
+/// Children and classes from the school-admin exports, read by the importer ImportService
 /// picks for the ribbon command, stored as the preview dialog stores them.
 /// </summary>
 public class ImportSchoolFilesTests : IDisposable

@@ -9,7 +9,7 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// J27: a teacher's personnel PDFs, kept in the database. TeacherEditViewModel holds a file added
+/// A teacher's personnel PDFs, kept in the database. TeacherEditViewModel holds a file added
 /// to a new teacher and stores it with the teacher; opening, renaming and deleting go through the
 /// data service calls its commands make (their file, title and confirm dialogs are WPF), locally
 /// and in cloud mode.

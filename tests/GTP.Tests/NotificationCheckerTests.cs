@@ -25,7 +25,7 @@ public sealed class NotificationCheckerTests : IAsyncLifetime
         return Task.CompletedTask;
     }
 
-    // J78: MainWindow asks for the startup notification; the notification dialog marks it shown;
+    // MainWindow asks for the startup notification; the notification dialog marks it shown;
     // the About view asks for the current one.
     [Fact]
     public async Task J78_StartupNotification_IsSuppressedAfterShown_ButStillCurrent()
@@ -43,7 +43,7 @@ public sealed class NotificationCheckerTests : IAsyncLifetime
         Assert.Equal("stand-in-news-1", (await checker.GetCurrentNotificationAsync())?.CampaignId);
     }
 
-    // J80: the console example checks the default URL and special-offer.json, then lists the cache.
+    // The console example checks the default URL and special-offer.json, then lists the cache.
     [Fact]
     public async Task J80_ConsoleExampleCheck_RaisesBothNotificationsAndCachesThem()
     {

@@ -7,8 +7,8 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Codes, parents' weekly choices and the weekly offerings on the parent portal (J15, J20-J25,
-/// J33-J35), through the calls the dialogs make, against the stand-in.
+/// Codes, parents' weekly choices and the weekly offerings on the parent portal,
+/// through the calls the dialogs make, against the stand-in.
 /// </summary>
 [Collection("MachineFolders")]
 public class OnlineCodesAndChoicesTests
@@ -83,7 +83,7 @@ public class OnlineCodesAndChoicesTests
         Assert.True(first.Success, first.Message);
         Assert.Equal((1, 1, 0, 1), (first.Saved, first.Created, first.Updated, first.Skipped));
         Assert.Equal((1, 0, 1, 0), (second.Saved, second.Created, second.Updated, second.Skipped));
-        // What the import (J20), the status view (J22) and the wish planner (J35) read back.
+        // What the import, the status view and the wish planner read back.
         var online = Assert.Single(await portal.Client.GetParentSelectionsAsync());
         Assert.Equal(mia.OnlineRegistrationCode, online.StudentCode, ignoreCase: true);
         Assert.Equal(new[] { ag.Id }, online.SelectedOfferingIds);

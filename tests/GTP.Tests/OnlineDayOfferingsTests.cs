@@ -8,7 +8,7 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Day offerings on the parent portal (J37-J40, J46): publish, monitor and cancel daily choices,
+/// Day offerings on the parent portal: publish, monitor and cancel daily choices,
 /// poster, reset, and the daily-choice history, through the calls the commands make.
 /// </summary>
 [Collection("MachineFolders")]

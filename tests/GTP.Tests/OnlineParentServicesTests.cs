@@ -15,8 +15,8 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// The portal's configuration (J51), consent topics (J52), document store (J53) and cancellation
-/// notices (J54), through the services their dialogs call.
+/// The portal's configuration, consent topics, document store and cancellation
+/// notices, through the services their dialogs call.
 /// </summary>
 [Collection("MachineFolders")]
 public class OnlineParentServicesTests

@@ -91,7 +91,7 @@ internal sealed class OnlinePortal : IAsyncDisposable
     /// <summary>Another workstation started on the same database file: what was stored.</summary>
     public Task<GTP.UI.Services.Proxy.IDataServiceProxy> ReadBackAsync() => _db.StartAsync();
 
-    /// <summary>SchoolAsync, with both children's codes created and registered online (J15, J21).</summary>
+    /// <summary>SchoolAsync, with both children's codes created and registered online.</summary>
     public async Task<(Offering Ag, Offering Lunch, Student Mia, Student Ben)> RegisteredSchoolAsync()
     {
         var school = await SchoolAsync();

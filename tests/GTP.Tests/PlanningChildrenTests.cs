@@ -10,7 +10,7 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// The Kinder tab's jobs (J01-J06, J09) through the services and view models StudentViewModel
+/// The Kinder tab's jobs through the services and view models StudentViewModel
 /// hands them to, over a temp database. StudentViewModel itself and the grid are WPF; where a
 /// step is a dialog, the test passes the dialog's result on as the dialog does.
 /// </summary>

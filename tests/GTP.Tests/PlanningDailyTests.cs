@@ -13,8 +13,8 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Wish-planner moves (J35), attendance (J42), course records (J32), report figures (J43) and
-/// clearing data (J61) over a temp database, with the calls and SQL their view models and dialogs
+/// Wish-planner moves, attendance, course records, report figures and
+/// clearing data over a temp database, with the calls and SQL their view models and dialogs
 /// send.
 /// </summary>
 public class PlanningDailyTests : IDisposable

@@ -9,7 +9,7 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// Teachers, classes, weekly and day offerings (J26, J29-J31, J36) through the edit view models
+/// Teachers, classes, weekly and day offerings through the edit view models
 /// and dialogs' view models the tab view models open, over a temp database.
 /// </summary>
 public class PlanningMasterDataTests : IDisposable

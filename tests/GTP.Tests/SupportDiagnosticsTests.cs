@@ -27,7 +27,7 @@ public sealed class SupportDiagnosticsTests
                 .ToArray();
     }
 
-    // J72: "Diagnose-Paket erstellen" with "An Support senden": AboutViewModel zips logs, system
+    // "Diagnose-Paket erstellen" with "An Support senden": AboutViewModel zips logs, system
     // info and (if chosen) the database, then uploads the zip with its metadata.
     [Theory]
     [InlineData(false)]
@@ -65,7 +65,7 @@ public sealed class SupportDiagnosticsTests
         }
     }
 
-    // J72 with "Datenbank einschließen": the packed database holds the data the program sees,
+    // "Diagnose-Paket erstellen" with "Datenbank einschließen": the packed database holds the data the program sees,
     // also the changes not yet merged from the WAL journal into the file. The package's dialogs
     // are WPF windows, so the test calls the step that puts the database into the package folder.
     [Fact]
@@ -99,12 +99,12 @@ public sealed class SupportDiagnosticsTests
 }
 
 /// <summary>
-/// J79 needs the program's log folder (%ProgramData%\GTP\logs) and its global logger.
+/// The unhandled-exception log needs the program's log folder (%ProgramData%\GTP\logs) and its global logger.
 /// </summary>
 [Collection("MachineFolders")]
 public sealed class SupportAutomaticDiagnosticsTests
 {
-    // J79: App's DispatcherUnhandledException handler gives the exception to
+    // App's DispatcherUnhandledException handler gives the exception to
     // AutomaticDiagnosticService, which uploads the newest logs and exception details - never the
     // database - at most once an hour.
     [Fact]

@@ -14,7 +14,7 @@ public sealed class SupportHelpTests
 {
     private static string HandbookFolder => Path.Combine(AppContext.BaseDirectory, "Handbuch");
 
-    // J75: "Jetzt herunterladen" in UpdateAvailableDialog opens DownloadProgressDialog with
+    // "Jetzt herunterladen" in UpdateAvailableDialog opens DownloadProgressDialog with
     // SERVER_BASE_URL/download-track.php?direct=1; the dialog's code saves update.zip in a
     // GTP_Update_* temp folder, unpacks it and looks for the one setup .exe (not run here).
     [Fact]
@@ -40,7 +40,7 @@ public sealed class SupportHelpTests
         }
     }
 
-    // J76: the video list of the help view comes from Resources/videos.json next to the program;
+    // The video list of the help view comes from Resources/videos.json next to the program;
     // entries without a file or address are left out; local files play through the virtual host.
     [Fact]
     public async Task J76_HelpVideos_AreListedFilteredAndSearched()
@@ -68,7 +68,7 @@ public sealed class SupportHelpTests
         }
     }
 
-    // J76: a handbook search hit in the help view opens its chapter as HTML through
+    // A handbook search hit in the help view opens its chapter as HTML through
     // MarkdownService, scrolled to the section that was found.
     [Fact]
     public void J76_HandbookHit_OpensItsChapterAsHtmlAtTheSection()
@@ -86,7 +86,7 @@ public sealed class SupportHelpTests
         Assert.Contains("Datei nicht gefunden: fehlt.md", markdown.ConvertToHtml(Path.Combine(HandbookFolder, "fehlt.md")));
     }
 
-    // J76: HelpMainDialog searches the built-in help topics and opens the best one.
+    // HelpMainDialog searches the built-in help topics and opens the best one.
     [Fact]
     public void J76_HelpTopics_AreSearchedByRelevance()
     {
@@ -108,7 +108,7 @@ public sealed class SupportHelpTests
 [Collection("MachineFolders")]
 public sealed class SupportNewsAndManualTests
 {
-    // J73: "Neuigkeiten" in the About view: NotificationChecker.GetCurrentNotificationAsync gives
+    // "Neuigkeiten" in the About view: NotificationChecker.GetCurrentNotificationAsync gives
     // MarketingNotificationDialog its data context; the dialog binds these values, and its
     // "Später" button (RemindLater) leaves the campaign unmarked.
     [Fact]
@@ -134,7 +134,7 @@ public sealed class SupportNewsAndManualTests
         }
     }
 
-    // J74: PDFWindow shows ManualService.GetManualUrl: the manual embedded in the program, copied
+    // PDFWindow shows ManualService.GetManualUrl: the manual embedded in the program, copied
     // to the temp folder; if that fails, the newest Handbuch_V*.pdf next to the program; else the
     // online manual of the configuration.
     [Fact]

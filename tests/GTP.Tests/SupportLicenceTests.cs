@@ -8,14 +8,14 @@ using Xunit;
 namespace GTP.Tests;
 
 /// <summary>
-/// J70 below LicenseKeyDialog: the key check of the dialog and of LicenceTester, and the 10-day
+/// Below LicenseKeyDialog: the key check of the dialog and of LicenceTester, and the 10-day
 /// evaluation licence, whose files lie in the user's folders (moved to a temp folder here).
 /// No key is made: only malformed keys are tried.
 /// </summary>
 [Collection("MachineFolders")]
 public sealed class SupportLicenceTests
 {
-    // J70: the dialog enables "Aktivieren" only when LicenceKeyReader reads the 128 or 160
+    // The dialog enables "Aktivieren" only when LicenceKeyReader reads the 128 or 160
     // characters (in groups of 5); LicenceTester reads only what LicenceKeyReader reads.
     [Theory]
     [InlineData('A', 128)]
@@ -29,7 +29,7 @@ public sealed class SupportLicenceTests
         Assert.Throws<InvalidLicenceException>(() => LicenceReader.TestLicence(key));
     }
 
-    // J70: "Testlizenz starten" runs EvaluationLicenseService.CreateEvaluationLicense; the dialog
+    // "Testlizenz starten" runs EvaluationLicenseService.CreateEvaluationLicense; the dialog
     // then hands on the key "EVALUATION_LICENSE", which LicenceTester reads as this trial.
     [Fact]
     public void J70_EvaluationLicence_StartsOncePerMachine()
@@ -84,7 +84,7 @@ public sealed class SupportLicenceTests
 }
 
 /// <summary>
-/// J71: LicenseRenewalDialog orders or renews through LicenseRenewalService; the stand-in shop
+/// LicenseRenewalDialog orders or renews through LicenseRenewalService; the stand-in shop
 /// keeps each order form and always refuses it.
 /// </summary>
 public sealed class SupportLicenceShopTests
@@ -101,7 +101,7 @@ public sealed class SupportLicenceShopTests
             : new();
     }
 
-    // J71: the About view checks the shop first (CheckInternetConnectionAsync), then the dialog
+    // The About view checks the shop first (CheckInternetConnectionAsync), then the dialog
     // sends the form; a refused order is shown with the shop's message and the dialog stays open.
     [Fact]
     public async Task J71_Order_ReachesTheShop_WhichRefusesIt()
@@ -119,7 +119,7 @@ public sealed class SupportLicenceShopTests
             (order["form_type"], order["order_type"], order["firstname"], order["lastname"], order["zipcode"], order["message"]));
     }
 
-    // J71: a form with a mistake is answered by the service itself and never sent.
+    // A form with a mistake is answered by the service itself and never sent.
     [Theory]
     [InlineData("anna.berg@", "12345", "yearly", "Gültige E-Mail-Adresse ist erforderlich")]
     [InlineData("anna.berg@schule.example", "1234", "yearly", "Gültige 5-stellige deutsche Postleitzahl ist erforderlich")]

@@ -35,7 +35,7 @@ public sealed class SupportPlaniDatabase : IAsyncLifetime
 }
 
 /// <summary>
-/// Plani (J68, J69) against the stand-in's Ollama, which GTP_OLLAMA_URL points the program at.
+/// Plani against the stand-in's Ollama, which GTP_OLLAMA_URL points the program at.
 /// </summary>
 public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
 {
@@ -45,7 +45,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
 
     private DataQueryTools DataTools => new(_db.Data, NullLogger<DataQueryTools>.Instance);
 
-    // J68: "Senden" in the Plani panel: ChatBotViewModel asks PlaniAgentService, which picks the
+    // "Senden" in the Plani panel: ChatBotViewModel asks PlaniAgentService, which picks the
     // installed tool-capable model, lets the model call a database tool and answers from its result.
     [Fact]
     public async Task J68_PlaniChat_AnswersFromADatabaseTool()
@@ -69,7 +69,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
         Assert.Equal("Bitte stellen Sie eine Frage.", await plani.ProcessQueryAsync(" ", new ChatContext()));
     }
 
-    // J68: the model's own SQL (RunSqlQuery) runs only as one SELECT on the allowed tables.
+    // The model's own SQL (RunSqlQuery) runs only as one SELECT on the allowed tables.
     [Theory]
     [InlineData("SELECT FirstName FROM Students ORDER BY FirstName;", "FirstName\nBen\nLea\n(2 Zeilen)\n")]
     [InlineData("DELETE FROM Students", "Abfrage abgelehnt: Nur SELECT-Abfragen sind erlaubt.")]
@@ -84,7 +84,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
         Assert.Equal(2, (await _db.Data.GetAllStudentsAsync()).Count());
     }
 
-    // J68: Plani's handbook tools read the handbook next to the program.
+    // Plani's handbook tools read the handbook next to the program.
     [Fact]
     public void J68_HandbookTools_FindAndReadASection()
     {
@@ -96,7 +96,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
         Assert.StartsWith("Kapitel '99' wurde nicht gefunden.", handbook.ReadHandbookChapter("99"));
     }
 
-    // J69: the Plani panel's model list (RefreshModelsCommand), DownloadModelCommand and the
+    // The Plani panel's model list (RefreshModelsCommand), DownloadModelCommand and the
     // selection, through ModelManagementService and OllamaInstallationService as App registers
     // them; AutoInstallCommand finds Ollama running with a model, so nothing is installed.
     [Fact]
