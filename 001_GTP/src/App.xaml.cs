@@ -423,7 +423,7 @@ namespace GTP
                 services.AddTransient<RegisterStudentCodesDialogViewModel>();
                 services.AddTransient<QRCodeService>();
 
-                // #453: Digital consent management
+                // Digital consent management
                 services.AddHttpClient<ConsentApiService>();
                 services.AddTransient<ConsentManagementDialogViewModel>();
 

@@ -16,7 +16,7 @@ using GTP.Types;
 namespace GTP.Services;
 
 /// <summary>
-/// Baut eine druckbare Offline-Vorschau fuer das Tagesposter (Issue #134). Bewusst <b>unabhaengig</b> von
+/// Baut eine druckbare Offline-Vorschau fuer das Tagesposter. Bewusst <b>unabhaengig</b> von
 /// <see cref="AdHocPosterHtmlService"/>, damit Aenderungen am Veroeffentlichungs-Poster diese Vorschau nicht
 /// mitaendern. Abgespeckt auf das Wesentliche.
 /// </summary>

@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 namespace GTP.Services;
 
 /// <summary>
-/// HTTP-Client fuer Online-Ankuendigungen (Absage/Ausfall fuer die Eltern-App) auf dem Online-Server (Issue #122).
+/// HTTP-Client fuer Online-Ankuendigungen (Absage/Ausfall fuer die Eltern-App) auf dem Online-Server.
 /// Authentifizierung ueber den App-API-Key (X-API-Key).
 /// </summary>
 public class AnnouncementApiService
