@@ -34,7 +34,7 @@ public class EmailSmtpSettingsTests : IDisposable
     }
 
     [Fact]
-    public async Task J47_SmtpSettingsSharedThroughTheDatabase_ConnectionTestAndTestMail()
+    public async Task SmtpSettingsSharedThroughTheDatabase_ConnectionTestAndTestMail()
     {
         var sink = await ServerStandIn.StartAsync();
         using var db = new PersistenceTestDatabase();

@@ -85,7 +85,7 @@ public class EmailTests
     }
 
     [Fact]
-    public async Task J17_ParentLetter_OneMailPerChildToEachParent_WithItsPdf()
+    public async Task ParentLetter_OneMailPerChildToEachParent_WithItsPdf()
     {
         var sink = await ServerStandIn.StartAsync();
         var config = SmtpSettings(sink);
@@ -120,7 +120,7 @@ public class EmailTests
     }
 
     [Fact]
-    public async Task J18_OnlineCodes_TheStoredCodeIsMailedWithLinkQrAndLetter()
+    public async Task OnlineCodes_TheStoredCodeIsMailedWithLinkQrAndLetter()
     {
         var sink = await ServerStandIn.StartAsync();
         using var db = new PersistenceTestDatabase();
@@ -157,7 +157,7 @@ public class EmailTests
     }
 
     [Fact]
-    public async Task J19_ParentDocuments_TheBundleGoesToTheParents()
+    public async Task ParentDocuments_TheBundleGoesToTheParents()
     {
         var sink = await ServerStandIn.StartAsync();
         var config = SmtpSettings(sink);
@@ -182,7 +182,7 @@ public class EmailTests
     }
 
     [Fact]
-    public async Task J54_CancellationNotice_NamesOfferingDayTimeRoomAndNote()
+    public async Task CancellationNotice_NamesOfferingDayTimeRoomAndNote()
     {
         var sink = await ServerStandIn.StartAsync();
 
@@ -201,7 +201,7 @@ public class EmailTests
     }
 
     [Fact]
-    public async Task J56_ParentLetterPreview_TestMailGoesToTheBccAddressWithoutPdf()
+    public async Task ParentLetterPreview_TestMailGoesToTheBccAddressWithoutPdf()
     {
         var sink = await ServerStandIn.StartAsync();
         var config = SmtpSettings(sink);
@@ -219,7 +219,7 @@ public class EmailTests
     }
 
     [Fact]
-    public async Task J57_RegistrationLetterPreview_TestMailCarriesTheDemoCodeAndLink()
+    public async Task RegistrationLetterPreview_TestMailCarriesTheDemoCodeAndLink()
     {
         var sink = await ServerStandIn.StartAsync();
         var config = SmtpSettings(sink);

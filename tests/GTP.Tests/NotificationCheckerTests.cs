@@ -28,7 +28,7 @@ public sealed class NotificationCheckerTests : IAsyncLifetime
     // MainWindow asks for the startup notification; the notification dialog marks it shown;
     // the About view asks for the current one.
     [Fact]
-    public async Task J78_StartupNotification_IsSuppressedAfterShown_ButStillCurrent()
+    public async Task StartupNotification_IsSuppressedAfterShown_ButStillCurrent()
     {
         var checker = new NotificationChecker();
 
@@ -45,7 +45,7 @@ public sealed class NotificationCheckerTests : IAsyncLifetime
 
     // The console example checks the default URL and special-offer.json, then lists the cache.
     [Fact]
-    public async Task J80_ConsoleExampleCheck_RaisesBothNotificationsAndCachesThem()
+    public async Task ConsoleExampleCheck_RaisesBothNotificationsAndCachesThem()
     {
         var checker = new NotificationChecker("Test");
         var raised = new List<NotificationContent>();

@@ -14,7 +14,7 @@ namespace GTP.Tests;
 public class OnlineCodesAndChoicesTests
 {
     [Fact]
-    public async Task Codes_J15_MissingCodesAreCreatedOnceAndStored_ExistingOnesKept()
+    public async Task Codes_MissingCodesAreCreatedOnceAndStored_ExistingOnesKept()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (_, _, mia, ben) = await portal.SchoolAsync();
@@ -32,7 +32,7 @@ public class OnlineCodesAndChoicesTests
     }
 
     [Fact]
-    public async Task RegisterCodes_J21_SendsTheCodesTheServerLacks_AndMarksTheChildrenUploaded()
+    public async Task RegisterCodes_SendsTheCodesTheServerLacks_AndMarksTheChildrenUploaded()
     {
         await using var portal = await OnlinePortal.StartAsync();
         await portal.SchoolAsync();
@@ -63,7 +63,7 @@ public class OnlineCodesAndChoicesTests
     }
 
     [Fact]
-    public async Task PushChoices_J25_OverwriteTheServersChoices_WhichImportStatusAndPlannerRead()
+    public async Task PushChoices_OverwriteTheServersChoices_WhichImportStatusAndPlannerRead()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (ag, lunch, mia, _) = await portal.RegisteredSchoolAsync();
@@ -96,7 +96,7 @@ public class OnlineCodesAndChoicesTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task RetractChoices_J23_DeletesChoicesAndOptionallyCodes_AndResetsTheUploadFlags(bool includeCodes)
+    public async Task RetractChoices_DeletesChoicesAndOptionallyCodes_AndResetsTheUploadFlags(bool includeCodes)
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (ag, _, mia, _) = await portal.RegisteredSchoolAsync();
@@ -131,7 +131,7 @@ public class OnlineCodesAndChoicesTests
     }
 
     [Fact]
-    public async Task PublishOfferings_J33_SendsOfferingsAndCodes_StampsThem_AndShowsHowManyChose()
+    public async Task PublishOfferings_SendsOfferingsAndCodes_StampsThem_AndShowsHowManyChose()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (ag, _, mia, _) = await portal.RegisteredSchoolAsync();
@@ -159,7 +159,7 @@ public class OnlineCodesAndChoicesTests
     }
 
     [Fact]
-    public async Task RetractOfferings_J34_CountsWhatIsOnline_DeletesIt_AndClearsThePublishedStamps()
+    public async Task RetractOfferings_CountsWhatIsOnline_DeletesIt_AndClearsThePublishedStamps()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (ag, _, mia, _) = await portal.RegisteredSchoolAsync();

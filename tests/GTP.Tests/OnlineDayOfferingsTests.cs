@@ -37,7 +37,7 @@ public class OnlineDayOfferingsTests
     }
 
     [Fact]
-    public async Task PublishDayOfferings_J37_SendsThePublicOnes_AndStampsThemPublished()
+    public async Task PublishDayOfferings_SendsThePublicOnes_AndStampsThemPublished()
     {
         await using var portal = await OnlinePortal.StartAsync();
         await PublishedAsync(portal);
@@ -54,7 +54,7 @@ public class OnlineDayOfferingsTests
     }
 
     [Fact]
-    public async Task DailyChoices_J38_ShowsTheDayOfferings_AndWhoHasNotChosenToday()
+    public async Task DailyChoices_ShowsTheDayOfferings_AndWhoHasNotChosenToday()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (fest, mia) = await PublishedAsync(portal);
@@ -79,7 +79,7 @@ public class OnlineDayOfferingsTests
     [Theory]
     [InlineData("  ", false, "Der Anmelde-Code fehlt.")]
     [InlineData("ABCDE-FGHJK-LMNPQ-RSTUV", true, "Die heutige Wahl wurde storniert.")]
-    public async Task CancelDailyChoice_J38_SendsTheChildsCode(string code, bool success, string message)
+    public async Task CancelDailyChoice_SendsTheChildsCode(string code, bool success, string message)
     {
         await using var portal = await OnlinePortal.StartAsync();
 
@@ -103,7 +103,7 @@ public class OnlineDayOfferingsTests
     }
 
     [Fact]
-    public async Task Poster_J39_UrlCarriesTheServersPosterKey()
+    public async Task Poster_UrlCarriesTheServersPosterKey()
     {
         await using var portal = await OnlinePortal.StartAsync();
 
@@ -114,7 +114,7 @@ public class OnlineDayOfferingsTests
     }
 
     [Fact]
-    public async Task ResetDailyData_J40_DeletesChoicesHistoryAndDayOfferings()
+    public async Task ResetDailyData_DeletesChoicesHistoryAndDayOfferings()
     {
         await using var portal = await OnlinePortal.StartAsync();
         await PublishedAsync(portal);
@@ -133,7 +133,7 @@ public class OnlineDayOfferingsTests
     }
 
     [Fact]
-    public async Task History_J46_ReadsTheDays_MarksOneNotHeld_AndDeletesARange()
+    public async Task History_ReadsTheDays_MarksOneNotHeld_AndDeletesARange()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (fest, _) = await PublishedAsync(portal);

@@ -24,7 +24,7 @@ public class OnlineParentServicesTests
     private static readonly byte[] Pdf = "%PDF-1.4 Elternbrief"u8.ToArray();
 
     [Fact]
-    public async Task Configuration_J51_IsSentToTheServer_AndAConflictCanTakeTheServersValues()
+    public async Task Configuration_IsSentToTheServer_AndAConflictCanTakeTheServersValues()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var local = portal.Configuration;
@@ -48,7 +48,7 @@ public class OnlineParentServicesTests
     }
 
     [Fact]
-    public async Task ConsentTopics_J52_TheActiveOnesArePublished_AndReadBackWithTheirStatus()
+    public async Task ConsentTopics_TheActiveOnesArePublished_AndReadBackWithTheirStatus()
     {
         await using var portal = await OnlinePortal.StartAsync();
         portal.Configuration.ConsentTopics = new List<ConsentTopicConfig>
@@ -72,7 +72,7 @@ public class OnlineParentServicesTests
     }
 
     [Fact]
-    public async Task ClassDocument_J53_IsPublishedForTheClassCodes_StampedLocally_AndWithdrawn()
+    public async Task ClassDocument_IsPublishedForTheClassCodes_StampedLocally_AndWithdrawn()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (_, _, mia, _) = await portal.RegisteredSchoolAsync();
@@ -103,7 +103,7 @@ public class OnlineParentServicesTests
     }
 
     [Fact]
-    public async Task ChildDocument_J53_GoesEncryptedForTheFirstParentAddressAndTheChildsCodeOnly()
+    public async Task ChildDocument_GoesEncryptedForTheFirstParentAddressAndTheChildsCodeOnly()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var (_, _, mia, _) = await portal.RegisteredSchoolAsync();
@@ -135,7 +135,7 @@ public class OnlineParentServicesTests
     }
 
     [Fact]
-    public async Task CancellationNotice_J54_IsPublishedUntilTheDaysEnd_ListedAndWithdrawn()
+    public async Task CancellationNotice_IsPublishedUntilTheDaysEnd_ListedAndWithdrawn()
     {
         await using var portal = await OnlinePortal.StartAsync();
         var api = portal.Get<AnnouncementApiService>();

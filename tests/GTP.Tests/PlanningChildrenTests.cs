@@ -26,7 +26,7 @@ public class PlanningChildrenTests : IDisposable
         new(s.Data, NullLogger<StudentEditViewModel>.Instance, child, s.Data.SchoolClassesCollection.ToList(), s.Data.OfferingsCollection.ToList(), canContinue);
 
     [Fact]
-    public async Task J01_NewChildWithPickupPerson_ThenEditAndContinueWithTheNext()
+    public async Task NewChildWithPickupPerson_ThenEditAndContinueWithTheNext()
     {
         var s = await SchoolAsync();
         var add = EditChild(s);
@@ -62,7 +62,7 @@ public class PlanningChildrenTests : IDisposable
     [InlineData("Emil", "Hahn", null, "", "Bitte wählen Sie eine Klasse aus.")]
     [InlineData("Emil", "Hahn", "2a", "eltern-at-example", "Bitte geben Sie eine gültige E-Mail-Adresse ein (mehrere Adressen mit Semikolon trennen).")]
     [InlineData(" mia ", "ROTH", "1a", "", "Es gibt bereits ein Kind mit diesem Namen in dieser Klasse.")]
-    public async Task J01_ChildWithAMissingOrWrongField_IsNotSaved(string first, string last, string? className, string email, string? message)
+    public async Task ChildWithAMissingOrWrongField_IsNotSaved(string first, string last, string? className, string email, string? message)
     {
         var s = await SchoolAsync();
         var add = EditChild(s);
@@ -80,7 +80,7 @@ public class PlanningChildrenTests : IDisposable
     }
 
     [Fact]
-    public async Task J01_DeleteChild_WarnsOfClassAndOfferingsThenDeletes()
+    public async Task DeleteChild_WarnsOfClassAndOfferingsThenDeletes()
     {
         var s = await SchoolAsync();
 
@@ -96,7 +96,7 @@ public class PlanningChildrenTests : IDisposable
     /// the undo step), then "Rückgängig": the step is popped and StudentUndoService restores the day.
     /// </summary>
     [Fact]
-    public async Task J02_PasteADayByAcronym_ThenUndoRestoresIt()
+    public async Task PasteADayByAcronym_ThenUndoRestoresIt()
     {
         var s = await SchoolAsync();
         var copyPaste = new StudentCopyPasteService(s.Data, NullLogger<StudentCopyPasteService>.Instance);
@@ -124,7 +124,7 @@ public class PlanningChildrenTests : IDisposable
     [Theory]
     [InlineData(true, "BT/AG1", "BT")]
     [InlineData(false, "", "LZ")]
-    public async Task J02_EndCopyMode_AcceptKeepsDiscardRevertsAllPastedDays(bool accept, string benMonday, string leaWednesday)
+    public async Task EndCopyMode_AcceptKeepsDiscardRevertsAllPastedDays(bool accept, string benMonday, string leaWednesday)
     {
         var s = await SchoolAsync();
         var copyPaste = new StudentCopyPasteService(s.Data, NullLogger<StudentCopyPasteService>.Instance);
@@ -148,7 +148,7 @@ public class PlanningChildrenTests : IDisposable
     /// (EnforceCapacityForDay): AG1 has one place, Mia holds it, Ben's pasted Monday overbooks it.
     /// </summary>
     [Fact]
-    public async Task J02_PasteOverAnOfferingsLimit_IsReportedWithItsOccupancy()
+    public async Task PasteOverAnOfferingsLimit_IsReportedWithItsOccupancy()
     {
         var s = await SchoolAsync();
         var copyPaste = new StudentCopyPasteService(s.Data, NullLogger<StudentCopyPasteService>.Instance);
@@ -163,7 +163,7 @@ public class PlanningChildrenTests : IDisposable
     }
 
     [Fact]
-    public async Task J02_NothingCopied_PasteFailsAndChangesNothing()
+    public async Task NothingCopied_PasteFailsAndChangesNothing()
     {
         var s = await SchoolAsync();
 
@@ -174,7 +174,7 @@ public class PlanningChildrenTests : IDisposable
     }
 
     [Fact]
-    public void J02_UndoStack_KeepsTheNewest50Steps()
+    public void UndoStack_KeepsTheNewest50Steps()
     {
         var undo = new UndoActionService(null, 50);
         var children = Enumerable.Range(0, 51).Select(i => new Student { FirstName = "Kind" + i }).ToList();
@@ -191,7 +191,7 @@ public class PlanningChildrenTests : IDisposable
     /// each chosen classmate the source's participations (offering ids only) and saves the child.
     /// </summary>
     [Fact]
-    public async Task J03_CopyWeekToClassmate_OverwritesTheirWeek()
+    public async Task CopyWeekToClassmate_OverwritesTheirWeek()
     {
         var s = await SchoolAsync();
         var toCopy = s.Mia.Participations.ToList();
@@ -207,7 +207,7 @@ public class PlanningChildrenTests : IDisposable
     }
 
     [Fact]
-    public void J03_ReassigningAMember_IsNotCountedTwice()
+    public void ReassigningAMember_IsNotCountedTwice()
     {
         var ag = new Offering { Id = 7, Acronym = "AG", MaxParticipants = 2 };
         Student Child(int id, bool member) => new() { Id = id, Participations = member ? new() { new Participation { OfferingId = 7 } } : new() };
@@ -222,7 +222,7 @@ public class PlanningChildrenTests : IDisposable
     /// it down, preview, confirm; the dialog then applies the result child by child.
     /// </summary>
     [Fact]
-    public async Task J04_BatchAssignment_PreviewThenApply()
+    public async Task BatchAssignment_PreviewThenApply()
     {
         var s = await SchoolAsync();
         var batch = new BatchOfferingsAssignmentViewModel(s.Data, NullLogger<BatchOfferingsAssignmentViewModel>.Instance, s.Data.StudentsCollection.ToList(), s.Data.OfferingsCollection.ToList());
@@ -248,7 +248,7 @@ public class PlanningChildrenTests : IDisposable
     [Theory]
     [InlineData(true, 1, ChangeType.Replace, "AG2")]
     [InlineData(false, 1, ChangeType.Add, "BT, AG1, AG2")]
-    public async Task J04_ReplaceOrAddMode_PreviewsTheDayAsItWillBe(bool replace, int changes, ChangeType type, string finalDay)
+    public async Task ReplaceOrAddMode_PreviewsTheDayAsItWillBe(bool replace, int changes, ChangeType type, string finalDay)
     {
         var s = await SchoolAsync();
         var batch = new BatchOfferingsAssignmentViewModel(s.Data, NullLogger<BatchOfferingsAssignmentViewModel>.Instance, s.Data.StudentsCollection.ToList(), s.Data.OfferingsCollection.ToList());
@@ -265,7 +265,7 @@ public class PlanningChildrenTests : IDisposable
     /// (ReplaceOfferingsPreviewDialog swaps the participation and saves each child).
     /// </summary>
     [Fact]
-    public async Task J05_ReplaceOfferingByClass_SwapsTheParticipation()
+    public async Task ReplaceOfferingByClass_SwapsTheParticipation()
     {
         var s = await SchoolAsync();
         var replace = new StudentReplaceOfferingsService(s.Data, NullLogger<StudentReplaceOfferingsService>.Instance);
@@ -285,7 +285,7 @@ public class PlanningChildrenTests : IDisposable
     }
 
     [Fact]
-    public async Task J05_ReplaceNeedsACellWithOfferings()
+    public async Task ReplaceNeedsACellWithOfferings()
     {
         var s = await SchoolAsync();
         var replace = new StudentReplaceOfferingsService(s.Data, NullLogger<StudentReplaceOfferingsService>.Instance);
@@ -297,7 +297,7 @@ public class PlanningChildrenTests : IDisposable
     }
 
     [Fact]
-    public async Task J06_DeleteChildrenWithoutOfferings()
+    public async Task DeleteChildrenWithoutOfferings()
     {
         var s = await SchoolAsync();
         var students = new StudentDataService(s.Data, NullLogger<StudentDataService>.Instance);
@@ -315,7 +315,7 @@ public class PlanningChildrenTests : IDisposable
     /// as StudentParticipationImportDialog applies it.
     /// </summary>
     [Fact]
-    public async Task J09_ParticipationsFromExcel_TemplateImportedAndApplied()
+    public async Task ParticipationsFromExcel_TemplateImportedAndApplied()
     {
         var s = await SchoolAsync();
         var import = new ImportMasterdataService(s.Data, NullLogger<ImportMasterdataService>.Instance);
@@ -354,7 +354,7 @@ public class PlanningChildrenTests : IDisposable
     }
 
     [Fact]
-    public async Task J09_AnotherExcelFile_IsRefusedWithTheExpectedColumn()
+    public async Task AnotherExcelFile_IsRefusedWithTheExpectedColumn()
     {
         var s = await SchoolAsync();
         var file = Path.Combine(_db.Folder, "lehrkraefte.xlsx");
@@ -370,7 +370,7 @@ public class PlanningChildrenTests : IDisposable
     /// The same day pasted twice, then Esc with "nein": the day comes back as before the first paste.
     /// </summary>
     [Fact]
-    public async Task J02_PasteTwiceOnADay_DiscardRestoresTheDayBeforeTheFirstPaste()
+    public async Task PasteTwiceOnADay_DiscardRestoresTheDayBeforeTheFirstPaste()
     {
         var s = await SchoolAsync();
         var copyPaste = new StudentCopyPasteService(s.Data, NullLogger<StudentCopyPasteService>.Instance);

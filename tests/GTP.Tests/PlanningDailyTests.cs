@@ -29,7 +29,7 @@ public class PlanningDailyTests : IDisposable
     /// comes in.
     /// </summary>
     [Fact]
-    public async Task J35_MoveChildToAnotherAg_ReplacesTheDaysAg()
+    public async Task MoveChildToAnotherAg_ReplacesTheDaysAg()
     {
         var provider = await _db.StartProviderAsync();
         var dataService = provider.GetRequiredService<IDataService>();
@@ -52,7 +52,7 @@ public class PlanningDailyTests : IDisposable
     [InlineData(0, null, false)]
     [InlineData(11, 12, false)]
     [InlineData(12, 12, true)]
-    public void J35_CapacityWarning_AtOrOverTheMaximum(int count, int? max, bool warn) =>
+    public void CapacityWarning_AtOrOverTheMaximum(int count, int? max, bool warn) =>
         Assert.Equal(warn, OfferingWishPlanner.IsAtOrOverCapacity(count, max));
 
     private static string Today => DateTime.Today.ToString("yyyy-MM-dd HH:mm:ss");
@@ -75,7 +75,7 @@ public class PlanningDailyTests : IDisposable
     }
 
     [Fact]
-    public async Task J42_Attendance_PresentAbsentPickedUpAndReset()
+    public async Task Attendance_PresentAbsentPickedUpAndReset()
     {
         var s = await PlanningSchool.SeedAsync(await _db.StartAsync());
         await s.Data.ExecuteCommandAsync("INSERT INTO AttendanceEntries (StudentId, Date, Status, RecordedBy, RecordedAt, RowVersion) VALUES (@p0, @p1, 0, 'x', 'x', 1)",
@@ -106,7 +106,7 @@ public class PlanningDailyTests : IDisposable
     /// entry for the child, the entry changed, the list for the child, the entry deleted.
     /// </summary>
     [Fact]
-    public async Task J32_CourseRecords_AddChangeListDelete()
+    public async Task CourseRecords_AddChangeListDelete()
     {
         var s = await PlanningSchool.SeedAsync(await _db.StartAsync());
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -133,7 +133,7 @@ public class PlanningDailyTests : IDisposable
     /// configured keys, and one occupancy row per offering.
     /// </summary>
     [Fact]
-    public async Task J43_ReportFigures_FromTheLoadedCollections()
+    public async Task ReportFigures_FromTheLoadedCollections()
     {
         var s = await PlanningSchool.SeedAsync(await _db.StartAsync());
         s.Lea.NeedsSpecialEducation = true;
@@ -156,7 +156,7 @@ public class PlanningDailyTests : IDisposable
     }
 
     [Fact]
-    public async Task J43_ChildrenOfAnAbsentClass_AreLeftOut()
+    public async Task ChildrenOfAnAbsentClass_AreLeftOut()
     {
         var s = await PlanningSchool.SeedAsync(await _db.StartAsync());
         s.Class4a.Absent = true;
@@ -177,7 +177,7 @@ public class PlanningDailyTests : IDisposable
     [InlineData(true, false, false, false, 0, 5, 3, 1)]
     [InlineData(false, true, false, true, 3, 0, 3, 0)]
     [InlineData(true, true, true, true, 0, 0, 0, 0)]
-    public async Task J61_ClearData_OnlyTheTickedCategories(bool students, bool offerings, bool classes, bool teachers,
+    public async Task ClearData_OnlyTheTickedCategories(bool students, bool offerings, bool classes, bool teachers,
         int studentsLeft, int offeringsLeft, int classesLeft, int teachersLeft)
     {
         var data = (await PlanningSchool.SeedAsync(await _db.StartAsync())).Data;
@@ -203,7 +203,7 @@ public class PlanningDailyTests : IDisposable
     /// A class stored without a name: its children (Mia full-time on Monday) stop no report.
     /// </summary>
     [Fact]
-    public async Task J43_ChildrenOfAClassWithoutName_DoNotStopTheReport()
+    public async Task ChildrenOfAClassWithoutName_DoNotStopTheReport()
     {
         var s = await PlanningSchool.SeedAsync(await _db.StartAsync());
         s.Class1a.Name = null;

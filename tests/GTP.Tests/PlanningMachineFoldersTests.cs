@@ -41,7 +41,7 @@ public class PlanningMachineFoldersTests : IDisposable
     [Theory]
     [InlineData(true, "2a")]
     [InlineData(false, "1a")]
-    public async Task J08_SchoolYearChange_BacksUpClearsOfferingsAndMovesClasses(bool classChange, string miasClass)
+    public async Task SchoolYearChange_BacksUpClearsOfferingsAndMovesClasses(bool classChange, string miasClass)
     {
         var provider = await _db.StartProviderAsync();
         await provider.GetRequiredService<IDataService>().InitialLoadAsync();
@@ -80,7 +80,7 @@ public class PlanningMachineFoldersTests : IDisposable
     /// at the next start.
     /// </summary>
     [Fact]
-    public void J07_ColumnChoice_IsKeptInTheSettings()
+    public void ColumnChoice_IsKeptInTheSettings()
     {
         var config = new ConfigurationService();
         config.Configuration.GridColumnVisibility["StudentView"] = new Dictionary<string, bool> { ["IsBusChild"] = false, ["Monday"] = true };

@@ -21,7 +21,7 @@ public class PlanningMasterDataTests : IDisposable
     private async Task<PlanningSchool> SchoolAsync() => await PlanningSchool.SeedAsync(await _db.StartAsync());
 
     [Fact]
-    public async Task J26_NewTeacherGetsTheDefaultChip_EditSetsColourAndContinues()
+    public async Task NewTeacherGetsTheDefaultChip_EditSetsColourAndContinues()
     {
         var s = await SchoolAsync();
         var add = new TeacherEditViewModel(s.Data, NullLogger<TeacherEditViewModel>.Instance);
@@ -49,7 +49,7 @@ public class PlanningMasterDataTests : IDisposable
     [InlineData("Frau Berg", "", "Es gibt bereits eine Lehrkraft mit diesem Namen")]
     [InlineData("Herr Kern", "90", "Wochenstunden bitte als Zahl zwischen 0 und 80 eingeben.")]
     [InlineData("Herr Kern", "viele", "Wochenstunden bitte als Zahl zwischen 0 und 80 eingeben.")]
-    public async Task J26_TeacherWithAMissingOrWrongField_IsNotSaved(string name, string hours, string? message)
+    public async Task TeacherWithAMissingOrWrongField_IsNotSaved(string name, string hours, string? message)
     {
         var s = await SchoolAsync();
         var add = new TeacherEditViewModel(s.Data, NullLogger<TeacherEditViewModel>.Instance);
@@ -64,7 +64,7 @@ public class PlanningMasterDataTests : IDisposable
     }
 
     [Fact]
-    public async Task J26_DeleteTeacher_ClassesAndOfferingsStayWithoutTeacher()
+    public async Task DeleteTeacher_ClassesAndOfferingsStayWithoutTeacher()
     {
         var s = await SchoolAsync();
 
@@ -77,7 +77,7 @@ public class PlanningMasterDataTests : IDisposable
     }
 
     [Fact]
-    public async Task J29_NewClassAndEditWithContinue()
+    public async Task NewClassAndEditWithContinue()
     {
         var s = await SchoolAsync();
         var add = new SchoolClassEditViewModel(s.Data, NullLogger<SchoolClassEditViewModel>.Instance);
@@ -102,7 +102,7 @@ public class PlanningMasterDataTests : IDisposable
     [Theory]
     [InlineData("2a", "Es gibt bereits eine Klasse mit diesem Namen")]
     [InlineData("", null)]
-    public async Task J29_ClassWithATakenOrEmptyName_IsNotSaved(string name, string? message)
+    public async Task ClassWithATakenOrEmptyName_IsNotSaved(string name, string? message)
     {
         var s = await SchoolAsync();
         var add = new SchoolClassEditViewModel(s.Data, NullLogger<SchoolClassEditViewModel>.Instance);
@@ -120,7 +120,7 @@ public class PlanningMasterDataTests : IDisposable
     /// the dialog does).
     /// </summary>
     [Fact]
-    public async Task J30_CopyOffering_AddsItOnTheNextDayWithTheSameClasses()
+    public async Task CopyOffering_AddsItOnTheNextDayWithTheSameClasses()
     {
         var s = await SchoolAsync();
         s.MonAg1.OfferingSchoolClasses.Add(new OfferingSchoolClass { Offering = s.MonAg1, OfferingId = s.MonAg1.Id, SchoolClass = s.Class1a, SchoolClassId = s.Class1a.Id });
@@ -141,7 +141,7 @@ public class PlanningMasterDataTests : IDisposable
     [InlineData(new int[0], 3, true)]
     [InlineData(new[] { 1, 2 }, 2, true)]
     [InlineData(new[] { 1, 2 }, 3, false)]
-    public void J30_ClassRestriction_OfferingWithoutClassesIsOpenToAll(int[] classIds, int childClassId, bool available)
+    public void ClassRestriction_OfferingWithoutClassesIsOpenToAll(int[] classIds, int childClassId, bool available)
     {
         var offering = new Offering { Acronym = "AG" };
         foreach (var id in classIds)
@@ -154,7 +154,7 @@ public class PlanningMasterDataTests : IDisposable
     }
 
     [Fact]
-    public async Task J31_AssignAllClasses_ToEveryPublicOffering()
+    public async Task AssignAllClasses_ToEveryPublicOffering()
     {
         var s = await SchoolAsync();
         s.MonAg2.IsPublic = false;
@@ -184,7 +184,7 @@ public class PlanningMasterDataTests : IDisposable
     /// same classes and saves it as a new one.
     /// </summary>
     [Fact]
-    public async Task J36_NewDayOfferingForAllClasses_ThenCopy()
+    public async Task NewDayOfferingForAllClasses_ThenCopy()
     {
         var s = await SchoolAsync();
         var add = EditDayOffering(s);
@@ -215,7 +215,7 @@ public class PlanningMasterDataTests : IDisposable
     [InlineData("SP", "25:00", "", "Der Beginn muss im Format HH:mm angegeben werden (z.B. 13:00) oder leer bleiben.")]
     [InlineData("SP", "14:00", "0", "Die maximale Teilnehmerzahl muss eine ganze Zahl größer als 0 sein oder leer bleiben (= unbegrenzt).")]
     [InlineData("sf", "", "", "Es gibt bereits ein Tagesangebot mit diesem Kürzel an diesem Tag. Bitte wählen Sie ein anderes Kürzel oder einen anderen Tag.")]
-    public async Task J36_DayOfferingWithAWrongField_IsNotSaved(string acronym, string start, string max, string message)
+    public async Task DayOfferingWithAWrongField_IsNotSaved(string acronym, string start, string max, string message)
     {
         var s = await SchoolAsync();
         await s.Data.AddAdHocOfferingAsync(new AdHocOffering { Acronym = "SF", Name = "Sommerfest", Day = Day.FRIDAY });

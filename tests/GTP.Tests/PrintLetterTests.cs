@@ -23,7 +23,7 @@ public class PrintLetterTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void J14_ParentLetters_OnePagePerChild_WithTemplateAndWeeklyOfferings(bool tableFormat)
+    public void ParentLetters_OnePagePerChild_WithTemplateAndWeeklyOfferings(bool tableFormat)
     {
         // StudentView.OfferingListAndLetterPrints by class (sortByName false); the Vorlagen preview prints the same printer
         // with one sample child.
@@ -48,7 +48,7 @@ public class PrintLetterTests
     }
 
     [Fact]
-    public async Task J15_RegistrationLetters_PrintTheCodesTheDatabaseKeeps()
+    public async Task RegistrationLetters_PrintTheCodesTheDatabaseKeeps()
     {
         // StudentView.CodeAndBusPrints / Online-Anmeldung tab: missing codes are made and saved first, then the
         // letter printer gets the chosen students (sorted by class, last and first name).
@@ -100,7 +100,7 @@ public class PrintLetterTests
     }
 
     [Fact]
-    public void J16_DailyChoiceCards_EightPerPage_EveryChildGetsACode()
+    public void DailyChoiceCards_EightPerPage_EveryChildGetsACode()
     {
         // StudentView.CodeAndBusPrints: the chosen students after their codes were ensured; one still without.
         var students = Enumerable.Range(1, 9).Select(i => Student("Kind" + i, "Nachname" + i, C4a)).ToList();
@@ -120,7 +120,7 @@ public class PrintLetterTests
     }
 
     [Fact]
-    public void J19_ParentDocumentBundle_ConsentRevocationPrivacy_WithTheSchoolData()
+    public void ParentDocumentBundle_ConsentRevocationPrivacy_WithTheSchoolData()
     {
         // StudentView.7: checked for missing school data first, then built in the background.
         var config = CompleteSchool();

@@ -29,7 +29,7 @@ public class PrintReportTests
 
     [Theory]
     [MemberData(nameof(ReportPrints))]
-    public async Task J44_ReportPrints_ShowTheCalculatedFigures(string key, string[] expected)
+    public async Task ReportPrints_ShowTheCalculatedFigures(string key, string[] expected)
     {
         // ReportViewModel raises the key; ReportView hands the view model's report, students and
         // offerings to PrintService, which builds these printers (landscape).
@@ -62,7 +62,7 @@ public class PrintReportTests
     }
 
     [Fact]
-    public void J32_CourseOverviewAndCertificate_ShowTheEntries()
+    public void CourseOverviewAndCertificate_ShowTheEntries()
     {
         // CourseDocumentationDialogViewModel: the latest entry per participant (landscape) and
         // one child's courses over a period (portrait).
@@ -98,7 +98,7 @@ public class PrintReportTests
     }
 
     [Fact]
-    public void J38_DayOfferingLists_OnePagePerOffering_ThenTheChildrenWithoutAChoice()
+    public void DayOfferingLists_OnePagePerOffering_ThenTheChildrenWithoutAChoice()
     {
         // ViewDailySelections: today's offerings with their participants and today's missing list.
         var groups = new List<AdHocOfferingPrintGroup>
@@ -118,7 +118,7 @@ public class PrintReportTests
     }
 
     [Fact]
-    public void J42_AttendanceList_OnePagePerClass_WithTotals()
+    public void AttendanceList_OnePagePerClass_WithTotals()
     {
         // AttendanceViewModel.Print: the visible rows grouped by class, with the counts.
         var groups = new List<AttendanceClassPrintGroup>

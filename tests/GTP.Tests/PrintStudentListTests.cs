@@ -25,7 +25,7 @@ public class PrintStudentListTests
     private static Configuration Config() => new();
 
     [Fact]
-    public void J10_RouteCardsByName_OneCardPerChildWithOfferings()
+    public void RouteCardsByName_OneCardPerChildWithOfferings()
     {
         // StudentView.QuickFiltersAndClassPrints: the chosen students (one has no class), all offerings, portrait preview.
         var anna = Student("Anna", "Becker", C4a, LunchMon, AgTue, LearnFri);
@@ -58,7 +58,7 @@ public class PrintStudentListTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void J11_LunchList_OnePagePerOffering_WithItsParticipants(bool compact)
+    public void LunchList_OnePagePerOffering_WithItsParticipants(bool compact)
     {
         // StudentView.OfferingListAndLetterPrints: all students with the LUNCH offerings ("Essensliste Mittag"), or the
         // compact list (OfferingList2Printer) with the same arguments.
@@ -79,7 +79,7 @@ public class PrintStudentListTests
     }
 
     [Fact]
-    public void J12_AllDayTimetable_ShowsTypesWithTimesAndTeachers()
+    public void AllDayTimetable_ShowsTypesWithTimesAndTeachers()
     {
         // StudentView.CodeAndBusPrints / Berichte: all offerings and teachers, landscape.
         var config = Config();
@@ -102,7 +102,7 @@ public class PrintStudentListTests
 
     [Theory]
     [MemberData(nameof(BusPrints))]
-    public void J13_BusChildrenLists_ListOnlyBusChildren(string menuItem, string[] expected)
+    public void BusChildrenLists_ListOnlyBusChildren(string menuItem, string[] expected)
     {
         // StudentView.CodeAndBusPrints: every student of the view is passed; the printers keep the bus children.
         var students = new List<Student>

@@ -32,7 +32,7 @@ public sealed class SupportDiagnosticsTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task J72_DiagnosticPackage_IsUploadedWithOrWithoutTheDatabase(bool includeDatabase)
+    public async Task DiagnosticPackage_IsUploadedWithOrWithoutTheDatabase(bool includeDatabase)
     {
         await ServerStandIn.StartAsync();
         var folder = Directory.CreateTempSubdirectory("gtp-tests-diag-").FullName;
@@ -69,7 +69,7 @@ public sealed class SupportDiagnosticsTests
     // also the changes not yet merged from the WAL journal into the file. The package's dialogs
     // are WPF windows, so the test calls the step that puts the database into the package folder.
     [Fact]
-    public async Task J72_DiagnosticPackage_DatabaseHoldsTheChangesStillInTheJournal()
+    public async Task DiagnosticPackage_DatabaseHoldsTheChangesStillInTheJournal()
     {
         using var db = new PersistenceTestDatabase();
         await PlanningSchool.SeedAsync(await db.StartAsync());
@@ -89,7 +89,7 @@ public sealed class SupportDiagnosticsTests
     }
 
     [Fact]
-    public async Task J72_MissingPackage_IsReportedWithoutUpload()
+    public async Task MissingPackage_IsReportedWithoutUpload()
     {
         var result = await new DiagnosticUploadService().UploadDiagnosticPackage(
             Path.Combine(Path.GetTempPath(), "gtp-tests-fehlt.zip"), new DiagnosticUploadService.DiagnosticMetadata());
@@ -108,7 +108,7 @@ public sealed class SupportAutomaticDiagnosticsTests
     // AutomaticDiagnosticService, which uploads the newest logs and exception details - never the
     // database - at most once an hour.
     [Fact]
-    public async Task J79_AutomaticReport_SendsLogsOnly_AtMostOnceAnHour()
+    public async Task AutomaticReport_SendsLogsOnly_AtMostOnceAnHour()
     {
         await ServerStandIn.StartAsync();
         var previousLogger = Log.Logger;

@@ -18,7 +18,7 @@ public sealed class SupportHelpTests
     // SERVER_BASE_URL/download-track.php?direct=1; the dialog's code saves update.zip in a
     // GTP_Update_* temp folder, unpacks it and looks for the one setup .exe (not run here).
     [Fact]
-    public async Task J75_UpdateDownload_IsAZipWithOneSetupExe()
+    public async Task UpdateDownload_IsAZipWithOneSetupExe()
     {
         await ServerStandIn.StartAsync();
         var folder = Directory.CreateTempSubdirectory("GTP_Update_").FullName;
@@ -43,7 +43,7 @@ public sealed class SupportHelpTests
     // The video list of the help view comes from Resources/videos.json next to the program;
     // entries without a file or address are left out; local files play through the virtual host.
     [Fact]
-    public async Task J76_HelpVideos_AreListedFilteredAndSearched()
+    public async Task HelpVideos_AreListedFilteredAndSearched()
     {
         var resources = Path.Combine(AppContext.BaseDirectory, "Resources");
         var created = !Directory.Exists(resources);
@@ -71,7 +71,7 @@ public sealed class SupportHelpTests
     // A handbook search hit in the help view opens its chapter as HTML through
     // MarkdownService, scrolled to the section that was found.
     [Fact]
-    public void J76_HandbookHit_OpensItsChapterAsHtmlAtTheSection()
+    public void HandbookHit_OpensItsChapterAsHtmlAtTheSection()
     {
         var hit = new HandbookSearchService().SearchHandbook("löschen", HandbookFolder)
             .First(r => r.ChapterNumber == "04");
@@ -88,7 +88,7 @@ public sealed class SupportHelpTests
 
     // HelpMainDialog searches the built-in help topics and opens the best one.
     [Fact]
-    public void J76_HelpTopics_AreSearchedByRelevance()
+    public void HelpTopics_AreSearchedByRelevance()
     {
         var help = new HelpContentService();
 
@@ -112,7 +112,7 @@ public sealed class SupportNewsAndManualTests
     // MarketingNotificationDialog its data context; the dialog binds these values, and its
     // "Später" button (RemindLater) leaves the campaign unmarked.
     [Fact]
-    public async Task J73_News_GivesTheDialogItsData()
+    public async Task News_GivesTheDialogItsData()
     {
         await ServerStandIn.StartAsync();
         var cache = new NotificationCacheManager();
@@ -138,7 +138,7 @@ public sealed class SupportNewsAndManualTests
     // to the temp folder; if that fails, the newest Handbuch_V*.pdf next to the program; else the
     // online manual of the configuration.
     [Fact]
-    public void J74_Manual_IsTheEmbeddedPdf_ElseALocalFile_ElseTheOnlineUrl()
+    public void Manual_IsTheEmbeddedPdf_ElseALocalFile_ElseTheOnlineUrl()
     {
         var configuration = new SupportConfiguration();
         var manual = new ManualService(configuration);

@@ -21,7 +21,7 @@ public sealed class SupportLicenceTests
     [InlineData('A', 128)]
     [InlineData('Z', 160)]
     [InlineData('0', 31)]
-    public void J70_MalformedKey_IsRefusedByBothReaders(char character, int length)
+    public void MalformedKey_IsRefusedByBothReaders(char character, int length)
     {
         var key = string.Join("-", new string(character, length).Chunk(5).Select(c => new string(c)));
 
@@ -32,7 +32,7 @@ public sealed class SupportLicenceTests
     // "Testlizenz starten" runs EvaluationLicenseService.CreateEvaluationLicense; the dialog
     // then hands on the key "EVALUATION_LICENSE", which LicenceTester reads as this trial.
     [Fact]
-    public void J70_EvaluationLicence_StartsOncePerMachine()
+    public void EvaluationLicence_StartsOncePerMachine()
     {
         using var folders = new EvaluationFolders();
         var service = new EvaluationLicenseService(NullLogger<EvaluationLicenseService>.Instance);
@@ -104,7 +104,7 @@ public sealed class SupportLicenceShopTests
     // The About view checks the shop first (CheckInternetConnectionAsync), then the dialog
     // sends the form; a refused order is shown with the shop's message and the dialog stays open.
     [Fact]
-    public async Task J71_Order_ReachesTheShop_WhichRefusesIt()
+    public async Task Order_ReachesTheShop_WhichRefusesIt()
     {
         await ServerStandIn.StartAsync();
         var service = new LicenseRenewalService();
@@ -124,7 +124,7 @@ public sealed class SupportLicenceShopTests
     [InlineData("anna.berg@", "12345", "yearly", "Gültige E-Mail-Adresse ist erforderlich")]
     [InlineData("anna.berg@schule.example", "1234", "yearly", "Gültige 5-stellige deutsche Postleitzahl ist erforderlich")]
     [InlineData("anna.berg@schule.example", "12345", "monatlich", "Ungültiger Lizenztyp")]
-    public async Task J71_OrderWithAMistake_IsNotSent(string email, string zipCode, string licenseType, string message)
+    public async Task OrderWithAMistake_IsNotSent(string email, string zipCode, string licenseType, string message)
     {
         var result = await new LicenseRenewalService().SubmitRenewalRequestAsync(Order("Schule mit Tippfehler", email, zipCode, licenseType));
 

@@ -48,7 +48,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
     // "Senden" in the Plani panel: ChatBotViewModel asks PlaniAgentService, which picks the
     // installed tool-capable model, lets the model call a database tool and answers from its result.
     [Fact]
-    public async Task J68_PlaniChat_AnswersFromADatabaseTool()
+    public async Task PlaniChat_AnswersFromADatabaseTool()
     {
         await ServerStandIn.StartAsync();
         var handbook = new HandbookTools(new HandbookSearchService(), NullLogger<HandbookTools>.Instance);
@@ -78,7 +78,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
     [InlineData("SELECT * FROM AppSettings", "Abfrage abgelehnt: Zugriff auf Tabelle 'AppSettings' ist nicht erlaubt.")]
     [InlineData("SELECT Name FROM SchoolClasses -- alle", "Abfrage abgelehnt: Kommentare sind nicht erlaubt.")]
     [InlineData("", "Abfrage abgelehnt: Leere Abfrage.")]
-    public async Task J68_RunSqlQuery_RunsOneSelectOnly(string sql, string answer)
+    public async Task RunSqlQuery_RunsOneSelectOnly(string sql, string answer)
     {
         Assert.Equal(answer.ReplaceLineEndings(), (await DataTools.RunSqlQuery(sql)).ReplaceLineEndings());
         Assert.Equal(2, (await _db.Data.GetAllStudentsAsync()).Count());
@@ -86,7 +86,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
 
     // Plani's handbook tools read the handbook next to the program.
     [Fact]
-    public void J68_HandbookTools_FindAndReadASection()
+    public void HandbookTools_FindAndReadASection()
     {
         var handbook = new HandbookTools(new HandbookSearchService(), NullLogger<HandbookTools>.Instance);
 
@@ -100,7 +100,7 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
     // selection, through ModelManagementService and OllamaInstallationService as App registers
     // them; AutoInstallCommand finds Ollama running with a model, so nothing is installed.
     [Fact]
-    public async Task J69_Models_AreListedDownloadedAndSelected()
+    public async Task Models_AreListedDownloadedAndSelected()
     {
         await ServerStandIn.StartAsync();
         var configuration = new SupportConfiguration();
@@ -131,10 +131,10 @@ public sealed class SupportPlaniTests : IClassFixture<SupportPlaniDatabase>
         Assert.Equal((true, "Plani ist einsatzbereit."), (setup.Success, setup.Message));
     }
 
-    // J68: RunSqlQuery checks a table in parentheses and every table of a FROM list with aliases;
+    // RunSqlQuery checks a table in parentheses and every table of a FROM list with aliases;
     // a column after a subquery in the column list is no table.
     [Fact]
-    public async Task J68_RunSqlQuery_ChecksEveryTableOfTheFromList()
+    public async Task RunSqlQuery_ChecksEveryTableOfTheFromList()
     {
         const string refused = "Abfrage abgelehnt: Zugriff auf Tabelle 'AppSettings' ist nicht erlaubt.";
         Assert.Equal(refused, await DataTools.RunSqlQuery("SELECT * FROM (AppSettings)"));
