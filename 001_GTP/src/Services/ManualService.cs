@@ -63,8 +63,7 @@ public class ManualService : IManualService
             // for int; that case falls through to the online address.
             if (newestFile != null)
             {
-                var fileUri = new System.Uri(newestFile).AbsoluteUri;
-                return fileUri;
+                return new System.Uri(newestFile).AbsoluteUri;
             }
         }
         catch (Exception)
@@ -165,8 +164,7 @@ public class ManualService : IManualService
                 // Vergleiche die Änderungszeit (Timestamp der Assembly als Proxy)
                 if (assemblyFileInfo != null && existingFileInfo.LastWriteTime >= assemblyFileInfo.LastWriteTime)
                 {
-                    var existingFileUri = new Uri(targetFilePath).AbsoluteUri;
-                    return existingFileUri; // Datei ist aktuell
+                    return new Uri(targetFilePath).AbsoluteUri; // Datei ist aktuell
                 }
             }
 
@@ -174,8 +172,7 @@ public class ManualService : IManualService
             using var fileStream = new FileStream(targetFilePath, FileMode.Create, FileAccess.Write);
             stream.CopyTo(fileStream);
 
-            var extractedFileUri = new Uri(targetFilePath).AbsoluteUri;
-            return extractedFileUri;
+            return new Uri(targetFilePath).AbsoluteUri;
         }
         catch (Exception)
         {

@@ -415,8 +415,7 @@ namespace GTP.Services.OnlineParentApp
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var stats = await response.Content.ReadFromJsonAsync<ServerStatsDto>();
-                    return stats;
+                    return await response.Content.ReadFromJsonAsync<ServerStatsDto>();
                 }
 
                 return null;
