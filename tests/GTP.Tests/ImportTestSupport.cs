@@ -29,7 +29,7 @@ internal static class ImportTestSupport
     {
         var service = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(T));
         var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-        typeof(T).GetField("_dDataService", flags)!.SetValue(service, data);
+        typeof(T).GetField("_dataServiceProxy", flags)!.SetValue(service, data);
         typeof(T).GetField("_logger", flags)!.SetValue(service, logger);
         return (T)service;
     }

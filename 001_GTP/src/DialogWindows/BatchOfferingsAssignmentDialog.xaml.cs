@@ -167,7 +167,7 @@ namespace GTP.DialogWindows
         /// </summary>
         private async Task ApplyOfferingsToStudent(Entities.Student student, BatchOfferingsAssignmentResult result)
         {
-            // Get the ViewModel to access _dDataService
+            // Get the ViewModel to access _dataServiceProxy
             var viewModel = DataContext as BatchOfferingsAssignmentViewModel;
             if (viewModel != null)
             {
@@ -209,7 +209,7 @@ namespace GTP.DialogWindows
                 }
                 
                 // Persist changes via service
-                await viewModel._dDataService.UpdateStudentAsync(student);
+                await viewModel._dataServiceProxy.UpdateStudentAsync(student);
             }
         }
 

@@ -22,21 +22,21 @@ namespace GTP.DialogWindows
     public partial class FlexibleCsvImportDialog : Window
     {
         private readonly FlexibleCsvImportViewModel _viewModel;
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly Microsoft.Extensions.Logging.ILogger<FlexibleCsvImportDialog> _logger;
         private ImportResult? _importResult;
 
-        public FlexibleCsvImportDialog(string csvFilePath, FlexibleCsvParserService parserService, IDataServiceProxy dDataService, Microsoft.Extensions.Logging.ILogger<FlexibleCsvImportDialog> logger)
+        public FlexibleCsvImportDialog(string csvFilePath, FlexibleCsvParserService parserService, IDataServiceProxy dataServiceProxy, Microsoft.Extensions.Logging.ILogger<FlexibleCsvImportDialog> logger)
         {
             InitializeComponent();
 
-            _dDataService = dDataService;
+            _dataServiceProxy = dataServiceProxy;
             _logger = logger;
 
             // Create the view model with required dependencies
             _viewModel = new FlexibleCsvImportViewModel(
                 parserService,
-                dDataService,
+                dataServiceProxy,
                 logger != null
                     ? new ForwardingLogger(logger)
                     : Microsoft.Extensions.Logging.Abstractions.NullLogger<FlexibleCsvImportViewModel>.Instance);
@@ -249,12 +249,12 @@ namespace GTP.DialogWindows
                     _logger.LogInformation("Showing import preview dialog with {Count} students",
                         _importResult.ImportedStudents.Count);
 
-                    await new DuplicateDetectionService(_dDataService, _logger).MarkDuplicatesAsync(_importResult);
+                    await new DuplicateDetectionService(_dataServiceProxy, _logger).MarkDuplicatesAsync(_importResult);
 
                     // Show import preview dialog
                     var previewDialog = new GTP.Dialogs.ImportPreviewDialog(
                         _importResult,
-                        _dDataService,
+                        _dataServiceProxy,
                         _logger)
                     {
                         Owner = this

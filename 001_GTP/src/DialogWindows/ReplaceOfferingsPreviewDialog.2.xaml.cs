@@ -26,7 +26,7 @@ namespace GTP.DialogWindows
     /// </summary>
     public partial class ReplaceOfferingsPreviewDialog : Window
     {
-        private readonly GTP.UI.Services.Proxy.IDataServiceProxy _dDataService;
+        private readonly GTP.UI.Services.Proxy.IDataServiceProxy _dataServiceProxy;
         private readonly ILogger _logger;
         private readonly ReplaceOfferingsResult _replaceResult;
         private ObservableCollection<ReplaceStudentViewModel> _affectedStudents;
@@ -45,7 +45,7 @@ namespace GTP.DialogWindows
             this.ApplyThemeTitleBar();
 
             _replaceResult = replaceResult;
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
 
             InitializeData();
@@ -97,7 +97,7 @@ namespace GTP.DialogWindows
         {
             _logger.LogDebug($"FindAffectedStudents: Looking for students with OfferingId: {_replaceResult.SourceOffering.Id} ({_replaceResult.SourceOffering.Acronym})");
 
-            var allStudents = _dDataService.StudentsCollection.ToList();
+            var allStudents = _dataServiceProxy.StudentsCollection.ToList();
             _logger.LogDebug($"Total students in collection: {allStudents.Count}");
 
             var affectedStudents = new List<Student>();
@@ -294,7 +294,7 @@ namespace GTP.DialogWindows
                         // is marked as failed.
                         try
                         {
-                            await _dDataService.UpdateStudentAsync(student);
+                            await _dataServiceProxy.UpdateStudentAsync(student);
                         }
                         catch
                         {

@@ -30,7 +30,7 @@ namespace GTP.DialogWindows
     /// </summary>
     public partial class ReplaceOfferingsPreviewDialog : Window
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger _logger;
         private readonly ReplaceOfferingsResult _replaceResult;
         /// <summary>
@@ -54,7 +54,7 @@ namespace GTP.DialogWindows
             this.ApplyThemeTitleBar();
 
             _replaceResult = replaceResult;
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
 
             // Runs last because it writes to the grid, the replace button and the summary text,
@@ -102,7 +102,7 @@ namespace GTP.DialogWindows
                 _replaceResult.SourceOffering.Id, _replaceResult.SourceOffering.Acronym);
 
             // Start with all students
-            var allStudents = _dDataService.StudentsCollection.ToList();
+            var allStudents = _dataServiceProxy.StudentsCollection.ToList();
             _logger.LogDebug("Total students in collection: {Count}", allStudents.Count);
 
             List<Student> affectedStudents = [];
@@ -204,7 +204,7 @@ namespace GTP.DialogWindows
                 // Passes the full student collection, the children about to move and the target
                 // offering to the capacity service.
                 var violations = OfferingCapacityService.FindProjectedViolations(
-                    _dDataService.StudentsCollection,
+                    _dataServiceProxy.StudentsCollection,
                     _affectedStudents!.Select(vm => vm.Student),
                     new[] { _replaceResult.TargetOffering });
 
@@ -323,7 +323,7 @@ namespace GTP.DialogWindows
                         // removal and addition are undone in memory.
                         try
                         {
-                            await _dDataService.UpdateStudentAsync(student);
+                            await _dataServiceProxy.UpdateStudentAsync(student);
                         }
                         catch
                         {

@@ -15,7 +15,7 @@ namespace GTP.Dialogs
 {
     public partial class ImportPreviewDialog : Window
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger _logger;
         private readonly ImportResult _importResult;
         private ObservableCollection<ImportStudentViewModel> _students;
@@ -28,7 +28,7 @@ namespace GTP.Dialogs
             this.ApplyThemeTitleBar();
 
             _importResult = importResult;
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
 
             InitializeData();
@@ -105,7 +105,7 @@ namespace GTP.Dialogs
                 {
                     // The class list is fetched again for each name so that a class added in an
                     // earlier pass is seen and not created twice when names differ only in case.
-                    var existingClass = (await _dDataService.GetAllSchoolClassesAsync())
+                    var existingClass = (await _dataServiceProxy.GetAllSchoolClassesAsync())
                         .FirstOrDefault(sc => string.Equals(sc.Name, schoolClass.Name, StringComparison.OrdinalIgnoreCase));
 
                     if (existingClass == null)
@@ -114,7 +114,7 @@ namespace GTP.Dialogs
                         {
                             Name = schoolClass.Name
                         };
-                        await _dDataService.AddSchoolClassAsync(newClass);
+                        await _dataServiceProxy.AddSchoolClassAsync(newClass);
                     }
                 }
                 catch (Exception ex)
@@ -153,7 +153,7 @@ namespace GTP.Dialogs
                 {
                     // The list is reloaded per child because the classes created above exist only
                     // in the data service, not in any local list.
-                    var schoolClass = (await _dDataService.GetAllSchoolClassesAsync())
+                    var schoolClass = (await _dataServiceProxy.GetAllSchoolClassesAsync())
                     .FirstOrDefault(sc => string.Equals(sc.Name, studentVm.SchoolClassName, StringComparison.OrdinalIgnoreCase));
                      
                     if (schoolClass != null)
@@ -170,7 +170,7 @@ namespace GTP.Dialogs
                             Email = studentVm.Email
                         };
 
-                        await _dDataService.AddStudentAsync(student);
+                        await _dataServiceProxy.AddStudentAsync(student);
                         studentVm.IsProcessing = false;
                         studentVm.IsSuccess = true;
                         studentVm.StatusText = "Erfolgreich importiert";

@@ -22,7 +22,7 @@ public partial class ImportPreviewDialog
 {
     private readonly ILogger _logger;
     private readonly ImportResult _importResult;
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private ObservableCollection<ImportStudentViewModel> _students;
     /// <summary>
     /// Each counter goes up once per processed row. Nothing resets them; the import button is
@@ -39,7 +39,7 @@ public partial class ImportPreviewDialog
         InitializeComponent();
         this.ApplyThemeTitleBar();
         _importResult = importResult;
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         InitializeData();
     }
@@ -146,7 +146,7 @@ public partial class ImportPreviewDialog
         try
         {
             // Check if class exists
-            var existingClass = (await _dDataService.GetAllSchoolClassesAsync())
+            var existingClass = (await _dataServiceProxy.GetAllSchoolClassesAsync())
                 .FirstOrDefault(sc => string.Equals(sc.Name, schoolClass.Name, StringComparison.OrdinalIgnoreCase));
             
             if (existingClass == null)
@@ -156,7 +156,7 @@ public partial class ImportPreviewDialog
                 {
                     Name = schoolClass.Name
                 };
-                await _dDataService.AddSchoolClassAsync(newSchoolClass);
+                await _dataServiceProxy.AddSchoolClassAsync(newSchoolClass);
             }
         }
         catch (Exception ex)
@@ -201,7 +201,7 @@ public partial class ImportPreviewDialog
             // The class is looked up by name again for each child, including the classes created
             // in the first phase. If no class matches, the exception below sends the row down the
             // same error path as a failed add.
-            var schoolClass = (await _dDataService.GetAllSchoolClassesAsync())
+            var schoolClass = (await _dataServiceProxy.GetAllSchoolClassesAsync())
                 .FirstOrDefault(sc => string.Equals(sc.Name, studentVm.SchoolClassName, StringComparison.OrdinalIgnoreCase));
                 
             if (schoolClass != null)
@@ -218,7 +218,7 @@ public partial class ImportPreviewDialog
                     Email = studentVm.Email
                 };
                 
-                await _dDataService.AddStudentAsync(student);
+                await _dataServiceProxy.AddStudentAsync(student);
                 studentVm.IsProcessing = false;
                 studentVm.IsSuccess = true;
                 studentVm.StatusText = "Erfolgreich importiert";

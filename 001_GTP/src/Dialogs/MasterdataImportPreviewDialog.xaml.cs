@@ -20,7 +20,7 @@ namespace GTP.Dialogs;
 public partial class MasterdataImportPreviewDialog : Window
 {
     private readonly MasterdataImportResult _importResult;
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger _logger;
     private int _importedCount;
 
@@ -91,7 +91,7 @@ public partial class MasterdataImportPreviewDialog : Window
         InitializeComponent();
         this.ApplyThemeTitleBar();
         _importResult = importResult;
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
 
         if (importResult.ImportedTeachers.Count > 0)
@@ -136,7 +136,7 @@ public partial class MasterdataImportPreviewDialog : Window
 
         foreach (var teacher in _importResult.ImportedTeachers.Where(t => !t.IsDuplicate))
         {
-            if (!await TryAddAsync(teacher.Name, () => _dDataService.AddTeacherAsync(new Teacher
+            if (!await TryAddAsync(teacher.Name, () => _dataServiceProxy.AddTeacherAsync(new Teacher
             {
                 Name = teacher.Name,
                 AdditionalInformation = teacher.AdditionalInformation
@@ -148,7 +148,7 @@ public partial class MasterdataImportPreviewDialog : Window
 
         foreach (var schoolClass in _importResult.ImportedSchoolClasses.Where(c => !c.IsDuplicate))
         {
-            if (!await TryAddAsync(schoolClass.Name, () => _dDataService.AddSchoolClassAsync(new SchoolClass
+            if (!await TryAddAsync(schoolClass.Name, () => _dataServiceProxy.AddSchoolClassAsync(new SchoolClass
             {
                 Name = schoolClass.Name,
                 AdditionalInformation = schoolClass.AdditionalInformation,
@@ -162,7 +162,7 @@ public partial class MasterdataImportPreviewDialog : Window
 
         foreach (var offering in _importResult.ImportedOfferings.Where(o => !o.IsDuplicate && !o.HasError))
         {
-            if (!await TryAddAsync(offering.Acronym, () => _dDataService.AddOfferingAsync(new Offering
+            if (!await TryAddAsync(offering.Acronym, () => _dataServiceProxy.AddOfferingAsync(new Offering
             {
                 Acronym = offering.Acronym,
                 Name = offering.Name,

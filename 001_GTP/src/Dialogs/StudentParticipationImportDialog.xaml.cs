@@ -19,7 +19,7 @@ namespace GTP.Dialogs;
 public partial class StudentParticipationImportDialog : Window
 {
     private readonly StudentParticipationImportResult _importResult;
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger _logger;
     private int _updatedCount;
 
@@ -28,7 +28,7 @@ public partial class StudentParticipationImportDialog : Window
         InitializeComponent();
         this.ApplyThemeTitleBar();
         _importResult = importResult;
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
 
         foreach (var (header, path) in new[]
@@ -78,7 +78,7 @@ public partial class StudentParticipationImportDialog : Window
                     }
                 }
 
-                await _dDataService.UpdateStudentAsync(student);
+                await _dataServiceProxy.UpdateStudentAsync(student);
                 _updatedCount++;
             }
             catch (Exception ex)

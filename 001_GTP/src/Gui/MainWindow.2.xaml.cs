@@ -33,7 +33,7 @@ namespace GTP.Gui
     /// </summary>
     public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged
     {
-        public readonly IDataService _dDataService;
+        public readonly IDataService _dataService;
         
         private readonly ILogger<MainWindow> _logger;
         private readonly IConfigurationService _configurationService;
@@ -149,7 +149,7 @@ namespace GTP.Gui
             try
             {
                 _logger = logger;
-                _dDataService = unitOfWork;
+                _dataService = unitOfWork;
                 _configurationService = configurationService;
                 _serviceProvider = serviceProvider;
                 _backupService = backupService;

@@ -41,7 +41,7 @@ namespace GTP.Gui
         /// Window_ContentRendered does not read this field; it resolves IDataService again from the
         /// service provider.
         /// </summary>
-        public readonly IDataService _dDataService;
+        public readonly IDataService _dataService;
 
         /// <summary>
         /// Used by every handler in this window. Most methods catch their own exceptions and only
@@ -288,7 +288,7 @@ namespace GTP.Gui
             try
             {
                 _logger = logger;
-                _dDataService = unitOfWork;
+                _dataService = unitOfWork;
                 _configurationService = configurationService;
                 _serviceProvider = serviceProvider;
                 _backupService = backupService;
@@ -530,7 +530,7 @@ namespace GTP.Gui
                 // DataService decides whether to use local data or proxy for cloud data
                 _logger.LogInformation("Loading application data via DataService");
                 
-                // Resolved again from the provider here, not read from _dDataService.
+                // Resolved again from the provider here, not read from _dataService.
                 var dataService = _serviceProvider.GetService<IDataService>();
                 // A null service goes to the else branch, which throws into the outer catch.
                 if (dataService != null)

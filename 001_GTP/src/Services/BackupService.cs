@@ -20,7 +20,7 @@ namespace GTP.Services
         private readonly ILogger<BackupService> _logger;
         private readonly IConfigurationService _configurationService;
         private readonly BackupRepository _backupRepository;
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
 
         public BackupService(
             ILogger<BackupService> logger,
@@ -31,7 +31,7 @@ namespace GTP.Services
             _logger = logger;
             _configurationService = configurationService;
             _backupRepository = backupRepository;
-            _dDataService = dataService;
+            _dataServiceProxy = dataService;
         }
 
         /// <summary>
@@ -394,7 +394,7 @@ namespace GTP.Services
                 _logger.LogDebug("🔧 Starting SQLite backup: {SourceDbPath} -> {TargetPath}", sourceDbPath, targetPath);
                 
                 // Diese Methode wird die Backup-Datenbankversion erstellen
-                await _dDataService.CreateSqliteBackupAsync(targetPath);
+                await _dataServiceProxy.CreateSqliteBackupAsync(targetPath);
                 
                 _logger.LogDebug("✅ SQLite backup completed successfully");
             }
@@ -423,7 +423,7 @@ namespace GTP.Services
             {
                 _logger.LogDebug("🔧 Starting SQLite backup restore: {BackupPath} -> {TargetDbPath}", backupPath, targetDbPath);
                 
-                await _dDataService.RestoreSqliteBackupAsync(backupPath, targetDbPath);
+                await _dataServiceProxy.RestoreSqliteBackupAsync(backupPath, targetDbPath);
                 
                 _logger.LogDebug("✅ SQLite backup restore completed successfully");
             }
@@ -444,10 +444,10 @@ namespace GTP.Services
             try
             {
                 // Verwende die bereits geladenen Collections aus dem DataService, keine DB-Queries
-                var childrenCount = _dDataService.StudentsCollection?.Count ?? 0;
-                var teachersCount = _dDataService.TeachersCollection?.Count ?? 0;
-                var classesCount = _dDataService.SchoolClassesCollection?.Count ?? 0;
-                var offeringsCount = _dDataService.OfferingsCollection?.Count ?? 0;
+                var childrenCount = _dataServiceProxy.StudentsCollection?.Count ?? 0;
+                var teachersCount = _dataServiceProxy.TeachersCollection?.Count ?? 0;
+                var classesCount = _dataServiceProxy.SchoolClassesCollection?.Count ?? 0;
+                var offeringsCount = _dataServiceProxy.OfferingsCollection?.Count ?? 0;
 
                 var statisticsInfo = $"Datenstand: {childrenCount} Kinder, {teachersCount} Lehrkräfte, {classesCount} Klassen, {offeringsCount} Angebote";
                 _logger.LogDebug("Database statistics collected: {Statistics}", statisticsInfo);

@@ -17,12 +17,12 @@ namespace GTP.Services;
 /// </summary>
 public class DuplicateDetectionService
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger _logger;
 
     public DuplicateDetectionService(IDataServiceProxy dataService, ILogger logger)
     {
-        this._dDataService = dataService;
+        this._dataServiceProxy = dataService;
         this._logger = logger;
     }
 
@@ -39,8 +39,8 @@ public class DuplicateDetectionService
 
         // Both lists are fetched once before the loop, so matching runs in memory at a cost of
         // imported × existing comparisons.
-        var existingStudents = (await this._dDataService.GetAllStudentsAsync()).ToList();
-        var schoolClasses = (await this._dDataService.GetAllSchoolClassesAsync()).ToList();
+        var existingStudents = (await this._dataServiceProxy.GetAllStudentsAsync()).ToList();
+        var schoolClasses = (await this._dataServiceProxy.GetAllSchoolClassesAsync()).ToList();
 
         foreach (var student in importResult.ImportedStudents)
         {

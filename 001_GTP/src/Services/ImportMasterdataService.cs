@@ -13,12 +13,12 @@ namespace GTP.Services
     /// </summary>
     public class ImportMasterdataService
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<ImportMasterdataService> _logger;
 
         public ImportMasterdataService(IDataServiceProxy unitOfWork, ILogger<ImportMasterdataService> logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
         }
 
@@ -40,8 +40,8 @@ namespace GTP.Services
                 ValidateOfferingsHeader(worksheet);
 
                 var offerings = new List<ImportedMasterdataOffering>();
-                var existingOfferings = await _dDataService.GetAllOfferingsAsync();
-                var existingTeachers = await _dDataService.GetAllTeachersAsync();
+                var existingOfferings = await _dataServiceProxy.GetAllOfferingsAsync();
+                var existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
 
                 // RangeUsed returns null on a sheet with no used cells, so the count falls back to
                 // 0 and the loop below never runs. RowCount counts rows of the used range, not the
@@ -187,7 +187,7 @@ namespace GTP.Services
                 ValidateTeachersHeader(worksheet);
 
                 var teachers = new List<ImportedMasterdataTeacher>();
-                var existingTeachers = await _dDataService.GetAllTeachersAsync();
+                var existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
 
                 var rowCount = worksheet.RangeUsed()?.RowCount() ?? 0;
 
@@ -256,8 +256,8 @@ namespace GTP.Services
                 ValidateSchoolClassesHeader(worksheet);
 
                 var schoolClasses = new List<ImportedMasterdataSchoolClass>();
-                var existingClasses = await _dDataService.GetAllSchoolClassesAsync();
-                var existingTeachers = await _dDataService.GetAllTeachersAsync();
+                var existingClasses = await _dataServiceProxy.GetAllSchoolClassesAsync();
+                var existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
 
                 var rowCount = worksheet.RangeUsed()?.RowCount() ?? 0;
 
@@ -346,9 +346,9 @@ namespace GTP.Services
                 // Validierung des Datei-Headers
                 ValidateStudentParticipationsHeader(worksheet);
 
-                var students = await _dDataService.GetAllStudentsAsync();
-                var offerings = await _dDataService.GetAllOfferingsAsync();
-                var schoolClasses = await _dDataService.GetAllSchoolClassesAsync();
+                var students = await _dataServiceProxy.GetAllStudentsAsync();
+                var offerings = await _dataServiceProxy.GetAllOfferingsAsync();
+                var schoolClasses = await _dataServiceProxy.GetAllSchoolClassesAsync();
                 var participations = new List<ImportedStudentParticipation>();
 
                 var rowCount = worksheet.RangeUsed()?.RowCount() ?? 0;
@@ -600,8 +600,8 @@ namespace GTP.Services
             worksheet.Cell(1, 8).Value = "Freitag";
 
             // Echte Daten aus der Datenbank laden
-            var students = await _dDataService.GetAllStudentsAsync();
-            var offerings = await _dDataService.GetAllOfferingsAsync();
+            var students = await _dataServiceProxy.GetAllStudentsAsync();
+            var offerings = await _dataServiceProxy.GetAllOfferingsAsync();
 
             // Echte Beispieldaten basierend auf vorhandenen Daten
             int currentRow = 2;

@@ -16,13 +16,13 @@ namespace GTP.Services;
 
 public class ImportService : IImportService
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<ImportService> _logger;
     private readonly Window _parentWindow;
 
     public ImportService(IDataServiceProxy unitOfWork, ILogger<ImportService> logger, Window parentWindow)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         _parentWindow = parentWindow;
     }
@@ -46,10 +46,10 @@ public class ImportService : IImportService
             if (importResult != null && importResult.ImportedStudents.Any())
             {
                 // Children already stored (same name and class) start deselectable in the preview.
-                await new DuplicateDetectionService(_dDataService, _logger).MarkDuplicatesAsync(importResult);
+                await new DuplicateDetectionService(_dataServiceProxy, _logger).MarkDuplicatesAsync(importResult);
 
                 // Show preview dialog
-                var previewDialog = new ImportPreviewDialog(importResult, _dDataService, _logger)
+                var previewDialog = new ImportPreviewDialog(importResult, _dataServiceProxy, _logger)
                 {
                     Owner = _parentWindow
                 };
@@ -63,8 +63,8 @@ public class ImportService : IImportService
                     _logger.LogInformation("Import successful, reloading affected entity types");
 
                     // Reload specific entity types instead of all data
-                    await _dDataService.LoadEntityTypeAsync<Student>();
-                    await _dDataService.LoadEntityTypeAsync<SchoolClass>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Student>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
 
                     _logger.LogInformation("Entity types reloaded after import");
                 }

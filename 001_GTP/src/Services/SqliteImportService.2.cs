@@ -20,13 +20,13 @@ namespace GTP.Services;
 /// </summary>
 public class SqliteImportService
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<SqliteImportService> _logger;
     private readonly System.Windows.Window _parentWindow;
 
     public SqliteImportService(IDataServiceProxy unitOfWork, ILogger<SqliteImportService> logger, System.Windows.Window parentWindow)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         _parentWindow = parentWindow;
     }
@@ -64,7 +64,7 @@ public class SqliteImportService
                     EntityType = "Lehrkräfte"
                 };
 
-                IEnumerable<Teacher> existingTeachers = await _dDataService.GetAllTeachersAsync();
+                IEnumerable<Teacher> existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
 
                 foreach (ImportedTeacher teacher in importResult.Teachers)
                 {
@@ -94,7 +94,7 @@ public class SqliteImportService
                 teachersImportResult.ValidCount = teachersImportResult.ImportedTeachers.Count(t => !t.IsDuplicate);
                 teachersImportResult.DuplicateCount = teachersImportResult.ImportedTeachers.Count(t => t.IsDuplicate);
 
-                MasterdataImportPreviewDialog teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dDataService, _logger)
+                MasterdataImportPreviewDialog teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dataServiceProxy, _logger)
                 {
                     Owner = _parentWindow,
                     Title = "SQLite-Import - Lehrkräfte (zuerst importieren)"
@@ -107,7 +107,7 @@ public class SqliteImportService
                 {
                     success = true;
                     // Import was performed by the dialog, reload teachers now that they are imported
-                    await _dDataService.LoadEntityTypeAsync<Teacher>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
                 }
             }
 
@@ -122,8 +122,8 @@ public class SqliteImportService
                 // Teachers are fetched again after the teacher dialog, so offerings can link to
                 // teachers that were just imported. The list from the teacher step would not
                 // contain them.
-                IEnumerable<Teacher> existingTeachers = await _dDataService.GetAllTeachersAsync();
-                IEnumerable<Offering> existingOfferings = await _dDataService.GetAllOfferingsAsync();
+                IEnumerable<Teacher> existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
+                IEnumerable<Offering> existingOfferings = await _dataServiceProxy.GetAllOfferingsAsync();
 
                 foreach (ImportedOffering offering in importResult.Offerings)
                 {
@@ -195,7 +195,7 @@ public class SqliteImportService
                 offeringsImportResult.DuplicateCount = offeringsImportResult.ImportedOfferings.Count(o => o.IsDuplicate);
                 offeringsImportResult.ErrorCount = offeringsImportResult.ImportedOfferings.Count(o => o.HasError);
 
-                MasterdataImportPreviewDialog offeringsDialog = new MasterdataImportPreviewDialog(offeringsImportResult, _dDataService, _logger)
+                MasterdataImportPreviewDialog offeringsDialog = new MasterdataImportPreviewDialog(offeringsImportResult, _dataServiceProxy, _logger)
                 {
                     Owner = _parentWindow,
                     Title = "SQLite-Import - Angebote (nach Lehrkräfte-Import)"
@@ -215,8 +215,8 @@ public class SqliteImportService
                 _logger.LogInformation("SQLite import successful, reloading affected entity types");
                 
                 // Reload affected entity types to ensure UI is updated
-                await _dDataService.LoadEntityTypeAsync<Teacher>();
-                await _dDataService.LoadEntityTypeAsync<Offering>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Offering>();
                 
                 _logger.LogInformation("Entity types reloaded after SQLite import");
             }
@@ -588,7 +588,7 @@ public class SqliteImportService
                 EntityType = "Lehrkräfte"
             };
 
-            IEnumerable<Teacher> existingTeachers = await _dDataService.GetAllTeachersAsync();
+            IEnumerable<Teacher> existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
 
             foreach (ImportedTeacher teacher in importResult.Teachers)
             {
@@ -618,7 +618,7 @@ public class SqliteImportService
             teachersImportResult.ValidCount = teachersImportResult.ImportedTeachers.Count(t => !t.IsDuplicate);
             teachersImportResult.DuplicateCount = teachersImportResult.ImportedTeachers.Count(t => t.IsDuplicate);
 
-            MasterdataImportPreviewDialog teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dDataService, _logger)
+            MasterdataImportPreviewDialog teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dataServiceProxy, _logger)
             {
                 Owner = _parentWindow,
                 Title = "SQLite-Import - Nur Lehrkräfte"
@@ -629,7 +629,7 @@ public class SqliteImportService
             {
                 success = true;
                 // Import was performed by the dialog, reload teachers
-                await _dDataService.LoadEntityTypeAsync<Teacher>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
                 _logger.LogInformation("SQLite teachers-only import successful");
             }
 
@@ -671,8 +671,8 @@ public class SqliteImportService
                 EntityType = "Angebote"
             };
 
-            IEnumerable<Teacher> existingTeachers = await _dDataService.GetAllTeachersAsync();
-            IEnumerable<Offering> existingOfferings = await _dDataService.GetAllOfferingsAsync();
+            IEnumerable<Teacher> existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
+            IEnumerable<Offering> existingOfferings = await _dataServiceProxy.GetAllOfferingsAsync();
 
             foreach (ImportedOffering offering in importResult.Offerings)
             {
@@ -738,7 +738,7 @@ public class SqliteImportService
             offeringsImportResult.DuplicateCount = offeringsImportResult.ImportedOfferings.Count(o => o.IsDuplicate);
             offeringsImportResult.ErrorCount = offeringsImportResult.ImportedOfferings.Count(o => o.HasError);
 
-            MasterdataImportPreviewDialog offeringsDialog = new MasterdataImportPreviewDialog(offeringsImportResult, _dDataService, _logger)
+            MasterdataImportPreviewDialog offeringsDialog = new MasterdataImportPreviewDialog(offeringsImportResult, _dataServiceProxy, _logger)
             {
                 Owner = _parentWindow,
                 Title = "SQLite-Import - Nur Angebote"
@@ -749,7 +749,7 @@ public class SqliteImportService
             {
                 success = true;
                 // Import was performed by the dialog, reload offerings
-                await _dDataService.LoadEntityTypeAsync<Offering>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Offering>();
                 _logger.LogInformation("SQLite offerings-only import successful");
             }
 
@@ -800,8 +800,8 @@ public class SqliteImportService
             if (success)
             {
                 // SchoolClass is reloaded as well, because the student import can create classes.
-                await _dDataService.LoadEntityTypeAsync<SchoolClass>();
-                await _dDataService.LoadEntityTypeAsync<Student>();
+                await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Student>();
                 _logger.LogInformation("SQLite students import successful");
             }
             
@@ -823,7 +823,7 @@ public class SqliteImportService
         // Existing names are read once before the loop. If the source file holds two classes whose
         // names differ only by case, both can be added here, because this method does not
         // deduplicate them.
-        IEnumerable<SchoolClass> existingClasses = await _dDataService.GetAllSchoolClassesAsync();
+        IEnumerable<SchoolClass> existingClasses = await _dataServiceProxy.GetAllSchoolClassesAsync();
         List<ImportedSchoolClass> classesToImport = new List<ImportedSchoolClass>();
 
         foreach (ImportedSchoolClass importedClass in schoolClasses)
@@ -854,7 +854,7 @@ public class SqliteImportService
 
                 // Each class is saved on its own. If a save fails partway, the classes saved
                 // before it stay in the database.
-                await _dDataService.AddSchoolClassAsync(schoolClass);
+                await _dataServiceProxy.AddSchoolClassAsync(schoolClass);
             }
             
             _logger.LogInformation($"Successfully imported {classesToImport.Count} school classes");
@@ -876,8 +876,8 @@ public class SqliteImportService
             EntityType = "Schüler"
         };
 
-        IEnumerable<Student> existingStudents = await _dDataService.GetAllStudentsAsync();
-        IEnumerable<SchoolClass> existingSchoolClasses = await _dDataService.GetAllSchoolClassesAsync();
+        IEnumerable<Student> existingStudents = await _dataServiceProxy.GetAllStudentsAsync();
+        IEnumerable<SchoolClass> existingSchoolClasses = await _dataServiceProxy.GetAllSchoolClassesAsync();
 
         foreach (ImportedStudent student in students)
         {
@@ -931,7 +931,7 @@ public class SqliteImportService
         importResult.ErrorCount = 0; // SQLite doesn't have validation errors, just duplicates
 
         // Show existing preview dialog with Import button
-        ImportPreviewDialog dialog = new ImportPreviewDialog(importResult, _dDataService, _logger)
+        ImportPreviewDialog dialog = new ImportPreviewDialog(importResult, _dataServiceProxy, _logger)
         {
             Owner = _parentWindow,
             Title = "SQLite-Import - Nur Schüler"
@@ -948,8 +948,8 @@ public class SqliteImportService
     private async Task ImportParticipationsIfPossible(List<ImportedParticipation> participations, SqliteImportResult originalData)
     {
         int importedCount = 0;
-        IEnumerable<Student> existingStudents = await _dDataService.GetAllStudentsAsync();
-        IEnumerable<Offering> existingOfferings = await _dDataService.GetAllOfferingsAsync();
+        IEnumerable<Student> existingStudents = await _dataServiceProxy.GetAllStudentsAsync();
+        IEnumerable<Offering> existingOfferings = await _dataServiceProxy.GetAllOfferingsAsync();
 
         // The HashSet holds each student once, however many participations they gain in this run.
         HashSet<Student> studentsToUpdate = new HashSet<Student>();
@@ -1001,7 +1001,7 @@ public class SqliteImportService
         // Update all students that have new participations
         foreach (Student student in studentsToUpdate)
         {
-            await _dDataService.UpdateStudentAsync(student);
+            await _dataServiceProxy.UpdateStudentAsync(student);
         }
 
         _logger.LogInformation($"Imported {importedCount} participations for {studentsToUpdate.Count} students");

@@ -37,7 +37,7 @@ namespace GTP.Services
         /// reloading entity caches after an import, and being handed to the preview dialogs, which
         /// do the actual storing.
         /// </summary>
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<SqliteImportService> _logger;
         /// <summary>
         /// Set as Owner on every preview dialog so each one opens modal over this window.
@@ -53,7 +53,7 @@ namespace GTP.Services
             ILogger<SqliteImportService> logger,
             Window parentWindow)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             _parentWindow = parentWindow;
         }
@@ -102,7 +102,7 @@ namespace GTP.Services
                     var teachersImportResult = new MasterdataImportResult { EntityType = "Lehrkräfte" };
                     // Read once before the loop. The comparison below ignores case, so "Meier" in
                     // the file and "meier" in the database count as the same teacher.
-                    var existingTeachers = await _dDataService.GetAllTeachersAsync();
+                    var existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
 
                     foreach (var teacher in importResult.Teachers)
                     {
@@ -135,7 +135,7 @@ namespace GTP.Services
 
                     // Storing happens inside the dialog when the user confirms. This method only
                     // reads whether the dialog was accepted.
-                    var teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dDataService, _logger)
+                    var teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dataServiceProxy, _logger)
                     {
                         Owner = _parentWindow,
                         Title = "SQLite-Import - Lehrkräfte (zuerst importieren)"
@@ -147,7 +147,7 @@ namespace GTP.Services
                     {
                         importSuccess = true;
                         // IMPORTANT: Refresh teachers data in Data Service immediately
-                        await _dDataService.LoadEntityTypeAsync<Teacher>();
+                        await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
                     }
                 }
 
@@ -158,8 +158,8 @@ namespace GTP.Services
                     // Teachers are read again here instead of reusing the list from step 1. That
                     // way, after the reload above, an offering whose teacher was stored a moment
                     // ago gets a TeacherId instead of a "not found" warning.
-                    var existingTeachers = await _dDataService.GetAllTeachersAsync();
-                    var existingOfferings = await _dDataService.GetAllOfferingsAsync();
+                    var existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
+                    var existingOfferings = await _dataServiceProxy.GetAllOfferingsAsync();
 
                     // Each file offering becomes a preview row. A teacher is linked by name only;
                     // the file's TeacherId is not copied over.
@@ -240,7 +240,7 @@ namespace GTP.Services
                     teachersImportResult.DuplicateCount = teachersImportResult.ImportedOfferings.Count(o => o.IsDuplicate);
                     teachersImportResult.ErrorCount = teachersImportResult.ImportedOfferings.Count(o => o.HasError);
 
-                    var offeringsDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dDataService, _logger)
+                    var offeringsDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dataServiceProxy, _logger)
                     {
                         Owner = _parentWindow,
                         Title = "SQLite-Import - Angebote (nach Lehrkräfte-Import)"
@@ -257,8 +257,8 @@ namespace GTP.Services
                 if (importSuccess)
                 {
                     _logger.LogInformation("SQLite import successful, reloading affected entity types");
-                    await _dDataService.LoadEntityTypeAsync<Teacher>();
-                    await _dDataService.LoadEntityTypeAsync<Offering>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Offering>();
                     _logger.LogInformation("Entity types reloaded after SQLite import");
                 }
 
@@ -766,7 +766,7 @@ namespace GTP.Services
                 var teachersImportResult = new MasterdataImportResult { EntityType = "Lehrkräfte" };
                 // Existing names are compared ignoring case, so a teacher already stored as
                 // "meier" marks the file's "Meier" as a duplicate.
-                var existingTeachers = await _dDataService.GetAllTeachersAsync();
+                var existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
 
                 foreach (var teacher in importResult.Teachers)
                 {
@@ -795,7 +795,7 @@ namespace GTP.Services
                 teachersImportResult.ValidCount = teachersImportResult.ImportedTeachers.Count(t => !t.IsDuplicate);
                 teachersImportResult.DuplicateCount = teachersImportResult.ImportedTeachers.Count(t => t.IsDuplicate);
 
-                var teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dDataService, _logger)
+                var teachersDialog = new MasterdataImportPreviewDialog(teachersImportResult, _dataServiceProxy, _logger)
                 {
                     Owner = _parentWindow,
                     Title = "SQLite-Import - Nur Lehrkräfte"
@@ -806,7 +806,7 @@ namespace GTP.Services
                 if (teachersDialog.ShowDialog() == true)
                 {
                     importSuccess = true;
-                    await _dDataService.LoadEntityTypeAsync<Teacher>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
                     _logger.LogInformation("SQLite teachers-only import successful");
                 }
 
@@ -848,8 +848,8 @@ namespace GTP.Services
                 var offeringsImportResult = new MasterdataImportResult { EntityType = "Angebote" };
                 // Read once before the loop, so each offering is matched against the same snapshot
                 // of teachers and offerings.
-                var existingTeachers = await _dDataService.GetAllTeachersAsync();
-                var existingOfferings = await _dDataService.GetAllOfferingsAsync();
+                var existingTeachers = await _dataServiceProxy.GetAllTeachersAsync();
+                var existingOfferings = await _dataServiceProxy.GetAllOfferingsAsync();
 
                 foreach (var offering in importResult.Offerings)
                 {
@@ -918,7 +918,7 @@ namespace GTP.Services
                 offeringsImportResult.DuplicateCount = offeringsImportResult.ImportedOfferings.Count(o => o.IsDuplicate);
                 offeringsImportResult.ErrorCount = offeringsImportResult.ImportedOfferings.Count(o => o.HasError);
 
-                var offeringsDialog = new MasterdataImportPreviewDialog(offeringsImportResult, _dDataService, _logger)
+                var offeringsDialog = new MasterdataImportPreviewDialog(offeringsImportResult, _dataServiceProxy, _logger)
                 {
                     Owner = _parentWindow,
                     Title = "SQLite-Import - Nur Angebote"
@@ -928,7 +928,7 @@ namespace GTP.Services
                 {
                     importSuccess = true;
                     // Only the offering cache is reloaded; teachers are not touched by this path.
-                    await _dDataService.LoadEntityTypeAsync<Offering>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Offering>();
                     _logger.LogInformation("SQLite offerings-only import successful");
                 }
 
@@ -977,8 +977,8 @@ namespace GTP.Services
                     // method returns.
                     await ImportParticipationsIfPossible(importResult.Participations, importResult, showSummary: true);
 
-                    await _dDataService.LoadEntityTypeAsync<SchoolClass>();
-                    await _dDataService.LoadEntityTypeAsync<Student>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Student>();
                     _logger.LogInformation("SQLite students import successful");
                 }
 
@@ -1021,8 +1021,8 @@ namespace GTP.Services
 
                 // Both lists are used only for the emptiness checks below; the matching step reads
                 // its own lists.
-                var existingStudents = (await _dDataService.GetAllStudentsAsync()).ToList();
-                var offerings = (await _dDataService.GetAllOfferingsAsync()).ToList();
+                var existingStudents = (await _dataServiceProxy.GetAllStudentsAsync()).ToList();
+                var offerings = (await _dataServiceProxy.GetAllOfferingsAsync()).ToList();
 
                 if (!existingStudents.Any())
                 {
@@ -1060,7 +1060,7 @@ namespace GTP.Services
 
                 // Only pupils are reloaded, because the new assignments were stored by updating
                 // pupils.
-                await _dDataService.LoadEntityTypeAsync<Student>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Student>();
                 _logger.LogInformation(
                     "SQLite participations-only import finished ({Count} rows in file)",
                     importResult.Participations.Count);
@@ -1076,7 +1076,7 @@ namespace GTP.Services
 
         private async Task<int> ImportSchoolClassesIfNeeded(List<ImportedSchoolClass> schoolClasses)
         {
-            var existingClasses = await _dDataService.GetAllSchoolClassesAsync();
+            var existingClasses = await _dataServiceProxy.GetAllSchoolClassesAsync();
             var classesToImport = new List<ImportedSchoolClass>();
 
             foreach (var importedClass in schoolClasses)
@@ -1103,7 +1103,7 @@ namespace GTP.Services
                         AdditionalInformation = schoolClass.AdditionalInformation
                     };
                     
-                    await _dDataService.AddSchoolClassAsync(newSchoolClass);
+                    await _dataServiceProxy.AddSchoolClassAsync(newSchoolClass);
                 }
                 
                 _logger.LogInformation($"Successfully imported {classesToImport.Count} school classes");
@@ -1122,7 +1122,7 @@ namespace GTP.Services
             var importResult = new ImportResult { EntityType = "Schüler" };
             // Read before the loop and used only to decide which class names from the file are
             // new.
-            var existingClasses = await _dDataService.GetAllSchoolClassesAsync();
+            var existingClasses = await _dataServiceProxy.GetAllSchoolClassesAsync();
 
             foreach (var student in students)
             {
@@ -1141,7 +1141,7 @@ namespace GTP.Services
             }
 
             // Mark duplicates
-            var duplicateDetectionService = new DuplicateDetectionService(_dDataService, _logger);
+            var duplicateDetectionService = new DuplicateDetectionService(_dataServiceProxy, _logger);
             // Duplicate flags are set on the preview rows before the dialog opens, so the preview
             // can show them.
             await duplicateDetectionService.MarkDuplicatesAsync(importResult);
@@ -1167,7 +1167,7 @@ namespace GTP.Services
             // Set to zero explicitly before the counts are shown in the preview.
             importResult.ErrorCount = 0;
 
-            var dialog = new ImportPreviewDialog(importResult, _dDataService, _logger)
+            var dialog = new ImportPreviewDialog(importResult, _dataServiceProxy, _logger)
             {
                 Owner = _parentWindow,
                 Title = "SQLite-Import - Nur Schüler"
@@ -1203,8 +1203,8 @@ namespace GTP.Services
 
             // Both lists are read once. New assignments are added to these pupil objects in memory
             // and written back after the loop.
-            var existingStudents = (await _dDataService.GetAllStudentsFreshAsync()).ToList();
-            var offerings = (await _dDataService.GetAllOfferingsAsync()).ToList();
+            var existingStudents = (await _dataServiceProxy.GetAllStudentsFreshAsync()).ToList();
+            var offerings = (await _dataServiceProxy.GetAllOfferingsAsync()).ToList();
 
             var importedCount = 0;
             var missingStudent = 0;
@@ -1285,7 +1285,7 @@ namespace GTP.Services
             {
                 // Updates run one after another. An exception here propagates to the caller's
                 // catch, and the summary below is then not shown.
-                await _dDataService.UpdateStudentAsync(student);
+                await _dataServiceProxy.UpdateStudentAsync(student);
             }
 
             // The log entry records all four counters, whether or not a summary dialog follows.

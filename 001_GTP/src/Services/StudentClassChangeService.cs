@@ -11,14 +11,14 @@ namespace GTP.Services
     /// </summary>
     public class StudentClassChangeService : IStudentClassChangeService
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly IBackupService _backupService;
         private readonly ILogger<StudentClassChangeService> _logger;
 
         public StudentClassChangeService(IDataServiceProxy unitOfWork, IBackupService backupService,
             ILogger<StudentClassChangeService> logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _backupService = backupService;
             _logger = logger;
         }
@@ -68,7 +68,7 @@ namespace GTP.Services
         {
             try
             {
-                await _dDataService.ClearAllParticipationsAsync();
+                await _dataServiceProxy.ClearAllParticipationsAsync();
             }
             catch (Microsoft.EntityFrameworkCore.DbUpdateConcurrencyException ex)
             {
@@ -86,7 +86,7 @@ namespace GTP.Services
         {
             try
             {
-                await _dDataService.PerformClassChangeAsync();
+                await _dataServiceProxy.PerformClassChangeAsync();
             }
             catch (Microsoft.EntityFrameworkCore.DbUpdateConcurrencyException ex)
             {
@@ -120,15 +120,15 @@ namespace GTP.Services
                 // This ensures they all get the complete dataset
 
                 // Student ViewModel - students were moved during class change
-                await _dDataService.LoadEntityTypeAsync<Entities.Student>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Entities.Student>();
                 _logger.LogDebug("Student entities reloaded and events fired");
 
                 // School Class ViewModel - classes were modified/deleted during class change
-                await _dDataService.LoadEntityTypeAsync<Entities.SchoolClass>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Entities.SchoolClass>();
                 _logger.LogDebug("SchoolClass entities reloaded and events fired");
 
                 // Offering ViewModel - offerings may not be directly affected by class change, but reload anyway for consistency
-                await _dDataService.LoadEntityTypeAsync<Entities.Offering>();
+                await _dataServiceProxy.LoadEntityTypeAsync<Entities.Offering>();
                 _logger.LogDebug("Offering entities reloaded and events fired");
 
                 _logger.LogInformation("All ViewModels notified about school year change data updates");

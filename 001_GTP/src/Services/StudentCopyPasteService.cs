@@ -13,7 +13,7 @@ namespace GTP.Services
     /// </summary>
     public class StudentCopyPasteService : IStudentCopyPasteService
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<StudentCopyPasteService> _logger;
         private bool _isCopyModeActive;
         private object? _copyCellData;
@@ -52,7 +52,7 @@ namespace GTP.Services
 
         public StudentCopyPasteService(IDataServiceProxy unitOfWork, ILogger<StudentCopyPasteService> logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
         }
 
@@ -115,7 +115,7 @@ namespace GTP.Services
                     // Offerings are matched by acronym on the target day. An item without a match
                     // on that day is skipped silently, so the target may end up with fewer entries
                     // than the source.
-                    var offering = _dDataService.OfferingsCollection.FirstOrDefault(o => o.Acronym == item.Acronym && o.Day == targetDay);
+                    var offering = _dataServiceProxy.OfferingsCollection.FirstOrDefault(o => o.Acronym == item.Acronym && o.Day == targetDay);
                     if (offering != null)
                     {
                         var participation = new Participation
@@ -135,11 +135,11 @@ namespace GTP.Services
                     // updated.
                     if (targetStudent.Id == 0)
                     {
-                        await _dDataService.AddStudentAsync(targetStudent);
+                        await _dataServiceProxy.AddStudentAsync(targetStudent);
                     }
                     else
                     {
-                        await _dDataService.UpdateStudentAsync(targetStudent);
+                        await _dataServiceProxy.UpdateStudentAsync(targetStudent);
                     }
                     return new CopyPasteResult { Success = true };
                 }
@@ -198,7 +198,7 @@ namespace GTP.Services
         public async Task RevertAllChangesAsync()
         {
             // Revert all students with unsaved changes
-            var studentsWithChanges = _dDataService.StudentsCollection.Where(s =>
+            var studentsWithChanges = _dataServiceProxy.StudentsCollection.Where(s =>
                 s.OldParticipationsFriday != null || s.OldParticipationsThursday != null ||
                 s.OldParticipationsWednesday != null || s.OldParticipationsTuesday != null ||
                 s.OldParticipationsMonday != null);
@@ -236,7 +236,7 @@ namespace GTP.Services
 
                 try
                 {
-                    await _dDataService.UpdateStudentAsync(student);
+                    await _dataServiceProxy.UpdateStudentAsync(student);
                 }
                 catch (Microsoft.EntityFrameworkCore.DbUpdateConcurrencyException ex)
                 {
@@ -262,7 +262,7 @@ namespace GTP.Services
         private bool HasUnsavedChanges()
         {
             // Check if there are any students with unsaved changes (old participations exist)
-            return _dDataService.StudentsCollection.Any(s =>
+            return _dataServiceProxy.StudentsCollection.Any(s =>
                 s.OldParticipationsFriday != null || s.OldParticipationsThursday != null ||
                 s.OldParticipationsWednesday != null || s.OldParticipationsTuesday != null ||
                 s.OldParticipationsMonday != null);

@@ -10,12 +10,12 @@ namespace GTP.Services
     /// </summary>
     public class StudentDataService : IStudentDataService
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<StudentDataService> _logger;
 
         public StudentDataService(IDataServiceProxy unitOfWork, ILogger<StudentDataService> logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
         }
 
@@ -28,7 +28,7 @@ namespace GTP.Services
         {
             // Students are already loaded with full navigation properties (Participations.Offering)
             // by LoadAllEntitiesAsync, so we can sort from the fully loaded collection
-            return Task.FromResult<IEnumerable<Student>>(_dDataService.StudentsCollection
+            return Task.FromResult<IEnumerable<Student>>(_dataServiceProxy.StudentsCollection
                 .OrderBy(s => s.SchoolClass?.Name)
                 .ThenBy(s => s.LastName)
                 .ToList());
@@ -36,7 +36,7 @@ namespace GTP.Services
 
         public async Task<Student?> GetStudentByIdAsync(int id)
         {
-            return await _dDataService.GetStudentByIdAsync(id);
+            return await _dataServiceProxy.GetStudentByIdAsync(id);
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace GTP.Services
         {
             try
             {
-                await _dDataService.UpdateStudentAsync(student);
+                await _dataServiceProxy.UpdateStudentAsync(student);
             }
             catch (Microsoft.EntityFrameworkCore.DbUpdateConcurrencyException ex)
             {
@@ -75,7 +75,7 @@ namespace GTP.Services
         {
             try
             {
-                await _dDataService.DeleteStudentAsync(studentId);
+                await _dataServiceProxy.DeleteStudentAsync(studentId);
             }
             catch (Microsoft.EntityFrameworkCore.DbUpdateConcurrencyException ex)
             {

@@ -16,12 +16,12 @@ namespace GTP.Services;
 /// </summary>
 public class StudentReplaceOfferingsService : IStudentReplaceOfferingsService
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<StudentReplaceOfferingsService> _logger;
 
     public StudentReplaceOfferingsService(IDataServiceProxy unitOfWork, ILogger<StudentReplaceOfferingsService> logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
     }
 
@@ -56,10 +56,10 @@ public class StudentReplaceOfferingsService : IStudentReplaceOfferingsService
             _logger.LogDebug("Refreshing StudentsCollection before replace operation to ensure latest data");
             // Students are reloaded before the dialog so the name list and the preview work on
             // current server data.
-            await _dDataService.LoadEntityTypeAsync<Student>();
+            await _dataServiceProxy.LoadEntityTypeAsync<Student>();
 
             // Prepare data for the dialog
-            var allOfferings = _dDataService.OfferingsCollection
+            var allOfferings = _dataServiceProxy.OfferingsCollection
                 .Where(p => p.Day == day)
                 .OrderBy(o => o.OfferingType)
                 .ThenBy(o => o.Acronym)
@@ -79,7 +79,7 @@ public class StudentReplaceOfferingsService : IStudentReplaceOfferingsService
             }
 
             // Show the original angebotsauswahl dialog
-            var currentOfferings = _dDataService.OfferingsCollection
+            var currentOfferings = _dataServiceProxy.OfferingsCollection
                 .Where(o => o.Day == day)
                 .OrderBy(o => o.OfferingType)
                 .ThenBy(o => o.Acronym)
@@ -87,8 +87,8 @@ public class StudentReplaceOfferingsService : IStudentReplaceOfferingsService
                 .ToList();
 
             // Only the list matching the mode is passed; the other is null.
-            var classes = mode == ReplaceMode.ByClass ? _dDataService.SchoolClassesCollection.ToList() : null;
-            var students = mode == ReplaceMode.ByName ? _dDataService.StudentsCollection.ToList() : null;
+            var classes = mode == ReplaceMode.ByClass ? _dataServiceProxy.SchoolClassesCollection.ToList() : null;
+            var students = mode == ReplaceMode.ByName ? _dataServiceProxy.StudentsCollection.ToList() : null;
             var dialog = new GTP.DialogWindows.ReplaceOfferingsDialog(allOfferings, currentOfferings, mode, classes, students)
             {
                 Owner = WindowHelper.GetSafeOwner(),
@@ -101,7 +101,7 @@ public class StudentReplaceOfferingsService : IStudentReplaceOfferingsService
                 var replaceResult = dialog.GetReplaceResult();
 
                 // Show preview dialog
-                var previewDialog = new ReplaceOfferingsPreviewDialog(replaceResult, _dDataService, _logger)
+                var previewDialog = new ReplaceOfferingsPreviewDialog(replaceResult, _dataServiceProxy, _logger)
                 {
                     Owner = WindowHelper.GetSafeOwner(),
                 };

@@ -13,12 +13,12 @@ namespace GTP.Services;
 /// </summary>
 public class StudentStatisticsService : IStudentStatisticsService
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<StudentStatisticsService> _logger;
 
     public StudentStatisticsService(IDataServiceProxy unitOfWork, ILogger<StudentStatisticsService> logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
     }
 
@@ -32,7 +32,7 @@ public class StudentStatisticsService : IStudentStatisticsService
             var summary = new List<string>();
 
             // Classes from SchoolClasses table, sorted by number portion
-            var classes = _dDataService.SchoolClassesCollection
+            var classes = _dataServiceProxy.SchoolClassesCollection
                 .OrderBy(sc => ExtractClassNumber(sc.Name))
                 .ThenBy(sc => sc.Name)
                 .Select(sc => sc.Name)
@@ -52,15 +52,15 @@ public class StudentStatisticsService : IStudentStatisticsService
             }
 
             // Offerings
-            var offeringsCount = _dDataService.OfferingsCollection?.Count ?? 0;
+            var offeringsCount = _dataServiceProxy.OfferingsCollection?.Count ?? 0;
             summary.Add($"Anzahl Angebote: {offeringsCount}");
 
             // Students
-            var studentsCount = _dDataService.StudentsCollection?.Count ?? 0;
+            var studentsCount = _dataServiceProxy.StudentsCollection?.Count ?? 0;
             summary.Add($"Anzahl Kinder: {studentsCount}");
 
             // Teachers
-            var teachersCount = _dDataService.TeachersCollection?.Count ?? 0;
+            var teachersCount = _dataServiceProxy.TeachersCollection?.Count ?? 0;
             summary.Add($"Anzahl Lehrkräfte: {teachersCount}");
 
             // Example: "Klassen: 1a, 2b, 10c\nAnzahl Angebote: 12\nAnzahl Kinder: 80\nAnzahl

@@ -14,12 +14,12 @@ namespace GTP.Services;
 /// </summary>
 public class StudentUndoService : IStudentUndoService
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<StudentUndoService> _logger;
 
     public StudentUndoService(IDataServiceProxy unitOfWork, ILogger<StudentUndoService> logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
     }
 
@@ -55,7 +55,7 @@ public class StudentUndoService : IStudentUndoService
         {
             // The undo flag for the day is already cleared before this save; if the save throws,
             // the flag stays off and the snapshot is not restored.
-            await _dDataService.UpdateStudentAsync(student);
+            await _dataServiceProxy.UpdateStudentAsync(student);
             // Raised only after a successful save, so bound day columns refresh only when the
             // store accepted the change.
             RaiseParticipationPropertyChanges(student, day);

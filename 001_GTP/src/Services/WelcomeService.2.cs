@@ -21,7 +21,7 @@ public class WelcomeService : IWelcomeService
 {
     private readonly IConfigurationService _configurationService;
     private readonly IBackupService _backupService;
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<WelcomeService> _logger;
     private readonly IServiceProvider _serviceProvider;
     
@@ -36,7 +36,7 @@ public class WelcomeService : IWelcomeService
     {
         _configurationService = configurationService;
         _backupService = backupService;
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _serviceProvider = serviceProvider;
         _logger = logger;
     }
@@ -278,7 +278,7 @@ public class WelcomeService : IWelcomeService
             _logger.LogInformation("Executing SQL script via DataService");
             // The entire script is sent as one command; whether it is split into statements or
             // runs in a transaction depends on the data service.
-            await _dDataService.ExecuteCommandAsync(sql).ConfigureAwait(false);
+            await _dataServiceProxy.ExecuteCommandAsync(sql).ConfigureAwait(false);
             
             _logger.LogInformation("SQL script executed successfully");
             
@@ -287,10 +287,10 @@ public class WelcomeService : IWelcomeService
             // The entities are reloaded after the script so the view models show the sample school
             // instead of the rows they cached before. Teachers and classes load before students
             // and offerings, so keep this order when adding types.
-            await _dDataService.LoadEntityTypeAsync<Teacher>().ConfigureAwait(false);
-            await _dDataService.LoadEntityTypeAsync<SchoolClass>().ConfigureAwait(false);
-            await _dDataService.LoadEntityTypeAsync<Student>().ConfigureAwait(false);
-            await _dDataService.LoadEntityTypeAsync<Offering>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<Teacher>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<Student>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<Offering>().ConfigureAwait(false);
             
             _logger.LogInformation("All entity types reloaded successfully");
             

@@ -39,7 +39,7 @@ public class WelcomeService : IWelcomeService
     /// Data access used to run the SQL script, reload entity caches and raise change notifications;
     /// its IsBulkImporting flag is set only for the duration of the import.
     /// </summary>
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<WelcomeService> _logger;
     /// <summary>
     /// Used to resolve optional services (progress dialog logger, schema upgrader, parent app API
@@ -61,7 +61,7 @@ public class WelcomeService : IWelcomeService
     {
         _configurationService = configurationService;
         _backupService = backupService;
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _serviceProvider = serviceProvider;
         _logger = logger;
     }
@@ -255,7 +255,7 @@ public class WelcomeService : IWelcomeService
         _logger.LogInformation("Starting SQL-based database recreation on background thread");
         // Set before the script runs and always reset in the finally block, even when the import
         // throws.
-        _dDataService.IsBulkImporting = true;
+        _dataServiceProxy.IsBulkImporting = true;
         var importSuccess = false;
         try
         {
@@ -266,13 +266,13 @@ public class WelcomeService : IWelcomeService
         }
         finally
         {
-            _dDataService.IsBulkImporting = false;
+            _dataServiceProxy.IsBulkImporting = false;
             if (importSuccess)
             {
                 // Load notifications and history seeding happen only after a successful import,
                 // and only after bulk mode has been switched off.
-                _dDataService.RaiseEntityTypeChanged(typeof(Student), "Load");
-                _dDataService.RaiseEntityTypeChanged(typeof(SchoolClass), "Load");
+                _dataServiceProxy.RaiseEntityTypeChanged(typeof(Student), "Load");
+                _dataServiceProxy.RaiseEntityTypeChanged(typeof(SchoolClass), "Load");
                 await SeedOnlineHistoryAfterMusterschuleAsync().ConfigureAwait(false);
             }
         }
@@ -400,7 +400,7 @@ public class WelcomeService : IWelcomeService
 
             // The whole script is passed in one call; whatever it replaces in the database is
             // decided by the script contents.
-            await _dDataService.ExecuteCommandAsync(sqlScript).ConfigureAwait(false);
+            await _dataServiceProxy.ExecuteCommandAsync(sqlScript).ConfigureAwait(false);
 
             _logger.LogInformation("SQL script executed successfully");
 
@@ -418,16 +418,16 @@ public class WelcomeService : IWelcomeService
 
             // Caches are reloaded from the recreated database in the order AdHocOffering, Teacher,
             // SchoolClass, Student, Offering.
-            await _dDataService.LoadEntityTypeAsync<AdHocOffering>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<AdHocOffering>().ConfigureAwait(false);
 
             // Reload all entity types to refresh ViewModels
             _logger.LogInformation("Reloading all entity types to refresh ViewModels");
 
             // Reload all main entity types with caches
-            await _dDataService.LoadEntityTypeAsync<Teacher>().ConfigureAwait(false);
-            await _dDataService.LoadEntityTypeAsync<SchoolClass>().ConfigureAwait(false);
-            await _dDataService.LoadEntityTypeAsync<Student>().ConfigureAwait(false);
-            await _dDataService.LoadEntityTypeAsync<Offering>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<Teacher>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<Student>().ConfigureAwait(false);
+            await _dataServiceProxy.LoadEntityTypeAsync<Offering>().ConfigureAwait(false);
 
             _logger.LogInformation("All entity types reloaded successfully");
 

@@ -35,7 +35,7 @@ namespace GTP.ViewModels
         /// Supplies the teacher, class and offering collections and performs persistence;
         /// Initialize, the duplicate check and SaveAsync all read from it.
         /// </summary>
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<AdHocOfferingEditViewModel> _logger;
         private readonly OfferingTypeLabelService _offeringTypeLabelService;
         /// <summary>
@@ -224,7 +224,7 @@ namespace GTP.ViewModels
             ILogger<AdHocOfferingEditViewModel> logger,
             OfferingTypeLabelService offeringTypeLabelService)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             _offeringTypeLabelService = offeringTypeLabelService;
 
@@ -236,7 +236,7 @@ namespace GTP.ViewModels
         /// <summary>
         /// Existing ad-hoc offerings used for duplicate acronym/day validation.
         /// </summary>
-        public ObservableCollection<AdHocOffering> ExistingAdHocOfferings => _dDataService.AdHocOfferingsCollection;
+        public ObservableCollection<AdHocOffering> ExistingAdHocOfferings => _dataServiceProxy.AdHocOfferingsCollection;
 
         /// <summary>
         /// Initializes the ViewModel with an existing ad-hoc offering for editing or for a new one.
@@ -254,7 +254,7 @@ namespace GTP.ViewModels
 
             // Load teachers
             Teachers = new ObservableCollection<Teacher>(
-                _dDataService.TeachersCollection.OrderBy(t => t.Name));
+                _dataServiceProxy.TeachersCollection.OrderBy(t => t.Name));
 
             // Set basic properties
             Acronym = _originalAdHocOffering.Acronym ?? string.Empty;
@@ -419,11 +419,11 @@ namespace GTP.ViewModels
 
                 if (_isNewAdHocOffering)
                 {
-                    await _dDataService.AddAdHocOfferingAsync(_originalAdHocOffering);
+                    await _dataServiceProxy.AddAdHocOfferingAsync(_originalAdHocOffering);
                 }
                 else
                 {
-                    await _dDataService.UpdateAdHocOfferingAsync(_originalAdHocOffering);
+                    await _dataServiceProxy.UpdateAdHocOfferingAsync(_originalAdHocOffering);
                 }
 
                 CustomErrorMessage = null;
@@ -592,7 +592,7 @@ namespace GTP.ViewModels
             // name, so a repeated Initialize does not duplicate rows.
             SchoolClassAssignments.Clear();
 
-            foreach (var schoolClass in _dDataService.SchoolClassesCollection.OrderBy(sc => sc.Name))
+            foreach (var schoolClass in _dataServiceProxy.SchoolClassesCollection.OrderBy(sc => sc.Name))
             {
                 // A brand-new ad-hoc offering is assigned to every class; otherwise check the existing assignments
                 bool isAssigned = (_isNewAdHocOffering && !_isCopy) ||

@@ -43,7 +43,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
     /// reload and every write in this class goes through it, and its EntityTypeChanged event drives
     /// automatic rebuilds.
     /// </summary>
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<AdHocOfferingViewModel> _logger;
     private readonly IConfigurationService _configurationService;
     /// <summary>
@@ -106,7 +106,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
         IConfigurationService configurationService,
         IServiceProvider serviceProvider) : base(logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         _configurationService = configurationService;
         _serviceProvider = serviceProvider;
@@ -136,7 +136,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
         // WeakEventManager holds the handler weakly, so the data service's subscription list does
         // not keep this view model alive. The event is found by the string name, which must match
         // the event declared on IDataServiceProxy.
-        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dDataService, "EntityTypeChanged", OnEntityTypeChanged);
+        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dataServiceProxy, "EntityTypeChanged", OnEntityTypeChanged);
     }
 
     [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "Verwendet Instanzmember _configurationService")]
@@ -166,7 +166,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
     {
         return Application.Current.Dispatcher.InvokeAsync(() =>
         {
-            _allAdHocOfferings = new ObservableCollection<AdHocOffering>(_dDataService.AdHocOfferingsCollection);
+            _allAdHocOfferings = new ObservableCollection<AdHocOffering>(_dataServiceProxy.AdHocOfferingsCollection);
             AdHocOfferings ??= new ObservableCollection<AdHocOffering>();
             FilterAdHocOfferings();
         }, DispatcherPriority.DataBind).Task;
@@ -276,7 +276,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                         // Deletes by Id and then reloads so the row disappears. If the delete
                         // throws, the reload is skipped and the catch blocks below handle the
                         // failure.
-                        await _dDataService.DeleteAdHocOfferingAsync(adHocOffering.Id);
+                        await _dataServiceProxy.DeleteAdHocOfferingAsync(adHocOffering.Id);
                         await LoadAdHocOfferingsAsync();
                     }
                     catch (DbUpdateConcurrencyException ex)
@@ -396,7 +396,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
         {
             // Both lists are taken before the confirmation dialog. The numbers in the messages and
             // the set of offerings that gets updated therefore match what the user confirmed.
-            var allSchoolClasses = _dDataService.SchoolClassesCollection.ToList();
+            var allSchoolClasses = _dataServiceProxy.SchoolClassesCollection.ToList();
             var publicOfferings = _allAdHocOfferings.Where(o => o.IsPublic).ToList();
 
             // Classes are checked first, so when neither classes nor public offerings exist only
@@ -448,7 +448,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                         // das Angebot seine bisherigen Klassenzuweisungen zurück
                         try
                         {
-                            await _dDataService.UpdateAdHocOfferingAsync(offering);
+                            await _dataServiceProxy.UpdateAdHocOfferingAsync(offering);
                         }
                         catch
                         {
@@ -753,7 +753,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
                         foreach (var offering in allPublishedOfferings)
                         {
                             offering.OnlinePublishedAt = null;
-                            await _dDataService.UpdateAdHocOfferingAsync(offering);
+                            await _dataServiceProxy.UpdateAdHocOfferingAsync(offering);
                         }
 
                         // Daten neu laden
@@ -880,7 +880,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
     {
         await ExecuteLoadOperationAsync(async () =>
         {
-            await _dDataService.LoadDataAsync();
+            await _dataServiceProxy.LoadDataAsync();
         }, "Error loading ad-hoc offerings");
     }
 
@@ -893,7 +893,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
         await ExecuteLoadOperationAsync(async () =>
         {
             // Laden der AdHocOffering-Entitäten
-            await _dDataService.LoadEntityTypeAsync<AdHocOffering>();
+            await _dataServiceProxy.LoadEntityTypeAsync<AdHocOffering>();
         }, "Error loading ad-hoc offerings");
     }
 
@@ -925,7 +925,7 @@ public partial class AdHocOfferingViewModel : ViewModelBase
         {
             // Sorted by day, then start time, then acronym. For example, two Monday offerings that
             // both start at 13:00 appear in acronym order.
-            var orderedAdHocOfferings = _dDataService.AdHocOfferingsCollection
+            var orderedAdHocOfferings = _dataServiceProxy.AdHocOfferingsCollection
                 .OrderBy(o => o.Day)
                 .ThenBy(o => o.StartTime)
                 .ThenBy(o => o.Acronym)

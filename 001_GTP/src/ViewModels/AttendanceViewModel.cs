@@ -50,7 +50,7 @@ namespace GTP.ViewModels
         /// Serves both raw SQL against AttendanceEntries and the in-memory StudentsCollection used
         /// to build rows.
         /// </summary>
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<AttendanceViewModel> _logger;
         private readonly IConfigurationService _configurationService;
         /// <summary>
@@ -111,7 +111,7 @@ namespace GTP.ViewModels
             ILogger<AttendanceViewModel> logger,
             IConfigurationService configurationService) : base(logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             _configurationService = configurationService;
 
@@ -146,7 +146,7 @@ namespace GTP.ViewModels
             // A weak subscription, so the data service's event list does not keep this view model
             // alive.
             WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(
-                _dDataService, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
+                _dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace GTP.ViewModels
 
                     // Removes only this child's entry for today; entries of other children and
                     // dates stay.
-                    await _dDataService.ExecuteCommandAsync(
+                    await _dataServiceProxy.ExecuteCommandAsync(
                         "DELETE FROM AttendanceEntries WHERE StudentId = @p0 AND Date = @p1",
                         row.StudentId, TodayDateValue());
 
@@ -382,7 +382,7 @@ namespace GTP.ViewModels
 
                     // Clear the entire AttendanceEntries table, so attendance
                     // is recorded from a fresh start.
-                    await _dDataService.ExecuteCommandAsync(
+                    await _dataServiceProxy.ExecuteCommandAsync(
                         "DELETE FROM AttendanceEntries");
 
                     // Rebuild the list now, so it immediately reflects the
@@ -449,7 +449,7 @@ namespace GTP.ViewModels
                 try
                 {
                     // A failed cleanup only logs a warning; today's entries are still loaded.
-                    await _dDataService.ExecuteCommandAsync(
+                    await _dataServiceProxy.ExecuteCommandAsync(
                         "DELETE FROM AttendanceEntries WHERE Date < @p0",
                         todayValue);
                 }
@@ -460,7 +460,7 @@ namespace GTP.ViewModels
 
                 // Matches by equality against the same formatted string that SaveStatusAsync
                 // writes.
-                var entriesResult = await _dDataService.ExecuteQueryAsync(
+                var entriesResult = await _dataServiceProxy.ExecuteQueryAsync(
                     "SELECT StudentId, Status, EventTime, Reason, RecordedBy, RecordedAt FROM AttendanceEntries WHERE Date = @p0",
                     todayValue);
 
@@ -487,7 +487,7 @@ namespace GTP.ViewModels
                 {
                     // Children without any class are kept; only classes flagged Absent are
                     // excluded. A missing class name sorts first.
-                    var rows = _dDataService.StudentsCollection
+                    var rows = _dataServiceProxy.StudentsCollection
                         .Where(s => s.SchoolClass == null || !s.SchoolClass.Absent)
                         .OrderBy(s => s.SchoolClass?.Name)
                         .ThenBy(s => s.LastName)
@@ -581,7 +581,7 @@ namespace GTP.ViewModels
                     // repeated marking an update rather than a duplicate.
                     sb.Append(" ON CONFLICT(StudentId, Date) DO UPDATE SET Status = excluded.Status, EventTime = excluded.EventTime, Reason = excluded.Reason, RecordedBy = excluded.RecordedBy, RecordedAt = excluded.RecordedAt, RowVersion = RowVersion + 1");
 
-                    await _dDataService.ExecuteCommandAsync(sb.ToString(), parameters.ToArray());
+                    await _dataServiceProxy.ExecuteCommandAsync(sb.ToString(), parameters.ToArray());
                 }
 
                 // The rows change only after every batch has run, so a failure leaves them showing
@@ -700,7 +700,7 @@ namespace GTP.ViewModels
         {
             // Skips reloads during a bulk import, which would otherwise reload once for each
             // imported entity.
-            if (_dDataService.IsBulkImporting)
+            if (_dataServiceProxy.IsBulkImporting)
                 return;
 
             // Reload when a student or a class is added / updated / removed

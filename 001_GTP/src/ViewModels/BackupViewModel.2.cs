@@ -28,7 +28,7 @@ namespace GTP.ViewModels
         /// View model for the data-management screen: backups, database location, cloud access
         /// settings and imports.
         /// </summary>
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<BackupViewModel> _logger;
         private readonly IConfigurationService _configurationService;
         private readonly IServiceProvider _serviceProvider;
@@ -92,7 +92,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
          // is handed out.
          try
          {
-             _dDataService = unitOfWork;
+             _dataServiceProxy = unitOfWork;
              _logger = logger;
              _configurationService = configurationService;
              _serviceProvider = serviceProvider;
@@ -461,7 +461,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
             {
                 _logger.LogInformation("User requested data clearing dialog");
                 
-                var clearDataDialog = new ClearDataDialog(_dDataService, _serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<ClearDataDialog>())
+                var clearDataDialog = new ClearDataDialog(_dataServiceProxy, _serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<ClearDataDialog>())
                 {
                     Owner = WindowHelper.GetSafeOwner()
                 };
@@ -892,7 +892,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
                 var dialogLogger = _serviceProvider.GetRequiredService<ILogger<DialogWindows.FlexibleCsvImportDialog>>();
 
                 // Import-Dialog öffnen
-                var importDialog = new DialogWindows.FlexibleCsvImportDialog(csvFilePath, csvParserService, _dDataService, dialogLogger)
+                var importDialog = new DialogWindows.FlexibleCsvImportDialog(csvFilePath, csvParserService, _dataServiceProxy, dialogLogger)
                 {
                     Owner = WindowHelper.GetSafeOwner()
                 };
@@ -904,8 +904,8 @@ private Brush _connectionStatusColor = Brushes.Gray;
                     _logger.LogInformation("Flexible CSV import completed successfully");
 
                     // Daten neu laden, um die importierten Schüler/Lehrkräfte/Klassen anzuzeigen
-                    await _dDataService.LoadEntityTypeAsync<Student>();
-                    await _dDataService.LoadEntityTypeAsync<SchoolClass>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Student>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
                 }
                 else
                 {
@@ -935,7 +935,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
                 // catch below.
                 var parentWindow = System.Windows.Application.Current.MainWindow;
                 var logger = _serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<SqliteImportService>();
-                var sqliteImportService = new SqliteImportService(_dDataService, logger, parentWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, logger, parentWindow);
                 var success = await sqliteImportService.ImportFromSqliteAsync();
                 
                 if (success)
@@ -959,7 +959,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
             {
                 var parentWindow = System.Windows.Application.Current.MainWindow;
                 var logger = _serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<SqliteImportService>();
-                var sqliteImportService = new SqliteImportService(_dDataService, logger, parentWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, logger, parentWindow);
                 var success = await sqliteImportService.ImportTeachersOnlyFromSqliteAsync();
                 
                 if (success)
@@ -983,7 +983,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
             {
                 var parentWindow = System.Windows.Application.Current.MainWindow;
                 var logger = _serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<SqliteImportService>();
-                var sqliteImportService = new SqliteImportService(_dDataService, logger, parentWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, logger, parentWindow);
                 var success = await sqliteImportService.ImportOfferingsOnlyFromSqliteAsync();
                 
                 if (success)
@@ -1007,7 +1007,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
             {
                 var parentWindow = System.Windows.Application.Current.MainWindow;
                 var logger = _serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<SqliteImportService>();
-                var sqliteImportService = new SqliteImportService(_dDataService, logger, parentWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, logger, parentWindow);
                 var success = await sqliteImportService.ImportStudentsOnlyFromSqliteAsync();
                 
                 if (success)
@@ -1034,7 +1034,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
             {
                 var parentWindow = System.Windows.Application.Current.MainWindow;
                 var logger = _serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<ImportService>();
-                var importService = new ImportService(_dDataService, logger, parentWindow);
+                var importService = new ImportService(_dataServiceProxy, logger, parentWindow);
                 var success = await importService.ImportDataAsync(importType);
                 
                 if (success)
@@ -1237,7 +1237,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
                  }
 
                  // Dispose the current database connection
-                 _dDataService.Dispose();
+                 _dataServiceProxy.Dispose();
                  // A fixed pause for connections released by Dispose to close. It does not wait on
                  // any signal.
                  await Task.Delay(500); // Wait for connections to close
@@ -1306,7 +1306,7 @@ private Brush _connectionStatusColor = Brushes.Gray;
              try
              {
                  // Dispose the current database connection to ensure no locks
-                 _dDataService.Dispose();
+                 _dataServiceProxy.Dispose();
                  
                  // Wait a moment for any remaining connections to close
                  await Task.Delay(500);

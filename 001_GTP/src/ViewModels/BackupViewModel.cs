@@ -49,7 +49,7 @@ namespace GTP.ViewModels
         /// Shared data proxy. It is passed to dialogs and import services, and it is disposed
         /// before the database file is copied or switched so its connections are closed first.
         /// </summary>
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<BackupViewModel> _logger;
         private readonly IConfigurationService _configurationService;
         private readonly IServiceProvider _serviceProvider;
@@ -186,7 +186,7 @@ namespace GTP.ViewModels
         {
             try
             {
-                _dDataService = unitOfWork;
+                _dataServiceProxy = unitOfWork;
                 _logger = logger;
                 _configurationService = configurationService;
                 _serviceProvider = serviceProvider;
@@ -664,7 +664,7 @@ namespace GTP.ViewModels
                 var loggerFactory = _serviceProvider.GetRequiredService<ILoggerFactory>();
                 var dialogLogger = loggerFactory.CreateLogger<ClearDataDialog>();
 
-                var clearDataDialog = new ClearDataDialog(_dDataService, dialogLogger)
+                var clearDataDialog = new ClearDataDialog(_dataServiceProxy, dialogLogger)
                 {
                     Owner = WindowHelper.GetSafeOwner()
                 };
@@ -1272,14 +1272,14 @@ namespace GTP.ViewModels
             // then reads the class name and the per-day offering strings of each student. A null
             // StudentsCollection yields an empty list, so the export still writes a file with only
             // the header.
-            await _dDataService.LoadEntityTypeAsync<Student>();
-            await _dDataService.LoadEntityTypeAsync<SchoolClass>();
-            await _dDataService.LoadEntityTypeAsync<Offering>();
+            await _dataServiceProxy.LoadEntityTypeAsync<Student>();
+            await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
+            await _dataServiceProxy.LoadEntityTypeAsync<Offering>();
 
             // Sorting uses the current culture and ignores case, so umlauts follow local ordering.
             // A null name counts as empty and sorts first, and equal last names are ordered by
             // first name.
-            return (_dDataService.StudentsCollection ?? new ObservableCollection<Student>())
+            return (_dataServiceProxy.StudentsCollection ?? new ObservableCollection<Student>())
                 .OrderBy(s => s.LastName ?? "", StringComparer.CurrentCultureIgnoreCase)
                 .ThenBy(s => s.FirstName ?? "", StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
@@ -1341,13 +1341,13 @@ namespace GTP.ViewModels
                     // Teachers are loaded too, because each row takes its class-teacher data from
                     // the class's Teacher. BuildCsvBytes produces the complete file, and its bytes
                     // are written unchanged.
-                    await _dDataService.LoadEntityTypeAsync<Student>();
-                    await _dDataService.LoadEntityTypeAsync<SchoolClass>();
-                    await _dDataService.LoadEntityTypeAsync<Teacher>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Student>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
 
                     // Delegated to the shared DaNiS exporter.
                     var dataBytes = DanisExporter.BuildCsvBytes(
-                        (_dDataService.StudentsCollection ?? new System.Collections.ObjectModel.ObservableCollection<Student>())
+                        (_dataServiceProxy.StudentsCollection ?? new System.Collections.ObjectModel.ObservableCollection<Student>())
                         .Select(s =>
                         {
                             // ForeignKey carries the student Id as text. A missing class gives an
@@ -1379,7 +1379,7 @@ namespace GTP.ViewModels
 
                     // The count is read from the collection after the write, and a null collection
                     // counts as 0.
-                    var count = _dDataService.StudentsCollection?.Count ?? 0;
+                    var count = _dataServiceProxy.StudentsCollection?.Count ?? 0;
                     DialogService.ShowSuccess(
                         $"{count} Kinder wurden als DaNiS-CSV exportiert nach\n{saveDialog.FileName}\n\n" +
                         "Die Datei enthält die vom DaNiS-/Schulmanager-Import erwarteten Spalten (leere Felder bleiben leer, die Struktur ist vollständig).",
@@ -1459,7 +1459,7 @@ namespace GTP.ViewModels
                 var flexibleDialog = new FlexibleCsvImportDialog(
                     filePath,
                     csvParserService,
-                    _dDataService,
+                    _dataServiceProxy,
                     dialogLogger)
                 {
                     Owner = WindowHelper.GetSafeOwner()
@@ -1472,8 +1472,8 @@ namespace GTP.ViewModels
                     _logger.LogInformation("Flexible CSV import completed successfully");
 
                     // Refresh data
-                    await _dDataService.LoadEntityTypeAsync<Student>();
-                    await _dDataService.LoadEntityTypeAsync<SchoolClass>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<Student>();
+                    await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
                 }
                 else
                 {
@@ -1519,7 +1519,7 @@ namespace GTP.ViewModels
                 // with the main window, and calls one entry point. This one runs the full import;
                 // the commands below import only teachers, offerings, students or participations.
                 // A false result is not reported here.
-                var sqliteImportService = new SqliteImportService(_dDataService, sqliteLogger, mainWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, sqliteLogger, mainWindow);
 
                 // Execute SQLite import
                 var result = await sqliteImportService.ImportFromSqliteAsync();
@@ -1547,7 +1547,7 @@ namespace GTP.ViewModels
                 var loggerFactory = _serviceProvider.GetRequiredService<ILoggerFactory>();
                 var sqliteLogger = loggerFactory.CreateLogger<SqliteImportService>();
                 // Same construction as ImportSqliteAsync, but only the teacher import is run.
-                var sqliteImportService = new SqliteImportService(_dDataService, sqliteLogger, mainWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, sqliteLogger, mainWindow);
 
                 // Execute SQLite teachers import
                 var result = await sqliteImportService.ImportTeachersOnlyFromSqliteAsync();
@@ -1575,7 +1575,7 @@ namespace GTP.ViewModels
                 var loggerFactory = _serviceProvider.GetRequiredService<ILoggerFactory>();
                 var sqliteLogger = loggerFactory.CreateLogger<SqliteImportService>();
                 // Same construction as ImportSqliteAsync, but only the offering import is run.
-                var sqliteImportService = new SqliteImportService(_dDataService, sqliteLogger, mainWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, sqliteLogger, mainWindow);
 
                 // Execute SQLite offerings import
                 var result = await sqliteImportService.ImportOfferingsOnlyFromSqliteAsync();
@@ -1603,7 +1603,7 @@ namespace GTP.ViewModels
                 var loggerFactory = _serviceProvider.GetRequiredService<ILoggerFactory>();
                 var sqliteLogger = loggerFactory.CreateLogger<SqliteImportService>();
                 // Same construction as ImportSqliteAsync, but only the student import is run.
-                var sqliteImportService = new SqliteImportService(_dDataService, sqliteLogger, mainWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, sqliteLogger, mainWindow);
 
                 // Execute SQLite students import
                 var result = await sqliteImportService.ImportStudentsOnlyFromSqliteAsync();
@@ -1632,7 +1632,7 @@ namespace GTP.ViewModels
                 var sqliteLogger = loggerFactory.CreateLogger<SqliteImportService>();
                 // Same construction as ImportSqliteAsync, but only the participation import is
                 // run.
-                var sqliteImportService = new SqliteImportService(_dDataService, sqliteLogger, mainWindow);
+                var sqliteImportService = new SqliteImportService(_dataServiceProxy, sqliteLogger, mainWindow);
 
                 // Execute SQLite participations import
                 var result = await sqliteImportService.ImportParticipationsOnlyFromSqliteAsync();
@@ -1914,7 +1914,7 @@ namespace GTP.ViewModels
                 }
 
                 // Dispose current data access to close all connections and flush SQLite WAL
-                _dDataService.Dispose();
+                _dataServiceProxy.Dispose();
 
                 // Wait a moment to ensure all database handles are released
                 await Task.Delay(500);
@@ -1995,7 +1995,7 @@ namespace GTP.ViewModels
             {
                 // Dispose current data access, then close the pooled SQLite connections: closing
                 // the last one writes the WAL into the database file, which alone is copied below
-                _dDataService.Dispose();
+                _dataServiceProxy.Dispose();
                 Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 
                 // Wait a moment to ensure all database handles are released
@@ -2151,7 +2151,7 @@ namespace GTP.ViewModels
                 // Create ImportService instance
                 var loggerFactory = _serviceProvider.GetRequiredService<ILoggerFactory>();
                 var importLogger = loggerFactory.CreateLogger<ImportService>();
-                var importService = new ImportService(_dDataService, importLogger, mainWindow);
+                var importService = new ImportService(_dataServiceProxy, importLogger, mainWindow);
 
                 // Execute import
                 var result = await importService.ImportDataAsync(importType);

@@ -18,7 +18,7 @@ namespace GTP.ViewModels
     /// </summary>
     public partial class BatchOfferingsAssignmentViewModel : ObservableObject
     {
-        public readonly IDataServiceProxy _dDataService;
+        public readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<BatchOfferingsAssignmentViewModel> _logger;
 
         // Data Collections
@@ -82,7 +82,7 @@ namespace GTP.ViewModels
             List<Student> students,
             List<Offering> offerings)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             // Null inputs become empty lists so the dialog opens with nothing to select instead of
             // failing.
@@ -423,7 +423,7 @@ namespace GTP.ViewModels
             }
 
             // Save changes
-            await _dDataService.UpdateStudentAsync(student);
+            await _dataServiceProxy.UpdateStudentAsync(student);
         }
 
         public List<BatchOfferingsChange> CalculateChanges(BatchOfferingsAssignmentResult result)

@@ -15,7 +15,7 @@ namespace GTP.ViewModels;
 public partial class ChatBotViewModel : ViewModelBase
 {
     private readonly IChatBotService _chatBotService;
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly IOllamaInstallationService _installationService;
     private readonly IDataContextService _dataContextService;
     private readonly IModelManagementService _modelManagementService;
@@ -95,7 +95,7 @@ public partial class ChatBotViewModel : ViewModelBase
         : base(logger)
     {
         _chatBotService = chatBotService ?? throw new ArgumentNullException(nameof(chatBotService));
-        _dDataService = unitOfWork ?? throw new ArgumentNullException(nameof(unitOfWork));
+        _dataServiceProxy = unitOfWork ?? throw new ArgumentNullException(nameof(unitOfWork));
         _installationService = installationService ?? throw new ArgumentNullException(nameof(installationService));
         _dataContextService = dataContextService ?? throw new ArgumentNullException(nameof(dataContextService));
         _modelManagementService = modelManagementService ?? throw new ArgumentNullException(nameof(modelManagementService));

@@ -15,7 +15,7 @@ namespace GTP.ViewModels
     public partial class FlexibleCsvImportViewModel : ViewModelBase
     {
         private readonly FlexibleCsvParserService _parserService;
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<FlexibleCsvImportViewModel> _logger;
 
         [ObservablePropertyAttribute]
@@ -40,12 +40,12 @@ namespace GTP.ViewModels
         private string _statusMessage;
 
         public FlexibleCsvImportViewModel(FlexibleCsvParserService parserService, 
-            IDataServiceProxy dDataService, 
+            IDataServiceProxy dataServiceProxy, 
             ILogger<FlexibleCsvImportViewModel> logger) 
             : base(logger)
         {
             _parserService = parserService;
-            _dDataService = dDataService;
+            _dataServiceProxy = dataServiceProxy;
             _logger = logger;
             
             AvailableFieldTypes = new ObservableCollection<CsvFieldTypeOption>(

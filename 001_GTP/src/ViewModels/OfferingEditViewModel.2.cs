@@ -20,7 +20,7 @@ namespace GTP.ViewModels
     /// </summary>
     public partial class OfferingEditViewModel : ObservableValidator
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<OfferingEditViewModel> _logger;
         private Offering _originalOffering;
         private bool _isNewOffering;
@@ -156,7 +156,7 @@ namespace GTP.ViewModels
         /// <param name="logger">The logger.</param>
         public OfferingEditViewModel(IDataServiceProxy unitOfWork, ILogger<OfferingEditViewModel> logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
 
             // Initialize collections
@@ -164,7 +164,7 @@ namespace GTP.ViewModels
             OfferingTypes = new ObservableCollection<OfferingType>(Enum.GetValues(typeof(OfferingType)).Cast<OfferingType>());
 
             // Subscribe to entity type changed events
-            WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dDataService, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
+            WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
 
             // Subscribe to label change notifications to refresh localized offering types
             var labelSvc = (Application.Current as App)?.ServiceProvider?.GetService(typeof(GTP.Services.OfferingTypeLabelService)) as GTP.Services.OfferingTypeLabelService;
@@ -220,7 +220,7 @@ namespace GTP.ViewModels
                         SchoolClassAssignments.Clear();
                         // Classes not seen before the reload start unassigned here, while
                         // InitializeSchoolClassAssignments ticks every class for a new offering.
-                        foreach (var schoolClass in _dDataService.SchoolClassesCollection.OrderBy(sc => sc.Name))
+                        foreach (var schoolClass in _dataServiceProxy.SchoolClassesCollection.OrderBy(sc => sc.Name))
                         {
                             // Preserve the previous assignment state if available
                             bool wasAssigned = currentAssignments.ContainsKey(schoolClass.Id)
@@ -258,7 +258,7 @@ namespace GTP.ViewModels
 
             // Load teachers with current data
             Teachers = new ObservableCollection<Teacher>(
-                _dDataService.TeachersCollection.OrderBy(t => t.Name));
+                _dataServiceProxy.TeachersCollection.OrderBy(t => t.Name));
 
             // Initialize form fields
             Acronym = _originalOffering.Acronym ?? string.Empty;
@@ -298,7 +298,7 @@ namespace GTP.ViewModels
         /// <summary>
         /// Gets the existing offerings collection for duplicate checking.
         /// </summary>
-        public ObservableCollection<Offering> ExistingOfferings => _dDataService.OfferingsCollection;
+        public ObservableCollection<Offering> ExistingOfferings => _dataServiceProxy.OfferingsCollection;
 
         /// <summary>
         /// Saves the offering and closes the dialog.
@@ -405,12 +405,12 @@ namespace GTP.ViewModels
 
                 if (_isNewOffering)
                 {
-                    await _dDataService.AddOfferingAsync(_originalOffering);
+                    await _dataServiceProxy.AddOfferingAsync(_originalOffering);
                 }
                 else
                 {
                     // Direct update - let the repository handle concurrency detection
-                    await _dDataService.UpdateOfferingAsync(_originalOffering);
+                    await _dataServiceProxy.UpdateOfferingAsync(_originalOffering);
                 }
 
                 // Clear any previous error
@@ -564,7 +564,7 @@ namespace GTP.ViewModels
             SchoolClassAssignments.Clear();
 
             // Load all available school classes with current data
-            foreach (var schoolClass in _dDataService.SchoolClassesCollection.OrderBy(sc => sc.Name))
+            foreach (var schoolClass in _dataServiceProxy.SchoolClassesCollection.OrderBy(sc => sc.Name))
             {
                 // Default to assigned for new offerings, or check existing assignments
                 bool isAssigned = _isNewOffering ? true : _originalOffering.OfferingSchoolClasses?.Any(osc => osc.SchoolClassId == schoolClass.Id) == true;

@@ -35,7 +35,7 @@ namespace GTP.ViewModels
         /// Supplies the teachers, school classes and existing offerings, and performs the add and
         /// update calls.
         /// </summary>
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<OfferingEditViewModel> _logger;
         /// <summary>
         /// The entity being edited. SaveAsync writes the fields onto it before the database call
@@ -164,7 +164,7 @@ namespace GTP.ViewModels
         /// </summary>
         public OfferingEditViewModel(IDataServiceProxy unitOfWork, ILogger<OfferingEditViewModel> logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
 
             // Initialize collections from entity types
@@ -173,7 +173,7 @@ namespace GTP.ViewModels
             OfferingTypes = [.. Enum.GetValues(typeof(OfferingType)).Cast<OfferingType>()];
 
             // Subscribe to entity type change notifications
-            System.Windows.WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dDataService, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
+            System.Windows.WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
 
             // Subscribe to OfferingType label changes
             var labelService = (System.Windows.Application.Current as App)?.ServiceProvider?.GetService(typeof(OfferingTypeLabelService)) as OfferingTypeLabelService;
@@ -270,7 +270,7 @@ namespace GTP.ViewModels
                         // never see a half-built list from another thread.
                         SchoolClassAssignments.Clear();
 
-                        foreach (var schoolClass in _dDataService.SchoolClassesCollection.OrderBy(sc => sc.Name))
+                        foreach (var schoolClass in _dataServiceProxy.SchoolClassesCollection.OrderBy(sc => sc.Name))
                         {
                             // New classes default to unticked here, even for a new offering,
                             // unlike InitializeSchoolClassAssignments.
@@ -303,7 +303,7 @@ namespace GTP.ViewModels
             CanContinue = canContinue && !_isNewOffering; 
 
             // Initialize teachers collection
-            Teachers = new ObservableCollection<Teacher>(_dDataService.TeachersCollection.OrderBy(t => t.Name));
+            Teachers = new ObservableCollection<Teacher>(_dataServiceProxy.TeachersCollection.OrderBy(t => t.Name));
             // Copy data from Offering
             Acronym = _originalOffering.Acronym ?? string.Empty;
             Name = _originalOffering.Name ?? string.Empty;
@@ -344,7 +344,7 @@ namespace GTP.ViewModels
         /// The same list used for the duplicate check. It may contain the offering being edited,
         /// which the check skips by Id.
         /// </summary>
-        public ObservableCollection<Offering> ExistingOfferings => _dDataService.OfferingsCollection;
+        public ObservableCollection<Offering> ExistingOfferings => _dataServiceProxy.OfferingsCollection;
 
         /// <summary>
         /// The dialog closes only when SaveAsync returns true. Otherwise it stays open showing
@@ -480,11 +480,11 @@ namespace GTP.ViewModels
                 if (_isNewOffering)
                 {
                     // New offerings and copies are added; everything else is updated.
-                    await _dDataService.AddOfferingAsync(_originalOffering);
+                    await _dataServiceProxy.AddOfferingAsync(_originalOffering);
                 }
                 else
                 {
-                    await _dDataService.UpdateOfferingAsync(_originalOffering);
+                    await _dataServiceProxy.UpdateOfferingAsync(_originalOffering);
                 }
 
                 CustomErrorMessage = null;
@@ -665,7 +665,7 @@ namespace GTP.ViewModels
             SchoolClassAssignments.Clear();
 
             // Get all available school classes
-            var allSchoolClasses = _dDataService.SchoolClassesCollection.OrderBy(sc => sc.Name);
+            var allSchoolClasses = _dataServiceProxy.SchoolClassesCollection.OrderBy(sc => sc.Name);
 
             foreach (var schoolClass in allSchoolClasses)
             {

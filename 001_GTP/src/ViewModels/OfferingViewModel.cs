@@ -35,7 +35,7 @@ namespace GTP.ViewModels;
 
 public partial class OfferingViewModel : ViewModelBase
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<OfferingViewModel> _logger;
     private readonly IConfigurationService _configurationService;
     private readonly IServiceProvider _serviceProvider;
@@ -62,7 +62,7 @@ public partial class OfferingViewModel : ViewModelBase
         IConfigurationService configurationService,
         IServiceProvider serviceProvider) : base(logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         _configurationService = configurationService;
         _serviceProvider = serviceProvider;
@@ -78,7 +78,7 @@ public partial class OfferingViewModel : ViewModelBase
             FilterOfferings();
         };
 
-        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dDataService, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
+        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
     }
 
     public Configuration Configuration => _configurationService.Configuration;
@@ -208,7 +208,7 @@ public partial class OfferingViewModel : ViewModelBase
         var offering = SelectedOffering;
         if (offering == null) return;
 
-        var participantCount = _dDataService.StudentsCollection.Count(s => s.Participations.Any(p => p.OfferingId == offering.Id));
+        var participantCount = _dataServiceProxy.StudentsCollection.Count(s => s.Participations.Any(p => p.OfferingId == offering.Id));
         var warning = participantCount > 0
             ? $"Dem Angebot sind {participantCount} Kind(er) zugeordnet. Diese Zuordnungen werden entfernt."
             : null;
@@ -226,7 +226,7 @@ public partial class OfferingViewModel : ViewModelBase
             {
                 try
                 {
-                    await _dDataService.DeleteOfferingAsync(offering.Id);
+                    await _dataServiceProxy.DeleteOfferingAsync(offering.Id);
                     await LoadOfferingsAsync();
                 }
                 catch (DbUpdateConcurrencyException ex)
@@ -273,7 +273,7 @@ public partial class OfferingViewModel : ViewModelBase
     [RelayCommand]
     private async Task AssignAllClassesAsync()
     {
-        var allSchoolClasses = _dDataService.SchoolClassesCollection.ToList();
+        var allSchoolClasses = _dataServiceProxy.SchoolClassesCollection.ToList();
         var publicOfferings = _allOfferings.Where(o => o.IsPublic).ToList();
 
         if (!allSchoolClasses.Any())
@@ -289,7 +289,7 @@ public partial class OfferingViewModel : ViewModelBase
         }
 
         var viewModel = new AssignAllClassesDialogViewModel(
-            _dDataService,
+            _dataServiceProxy,
             _serviceProvider.GetRequiredService<ILogger<AssignAllClassesDialogViewModel>>(),
             publicOfferings,
             allSchoolClasses,
@@ -340,7 +340,7 @@ public partial class OfferingViewModel : ViewModelBase
         {
             if (OfferingWishPlannerDialog.ShowPlanner(WindowHelper.GetSafeOwner()))
             {
-                await ExecuteWithLoadingAsync(async () => await _dDataService.LoadDataAsync(), "Daten werden aktualisiert...");
+                await ExecuteWithLoadingAsync(async () => await _dataServiceProxy.LoadDataAsync(), "Daten werden aktualisiert...");
             }
         }
         catch (Exception ex)
@@ -361,7 +361,7 @@ public partial class OfferingViewModel : ViewModelBase
             var viewModel = new CancellationNoticeViewModel(
                 _allOfferings,
                 SelectedOffering,
-                _dDataService,
+                _dataServiceProxy,
                 _serviceProvider.GetRequiredService<IEmailService>(),
                 Configuration,
                 _serviceProvider.GetRequiredService<ILogger<CancellationNoticeViewModel>>());
@@ -387,7 +387,7 @@ public partial class OfferingViewModel : ViewModelBase
         await ExecuteWithLoadingAsync(async () =>
         {
             if (await MasterdataImportPreviewDialog.ReadAndShowAsync(
-                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportOfferingsFromExcelAsync(file), "Angebote", _dDataService, _logger))
+                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportOfferingsFromExcelAsync(file), "Angebote", _dataServiceProxy, _logger))
             {
                 await LoadOfferingsAsync();
             }
@@ -469,7 +469,7 @@ public partial class OfferingViewModel : ViewModelBase
     {
         try
         {
-            await _dDataService.LoadEntityTypeAsync<Offering>();
+            await _dataServiceProxy.LoadEntityTypeAsync<Offering>();
             await Application.Current.Dispatcher.InvokeAsync(RebuildOfferings, DispatcherPriority.DataBind);
         }
         catch (Exception ex)
@@ -486,7 +486,7 @@ public partial class OfferingViewModel : ViewModelBase
     /// </summary>
     private void RebuildOfferings()
     {
-        _allOfferings = _dDataService.OfferingsCollection
+        _allOfferings = _dataServiceProxy.OfferingsCollection
             .OrderBy(o => o.Day)
             .ThenBy(o => o.OfferingType)
             .ThenBy(o => o.Acronym)

@@ -28,7 +28,7 @@ namespace GTP.ViewModels
     /// </summary>
     public partial class ReportViewModel : ViewModelBase, IDisposable
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<ReportViewModel> _logger;
         private readonly IConfigurationService _configurationService;
         private readonly IReportService _reportService;
@@ -111,10 +111,10 @@ namespace GTP.ViewModels
         public string TeacherFactorHeader => $"LStd. ({Configuration?.KeyTeacherFactor ?? 0}%)";
 
         // Direct access to existing collections from DataServiceProxy
-        public ObservableCollection<Student> Students => _dDataService.StudentsCollection;
-        public ObservableCollection<Offering> Offerings => _dDataService.OfferingsCollection;
-        public ObservableCollection<SchoolClass> SchoolClasses => _dDataService.SchoolClassesCollection;
-        public ObservableCollection<Teacher> Teachers => _dDataService.TeachersCollection;
+        public ObservableCollection<Student> Students => _dataServiceProxy.StudentsCollection;
+        public ObservableCollection<Offering> Offerings => _dataServiceProxy.OfferingsCollection;
+        public ObservableCollection<SchoolClass> SchoolClasses => _dataServiceProxy.SchoolClassesCollection;
+        public ObservableCollection<Teacher> Teachers => _dataServiceProxy.TeachersCollection;
 
         private readonly SemaphoreSlim _userRefreshLock = new SemaphoreSlim(1, 1);
         private readonly SemaphoreSlim _eventRefreshLock = new SemaphoreSlim(1, 1);
@@ -126,7 +126,7 @@ namespace GTP.ViewModels
         public ReportViewModel(IDataServiceProxy unitOfWork, ILogger<ReportViewModel> logger, IConfigurationService configurationService, IReportService reportService, IServiceProvider serviceProvider)
             : base(logger)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             _configurationService = configurationService;
             _reportService = reportService;
@@ -152,7 +152,7 @@ namespace GTP.ViewModels
             _entityChangeDebounceTimer.AutoReset = false;
 
             // Subscribe (weakly) to entity type changes from UnitOfWork
-            WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dDataService, "EntityTypeChanged", OnEntityTypeChanged);
+            WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dataServiceProxy, "EntityTypeChanged", OnEntityTypeChanged);
         }
 
         public async Task InitializeAsync()
@@ -174,7 +174,7 @@ namespace GTP.ViewModels
                 try
                 {
                     // Refresh student and offering data from database
-                    await _dDataService.LoadDataAsync();
+                    await _dataServiceProxy.LoadDataAsync();
 
                     // Recalculate the reports and reload the filter data
                     await LoadDataAsync();
@@ -514,9 +514,9 @@ namespace GTP.ViewModels
 
                 // Ask the ReportService to calculate the entire report (pure business logic, no UI updates)
                 var calculatedReport = await _reportService.CalculateReportAsync(
-                    _dDataService.StudentsCollection,
-                    _dDataService.OfferingsCollection,
-                    _dDataService.SchoolClassesCollection,
+                    _dataServiceProxy.StudentsCollection,
+                    _dataServiceProxy.OfferingsCollection,
+                    _dataServiceProxy.SchoolClassesCollection,
                     Configuration);
 
                 // Update UI-bound properties on the Dispatcher thread

@@ -47,7 +47,7 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
     /// Supplies the live Students, Offerings, SchoolClasses and Teachers collections that every
     /// report calculation reads, and raises EntityTypeChanged, which drives the debounced refresh.
     /// </summary>
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<ReportViewModel> _logger;
     private readonly IConfigurationService _configurationService;
     private readonly IReportService _reportService;
@@ -147,22 +147,22 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
     /// <summary>
     ///     Alle Schüler
     /// </summary>
-    public ObservableCollection<Student> Students => _dDataService.StudentsCollection;
+    public ObservableCollection<Student> Students => _dataServiceProxy.StudentsCollection;
 
     /// <summary>
     ///     Alle Angebote
     /// </summary>
-    public ObservableCollection<Offering> Offerings => _dDataService.OfferingsCollection;
+    public ObservableCollection<Offering> Offerings => _dataServiceProxy.OfferingsCollection;
 
     /// <summary>
     ///     Alle Schulklassen
     /// </summary>
-    public ObservableCollection<SchoolClass> SchoolClasses => _dDataService.SchoolClassesCollection;
+    public ObservableCollection<SchoolClass> SchoolClasses => _dataServiceProxy.SchoolClassesCollection;
 
     /// <summary>
     ///     Alle Lehrer
     /// </summary>
-    public ObservableCollection<Teacher> Teachers => _dDataService.TeachersCollection;
+    public ObservableCollection<Teacher> Teachers => _dataServiceProxy.TeachersCollection;
 
     #endregion
 
@@ -326,7 +326,7 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
         IServiceProvider serviceProvider)
         : base(logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         _configurationService = configurationService;
         _reportService = reportService;
@@ -353,7 +353,7 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
 
         // Änderungen an der Daten-Proxy per WeakEventManager beobachten.
         WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(
-            _dDataService, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
+            _dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
     }
 
     /// <summary>
@@ -383,7 +383,7 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
             try
             {
                 // Force reload from database, then refresh reports
-                await _dDataService.LoadDataAsync();
+                await _dataServiceProxy.LoadDataAsync();
                 // Must come after the proxy reload so the report is calculated from the freshly
                 // loaded collections.
                 await LoadDataAsync();
@@ -1034,9 +1034,9 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
 
             // Bericht berechnen und die fertigen Ergebnislisten im UI-Thread zuweisen.
             var calculatedReport = await _reportService.CalculateReportAsync(
-                _dDataService.StudentsCollection,
-                _dDataService.OfferingsCollection,
-                _dDataService.SchoolClassesCollection,
+                _dataServiceProxy.StudentsCollection,
+                _dataServiceProxy.OfferingsCollection,
+                _dataServiceProxy.SchoolClassesCollection,
                 Configuration);
 
             // Occupancy and tile counts are computed from the same collections before switching to

@@ -15,7 +15,7 @@ namespace GTP.ViewModels
 {
     public partial class SchoolClassEditViewModel : ObservableValidator
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<SchoolClassEditViewModel> _logger;
         private SchoolClass _originalSchoolClass;
         private readonly bool _isNewSchoolClass;
@@ -69,7 +69,7 @@ namespace GTP.ViewModels
             SchoolClass schoolClass = null,
             bool canContinue = false)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             _isNewSchoolClass = schoolClass == null;
             _originalSchoolClass = schoolClass ?? new SchoolClass();
@@ -79,7 +79,7 @@ namespace GTP.ViewModels
             // Called explicitly because OnCanContinueChanged only fires on a change, and false is
             // already the default.
             UpdateButtonText();
-            Teachers = new ObservableCollection<Teacher>(_dDataService.TeachersCollection.OrderBy(t => t.Name));
+            Teachers = new ObservableCollection<Teacher>(_dataServiceProxy.TeachersCollection.OrderBy(t => t.Name));
 
             Name = _originalSchoolClass.Name ?? string.Empty;
             AdditionalInformation = _originalSchoolClass.AdditionalInformation ?? string.Empty;
@@ -99,7 +99,7 @@ namespace GTP.ViewModels
             OnPropertyChanged(nameof(CanSaveAndContinue));
         }
 
-        public ObservableCollection<SchoolClass> ExistingSchoolClasses => _dDataService.SchoolClassesCollection;
+        public ObservableCollection<SchoolClass> ExistingSchoolClasses => _dataServiceProxy.SchoolClassesCollection;
 
         [RelayCommand(CanExecute = nameof(CanSave))]
         private async Task SaveAndCloseAsync()
@@ -159,11 +159,11 @@ namespace GTP.ViewModels
 
                 if (_isNewSchoolClass)
                 {
-                    await _dDataService.AddSchoolClassAsync(_originalSchoolClass);
+                    await _dataServiceProxy.AddSchoolClassAsync(_originalSchoolClass);
                 }
                 else
                 {
-                    await _dDataService.UpdateSchoolClassAsync(_originalSchoolClass);
+                    await _dataServiceProxy.UpdateSchoolClassAsync(_originalSchoolClass);
                 }
 
                 return true;

@@ -33,7 +33,7 @@ namespace GTP.ViewModels;
 
 public partial class SchoolClassViewModel : ViewModelBase
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<SchoolClassViewModel> _logger;
     private readonly IConfigurationService _configurationService;
     private readonly IServiceProvider _serviceProvider;
@@ -57,7 +57,7 @@ public partial class SchoolClassViewModel : ViewModelBase
         IConfigurationService configurationService,
         IServiceProvider serviceProvider) : base(logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         _configurationService = configurationService;
         _serviceProvider = serviceProvider;
@@ -69,7 +69,7 @@ public partial class SchoolClassViewModel : ViewModelBase
             FilterSchoolClasses();
         };
 
-        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dDataService, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
+        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
     }
 
     public Configuration Configuration => _configurationService.Configuration;
@@ -99,7 +99,7 @@ public partial class SchoolClassViewModel : ViewModelBase
     [RelayCommand]
     private async Task NewSchoolClassAsync()
     {
-        var editViewModel = new SchoolClassEditViewModel(_dDataService, _serviceProvider.GetRequiredService<ILogger<SchoolClassEditViewModel>>());
+        var editViewModel = new SchoolClassEditViewModel(_dataServiceProxy, _serviceProvider.GetRequiredService<ILogger<SchoolClassEditViewModel>>());
         var dialog = new SchoolClassEditView
         {
             DataContext = editViewModel,
@@ -117,7 +117,7 @@ public partial class SchoolClassViewModel : ViewModelBase
     {
         if (SelectedSchoolClass == null) return;
 
-        var editViewModel = new SchoolClassEditViewModel(_dDataService, _serviceProvider.GetRequiredService<ILogger<SchoolClassEditViewModel>>(), SelectedSchoolClass, true);
+        var editViewModel = new SchoolClassEditViewModel(_dataServiceProxy, _serviceProvider.GetRequiredService<ILogger<SchoolClassEditViewModel>>(), SelectedSchoolClass, true);
         var dialog = new SchoolClassEditView
         {
             DataContext = editViewModel,
@@ -155,7 +155,7 @@ public partial class SchoolClassViewModel : ViewModelBase
         if (schoolClass == null) return;
 
         // Children of the class lose their class, so the user is told how many there are.
-        var studentCount = _dDataService.StudentsCollection.Count(s => s.SchoolClassId == schoolClass.Id);
+        var studentCount = _dataServiceProxy.StudentsCollection.Count(s => s.SchoolClassId == schoolClass.Id);
         var warning = studentCount > 0
             ? $"Der Klasse sind {studentCount} Kind(er) zugeordnet."
             : null;
@@ -168,7 +168,7 @@ public partial class SchoolClassViewModel : ViewModelBase
             {
                 try
                 {
-                    await _dDataService.DeleteSchoolClassAsync(schoolClass.Id);
+                    await _dataServiceProxy.DeleteSchoolClassAsync(schoolClass.Id);
                     await LoadSchoolClassesAsync();
                 }
                 catch (DbUpdateConcurrencyException ex)
@@ -221,7 +221,7 @@ public partial class SchoolClassViewModel : ViewModelBase
         await ExecuteWithLoadingAsync(async () =>
         {
             if (await MasterdataImportPreviewDialog.ReadAndShowAsync(
-                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportSchoolClassesFromExcelAsync(file), "Klassen", _dDataService, _logger))
+                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportSchoolClassesFromExcelAsync(file), "Klassen", _dataServiceProxy, _logger))
             {
                 await LoadSchoolClassesAsync();
             }
@@ -268,7 +268,7 @@ public partial class SchoolClassViewModel : ViewModelBase
     {
         try
         {
-            await _dDataService.LoadEntityTypeAsync<SchoolClass>();
+            await _dataServiceProxy.LoadEntityTypeAsync<SchoolClass>();
             await Application.Current.Dispatcher.InvokeAsync(RebuildSchoolClasses, DispatcherPriority.DataBind);
         }
         catch (Exception ex)
@@ -285,7 +285,7 @@ public partial class SchoolClassViewModel : ViewModelBase
     /// </summary>
     private void RebuildSchoolClasses()
     {
-        _allSchoolClasses = _dDataService.SchoolClassesCollection.OrderBy(c => c.Name).ToList();
+        _allSchoolClasses = _dataServiceProxy.SchoolClassesCollection.OrderBy(c => c.Name).ToList();
         FilterSchoolClasses();
 
         if (SelectedSchoolClass != null && _allSchoolClasses.All(c => c.Id != SelectedSchoolClass.Id))

@@ -33,7 +33,7 @@ namespace GTP.ViewModels
     /// </summary>
     public partial class StudentEditViewModel : ObservableValidator
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<StudentEditViewModel> _logger;
         private readonly List<Offering> _offerings;
         /// <summary>
@@ -103,12 +103,12 @@ namespace GTP.ViewModels
             List<Offering>? offerings = null,
             bool canContinue = false)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             _isNewStudent = student == null;
             _originalStudent = student ?? new Student();
-            _offerings = offerings ?? _dDataService.OfferingsCollection.ToList();
-            SchoolClasses = new ObservableCollection<SchoolClass>((schoolClasses ?? _dDataService.SchoolClassesCollection.ToList()).OrderBy(c => c.Name));
+            _offerings = offerings ?? _dataServiceProxy.OfferingsCollection.ToList();
+            SchoolClasses = new ObservableCollection<SchoolClass>((schoolClasses ?? _dataServiceProxy.SchoolClassesCollection.ToList()).OrderBy(c => c.Name));
 
             CanContinue = canContinue && !_isNewStudent;
             ContinueButtonText = CanContinue ? "Erfassen und weiter" : "Erfassen und schließen";
@@ -207,7 +207,7 @@ namespace GTP.ViewModels
                 return false;
             }
 
-            if (_dDataService.StudentsCollection.Any(s =>
+            if (_dataServiceProxy.StudentsCollection.Any(s =>
                     s.Id != _originalStudent.Id &&
                     s.SchoolClassId == SelectedSchoolClass.Id &&
                     string.Equals(s.FirstName?.Trim(), FirstName.Trim(), StringComparison.OrdinalIgnoreCase) &&
@@ -236,11 +236,11 @@ namespace GTP.ViewModels
 
                 if (_isNewStudent)
                 {
-                    await _dDataService.AddStudentAsync(_originalStudent);
+                    await _dataServiceProxy.AddStudentAsync(_originalStudent);
                 }
                 else
                 {
-                    await _dDataService.UpdateStudentAsync(_originalStudent);
+                    await _dataServiceProxy.UpdateStudentAsync(_originalStudent);
                 }
 
                 return true;

@@ -43,7 +43,7 @@ namespace GTP.ViewModels
 			IBackupService backupService, INotificationService notificationService, IStudentCopyPasteService copyPasteService, 
 			IStudentDataService dataService, IStudentUndoService undoService, IStudentValidationService validationService, IStudentStatisticsService statisticsService, IStudentClassChangeService classChangeService, IStudentReplaceOfferingsService replaceOfferingsService) : base(logger)
 		{
-			_dDataService = unitOfWork;
+			_dataServiceProxy = unitOfWork;
 			_logger = logger;
 			_configurationService = configurationService;
 			_serviceProvider = serviceProvider;
@@ -90,7 +90,7 @@ namespace GTP.ViewModels
 
 			// Subscribe to data service changes
 			WeakEventManager<IDataServiceProxy, GTPPersistence.Repositories.EntityTypeChangedEventArgs>.AddHandler(
-				_dDataService, "EntityTypeChanged", OnEntityTypeChanged);
+				_dataServiceProxy, "EntityTypeChanged", OnEntityTypeChanged);
 		}
 
 		public HelpViewModel HelpViewModel { get; }
@@ -106,7 +106,7 @@ namespace GTP.ViewModels
 			await Application.Current.Dispatcher.InvokeAsync(() =>
 			{
 				// Update the collection with property change notification
-				Students = new ObservableCollection<Student>(_dDataService.StudentsCollection);
+				Students = new ObservableCollection<Student>(_dataServiceProxy.StudentsCollection);
 				OnPropertyChanged(nameof(Students));
 
 				// Load dropdown data for dialogs
@@ -173,17 +173,17 @@ namespace GTP.ViewModels
 		/// <summary>  
 		/// Get access to teachers collection
 		/// </summary>  
-		public System.Collections.ObjectModel.ObservableCollection<GTP.Entities.Teacher> Teachers => _dDataService.TeachersCollection;
+		public System.Collections.ObjectModel.ObservableCollection<GTP.Entities.Teacher> Teachers => _dataServiceProxy.TeachersCollection;
 
 		/// <summary>
 		/// Get access to school classes collection
 		/// </summary>
-		public System.Collections.ObjectModel.ObservableCollection<SchoolClass> SchoolClasses => _dDataService.SchoolClassesCollection;
+		public System.Collections.ObjectModel.ObservableCollection<SchoolClass> SchoolClasses => _dataServiceProxy.SchoolClassesCollection;
 
 		/// <summary>
 		/// Get access to offerings for dropdown - this replaces OfferingsViewModel.Offerings
 		/// </summary>
-		public System.Collections.ObjectModel.ObservableCollection<Offering> Offerings => _dDataService.OfferingsCollection;
+		public System.Collections.ObjectModel.ObservableCollection<Offering> Offerings => _dataServiceProxy.OfferingsCollection;
 
 		/// <summary>
 		/// List of all offerings for dropdown selection
@@ -249,7 +249,7 @@ namespace GTP.ViewModels
 		private async Task NewStudentAsync()
 		{
 			// Create a fresh view model for each dialog
-			var viewModel = new StudentEditViewModel(_dDataService, _serviceProvider.GetRequiredService<ILogger<StudentEditViewModel>>(), null, SchoolClasses.ToList(), Offerings.ToList());
+			var viewModel = new StudentEditViewModel(_dataServiceProxy, _serviceProvider.GetRequiredService<ILogger<StudentEditViewModel>>(), null, SchoolClasses.ToList(), Offerings.ToList());
 
 			var dialog = new StudentEditView
 			{
@@ -273,7 +273,7 @@ namespace GTP.ViewModels
 			var currentStudent = SelectedStudent;
 			
 			// Create a fresh view model for each dialog
-			var editViewModel = new StudentEditViewModel(_dDataService, _serviceProvider.GetRequiredService<ILogger<StudentEditViewModel>>(), currentStudent, SchoolClasses.ToList(), Offerings.ToList(),  true);
+			var editViewModel = new StudentEditViewModel(_dataServiceProxy, _serviceProvider.GetRequiredService<ILogger<StudentEditViewModel>>(), currentStudent, SchoolClasses.ToList(), Offerings.ToList(),  true);
 			
 			var dialog = new StudentEditView
 			{
@@ -405,7 +405,7 @@ namespace GTP.ViewModels
 					TargetStudents = selectedStudents,
 					ParticipationsToCopy = SelectedStudent.Participations.ToList()
 				};
-				var previewDialog = new ApplyToClassPreviewDialog(previewResult, _dDataService, _logger);
+				var previewDialog = new ApplyToClassPreviewDialog(previewResult, _dataServiceProxy, _logger);
 				previewDialog.Owner = WindowHelper.GetSafeOwner();
 				
 				if (previewDialog.ShowDialog() == true)
@@ -666,7 +666,7 @@ namespace GTP.ViewModels
 						var importService = _serviceProvider.GetRequiredService<ImportMasterdataService>();
 						var preview = await importService.ImportStudentParticipationsFromExcelAsync(openDialog.FileName);
 						
-						var dlg = new StudentParticipationImportDialog(preview, _dDataService, _logger)
+						var dlg = new StudentParticipationImportDialog(preview, _dataServiceProxy, _logger)
 						{
 							Owner = WindowHelper.GetSafeOwner()
 						};
@@ -776,7 +776,7 @@ namespace GTP.ViewModels
 		{
 			try
 			{
-				var batchViewModel = new BatchOfferingsAssignmentViewModel(_dDataService,
+				var batchViewModel = new BatchOfferingsAssignmentViewModel(_dataServiceProxy,
 					_serviceProvider.GetRequiredService<ILogger<BatchOfferingsAssignmentViewModel>>(),
 					Students.ToList(),
 					Offerings.ToList());
@@ -848,7 +848,7 @@ namespace GTP.ViewModels
 				_logger.LogInformation("Öffne Dialog zum Löschen von Kindern ohne Angebote");
 
 				// Get all students without offerings
-				var allStudents = await _dDataService.GetAllStudentsAsync();
+				var allStudents = await _dataServiceProxy.GetAllStudentsAsync();
 				var studentsWithoutOfferings = allStudents.Where(s => !s.Participations.Any()).ToList();
 
 				var dialog = new DeleteStudentsWithoutOfferingsDialog(
@@ -1025,7 +1025,7 @@ namespace GTP.ViewModels
 			await ExecuteLoadOperationAsync(async () =>
 			{
 				// Load core data that all views need
-				await _dDataService.LoadDataAsync();
+				await _dataServiceProxy.LoadDataAsync();
 				// Students are updated through the collection update call after loading
 			}, updateDropdowns: true, errorMessage: "Error loading students");
 		}
@@ -1038,7 +1038,7 @@ namespace GTP.ViewModels
 			await ExecuteLoadOperationAsync(async () =>
 			{
 				// Load only students - optimized for student-only operations
-				await _dDataService.LoadEntityTypeAsync<Student>();
+				await _dataServiceProxy.LoadEntityTypeAsync<Student>();
 			}, updateDropdowns: false, errorMessage: "Error loading students");
 		}
 
@@ -1089,7 +1089,7 @@ namespace GTP.ViewModels
 			await Application.Current.Dispatcher.InvokeAsync(() =>
 			{
 				// Update Students collection - replace entirely for proper binding
-				var sortedStudents = _dDataService.StudentsCollection.OrderBy(s => s.SchoolClass?.Name).ThenBy(s => s.LastName).ToList();
+				var sortedStudents = _dataServiceProxy.StudentsCollection.OrderBy(s => s.SchoolClass?.Name).ThenBy(s => s.LastName).ToList();
 				
 				// A new collection replaces the old one instead of adding and removing items, so
 				// the grid rebinds once per reload rather than once per student.
@@ -1181,7 +1181,7 @@ namespace GTP.ViewModels
 			// Update label with filter info
 			if (filteredCount.HasValue)
 			{
-				var totalCount = _dDataService.StudentsCollection?.Count ?? 0;
+				var totalCount = _dataServiceProxy.StudentsCollection?.Count ?? 0;
 				// Same label rule as UpdateCountLabel, but with a count supplied by the grid
 				// filter instead of the Students collection.
 				if (filteredCount == totalCount)
@@ -1267,7 +1267,7 @@ namespace GTP.ViewModels
 			catch (System.InvalidOperationException ex) when (ex.InnerException is DbUpdateConcurrencyException)
 			{
 				// Check if there are any preserved participation values (data conflict resolution)
-				var hasPreservedParticipations = _dDataService.StudentsCollection.Any(s =>
+				var hasPreservedParticipations = _dataServiceProxy.StudentsCollection.Any(s =>
 					s.OldParticipationsFriday != null || s.OldParticipationsThursday != null ||
 					s.OldParticipationsWednesday != null || s.OldParticipationsTuesday != null ||
 					s.OldParticipationsMonday != null);
@@ -1460,12 +1460,12 @@ namespace GTP.ViewModels
 			if (string.IsNullOrWhiteSpace(StudentSearchText))
 			{
 				// No filter - show all students
-				Students = new ObservableCollection<Student>(_dDataService.StudentsCollection);
+				Students = new ObservableCollection<Student>(_dataServiceProxy.StudentsCollection);
 			}
 			else
 			{
 				// Filter students by name
-				var filteredStudents = _dDataService.StudentsCollection
+				var filteredStudents = _dataServiceProxy.StudentsCollection
 					.Where(student =>
 						student.FirstName?.IndexOf(StudentSearchText, StringComparison.OrdinalIgnoreCase) >= 0 ||
 						student.LastName?.IndexOf(StudentSearchText, StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -1485,7 +1485,7 @@ namespace GTP.ViewModels
 		/// </summary>
 		private void UpdateCountLabel()
 		{
-			var totalCount = _dDataService.StudentsCollection?.Count ?? 0;
+			var totalCount = _dataServiceProxy.StudentsCollection?.Count ?? 0;
 			var filteredCount = Students?.Count ?? 0;
 			if (totalCount == filteredCount)
 			{
@@ -1571,7 +1571,7 @@ namespace GTP.ViewModels
 			_searchDebounceTimer.Start();
 		}
 		
-		public readonly IDataServiceProxy _dDataService;
+		public readonly IDataServiceProxy _dataServiceProxy;
 
 		private readonly ILogger<StudentViewModel> _logger;
 		private readonly GTP.Config.IConfigurationService _configurationService;

@@ -19,7 +19,7 @@ namespace GTP.ViewModels
 {
     public partial class TeacherEditViewModel : ObservableValidator
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<TeacherEditViewModel> _logger;
         private Teacher _originalTeacher;
         private readonly bool _isNewTeacher;
@@ -58,7 +58,7 @@ namespace GTP.ViewModels
 
         public TeacherEditViewModel(IDataServiceProxy unitOfWork, ILogger<TeacherEditViewModel> logger, Teacher? teacher = null, bool canContinue = false)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             // A missing teacher means creation mode, and the dialog fills a fresh Teacher instead.
             _isNewTeacher = teacher == null;
@@ -81,7 +81,7 @@ namespace GTP.ViewModels
             OnPropertyChanged(nameof(CanSaveAndContinue));
         }
 
-        public ObservableCollection<Teacher> ExistingTeachers => _dDataService.TeachersCollection;
+        public ObservableCollection<Teacher> ExistingTeachers => _dataServiceProxy.TeachersCollection;
 
         [RelayCommand(CanExecute = nameof(CanSave))]
         private async Task SaveAndCloseAsync()
@@ -165,12 +165,12 @@ namespace GTP.ViewModels
                 if (_isNewTeacher)
                 {
                     // Add new teacher via DataService
-                    await _dDataService.AddTeacherAsync(_originalTeacher);
+                    await _dataServiceProxy.AddTeacherAsync(_originalTeacher);
                 }
                 else
                 {
                     // Update existing teacher via DataService
-                    await _dDataService.UpdateTeacherAsync(_originalTeacher);
+                    await _dataServiceProxy.UpdateTeacherAsync(_originalTeacher);
                 }
 
                 return true;

@@ -32,7 +32,7 @@ namespace GTP.ViewModels
         /// Handles every read and write: saving the teacher, the document operations, and the
         /// shared teacher collection used for the duplicate-name check.
         /// </summary>
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<TeacherEditViewModel> _logger;
         /// <summary>
         /// The entity being edited, changed in place by ApplyToTeacher. For a new teacher it is a
@@ -162,7 +162,7 @@ namespace GTP.ViewModels
             Teacher teacher = null,
             bool canContinue = false)
         {
-            _dDataService = unitOfWork;
+            _dataServiceProxy = unitOfWork;
             _logger = logger;
             _isNewTeacher = teacher == null;
             _originalTeacher = teacher ?? new Teacher();
@@ -184,7 +184,7 @@ namespace GTP.ViewModels
             }
         }
 
-        public ObservableCollection<Teacher> ExistingTeachers => _dDataService.TeachersCollection;
+        public ObservableCollection<Teacher> ExistingTeachers => _dataServiceProxy.TeachersCollection;
 
         /// <summary>
         /// Runs on every Name change. It clears the old custom message, revalidates, and refreshes
@@ -270,14 +270,14 @@ namespace GTP.ViewModels
                 ApplyToTeacher(_originalTeacher, weeklyHours);
                 if (_isNewTeacher)
                 {
-                    await _dDataService.AddTeacherAsync(_originalTeacher);
+                    await _dataServiceProxy.AddTeacherAsync(_originalTeacher);
                     // Flipped so that a later save on the same dialog updates instead of adding a
                     // second record.
                     _isNewTeacher = false;
                 }
                 else
                 {
-                    await _dDataService.UpdateTeacherAsync(_originalTeacher);
+                    await _dataServiceProxy.UpdateTeacherAsync(_originalTeacher);
                 }
 
                 // Runs after the teacher exists so each document can take its Id. An exception
@@ -354,7 +354,7 @@ namespace GTP.ViewModels
                 // from the returned record so it carries the stored Id.
                 if (_originalTeacher.Id > 0 && !_isNewTeacher)
                 {
-                    var saved = await _dDataService.AddTeacherDocumentAsync(new TeacherDocument
+                    var saved = await _dataServiceProxy.AddTeacherDocumentAsync(new TeacherDocument
                     {
                         TeacherId = _originalTeacher.Id,
                         Title = title,
@@ -411,7 +411,7 @@ namespace GTP.ViewModels
                 byte[] content = SelectedDocument.PendingContent;
                 if (!SelectedDocument.IsPending)
                 {
-                    content = await _dDataService.GetTeacherDocumentContentAsync(SelectedDocument.Id);
+                    content = await _dataServiceProxy.GetTeacherDocumentContentAsync(SelectedDocument.Id);
                 }
 
                 // Null or empty content gets an error box instead of an empty preview window.
@@ -457,7 +457,7 @@ namespace GTP.ViewModels
                 // in memory and is used when PersistPendingDocumentsAsync writes it.
                 if (!SelectedDocument.IsPending && SelectedDocument.Id > 0)
                 {
-                    await _dDataService.UpdateTeacherDocumentTitleAsync(SelectedDocument.Id, newTitle);
+                    await _dataServiceProxy.UpdateTeacherDocumentTitleAsync(SelectedDocument.Id, newTitle);
                 }
                 SelectedDocument.Title = newTitle;
             }
@@ -487,7 +487,7 @@ namespace GTP.ViewModels
                 // discard them.
                 if (!SelectedDocument.IsPending && SelectedDocument.Id > 0)
                 {
-                    await _dDataService.DeleteTeacherDocumentAsync(SelectedDocument.Id);
+                    await _dataServiceProxy.DeleteTeacherDocumentAsync(SelectedDocument.Id);
                 }
                 Documents.Remove(SelectedDocument);
                 // Cleared after removal so the document commands have no stale selection.
@@ -575,7 +575,7 @@ namespace GTP.ViewModels
             if (_originalTeacher.Id <= 0) return;
             try
             {
-                var docs = await _dDataService.GetTeacherDocumentsAsync(_originalTeacher.Id);
+                var docs = await _dataServiceProxy.GetTeacherDocumentsAsync(_originalTeacher.Id);
                 // Cleared only after the query returns, so the list is not emptied before a failed
                 // load. A failure leaves the list and only logs a warning.
                 Documents.Clear();
@@ -608,7 +608,7 @@ namespace GTP.ViewModels
 
             foreach (var item in pending)
             {
-                var saved = await _dDataService.AddTeacherDocumentAsync(new TeacherDocument
+                var saved = await _dataServiceProxy.AddTeacherDocumentAsync(new TeacherDocument
                 {
                     TeacherId = _originalTeacher.Id,
                     Title = item.Title,

@@ -33,7 +33,7 @@ namespace GTP.ViewModels;
 
 public partial class TeacherViewModel : ViewModelBase
 {
-    private readonly IDataServiceProxy _dDataService;
+    private readonly IDataServiceProxy _dataServiceProxy;
     private readonly ILogger<TeacherViewModel> _logger;
     private readonly IConfigurationService _configurationService;
     private readonly IServiceProvider _serviceProvider;
@@ -57,7 +57,7 @@ public partial class TeacherViewModel : ViewModelBase
         IConfigurationService configurationService,
         IServiceProvider serviceProvider) : base(logger)
     {
-        _dDataService = unitOfWork;
+        _dataServiceProxy = unitOfWork;
         _logger = logger;
         _configurationService = configurationService;
         _serviceProvider = serviceProvider;
@@ -69,7 +69,7 @@ public partial class TeacherViewModel : ViewModelBase
             FilterTeachers();
         };
 
-        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dDataService, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
+        WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.AddHandler(_dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
     }
 
     public Configuration Configuration => _configurationService.Configuration;
@@ -99,7 +99,7 @@ public partial class TeacherViewModel : ViewModelBase
     [RelayCommand]
     private async Task NewTeacherAsync()
     {
-        var editViewModel = new TeacherEditViewModel(_dDataService, _serviceProvider.GetRequiredService<ILogger<TeacherEditViewModel>>());
+        var editViewModel = new TeacherEditViewModel(_dataServiceProxy, _serviceProvider.GetRequiredService<ILogger<TeacherEditViewModel>>());
         var dialog = new TeacherEditView
         {
             DataContext = editViewModel,
@@ -117,7 +117,7 @@ public partial class TeacherViewModel : ViewModelBase
     {
         if (SelectedTeacher == null) return;
 
-        var editViewModel = new TeacherEditViewModel(_dDataService, _serviceProvider.GetRequiredService<ILogger<TeacherEditViewModel>>(), SelectedTeacher, true);
+        var editViewModel = new TeacherEditViewModel(_dataServiceProxy, _serviceProvider.GetRequiredService<ILogger<TeacherEditViewModel>>(), SelectedTeacher, true);
         var dialog = new TeacherEditView
         {
             DataContext = editViewModel,
@@ -155,8 +155,8 @@ public partial class TeacherViewModel : ViewModelBase
         if (teacher == null) return;
 
         // Offerings and classes keep their rows but lose the teacher, so the user is told how many.
-        var offeringCount = _dDataService.OfferingsCollection.Count(o => o.TeacherId == teacher.Id);
-        var classCount = _dDataService.SchoolClassesCollection.Count(c => c.TeacherId == teacher.Id);
+        var offeringCount = _dataServiceProxy.OfferingsCollection.Count(o => o.TeacherId == teacher.Id);
+        var classCount = _dataServiceProxy.SchoolClassesCollection.Count(c => c.TeacherId == teacher.Id);
         var warning = offeringCount + classCount > 0
             ? $"Die Lehrkraft ist {offeringCount} Angebot(en) und {classCount} Klasse(n) zugeordnet. Diese Zuordnungen werden entfernt."
             : null;
@@ -169,7 +169,7 @@ public partial class TeacherViewModel : ViewModelBase
             {
                 try
                 {
-                    await _dDataService.DeleteTeacherAsync(teacher.Id);
+                    await _dataServiceProxy.DeleteTeacherAsync(teacher.Id);
                     await LoadTeachersAsync();
                 }
                 catch (DbUpdateConcurrencyException ex)
@@ -222,7 +222,7 @@ public partial class TeacherViewModel : ViewModelBase
         await ExecuteWithLoadingAsync(async () =>
         {
             if (await MasterdataImportPreviewDialog.ReadAndShowAsync(
-                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportTeachersFromExcelAsync(file), "Lehrkräfte", _dDataService, _logger))
+                    () => _serviceProvider.GetRequiredService<ImportMasterdataService>().ImportTeachersFromExcelAsync(file), "Lehrkräfte", _dataServiceProxy, _logger))
             {
                 await LoadTeachersAsync();
             }
@@ -269,7 +269,7 @@ public partial class TeacherViewModel : ViewModelBase
     {
         try
         {
-            await _dDataService.LoadEntityTypeAsync<Teacher>();
+            await _dataServiceProxy.LoadEntityTypeAsync<Teacher>();
             await Application.Current.Dispatcher.InvokeAsync(RebuildTeachers, DispatcherPriority.DataBind);
         }
         catch (Exception ex)
@@ -286,7 +286,7 @@ public partial class TeacherViewModel : ViewModelBase
     /// </summary>
     private void RebuildTeachers()
     {
-        _allTeachers = _dDataService.TeachersCollection.OrderBy(t => t.Name).ToList();
+        _allTeachers = _dataServiceProxy.TeachersCollection.OrderBy(t => t.Name).ToList();
         FilterTeachers();
 
         if (SelectedTeacher != null && _allTeachers.All(t => t.Id != SelectedTeacher.Id))

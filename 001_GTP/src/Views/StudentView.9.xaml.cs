@@ -2846,8 +2846,8 @@ namespace GTP.Views
                 // Offerings and teachers come straight from the data service collections, and
                 // printing stops with an error when either collection is null. This preview is
                 // modal and has no owner and no service provider.
-                if (ViewModel?._dDataService?.OfferingsCollection == null ||
-                    ViewModel?._dDataService?.TeachersCollection == null)
+                if (ViewModel?._dataServiceProxy?.OfferingsCollection == null ||
+                    ViewModel?._dataServiceProxy?.TeachersCollection == null)
                 {
                     DialogService.ShowError("Keine Angebote oder Lehrkräfte verfügbar.", "Druckfehler");
                     return;
@@ -2856,8 +2856,8 @@ namespace GTP.Views
                 // Erstelle Fullday-Stundenplan-Druckauftrag
                 var printer = new FulldaySchedulePrinter(
                     ViewModel.Configuration,
-                    ViewModel._dDataService.OfferingsCollection.ToList(),
-                    ViewModel._dDataService.TeachersCollection.ToList(),
+                    ViewModel._dataServiceProxy.OfferingsCollection.ToList(),
+                    ViewModel._dataServiceProxy.TeachersCollection.ToList(),
                     ViewModel.LicenceOwner);
 
                 // Nutze Print-Preview

@@ -584,8 +584,8 @@ namespace GTP.Views
             {
                 // Both the offerings and the teachers collection are required. If either is
                 // missing, an error dialog is shown and nothing is printed.
-                if (ViewModel?._dDataService?.OfferingsCollection == null ||
-                    ViewModel?._dDataService?.TeachersCollection == null)
+                if (ViewModel?._dataServiceProxy?.OfferingsCollection == null ||
+                    ViewModel?._dataServiceProxy?.TeachersCollection == null)
                 {
                     DialogService.ShowError(
                         "Keine Angebote oder Lehrkräfte verfügbar.",
@@ -596,8 +596,8 @@ namespace GTP.Views
                 // ToList hands the printer new lists of the current offerings and teachers.
                 var printer = new GTP.Printer.FulldaySchedulePrinter(
                     ViewModel.Configuration,
-                    ViewModel._dDataService.OfferingsCollection.ToList(),
-                    ViewModel._dDataService.TeachersCollection.ToList(),
+                    ViewModel._dataServiceProxy.OfferingsCollection.ToList(),
+                    ViewModel._dataServiceProxy.TeachersCollection.ToList(),
                     ViewModel.LicenceOwner);
 
                 // Unlike the other previews, this one gets a null service provider and no Owner

@@ -19,12 +19,12 @@ namespace GTP.Services.AI
     /// </summary>
     public class DataContextService : IDataContextService
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<DataContextService> _logger;
 
         public DataContextService(IDataServiceProxy unitOfWork, ILogger<DataContextService> logger)
         {
-            _dDataService = unitOfWork ?? throw new ArgumentNullException(nameof(unitOfWork));
+            _dataServiceProxy = unitOfWork ?? throw new ArgumentNullException(nameof(unitOfWork));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
@@ -115,10 +115,10 @@ namespace GTP.Services.AI
             {
                 _logger.LogDebug("📊 Lade Datenbank-Übersicht...");
 
-                var students = await _dDataService.GetAllStudentsAsync();
-                var offerings = await _dDataService.GetAllOfferingsAsync();
-                var teachers = await _dDataService.GetAllTeachersAsync();
-                var classes = await _dDataService.GetAllSchoolClassesAsync();
+                var students = await _dataServiceProxy.GetAllStudentsAsync();
+                var offerings = await _dataServiceProxy.GetAllOfferingsAsync();
+                var teachers = await _dataServiceProxy.GetAllTeachersAsync();
+                var classes = await _dataServiceProxy.GetAllSchoolClassesAsync();
 
                 // students, offerings, teachers and classes are enumerated again for every Count()
                 // and Where() below; if the proxy returns a deferred sequence, each pass runs the
@@ -221,7 +221,7 @@ namespace GTP.Services.AI
         {
             try
             {
-                var student = await _dDataService.GetStudentByIdAsync(studentId);
+                var student = await _dataServiceProxy.GetStudentByIdAsync(studentId);
                 // An unknown id gives a "not found" line instead of an exception, so the caller
                 // still gets a string.
                 if (student == null)
@@ -299,7 +299,7 @@ namespace GTP.Services.AI
         {
             try
             {
-                var offering = await _dDataService.GetOfferingByIdAsync(offeringId);
+                var offering = await _dataServiceProxy.GetOfferingByIdAsync(offeringId);
                 if (offering == null)
                 {
                     return $"Angebot mit ID {offeringId} nicht gefunden.";
@@ -329,7 +329,7 @@ namespace GTP.Services.AI
                 }
 
                 // Teilnehmende Schüler anzeigen
-                var participatingStudents = (await _dDataService.GetAllStudentsAsync())
+                var participatingStudents = (await _dataServiceProxy.GetAllStudentsAsync())
                     .Where(s => s.Participations.Any(p => p.OfferingId == offeringId))
                     .ToList();
 
@@ -363,7 +363,7 @@ namespace GTP.Services.AI
         {
             try
             {
-                var schoolClass = await _dDataService.GetSchoolClassByIdAsync(classId);
+                var schoolClass = await _dataServiceProxy.GetSchoolClassByIdAsync(classId);
                 if (schoolClass == null)
                 {
                     return $"Klasse mit ID {classId} nicht gefunden.";
@@ -390,7 +390,7 @@ namespace GTP.Services.AI
                 }
 
                 // Schüler der Klasse anzeigen
-                var studentsInClass = (await _dDataService.GetAllStudentsAsync())
+                var studentsInClass = (await _dataServiceProxy.GetAllStudentsAsync())
                     .Where(s => s.SchoolClassId == classId)
                     .ToList();
 
@@ -439,7 +439,7 @@ namespace GTP.Services.AI
         {
             try
             {
-                var teacher = await _dDataService.GetTeacherByIdAsync(teacherId);
+                var teacher = await _dataServiceProxy.GetTeacherByIdAsync(teacherId);
                 if (teacher == null)
                 {
                     return $"Lehrkraft mit ID {teacherId} nicht gefunden.";
@@ -454,7 +454,7 @@ namespace GTP.Services.AI
                 }
 
                 // Angebote der Lehrkraft anzeigen
-                var teacherOfferings = (await _dDataService.GetAllOfferingsAsync())
+                var teacherOfferings = (await _dataServiceProxy.GetAllOfferingsAsync())
                     .Where(o => o.TeacherId == teacherId)
                     .ToList();
 
@@ -476,7 +476,7 @@ namespace GTP.Services.AI
                 }
 
                 // Klassen, bei denen die Lehrkraft Klassenlehrkraft ist
-                var classes = (await _dDataService.GetAllSchoolClassesAsync())
+                var classes = (await _dataServiceProxy.GetAllSchoolClassesAsync())
                     .Where(c => c.TeacherId == teacherId)
                     .ToList();
 

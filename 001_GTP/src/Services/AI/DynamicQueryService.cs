@@ -12,7 +12,7 @@ namespace GTP.Services.AI
     /// </summary>
     public class DynamicQueryService : IDynamicQueryService
     {
-        private readonly IDataServiceProxy _dDataService;
+        private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ISqlGeneratorService _sqlGeneratorService;
         private readonly ISqlModelService _sqlModelService;
         private readonly ILogger<DynamicQueryService> _logger;
@@ -92,7 +92,7 @@ namespace GTP.Services.AI
             ISqlModelService sqlModelService,
             ILogger<DynamicQueryService> logger)
         {
-            _dDataService = unitOfWork ?? throw new ArgumentNullException(nameof(unitOfWork));
+            _dataServiceProxy = unitOfWork ?? throw new ArgumentNullException(nameof(unitOfWork));
             _sqlGeneratorService = sqlGeneratorService ?? throw new ArgumentNullException(nameof(sqlGeneratorService));
             _sqlModelService = sqlModelService ?? throw new ArgumentNullException(nameof(sqlModelService));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -686,7 +686,7 @@ namespace GTP.Services.AI
                     };
                 }
 
-                var resultDto = await _dDataService.ExecuteQueryAsync(sqlQuery);
+                var resultDto = await _dataServiceProxy.ExecuteQueryAsync(sqlQuery);
                 
                 // Konvertiere zu AI QueryResult
                 return ConvertToAIQueryResult(resultDto);
