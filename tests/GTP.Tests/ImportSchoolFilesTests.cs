@@ -103,8 +103,7 @@ public class ImportSchoolFilesTests : IDisposable
     {
         var file = Path.Combine(_db.Folder, "eigene.csv");
         File.WriteAllBytes(file, bytes);
-        var importer = Call<IImporter>(Service(), "GetImporter", ImportType.Excel);
-        return importer.Import(file, new(), new(), new NoProgress()).ImportedStudents
+        return Read(ImportType.Excel, file).ImportedStudents
             .Select(s => $"{s.FirstName} {s.LastName} {s.SchoolClassName}").ToArray();
     }
 
