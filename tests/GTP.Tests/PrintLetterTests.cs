@@ -83,7 +83,7 @@ public class PrintLetterTests
     }
 
     [Fact]
-    public void RegistrationLetter_ChildWithoutCode_GetsTheDeterministicCode_KeepsAnExistingOne()
+    public void RegistrationLetter_ChildWithoutCode_GetsAnUnguessableCode_KeepsAnExistingOne()
     {
         var withCode = Student("Ben", "Schulz", C4a);
         withCode.OnlineRegistrationCode = "ABCDE-FGHJK-LMNPQ-RSTUV";
@@ -95,7 +95,9 @@ public class PrintLetterTests
         printer.Cleanup();
 
         Assert.Equal("ABCDE-FGHJK-LMNPQ-RSTUV", withCode.OnlineRegistrationCode);
-        Assert.Equal(StudentCodeGenerator.GenerateDeterministicCode(withoutCode.Id, "Testschule"), withoutCode.OnlineRegistrationCode);
+        Assert.True(StudentCodeGenerator.IsValidCode(withoutCode.OnlineRegistrationCode));
+        Assert.NotEqual(StudentCodeGenerator.GenerateDeterministicCode(withoutCode.Id, "Testschule"), withoutCode.OnlineRegistrationCode);
+        Assert.NotEqual(withCode.OnlineRegistrationCode, withoutCode.OnlineRegistrationCode);
         pdf.Page(1).Shows(withoutCode.OnlineRegistrationCode);
     }
 

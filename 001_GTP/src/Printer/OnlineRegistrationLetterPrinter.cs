@@ -53,9 +53,12 @@ namespace GTP.Printer
                     // Wenn kein Code vorhanden, einen generieren
                     if (string.IsNullOrEmpty(s.OnlineRegistrationCode))
                     {
-                        // The code is set on the student before the URL is built, so the QR code
-                        // and the printed code always carry the same value.
-                        StudentCodeGenerator.EnsureDeterministicCode(s, licenceOwner);
+                        // A secure random code that no other printed student has. It is set on
+                        // the student before the URL is built, so the QR code and the printed code
+                        // always carry the same value.
+                        StudentCodeGenerator.EnsureUniqueCode(s, code =>
+                            _students.Any(other => other != s &&
+                                string.Equals(StudentCodeGenerator.NormalizeCode(other.OnlineRegistrationCode ?? string.Empty), code, StringComparison.OrdinalIgnoreCase)));
                         _logger.LogInformation("Neuer Code generiert für Student {StudentId}: {Code}", 
                             s.Id, s.OnlineRegistrationCode);
                     }

@@ -400,8 +400,7 @@ public class StudentCodeManagementService
 
     /// <summary>
     /// Stellt sicher dass alle Kinder einen eindeutigen Code haben
-    /// Verwendet DETERMINISTISCHE Generierung: Gleiche studentId + Schulkennung = gleicher Code!
-    /// Dies ermöglicht den nahtlosen Austausch von Datenbanken ohne Neustart.
+    /// Verwendet sichere Zufallscodes, die nicht aus studentId + Schulkennung berechnet werden können.
     /// </summary>
     /// <returns>Tuple mit (Anzahl generierte Codes, liste aller Kinder)</returns>
     public async Task<(int GeneratedCount, List<GTP.Entities.Student> AllStudents)> EnsureAllStudentsHaveCodesAsync(
@@ -412,19 +411,16 @@ public class StudentCodeManagementService
 
         if (studentsWithoutCode.Any())
         {
-            _logger.LogInformation("Generiere DETERMINISTISCHE Codes für {Count} Kinder ohne Code", studentsWithoutCode.Count);
-            
-            // Hole die Schulkennung für deterministische Code-Generierung
-            var schoolIdentifier = _configurationService.Configuration.LicenceOwner ?? "GTP";
+            _logger.LogInformation("Generiere sichere Codes für {Count} Kinder ohne Code", studentsWithoutCode.Count);
             
             foreach (var student in studentsWithoutCode)
             {
-                // Deterministischer Code: Gleiche ID + Schulkennung = Immer gleicher Code!
-                student.OnlineRegistrationCode = StudentCodeGenerator.GenerateDeterministicCode(student.Id, schoolIdentifier);
+                // Sicherer Zufallscode, nicht aus ID + Schulkennung berechenbar
+                student.OnlineRegistrationCode = StudentCodeGenerator.GenerateCode();
                 await dataService.UpdateStudentAsync(student);
             }
 
-            _logger.LogInformation("{Count} deterministische Codes generiert", studentsWithoutCode.Count);
+            _logger.LogInformation("{Count} sichere Codes generiert", studentsWithoutCode.Count);
             return (studentsWithoutCode.Count, allStudents);
         }
 

@@ -18,9 +18,9 @@ public static class StudentCodeGenerator
     
     /// <summary>
     /// Altpfad aus früherer Träger-übergreifender MVP-Version.
-    /// Online-Codes müssen lizenznehmerbezogen bleiben.
+    /// Online-Codes werden mit GenerateUniqueCode erzeugt.
     /// </summary>
-    [Obsolete("Online-Anmelde-Codes müssen deterministisch aus Student-ID und Lizenznehmer erzeugt werden.", true)]
+    [Obsolete("Online-Anmelde-Codes werden mit GenerateUniqueCode als sichere, eindeutige Zufallscodes erzeugt.", true)]
     public static string GenerateCode()
     {
         // Obsolete with error set to true, so any call to this method fails to compile. Its body
@@ -230,7 +230,7 @@ public static class StudentCodeGenerator
     /// Generiert einen Code mit Prüfsumme im letzten Block
     /// </summary>
     /// <returns>Code mit Prüfsumme</returns>
-    [Obsolete("Online-Anmelde-Codes müssen deterministisch aus Student-ID und Lizenznehmer erzeugt werden.", true)]
+    [Obsolete("Online-Anmelde-Codes werden mit GenerateUniqueCode als sichere, eindeutige Zufallscodes erzeugt.", true)]
     public static string GenerateCodeWithChecksum()
     {
         // Obsolete with error set to true, so this method cannot be called either. It builds three
