@@ -250,7 +250,8 @@ namespace GTP.Views
         /// <summary>
         /// Grid cells are containers that can be recreated or recycled while scrolling. The
         /// copy-mode colours are therefore re-applied whenever a container loads for the copied
-        /// student and column. Matching is by data item and column, never by cell instance.
+        /// student and column, and taken off the source container once it shows another row.
+        /// Matching is by data item and column, never by cell instance.
         /// </summary>
         private void StudentGridView_CellLoaded(object sender, CellEventArgs args)
         {
@@ -258,7 +259,7 @@ namespace GTP.Views
             {
                 // Behandle Kopiermodus-Zelle, falls im Kopiermodus
                 if (_copyCell != null &&
-                    args.Cell.DataContext == _copyCell.DataContext &&
+                    args.Cell.DataContext == _copyCellData &&
                     args.Cell.Column == _copyCell.Column)
                 {
                     // PrimaryBrush comes from the application resources. DodgerBlue is used when
@@ -266,6 +267,14 @@ namespace GTP.Views
                     args.Cell.Background = Application.Current.Resources["PrimaryBrush"] as Brush ?? new SolidColorBrush(Colors.DodgerBlue);
                     args.Cell.Foreground = new SolidColorBrush(Colors.White);
                     SetTextBlockForeground(args.Cell, new SolidColorBrush(Colors.White));
+                    _copyCell = args.Cell as GridViewCell; // Referenz aktualisieren
+                }
+                else if (args.Cell == _copyCell)
+                {
+                    // The source container was recycled for another row, so its highlight goes.
+                    args.Cell.Background = _defaultBrush;
+                    args.Cell.Foreground = _defaultFontBrush;
+                    SetTextBlockForeground(args.Cell, _defaultFontBrush);
                 }
 
                 // Überprüfe, ob die Zelle "_highlightedCell" entspricht
@@ -648,7 +657,7 @@ namespace GTP.Views
 
                         // Markiere die betroffene Zelle zusätzlich visuell (falls im Kopiermodus)
                         if (cell != null && _copyCell != null && 
-                            cell.DataContext == _copyCell.DataContext && 
+                            cell.DataContext == _copyCellData && 
                             cell.Column == _copyCell.Column)
                         {
                             // If the undone cell is also the copied cell, its text is painted

@@ -87,7 +87,7 @@ namespace GTP.Views
                         // Check if this is the copy cell - if so, make it white
                         if (cell != null &&
                             _copyCell != null &&
-                            cell.DataContext == _copyCell.DataContext &&
+                            cell.DataContext == _copyCellData &&
                             cell.Column == _copyCell.Column)
                         {
                             // Make the cell content white

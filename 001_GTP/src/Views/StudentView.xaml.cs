@@ -217,14 +217,15 @@ namespace GTP.Views
 
         /// <summary>
         /// Runs each time a cell container is realised. It reapplies the copy highlight and the
-        /// Selected tag when the container now shows the data item and column of a remembered cell.
+        /// Selected tag when the container now shows the data item and column of a remembered cell,
+        /// and takes the copy highlight off the source container once it shows another row.
         /// </summary>
         private void StudentGridView_CellLoaded(object sender, CellEventArgs args)
         {
             if (args.Cell != null)
             {
                 if (_copyCell != null &&
-                    args.Cell.DataContext == _copyCell.DataContext &&
+                    args.Cell.DataContext == _copyCellData &&
                     args.Cell.Column == _copyCell.Column)
                 {
                     // Falls back to DodgerBlue when the PrimaryBrush resource is missing or is not
@@ -234,6 +235,14 @@ namespace GTP.Views
                     // The white is also passed to SetTextBlockForeground together with the cell's
                     // own Foreground, so the cell text matches the highlight.
                     SetTextBlockForeground(args.Cell, new SolidColorBrush(Colors.White));
+                    _copyCell = args.Cell as GridViewCell; // Referenz aktualisieren
+                }
+                else if (args.Cell == _copyCell)
+                {
+                    // The source container was recycled for another row, so its highlight goes.
+                    args.Cell.Background = _defaultBrush;
+                    args.Cell.Foreground = _defaultFontBrush;
+                    SetTextBlockForeground(args.Cell, _defaultFontBrush);
                 }
 
                 if (_highlightedCell != null &&
@@ -498,7 +507,7 @@ namespace GTP.Views
                     .Any(p => p.Offering.Day == selectedDay) && _copyCell == null;
 
                 // Kopiermodus deaktivieren, wenn eine Kopierzelle erneut kopiert wird
-                if (_copyCell != null && _copyCell == cell)
+                if (_copyCell != null && cell.DataContext == _copyCellData && cell.Column == _copyCell.Column)
                 {
                     // Triggering the copied cell again, by F4 or a right click, ends copy mode and
                     // keeps the pasted changes, subject to the confirmation in HandleEscapeKey.
@@ -513,9 +522,9 @@ namespace GTP.Views
                     cell.Foreground = new SolidColorBrush(Colors.White);
                     SetTextBlockForeground(cell, new SolidColorBrush(Colors.White));
 
-                    // _copyCell is compared by reference on a second trigger. CellLoaded and the
-                    // double-click instead compare DataContext and column, because the container
-                    // may have been replaced in the meantime.
+                    // A second trigger, CellLoaded and the double-click compare DataContext and
+                    // column, not _copyCell by reference, because the container may have been
+                    // replaced in the meantime.
                     _copyCell = cell;
                     _copyCellData = _copyCell.DataContext;
 
