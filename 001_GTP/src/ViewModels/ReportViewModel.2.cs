@@ -563,6 +563,7 @@ namespace GTP.ViewModels
                 if (disposing)
                 {
                     // Dispose managed resources
+                    WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.RemoveHandler(_dataServiceProxy, "EntityTypeChanged", OnEntityTypeChanged);
                     _entityChangeDebounceTimer?.Dispose();
 
                     _userRefreshLock?.Dispose();

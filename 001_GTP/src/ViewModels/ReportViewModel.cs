@@ -1159,7 +1159,10 @@ public partial class ReportViewModel : ViewModelBase, IDisposable
             if (disposing)
             {
                 // Releases the debounce timer and both semaphores only on the explicit Dispose
-                // path.
+                // path. The proxy handler goes first, so a later change cannot start the disposed
+                // timer.
+                WeakEventManager<IDataServiceProxy, EntityTypeChangedEventArgs>.RemoveHandler(
+                    _dataServiceProxy, nameof(IDataServiceProxy.EntityTypeChanged), OnEntityTypeChanged);
                 _entityChangeDebounceTimer?.Dispose();
                 _userRefreshLock?.Dispose();
                 _eventRefreshLock?.Dispose();
