@@ -1,8 +1,10 @@
 using GTP.Config;
 using GTP.Entities;
 using GTP.Services;
+using GTP.ViewModels;
 using GTPPersistence.Extensions;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace GTP.Tests;
@@ -49,16 +51,40 @@ public class DataManagementLocationTests : DataManagementTestBase
         var target = Path.Combine(share, Path.GetFileName(Settings.Configuration.DatabasePathNormalized));
 
         // BackupViewModel.PerformDatabaseMigrationAsync's steps (the view model cannot be built
-        // without WPF): close the data access, copy the file, repoint the configuration.
-        Data.Dispose();
+        // without WPF): close the pooled connections, copy the file, close the data access,
+        // repoint the configuration.
         SqliteConnection.ClearAllPools();
         File.Copy(Settings.Configuration.DatabasePathNormalized!, target, true);
+        Data.Dispose();
         Settings.Configuration.UpdateDatabaseLocation(target);
 
         // The next start checks the new path before it opens it.
         Assert.True(new DatabasePathValidationService().ValidateDatabasePath(Settings.Configuration.DatabasePathNormalized!).IsAccessible);
         Assert.Equal(new[] { "Mia" }, Children(target));
         Assert.Equal((DatabaseConnectionKind.Local, target), (Settings.Configuration.ActiveDatabaseConnection, Settings.Configuration.LocalDatabasePath));
+    }
+
+    [Fact]
+    public async Task FailedCopyToTheLocalFolder_KeepsTheOldPath_AndTheDataAccessStillReportsChanges()
+    {
+        await StartAsync();
+        // The page without its constructor (that needs WPF), given only what the migration reads.
+        var page = (BackupViewModel)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(BackupViewModel));
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        typeof(BackupViewModel).GetField("_dataServiceProxy", flags)!.SetValue(page, Data);
+        typeof(BackupViewModel).GetField("_logger", flags)!.SetValue(page, NullLogger<BackupViewModel>.Instance);
+        typeof(BackupViewModel).GetField("_configurationService", flags)!.SetValue(page, Settings);
+        var changes = new List<string>();
+        Data.EntityTypeChanged += (_, e) => changes.Add(e.EntityType.Name);
+
+        // The local folder is missing, so the copy fails.
+        var target = Path.Combine(Db.Folder, "fehlt", "db.gtp");
+        var migrate = typeof(BackupViewModel).GetMethod("PerformDatabaseMigrationAsync", flags)!;
+        await Assert.ThrowsAnyAsync<IOException>(() => (Task)migrate.Invoke(page, new object[] { target })!);
+        await Data.AddStudentAsync(new Student { FirstName = "Mia" });
+
+        Assert.Equal(Db.FilePath, Settings.Configuration.DatabasePathNormalized);
+        Assert.Contains(nameof(Student), changes);
     }
 
     [Fact]

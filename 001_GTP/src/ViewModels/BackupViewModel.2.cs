@@ -1305,14 +1305,11 @@ private Brush _connectionStatusColor = Brushes.Gray;
          {
              try
              {
-                 // Dispose the current database connection to ensure no locks
-                 _dataServiceProxy.Dispose();
-                 
                  // Wait a moment for any remaining connections to close
                  await Task.Delay(500);
 
-                 // The copy starts only after the data service is disposed and the pause has
-                 // passed, so this process holds no connection to the source file during the copy.
+                 // The copy starts only after the pause has passed; the data service is disposed
+                 // only once the copy has succeeded, so a failed copy leaves it in use.
                  var currentDatabasePath = _configurationService.Configuration.DatabasePathNormalized;
                  _logger.LogInformation("Starting database migration from {SourcePath} to {TargetPath}", currentDatabasePath, targetDatabasePath);
 
@@ -1327,6 +1324,9 @@ private Brush _connectionStatusColor = Brushes.Gray;
                  // Reached only after a successful copy. If File.Copy throws, the configuration
                  // keeps the old path.
                  _logger.LogInformation("Database file copied successfully");
+
+                 // Dispose the current database connection
+                 _dataServiceProxy.Dispose();
 
                  // Update configuration
                  _configurationService.Configuration.DatabasePath = targetDatabasePath;

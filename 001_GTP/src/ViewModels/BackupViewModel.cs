@@ -47,7 +47,7 @@ namespace GTP.ViewModels
     {
         /// <summary>
         /// Shared data proxy. It is passed to dialogs and import services, and it is disposed
-        /// before the database file is copied or switched so its connections are closed first.
+        /// before the database path is switched or once the database file has been copied.
         /// </summary>
         private readonly IDataServiceProxy _dataServiceProxy;
         private readonly ILogger<BackupViewModel> _logger;
@@ -1985,17 +1985,17 @@ namespace GTP.ViewModels
         /// </summary>
         private async Task PerformDatabaseMigrationAsync(string targetDatabasePath)
         {
-            // Order matters: dispose the proxy, wait, copy, then save the configuration. This way
-            // the configuration is only changed after the copy has succeeded. File.Copy runs on
-            // the thread pool with overwrite true. Any failure is logged and rethrown to the
-            // calling Migrate method, which shows the error dialog.
+            // Order matters: close the pools, wait, copy, then dispose the proxy and save the
+            // configuration. This way the proxy is only disposed and the configuration only
+            // changed after the copy has succeeded. File.Copy runs on the thread pool with
+            // overwrite true. Any failure is logged and rethrown to the calling Migrate method,
+            // which shows the error dialog.
             string? currentDatabasePath = null;
 
             try
             {
-                // Dispose current data access, then close the pooled SQLite connections: closing
-                // the last one writes the WAL into the database file, which alone is copied below
-                _dataServiceProxy.Dispose();
+                // Close the pooled SQLite connections: closing the last one writes the WAL into
+                // the database file, which alone is copied below
                 Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 
                 // Wait a moment to ensure all database handles are released
@@ -2011,6 +2011,9 @@ namespace GTP.ViewModels
                 await Task.Run(() => File.Copy(currentDatabasePath, targetDatabasePath, true));
 
                 _logger.LogInformation("Database file copied successfully");
+
+                // Dispose current data access only now, so a failed copy leaves it in use
+                _dataServiceProxy.Dispose();
 
                 // Update configuration
                 _configurationService.Configuration.UpdateDatabaseLocation(targetDatabasePath);
