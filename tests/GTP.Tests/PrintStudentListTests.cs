@@ -64,6 +64,8 @@ public class PrintStudentListTests
         // compact list (OfferingList2Printer) with the same arguments.
         var anna = Student("Anna", "Becker", C4a, LunchMon, AgTue);
         var ben = Student("Ben", "Schulz", C4a, LunchTue);
+        // Imported children have no "Zusatz" stored.
+        ben.AddInfo = null;
         var students = new[] { anna, ben };
         var lunch = Offerings.Where(o => o.OfferingType == OfferingType.LUNCH);
         AbstractPrinter printer = compact

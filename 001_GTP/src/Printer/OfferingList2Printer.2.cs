@@ -93,7 +93,7 @@ namespace GTP.Printer
                     row.Cells.Add((idx++).ToString());
                     row.Cells.Add(student.LastName + ", " + student.FirstName);
                     row.Cells.Add(student.SchoolClass != null ? student.SchoolClass.Name : "");
-                    row.Cells.Add(student.AddInfo);
+                    row.Cells.Add(student.AddInfo ?? "");
                     // The row's nine cells must match the nine columns in the column list above,
                     // in the same order.
                     row.Cells.Add(student.OfferingsMondayString);

@@ -111,7 +111,7 @@ namespace GTP.Printer
                     row.Cells.Add((sequentialNumber++).ToString()); // Sequential number starting from 1
                     row.Cells.Add(student.LastName + ", " + student.FirstName);
                     row.Cells.Add(student.SchoolClass != null ? student.SchoolClass.Name : "");
-                    row.Cells.Add(student.AddInfo);
+                    row.Cells.Add(student.AddInfo ?? "");
                     row.Cells.Add(student.OfferingsMondayString);
                     row.Cells.Add(student.OfferingsTuesdayString);
                     row.Cells.Add(student.OfferingsWednesdayString);

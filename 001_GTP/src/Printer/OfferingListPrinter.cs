@@ -100,7 +100,7 @@ namespace GTP.Printer
                     row.Cells.Add((idx++).ToString());
                     row.Cells.Add(student.LastName + ", " + student.FirstName);
                     row.Cells.Add(student.SchoolClass != null ? student.SchoolClass.Name : "");
-                    row.Cells.Add(student.AddInfo);
+                    row.Cells.Add(student.AddInfo ?? "");
                     table.AddRow(row);
                 }
                 AddCompleteTable(document, table, true, true, null, false);
