@@ -2,7 +2,8 @@
  * Hosts the import of pupils' online course selections. Its view model comes from the
  * application's service provider, is bound as DataContext and gets a reference back to the window.
  * Loading starts once the window has appeared, and each change of the current item scrolls the
- * grid to that item. Closing is refused while an import is running.
+ * grid to that item. Closing is refused while an import is running, and after an import that
+ * brought in at least one child it returns true, so the caller reloads the children.
  */
 using System;
 using System.ComponentModel;
@@ -61,6 +62,10 @@ public partial class OnlineImportDialog : Window
         if (DataContext is OnlineImportDialogViewModel vm && vm.IsImporting)
         {
             e.Cancel = true;
+        }
+        else if (DataContext is OnlineImportDialogViewModel { ImportSucceeded: true })
+        {
+            DialogResult = true;
         }
     }
 }

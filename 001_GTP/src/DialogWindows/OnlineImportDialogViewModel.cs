@@ -89,7 +89,7 @@ namespace GTP.DialogWindows
         public Window? DialogWindow { get; set; }
         /// <summary>
         /// Set after an import loop finishes, and true when at least one child got at least one
-        /// participation.
+        /// participation. The dialog then closes with DialogResult true.
         /// </summary>
         public bool ImportSucceeded { get; private set; }
         public bool CanClose => !IsImporting;
