@@ -17,5 +17,8 @@ namespace GTP.Entities
         public string AdditionalInformation { get => _additionalInformation; set => Set(ref _additionalInformation, value); }
         public int? TeacherId { get => _teacherId; set => Set(ref _teacherId, value); }
         public Teacher Teacher { get => _teacher; set => Set(ref _teacher, value); }
+
+        /// <summary>The grid prints read the student grid's class column (UniqueName "SchoolClass") as text.</summary>
+        public override string ToString() => Name;
     }
 }

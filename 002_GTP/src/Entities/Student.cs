@@ -112,6 +112,13 @@ namespace GTP.Entities
         [NotMapped] public string OfferingsThursdayString => ToDayString(OfferingsThursday);
         [NotMapped] public string OfferingsFridayString => ToDayString(OfferingsFriday);
 
+        // The grid prints read the student grid's day columns by their UniqueName.
+        [NotMapped] public string Monday => OfferingsMondayString;
+        [NotMapped] public string Tuesday => OfferingsTuesdayString;
+        [NotMapped] public string Wednesday => OfferingsWednesdayString;
+        [NotMapped] public string Thursday => OfferingsThursdayString;
+        [NotMapped] public string Friday => OfferingsFridayString;
+
         /// <summary>
         /// Full-time days per week: the distinct weekdays with at least one FullDay offering, as
         /// the reports count them.
